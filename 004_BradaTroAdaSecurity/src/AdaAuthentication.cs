@@ -13,7 +13,7 @@ using BradaTro.Ada.Configuration;
 using BradaTro.Ada.DE;
 using BradaTro.Exceptions;
 
-using ML.Remoting;
+using IXROREL.Remoting;
 
 namespace BradaTro.Ada.Security
 {

@@ -3,7 +3,7 @@ using BradaTro.Exceptions;
 using LANDETRO.Licensing;
 using BradaTro.Utilities;
 using BradaTro.CS;
-using ML.Remoting;
+using IXROREL.Remoting;
 using System.Configuration;
 using System.Security.Permissions;
 using System.Diagnostics;
