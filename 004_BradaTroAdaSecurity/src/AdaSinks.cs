@@ -419,15 +419,20 @@ namespace BradaTro.Ada.Security
 	public class AdaClientSinkProvider: IClientChannelSinkProvider
     {
 		private IClientChannelSinkProvider nextProvider;
+		// provider attribute internalCalls="true": every call through this channel is internal
+		private bool internalCalls;
 						
 		public AdaClientSinkProvider(IDictionary properties, ICollection providerData)
 		{ 
+			internalCalls = (string)properties["internalCalls"] == "true";
 		}
 		
 		public IClientChannelSink CreateSink(IChannelSender channel, string url, object remoteChannelData)
         {    
 			IClientChannelSink nextSink = nextProvider.CreateSink(channel, url, remoteChannelData); 
-			return new AdaClientSink(nextSink);
+			AdaClientSink sink = new AdaClientSink(nextSink);
+			sink.InternalCalls = internalCalls;
+			return sink;
 		} 
 		
 		public IClientChannelSinkProvider Next

@@ -135,8 +135,8 @@ namespace BradaTro.Ada.DE
 
 			// Start reaping thread for cache cleanup
 			_thCleanupThread	= new Thread(new ThreadStart(CleanupThread));
-			// A new Thread is a foreground thread by default, so it keeps the process alive until
-			// Dispose signals _evStop.
+			// A background thread, so it does not keep the host process alive.
+			_thCleanupThread.IsBackground = true;
 			_thCleanupThread.Start();
 
 			Trace.WriteLine("AdaCache: engine constructed", _cat);

@@ -678,7 +678,7 @@ namespace BradaTro.Ada.DE
 				// Keeps the domain part of the DN. For example,
 				// "CN=Ann,OU=Staff,DC=corp,DC=example" gives "DC=corp,DC=example", which matches
 				// the nCName keys of the domain list.
-				string domain = dn.Substring(dn.IndexOf("DC"));
+				string domain = dn.Substring(dn.IndexOf(",DC=") + 1);
 
 				if (domains == null)
 					domains = GetDomainsList();
@@ -733,9 +733,7 @@ namespace BradaTro.Ada.DE
 		private Person CreatePersonFromDirEntry(DirectoryEntry entry, NameValueCollection domains)
 		{
 			Person p;
-			// NativeGuid is used here, while the other builders format objectGUID through
-			// Utils.ConvertHexToString.
-			p.ID = entry.NativeGuid;
+			p.ID = Utils.ConvertHexToString((Array)entry.Properties["objectGUID"][0]);
 
 			if (entry.Properties["displayName"] != null && entry.Properties["displayName"].Count > 0)
 			{
@@ -750,7 +748,7 @@ namespace BradaTro.Ada.DE
 			if (entry.Properties["distinguishedName"] != null)
 			{
 				string dn = entry.Properties["distinguishedName"][0].ToString();
-				string domain = dn.Substring(dn.IndexOf("DC"));
+				string domain = dn.Substring(dn.IndexOf(",DC=") + 1);
 
 				if (domains == null)
 					domains = GetDomainsList();
@@ -804,7 +802,7 @@ namespace BradaTro.Ada.DE
 			if (entry.Properties["distinguishedName"] != null)
 			{
 				string dn = entry.Properties["distinguishedName"][0].ToString();
-				string domain = dn.Substring(dn.IndexOf("DC"));
+				string domain = dn.Substring(dn.IndexOf(",DC=") + 1);
 
 				if (domains == null)
 					domains = GetDomainsList();
@@ -847,7 +845,7 @@ namespace BradaTro.Ada.DE
 			if (entry.Properties["distinguishedName"] != null)
 			{
 				string dn = entry.Properties["distinguishedName"][0].ToString();
-				string domain = dn.Substring(dn.IndexOf("DC"));
+				string domain = dn.Substring(dn.IndexOf(",DC=") + 1);
 
 				if (domains == null)
 					domains = GetDomainsList();

@@ -74,7 +74,7 @@ namespace BradaTro.Ada.DE
 			try
 			{
 				Person p = new Person();
-				p.Mail = sEmail;
+				p.Mail = sEmail.ToLower();
 				// BinarySearch relies on _persons being sorted by the same PersonComparer in
 				// LoadData; a negative result means no entry has this mail.
 				id = _persons.BinarySearch(p, new PersonComparer());
@@ -165,7 +165,7 @@ namespace BradaTro.Ada.DE
 						try
 						{
 							DirectorySearcher searcher = 
-								new DirectorySearcher(this.SearchRoot, "(&((|(objectClass=person)(objectClass=group)))(mail=*))", _props, _searchScope);
+								new DirectorySearcher(this.SearchRoot, "(&(|(objectClass=person)(objectClass=group))(mail=*))", _props, _searchScope);
 							// A page size turns on paged results, so the search is not cut off at
 							// the server's result size limit.
 							searcher.PageSize = 100;
@@ -174,6 +174,7 @@ namespace BradaTro.Ada.DE
 								foreach(SearchResult res in ress)
 								{
 									Person p = new Person();
+									p.ProxyEmails = new ArrayList();
 									p.ID = Utils.ConvertHexToString((Array)res.Properties["objectGUID"][0]);
 									
 									if(res.Properties["mail"]!=null && res.Properties["mail"].Count>0)

@@ -125,5 +125,43 @@ namespace BradaTro.Dal
             }
         }
         private string fileName;
+
+		public static AccessConfiguration LoadAccessXml(string xml)
+		{
+			XmlSerializer serializer = new XmlSerializer(typeof(BradaTro.Dal.AccessConfiguration));
+			StringReader reader = null;
+			try
+			{
+				reader = new StringReader(xml);
+				AccessConfiguration ac =(AccessConfiguration) serializer.Deserialize(reader);
+				return ac;
+			}
+			finally
+			{
+				if(reader!=null)
+				{
+					reader.Close();
+				}
+			}
+		}
+	
+		public static string SaveAccessXml(AccessConfiguration dal)
+		{
+			XmlSerializer serializer = new XmlSerializer(typeof(BradaTro.Dal.AccessConfiguration));
+			StringWriter writer = null;
+			try
+			{
+				writer = new StringWriter();
+				serializer.Serialize(writer,dal);
+				return writer.ToString();
+			}
+			finally
+			{
+				if(writer!=null)
+				{
+					writer.Close();
+				}
+			}
+		}
 	}
 }

@@ -11,6 +11,7 @@ using System.Collections.Specialized;
 using System.Runtime.InteropServices;
 
 using ADODB;
+using Stream = System.IO.Stream;
 
 using BradaTro.Ada.Security;
 using BradaTro.Exceptions;
@@ -92,6 +93,13 @@ namespace BradaTro.Dal
 		/// <returns></returns>
 		private OleDbConnection PrepareConnection()
 		{
+			// Mono has no OleDb: the constructor throws and the half-built object's finalizer
+			// then ends the process, so it is not called there.
+			if (Type.GetType("Mono.Runtime") != null)
+			{
+				throw new DalException(DalError.ConnectionUnavailable,
+					new NotSupportedException("OleDb is not available on Mono"));
+			}
 			return new OleDbConnection(this.connectionString);
 		}
 
@@ -855,7 +863,7 @@ namespace BradaTro.Dal
 					if (!r.Read())
 					{
 						Trace.WriteLine("GetBodyStream. Body not found", _cat);
-						body = new DalBody(BodyType.None, "");
+						body = new DalBody(BodyType.Empty, "");
 						return null;
 					}
 					else
@@ -1143,10 +1151,10 @@ namespace BradaTro.Dal
 						table="arc_att";
 						column="arc_att.filename";
 		                break;
-		            // Clauses of an unknown type add no filter and do not advance the counter. The
-		            // parameter number of a later clause can then differ from its index in the
-		            // clauses array.
+		            // Clauses of an unknown type add no filter but still advance the counter, so
+		            // the parameter number stays the clause's index in the clauses array.
 		            default:
+		                counter++;
 		                continue;
 		        }
 		        switch ( c.Operator )

@@ -36,6 +36,13 @@ namespace BradaTro.Dal
 
 		private OleDbConnection PrepareConnection() 
 		{	
+			// Mono has no OleDb: the constructor throws and the half-built object's finalizer
+			// then ends the process, so it is not called there.
+			if (Type.GetType("Mono.Runtime") != null)
+			{
+				throw new DalException(DalError.ConnectionUnavailable,
+					new NotSupportedException("OleDb is not available on Mono"));
+			}
 			return new OleDbConnection(connectionString);
 		}
 		

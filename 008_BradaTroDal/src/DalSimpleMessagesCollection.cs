@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using LANDETRO.Common.LocalizedException;
 
 namespace BradaTro.Dal
 {

@@ -166,8 +166,7 @@ namespace BradaTro.Dal
 					// we need to channels marked as "internal_channels"
 					// (in config file) to listen at the same URL
 					System.Collections.IDictionary props =
-						System.Runtime.Remoting.Channels.ChannelServices.
-						GetChannelSinkProperties(configuration);
+						IXROREL.Remoting.ChannelSinkProperties.Get(configuration);
 
 					props["internal_calls"] = true;
 				}
@@ -242,13 +241,18 @@ namespace BradaTro.Dal
 			{
 				string path = builderRow.Path;
 
-				// If the file is not found under ProductPath, the settings path is passed to
-				// LoadFrom unchanged.
-				if (File.Exists(productPath + '\\' + path))
+				// If the file is not found under ProductPath, it is taken from beside this
+				// assembly (its original place, also when shadow-copied).
+				if (productPath != null && File.Exists(Path.Combine(productPath, path)))
 				{
 					// XML contains relative path and running in product
 					// (not dev)
 					path = Path.Combine(productPath, path);
+				}
+				else
+				{
+					path = Path.Combine(Path.GetDirectoryName(
+						new Uri(typeof(IDalBuilder).Assembly.CodeBase).LocalPath), path);
 				}
 
 				Assembly builderAssemb;

@@ -56,8 +56,8 @@ namespace BradaTro.Dal
 			//build a connection string
 			StringBuilder sb = new StringBuilder();
 			// Server and database are always wrapped in double quotes, so a value with a double
-			// quote would break the string; dbmssocn selects the TCP/IP network library.
-			sb.AppendFormat("server=\"{0}\";database=\"{1}\";Network Library =dbmssocn;", config.Server, config.Database);
+			// quote would break the string. No Network Library keyword: Mono's SqlClient refuses it.
+			sb.AppendFormat("server=\"{0}\";database=\"{1}\";", config.Server, config.Database);
 			if(config.AuthenticationType == MSSqlAuthentication.SqlServer)
 			{
 				// A login containing a double quote is wrapped in single quotes instead, so the
@@ -95,7 +95,7 @@ namespace BradaTro.Dal
 			StringBuilder sb = new StringBuilder();
 			// Built the same way as in CreateConnection; a change to one connection string must be
 			// made in both places.
-			sb.AppendFormat("server=\"{0}\";database=\"{1}\";Network Library =dbmssocn;", config.Server, config.Database);
+			sb.AppendFormat("server=\"{0}\";database=\"{1}\";", config.Server, config.Database);
 			if(config.AuthenticationType == MSSqlAuthentication.SqlServer)
 			{
 				if(config.Login.IndexOf('"')!=-1)

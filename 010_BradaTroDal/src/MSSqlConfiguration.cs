@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Xml.Serialization;
 
 namespace BradaTro.Dal
@@ -77,6 +78,44 @@ namespace BradaTro.Dal
 			// Security.
 			get{return(authentication);}
 			set{authentication = value;}
+		}
+
+		public static MSSqlConfiguration LoadMSSqlXml(string xml)
+		{
+			XmlSerializer serializer = new XmlSerializer(typeof(BradaTro.Dal.MSSqlConfiguration));
+			StringReader reader = null;
+			try
+			{
+				reader = new StringReader(xml);
+				MSSqlConfiguration ac =(MSSqlConfiguration) serializer.Deserialize(reader);
+				return ac;
+			}
+			finally
+			{
+				if(reader!=null)
+				{
+					reader.Close();
+				}
+			}
+		}
+	
+		public static string SaveMSSqlXml(MSSqlConfiguration dal)
+		{
+			XmlSerializer serializer = new XmlSerializer(typeof(BradaTro.Dal.MSSqlConfiguration));
+			StringWriter writer = null;
+			try
+			{
+				writer = new StringWriter();
+				serializer.Serialize(writer,dal);
+				return writer.ToString();
+			}
+			finally
+			{
+				if(writer!=null)
+				{
+					writer.Close();
+				}
+			}
 		}
 	}
 }

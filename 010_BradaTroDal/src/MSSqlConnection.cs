@@ -9,11 +9,8 @@ using System.Xml.Serialization;
 using System.Collections;
 using BradaTro.Ada;
 using BradaTro.Ada.Security;
-using BradaTro.Ada.Search;
-using BradaTro.Ada.Utility;
 using BradaTro.Exceptions;
 using BradaTro.Utilities;
-using BradaTro.Utilities.SimpleLogger;
 using System.IO;
 
 namespace BradaTro.Dal
@@ -690,7 +687,7 @@ namespace BradaTro.Dal
 						Trace.WriteLine ("GetBodyStream. Body not found", _cat);
 						// When no row is found, the body is reported as NoBody with an empty
 						// charset, and the returned stream is null. Callers must check for null.
-						body = new DalBody (BodyType.NoBody, "");
+						body = new DalBody (BodyType.Empty, "");
 						stream = null;
 					}
 				}
@@ -786,7 +783,7 @@ namespace BradaTro.Dal
 					else
 					{
 						Trace.WriteLine ("GetBodyStreamFA. Body not found", _cat);
-						body = new DalBody (BodyType.NoBody, "");
+						body = new DalBody (BodyType.Empty, "");
 						stream = null;
 					}
 				}

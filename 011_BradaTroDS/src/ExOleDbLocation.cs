@@ -28,5 +28,54 @@ namespace BradaTro.DS
 				mailbox = value;
 			}
 		}
+
+		#region Serialization/Deserialization
+		/// <summary>
+		/// Load an XML document into the object's fields and sub-objects
+		/// </summary>
+		public static ExOleDbLocation LoadXml( string xml )
+		{
+			// make a note that this could throw an exception but 
+			//   we will propogate it up to where this function was called.
+			XmlSerializer ser = new XmlSerializer(typeof(BradaTro.DS.ExOleDbLocation));
+			System.IO.StringReader reader = null;
+
+			try
+			{
+				reader = new System.IO.StringReader( xml );
+				return (ExOleDbLocation)ser.Deserialize( reader );
+			}
+			finally
+			{
+				if ( reader != null )
+					reader.Close();
+			}
+		}
+
+
+		/// <summary>
+		/// Serialize a data object to an XML string.
+		/// </summary>
+		public static string SaveXml( ExOleDbLocation obj )
+		{
+			XmlSerializer ser = new XmlSerializer(typeof(BradaTro.DS.ExOleDbLocation));
+			System.IO.StringWriter writer = null;
+
+			try
+			{
+				// make a note that this could throw an exception but 
+				//   we will propogate it up to where this function was called.
+				writer = new System.IO.StringWriter();
+				ser.Serialize( writer, obj );
+				return writer.ToString();
+			}
+			finally
+			{
+				if ( writer != null )
+					writer.Close();
+			}
+		}
+
+		#endregion
 	}
 }

@@ -205,7 +205,7 @@ namespace BradaTro.DS
                             {
                                 stream.Close();
                             }
-                            do {} while(Marshal.ReleaseComObject(stream) > 0);
+                            while(Marshal.IsComObject(stream) && Marshal.ReleaseComObject(stream) > 0) {}
                             stream = null;
                         }
                         //release the message
@@ -216,7 +216,7 @@ namespace BradaTro.DS
                             {
                                 message.Close();
                             }
-                            do {} while(Marshal.ReleaseComObject(message) > 0);
+                            while(Marshal.IsComObject(message) && Marshal.ReleaseComObject(message) > 0) {}
                             message = null;
                         }
                         //release the target stream
@@ -282,7 +282,7 @@ namespace BradaTro.DS
                 try
                 {
                     Trace.WriteLine("Releasing recordset", _cat);
-                    while(recordset != null && Marshal.ReleaseComObject(recordset) > 0)
+                    while(recordset != null && Marshal.IsComObject(recordset) && Marshal.ReleaseComObject(recordset) > 0)
                     {
                         Trace.WriteLine("Releasing recordset 2", _cat);
                     }
@@ -307,7 +307,7 @@ namespace BradaTro.DS
                 try
                 {
                     Trace.WriteLine("Releasing connection", _cat);
-                    while(connection != null && Marshal.ReleaseComObject(connection) > 0)
+                    while(connection != null && Marshal.IsComObject(connection) && Marshal.ReleaseComObject(connection) > 0)
                     {
                         Trace.WriteLine("Releasing connection 2", _cat);
                     }

@@ -38,9 +38,8 @@ namespace BradaTro.DS
             Trace.WriteLine("Loading AdaExchange", _cat);
             exchange = AdaExchange.CreateInstance();
 
-            // Properties exist only for a local channel sink. Null is taken to mean the exchange
-            // object is a remote proxy.
-            IDictionary props = ChannelServices.GetChannelSinkProperties(exchange);
+            // Only a proxy has channel sink properties; null means the exchange object is local.
+            IDictionary props = IXROREL.Remoting.ChannelSinkProperties.Get(exchange);
             if(props != null)
             {
                 props["internal_calls"] = true;

@@ -110,7 +110,7 @@ namespace BradaTro.DS
                 try
                 {
                     Trace.WriteLine("Releasing recordset", _cat);
-                    while(recordset != null && Marshal.ReleaseComObject(recordset) > 0)
+                    while(recordset != null && Marshal.IsComObject(recordset) && Marshal.ReleaseComObject(recordset) > 0)
                     {
                         Trace.WriteLine("Releasing recordset 2", _cat);
                     }
@@ -135,7 +135,7 @@ namespace BradaTro.DS
                 try
                 {
                     Trace.WriteLine("Releasing connection", _cat);
-                    while(connection != null && Marshal.ReleaseComObject(connection) > 0)
+                    while(connection != null && Marshal.IsComObject(connection) && Marshal.ReleaseComObject(connection) > 0)
                     {
                         Trace.WriteLine("Releasing connection 2", _cat);
                     }

@@ -156,7 +156,8 @@ namespace BradaTro.DS
 					Stream stream = streamProvider.GetNewStream();
 					try 
 					{
-						using(_sw = new StreamWriter(stream))
+						// Latin-1 writes each char of the trail literal back as the one byte it came from.
+						using(_sw = new StreamWriter(stream, System.Text.Encoding.GetEncoding(28591)))
 						{
 							int iStartPos = 0;
 							do 
@@ -189,6 +190,7 @@ namespace BradaTro.DS
 							_sw = null;
 
 							imap.DeleteFromMailbox();
+							++iExpCount;
 						}
 						else
 						{
@@ -205,20 +207,19 @@ namespace BradaTro.DS
 						imap.OnPITrail -= new nsoftware.IPWorksSSL.Imaps.OnPITrailHandler(imap_OnPITrail);
 					}
 
-					// After about 500 deletions the mailbox is expunged; removed messages renumber
-					// the rest, so i and iCount move back by 500 to keep pointing at the same
-					// messages.
+					// After 501 deletions the mailbox is expunged; removed messages renumber the
+					// rest, so i and iCount move back by the number deleted to keep pointing at
+					// the same messages.
 					if (iExpCount > 500)
 					{
 						Trace.WriteLine(string.Format("Process: purging after [{0}] messages...", i), ImapProvider._cat);
 						imap.ExpungeMailbox();
 						Trace.WriteLine("Process: purging finished", ImapProvider._cat);
 
+						i -= iExpCount;
+						iCount -= iExpCount;
 						iExpCount = 0;
-						i-=500;
-						iCount -= 500;
 					}
-					++iExpCount;
 				}
 			}
 			catch (IPWorksSSLImapsException e)

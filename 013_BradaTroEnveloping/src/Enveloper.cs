@@ -107,7 +107,7 @@ namespace BradaTro.Enveloping
 				//
 				// Read settings
 				//
-				string settingsFile = _host.GetConfigDir() + "\\ESettings.xml";
+				string settingsFile = Path.Combine(_host.GetConfigDir(), "ESettings.xml");
 				Trace.WriteLine(string.Format("Init: reading settings[{0}]...", settingsFile), _cat);
 				try
 				{
@@ -320,7 +320,7 @@ namespace BradaTro.Enveloping
 						stmWrapper.Close();
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					throw;
 				}
@@ -331,7 +331,7 @@ namespace BradaTro.Enveloping
 						stmWrapper.Close();
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					throw;
 				}
@@ -343,7 +343,7 @@ namespace BradaTro.Enveloping
 						stmWrapper.Close();
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					throw;
 				}
@@ -353,7 +353,7 @@ namespace BradaTro.Enveloping
 
 				// Only the input's file name is kept, and its extension is replaced below for each
 				// output.
-				string sFile = string.Format(@"{0}\{1}",
+				string sFile = Path.Combine(
 					ConfigurationSettings.AppSettings["EnvelopeTargetDir"],
 					Path.GetFileName(fi.sFilename));
 
@@ -378,10 +378,10 @@ namespace BradaTro.Enveloping
 						stmWrapper.Close();
 
 					if(actualMessage != null)
-						Marshal.ReleaseComObject(actualMessage);
+						if(Marshal.IsComObject(actualMessage)) Marshal.ReleaseComObject(actualMessage);
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					return false;
 				}
@@ -417,10 +417,10 @@ namespace BradaTro.Enveloping
 					Trace.WriteLine("ERROR: Process: exception while copying raw content: " + e.Message, _cat);
 
 					if(actualMessage != null)
-						Marshal.ReleaseComObject(actualMessage);
+						if(Marshal.IsComObject(actualMessage)) Marshal.ReleaseComObject(actualMessage);
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					if(stmWrapper != null)
 						stmWrapper.Close();
@@ -451,10 +451,10 @@ namespace BradaTro.Enveloping
 						stmWrapper.Close();
 
 					if(actualMessage != null)
-						Marshal.ReleaseComObject(actualMessage);
+						if(Marshal.IsComObject(actualMessage)) Marshal.ReleaseComObject(actualMessage);
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					if(imsEml != null)
 						imsEml.Close();
@@ -476,10 +476,10 @@ namespace BradaTro.Enveloping
 						stmWrapper.Close();
 
 					if(actualMessage != null)
-						Marshal.ReleaseComObject(actualMessage);
+						if(Marshal.IsComObject(actualMessage)) Marshal.ReleaseComObject(actualMessage);
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					if(imsEml != null)
 						imsEml.Close();
@@ -507,10 +507,10 @@ namespace BradaTro.Enveloping
 						stmWrapper.Close();
 
 					if(actualMessage != null)
-						Marshal.ReleaseComObject(actualMessage);
+						if(Marshal.IsComObject(actualMessage)) Marshal.ReleaseComObject(actualMessage);
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					CleanupOnError(sFile);
 					return false;
@@ -529,10 +529,10 @@ namespace BradaTro.Enveloping
 						stmWrapper.Close();
 
 					if(actualMessage != null)
-						Marshal.ReleaseComObject(actualMessage);
+						if(Marshal.IsComObject(actualMessage)) Marshal.ReleaseComObject(actualMessage);
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					if(imsEml != null)
 						imsEml.Close();
@@ -560,10 +560,10 @@ namespace BradaTro.Enveloping
 						stmWrapper.Close();
 
 					if(actualMessage != null)
-						Marshal.ReleaseComObject(actualMessage);
+						if(Marshal.IsComObject(actualMessage)) Marshal.ReleaseComObject(actualMessage);
 
 					if(msg != null)
-						Marshal.ReleaseComObject(msg);
+						if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 					if(imsEml != null)
 						imsEml.Close();
@@ -585,10 +585,10 @@ namespace BradaTro.Enveloping
 					stmWrapper.Close();
 
 				if(actualMessage != null)
-					Marshal.ReleaseComObject(actualMessage);
+					if(Marshal.IsComObject(actualMessage)) Marshal.ReleaseComObject(actualMessage);
 
 				if(msg != null)
-					Marshal.ReleaseComObject(msg);
+					if(Marshal.IsComObject(msg)) Marshal.ReleaseComObject(msg);
 
 				//
 				// remove input raw content file
@@ -957,12 +957,12 @@ namespace BradaTro.Enveloping
 			// save html body if presents
 			if(msg.HTMLBody.Length > 0)
 			{
-				env.Body.Type = BodyType.HTML;
+				env.Body.Type = BodyType.Html;
 				return SaveHtmlBody(msg.HTMLBodyPart, sPath, bEncodeStream, ref env);
 			}
 			else if((bodyText = msg.TextBody).Length > 0)
 			{
-				env.Body.Type = BodyType.TEXT;
+				env.Body.Type = BodyType.Text;
 				env.Body.Charset = "utf-16";
 			}
 			else
@@ -970,7 +970,7 @@ namespace BradaTro.Enveloping
 				Trace.WriteLine("SaveBody: not bodies present...", _cat);
 
 				// does not appear to have any body
-				env.Body.Type = BodyType.NONE;
+				env.Body.Type = BodyType.None;
 				env.Body.File = string.Empty;
 				env.Body.Charset = string.Empty;
 			}
@@ -1049,7 +1049,7 @@ namespace BradaTro.Enveloping
 					charSet = m.Groups[1].Value;
 					Trace.WriteLine(string.Format("SaveHtmlBody: found charset in the html[{0}]", charSet), _cat);
 					// allow the deallocation
-					Marshal.ReleaseComObject(stmBody);
+					if(Marshal.IsComObject(stmBody)) Marshal.ReleaseComObject(stmBody);
 					bAppendCharSet = false;
 					env.Body.Charset = charSet;
 				}
@@ -1173,7 +1173,7 @@ namespace BradaTro.Enveloping
 					}
 					finally
 					{
-						Marshal.ReleaseComObject(cdoMsg);
+						if(Marshal.IsComObject(cdoMsg)) Marshal.ReleaseComObject(cdoMsg);
 					}
 				}
 
@@ -1206,7 +1206,7 @@ namespace BradaTro.Enveloping
 					env.Attachments.Add(ea);
 
 					if(stmAtt != null)
-						Marshal.ReleaseComObject(stmAtt);
+						if(Marshal.IsComObject(stmAtt)) Marshal.ReleaseComObject(stmAtt);
 					stmAtt = null;
 
 				} // we already have the attachment recorded
@@ -1612,7 +1612,7 @@ namespace BradaTro.Enveloping
 				if(sCallProp == null || sCallProp.ToLower() == "false")
 				{
 					// call local
-					IDictionary prop_dic = ChannelServices.GetChannelSinkProperties(info);
+					IDictionary prop_dic = IXROREL.Remoting.ChannelSinkProperties.Get(info);
 					prop_dic["internal_calls"] = true;
 				}
 

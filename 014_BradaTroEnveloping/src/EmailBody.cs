@@ -8,7 +8,7 @@ namespace BradaTro.Enveloping
 	{
 		#region Private variables
 		/// <summary>
-		/// Defaults to BodyType.Empty (0) until set.
+		/// Defaults to BodyType.None (0) until set.
 		/// </summary>
 		private	BodyType type;
 		private	string file;

@@ -11,12 +11,12 @@ namespace BradaTro.Enveloping
 		/// Values are stored in XML by name, so renaming a member breaks reading older envelope
 		/// files.
 		/// </summary>
-		From,
-		To, 
-		CC, 
-		EFrom,
-		ETo,
-		EExportOwner
+		Sender,
+		Recipient, 
+		CopyRecipient, 
+		EnvelopeSender,
+		EnvelopeRecipient,
+		ExportOwner
 	}
 	
 	/// <summary>
@@ -29,11 +29,11 @@ namespace BradaTro.Enveloping
 		/// Unknown is the default for a header whose direction was never set.
 		/// </summary>
 		Unknown=0,
-		Inbound,
-		Outbound,
+		ExternalIn,
+		ExternalOut,
 		Internal,
-		Mixed,
-		Imported
+		Both,
+		Export
 	}
 
 	/// <summary>
@@ -43,10 +43,10 @@ namespace BradaTro.Enveloping
 	public enum  BodyType
 	{
 		/// <summary>
-		/// Empty is what a new EmailBody reports until Type is set.
+		/// None is what a new EmailBody reports until Type is set.
 		/// </summary>
-		Empty=0,
-		Txt=1,
+		None=0,
+		Text=1,
 		Html=2
 	}
 }

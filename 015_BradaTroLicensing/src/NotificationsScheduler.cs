@@ -188,7 +188,7 @@ namespace BradaTro.Licensing
 
 				// The property is set on the channel sink of each remote object before it is used,
 				// once for configuration and once for licInfo.
-				IDictionary props = ChannelServices.GetChannelSinkProperties(configuration);
+				IDictionary props = IXROREL.Remoting.ChannelSinkProperties.Get(configuration);
 				props["internal_calls"] = true;
 
                 this.csLicensing = this.configuration.Licensing;
@@ -197,7 +197,7 @@ namespace BradaTro.Licensing
 				this.notifications.SettingsChanged += new SettingsChangedEventHandler(notifications_SettingsChanged);
 
                 this.licInfo = RCInformation.CreateInstance();
-                props = ChannelServices.GetChannelSinkProperties(licInfo);
+                props = IXROREL.Remoting.ChannelSinkProperties.Get(licInfo);
                 props["internal_calls"] = true;
 			}
 			catch(BradaTro.Exceptions.ConfigurationException e)
@@ -514,7 +514,7 @@ namespace BradaTro.Licensing
             Trace.WriteLine("SendEvalMessage, days left:" + days, _cat);
 
             string Sender = this.configuration.Other.AdminEmail;
-            string eval = "http://templates.example/mailarchiver/eval";
+            string eval = "http://templates.landetro.com/mailarchiver/eval";
 
             Hashtable h = new Hashtable();
             // The template replaces [DAYS] with this value. The expired template gets an empty
@@ -552,7 +552,7 @@ namespace BradaTro.Licensing
             Trace.WriteLine("SendAboveULMessage, GP days left:" + days, _cat);
 
             string Sender = this.configuration.Other.AdminEmail;
-            string eval = "http://templates.example/mailarchiver/abovelimit";
+            string eval = "http://templates.landetro.com/mailarchiver/abovelimit";
 
             Hashtable h = new Hashtable();
             h["[DAYS]"] = days.ToString();
@@ -585,7 +585,7 @@ namespace BradaTro.Licensing
             Trace.WriteLine("SendExpiredMessage", _cat);
 
             string Sender = this.configuration.Other.AdminEmail;
-            string eval = "http://templates.example/mailarchiver/expired";
+            string eval = "http://templates.landetro.com/mailarchiver/expired";
 
             Hashtable h = new Hashtable();
 

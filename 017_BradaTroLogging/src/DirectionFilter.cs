@@ -28,10 +28,10 @@ public class DirectionFilter : ILogFilter
 		// Each case can only clear Archive, never set it, so an earlier filter's rejection stands.
 		switch (envelope.Header.Direction)
 		{
-			case EmailDirection.Incoming:
+			case EmailDirection.ExternalIn:
 				envelope.Archive = envelope.Archive && configuration.ArchiveIncoming;
 				break;
-			case EmailDirection.Outgoing:
+			case EmailDirection.ExternalOut:
 				envelope.Archive = envelope.Archive && configuration.ArchiveOutgoing;
 				break;
 			case EmailDirection.Internal:

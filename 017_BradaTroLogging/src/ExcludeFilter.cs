@@ -28,7 +28,7 @@ public class ExcludeFilter : ILogFilter
 		Trace.WriteLine("ExcludeFilter - process", _cat);
 
 		// exclude is disabled
-		if (configuration.Exclude.Mode == ExcludeMode.Off)
+		if (configuration.Exclude.Mode == ExcludeMode.Disabled)
 		{
 			Trace.WriteLine("Exclusion is disabled", _cat);
 			return true;
@@ -41,7 +41,7 @@ public class ExcludeFilter : ILogFilter
 		foreach (ExcludeEntry entry in configuration.Exclude.Entries)
 		{
 			// exclude by user guid
-			if(entry.Type == ExcludeEntryType.User)
+			if(entry.Type == ExcludeEntryType.Account)
 			{
 				if (FindUser(envelope, entry.Data) == true)
 				{
@@ -60,7 +60,7 @@ public class ExcludeFilter : ILogFilter
 		}
 
 		// no user found, archive it
-		if(configuration.Exclude.Mode == ExcludeMode.Blacklist)		
+		if(configuration.Exclude.Mode == ExcludeMode.ExcludeIf)		
 		{
 			envelope.Archive = envelope.Archive && (!found);
 		}

@@ -18,10 +18,9 @@ namespace BradaTro.Logging
 	using BradaTro.Exceptions;
 	using IXROREL.Svc;
 	using BradaTro.CS;
-	using BradaTro.Configuration;
 	using BradaTro.Licensing;
 	using BradaTro.Enveloping;
-	using BradaTro.Dle.Interop;
+	using BradaTro.Dle;
 	#endregion
 
 
@@ -113,7 +112,7 @@ namespace BradaTro.Logging
 			{
 				Trace.WriteLine("Error - Cannot configure remoting: " + e.Message, pluginName);
 				
-				if (hsParent != null)  hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.RemotingCfgFailed, e));
+				if (hsParent != null)  hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.InitFailed, e));
 				
 				return false;		
 			}
@@ -135,21 +134,21 @@ namespace BradaTro.Logging
 			catch (IOException e)
 			{
 				Trace.WriteLine("Error - Cannot read settings. IO: " + e.Message, pluginName);
-                if (hsParent != null)  hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.InvalidLoggingConfiguration, e));
+                if (hsParent != null)  hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.SettingsLoadFailed, e));
                 
 				return false;
 			}
 			catch (Exception e)
 			{
 				Trace.WriteLine("Error - Cannot read settings. Format: " + e.Message, pluginName);
-                if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.InvalidLoggingConfiguration, e));
+                if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.SettingsLoadFailed, e));
 				
 				return false;
 			}
 			catch
 			{
 				Trace.WriteLine("Error - Cannot read settings: UNKNOWN", pluginName);
-                if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.InvalidLoggingConfiguration));
+                if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.SettingsLoadFailed));
 				
 				return false;
 			}
@@ -174,7 +173,7 @@ namespace BradaTro.Logging
 			try
 			{
 				configuration = CSCoordinator.CreateInstance();
-				IDictionary channelProperties = ChannelServices.GetChannelSinkProperties(configuration);
+				IDictionary channelProperties = IXROREL.Remoting.ChannelSinkProperties.Get(configuration);
 				// internal_calls is set on the channel sink of each remoting proxy created here,
 				// configuration and licInfo.
 				channelProperties["internal_calls"] = true;
@@ -186,7 +185,7 @@ namespace BradaTro.Logging
 				notifications.SettingsChanged +=new SettingsChangedEventHandler(notifications_SettingsChanged);
 		
 				licInfo = BradaTro.Licensing.RCInformation.CreateInstance();
-				channelProperties = ChannelServices.GetChannelSinkProperties(licInfo);
+				channelProperties = IXROREL.Remoting.ChannelSinkProperties.Get(licInfo);
 				channelProperties["internal_calls"] = true;
 			
 			}
@@ -302,7 +301,7 @@ namespace BradaTro.Logging
 
 				// A filter path relative to ProductPath is used when that file exists; otherwise
 				// the configured path is passed to LoadFrom as written.
-				if (File.Exists(productDir + '\\' + filterPath)) filterPath = Path.Combine(productDir, filterPath);
+				if (File.Exists(Path.Combine(productDir, filterPath))) filterPath = Path.Combine(productDir, filterPath);
 
 				Assembly filterAssembly;
 				try
@@ -314,7 +313,7 @@ namespace BradaTro.Logging
 				catch (IOException e)
 				{
 					Trace.WriteLine("Warning: Cannot load filter, IO: " + e.Message, pluginName);
-					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.LogFilterNotFound, e));
+					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.FilterAssemblyNotFound, e));
 					continue;
 				}
 				Trace.WriteLine("LoadFilters. Assembly loaded: " + filterPath, pluginName);
@@ -327,14 +326,14 @@ namespace BradaTro.Logging
 				if (filterType == null) 
 				{
 					Trace.WriteLine("Warning: LoadFilters. Type not found: " + filterRow.FilterObject + ", assembly: " + filterPath, pluginName);
-					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.LogFilterTypeNotFound));
+					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.FilterTypeNotFound));
 					continue;
 				}
  
 				if (!typeof(ILogFilter).IsAssignableFrom(filterType))
 				{
 					Trace.WriteLine("Warning-LoadFilters. Type not supported: " + filterRow.FilterObject + ", assembly: " + filterPath, pluginName);
-					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.LogFilterInterfaceNotSupported));
+					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.FilterTypeNotSupported));
 					continue;
 				}
  
@@ -349,7 +348,7 @@ namespace BradaTro.Logging
 					if (!filter.Init(sourceDir))
 					{
 						Trace.WriteLine("Warning: LoadFilters. Cannot initialize: " + filterPath + ", " + filterRow.FilterObject, pluginName);
-						if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.LogFilterInstantiationFailed));
+						if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.FilterInitFailed));
 						continue;
 					}
     
@@ -367,12 +366,12 @@ namespace BradaTro.Logging
 				{
 					Trace.WriteLine("Warning: LoadFilters. Cannot instantiate filter: " + filterPath + ", " + filterRow.FilterObject 
 						+ " error: " + e.Message, pluginName);
-					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.LogFilterInstantiationFailed, e));
+					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.FilterInitFailed, e));
 				}
 				catch
 				{
 					Trace.WriteLine("Warning: LoadFilters. Cannot instantiate filter: UNKNOWN", pluginName);
-					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.LogFilterInstantiationFailed));
+					if (hsParent != null) hsParent.LogException(this.GetPluginName(), new LoggingException(LogError.FilterInitFailed));
 				}
 			}
 
@@ -756,7 +755,7 @@ namespace BradaTro.Logging
 					csArchiving = configuration.Archiving;
 				}
 			
-				if (e.SectionChanged == CSType.DataSecurity)
+				if (e.SectionChanged == CSType.Security)
 				{
 					Trace.WriteLine("SettingsChanged (security)", pluginName);
 					csSecurity	  = configuration.Security;

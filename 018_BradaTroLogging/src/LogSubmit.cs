@@ -103,7 +103,7 @@ namespace BradaTro.Logging
 				Trace.WriteLine("Error: failed to initialize DLE. Message:" + ex.Message, _cat);
 				// Only COMException is wrapped. Other exceptions reach the caller unchanged.
 				throw new LoggingException(
-					LogError.FAILED_TO_INIT_DLE_COM,
+					LogError.SubmitInitFailed,
 					ex
 					);
 			}
@@ -151,7 +151,7 @@ namespace BradaTro.Logging
 				{
 					Trace.WriteLine("Error: failed to prepare DLE property bag. Message:" + ex.Message, _cat);
 					throw new LoggingException(
-						LogError.FAILED_TO_PREPARE_DLE_PROPERTYBAG,
+						LogError.SubmitFailed,
 						ex
 						);
 				}
@@ -169,7 +169,7 @@ namespace BradaTro.Logging
 				{
 					Trace.WriteLine("Error: failed to submit. Message:" + ex.Message, _cat);
 					throw new LoggingException(
-						LogError.FAILED_TO_PREPARE_DLE_PROPERTYBAG,
+						LogError.SubmitFailed,
 						ex
 						);
 				}
@@ -185,7 +185,7 @@ namespace BradaTro.Logging
 						// loop runs until the count reaches zero and the bag is freed now rather
 						// than at a later garbage collection. It sits in finally so the bag is
 						// also released when preparing or logging throws.
-						refCount = Marshal.ReleaseComObject(propertyBag);
+						refCount = Marshal.IsComObject(propertyBag) ? Marshal.ReleaseComObject(propertyBag) : 0;
 					}
 					while (refCount > 0);
 				}
@@ -586,7 +586,7 @@ namespace BradaTro.Logging
 				{
 					// Loop until the wrapper count reaches zero so the engine is released here and
 					// not by a later collection.
-					refCount = Marshal.ReleaseComObject(dleLog);
+					refCount = Marshal.IsComObject(dleLog) ? Marshal.ReleaseComObject(dleLog) : 0;
 				}
 				while (refCount > 0);
 				// Nulling the field stops a second Dispose or the finalizer from releasing it

@@ -305,10 +305,10 @@ namespace BradaTro.Maintenance
 								// Inactive databases run when the next iteration number is a
 								// multiple of inactiveDbRun; with 3 they run on iterations 2, 5,
 								// 8, so every third run. The active one runs every time, and a
-								// negative activeId matches no index.
-								if ((iteration + 1) % inactiveDbRun == 0 || i == activeId)
+								// negative activeId matches no id.
+								if ((iteration + 1) % inactiveDbRun == 0 || arrConnections[i].Id == activeId)
 								{
-									if (i == activeId)
+									if (arrConnections[i].Id == activeId)
 									{
 										Trace.WriteLine("Process active database: " + name, _cat);
 									}
@@ -322,7 +322,7 @@ namespace BradaTro.Maintenance
 									// does not keep the rest from being maintained.
 									try
 									{
-										dalConnection = dalFactory.CreateConnection(i);
+										dalConnection = dalFactory.CreateConnection(arrConnections[i].Id);
 							
 										dalConnection.Maintenance(commandTimeout);
 

@@ -17,8 +17,6 @@ using BradaTro.Dle;
 using BradaTro.Exceptions;
 using BradaTro.Dal;
 
-using LANDETRO.Common.Localization.Service;
-
 namespace BradaTro.Transfer
 {
 	public class TransferScheduler : MarshalByRefObject, IXROREL.Svc.IServicePlugin, IDisposable, BradaTro.Dle.DLECallBack, BradaTro.Dle.IDLECallBack
@@ -193,7 +191,7 @@ namespace BradaTro.Transfer
 			try
 			{
 				configuration = CSCoordinator.CreateInstance();
-				IDictionary channelProperties = ChannelServices.GetChannelSinkProperties( configuration );
+				IDictionary channelProperties = IXROREL.Remoting.ChannelSinkProperties.Get( configuration );
 				channelProperties[ "internal_calls" ] = true;
 
 				databases = configuration.DalConnections;
@@ -215,7 +213,7 @@ namespace BradaTro.Transfer
 			try
 			{
 				ada = AdaAuthentication.CreateInstance();
-				IDictionary channelProperties = ChannelServices.GetChannelSinkProperties( ada );
+				IDictionary channelProperties = IXROREL.Remoting.ChannelSinkProperties.Get( ada );
 				channelProperties[ "internal_calls" ] = true;
 			}
 			catch( AdaException err ) 
@@ -398,11 +396,10 @@ namespace BradaTro.Transfer
 									DBUser = conf.Login;
 									DBPassword = conf.Password;
 
-									if( (RalneLix.Exchange.MessageArchivingService.Common.ConfigurationClasses.AuthenticationTypes) conf.AuthenticationType != 
-										RalneLix.Exchange.MessageArchivingService.Common.ConfigurationClasses.AuthenticationTypes.MixedMode )
+									if( conf.AuthenticationType != MSSqlAuthentication.SqlServer )
 									{
-										// 0 is kept only for MixedMode. Every other authentication
-										// type is passed as -1.
+										// 0 is kept only for an SQL Server login. Every other
+										// authentication type is passed as -1.
 										DBAuthenticationType = -1;
 									}
 
@@ -518,7 +515,7 @@ namespace BradaTro.Transfer
 					// the field is cleared.
 					do
 					{
-						t = Marshal.ReleaseComObject( dle );
+						t = Marshal.IsComObject( dle ) ? Marshal.ReleaseComObject( dle ) : 0;
 					}while( t > 0 );
 					dle = null;
 				}
@@ -539,7 +536,7 @@ namespace BradaTro.Transfer
 			{
 				// Only changes to the Databases section refresh the list. Other sections are
 				// ignored.
-				if( e.SectionChanged == CSType.Databases )
+				if( e.SectionChanged == CSType.DALConnections )
 				{
 					Trace.WriteLine( "SettingsChanged", pluginName );
 					databases = configuration.DalConnections;

@@ -132,7 +132,7 @@ namespace BradaTro.Utilities
 					}
 					finally
 					{
-						System.Runtime.InteropServices.Marshal.ReleaseComObject (message);
+						if(System.Runtime.InteropServices.Marshal.IsComObject(message)) System.Runtime.InteropServices.Marshal.ReleaseComObject(message);
 					}
 				}
 
@@ -183,7 +183,7 @@ namespace BradaTro.Utilities
 
 		public void Close()
 		{
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(_msg);
+			if(System.Runtime.InteropServices.Marshal.IsComObject(_msg)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_msg);
 		}
 
 		#endregion

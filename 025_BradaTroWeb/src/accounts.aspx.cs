@@ -10,8 +10,8 @@ using BradaTro.Ada.Security;
 using BradaTro.Dal;
 using BradaTro.Web.Code;
 using BradaTro.Web.UserControls;
-using GFI.Common.Web.Localization;
-using GFI.Common;
+using LANDETRO.Common.Web.Localization;
+using LANDETRO.Common;
 
 namespace BradaTro.Web
 {
@@ -26,7 +26,7 @@ namespace BradaTro.Web
 			protected System.Web.UI.WebControls.DataGrid dgUsers;
 			protected System.Web.UI.WebControls.ImageButton butReset;
 			protected System.Web.UI.WebControls.Label lblError;											
-			protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+			protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 			protected BradaTro.Web.UserControls.UsersList usersList;
 			protected BradaTro.Web.UserControls.ConnectionsList connectionsList;
 		#endregion

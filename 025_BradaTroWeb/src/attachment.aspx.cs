@@ -8,8 +8,8 @@ namespace BradaTro.Web
 	using System.Web.UI;
 	using System.Web.UI.WebControls;
 	using System.Web.UI.HtmlControls;
-	using GFI.Common.Web.Localization;
-	using GFI.Common.LocalizedException;
+	using LANDETRO.Common.Web.Localization;
+	using LANDETRO.Common;
 	
 	using BradaTro.Dal;
 	using BradaTro.Utilities;

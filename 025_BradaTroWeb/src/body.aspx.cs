@@ -7,8 +7,8 @@ namespace BradaTro.Web
 	using System.Web.UI;
 	using System.Web.UI.WebControls;
 	using System.Web.UI.HtmlControls;
-	using GFI.Common.Web.Localization;
-	using GFI.Common.LocalizedException;
+	using LANDETRO.Common.Web.Localization;
+	using LANDETRO.Common;
 	
 	using BradaTro.Dal;
 	using BradaTro.Web.Code;
@@ -206,7 +206,7 @@ namespace BradaTro.Web
 
             // Writing body
             System.Diagnostics.Trace.WriteLine("Body type is: " + body.Type.ToString(), _cat);
-            if (body.Type != BodyType.NoBody)
+            if (body.Type != BodyType.Empty)
             {
                 Response.Clear();
                 try
@@ -218,7 +218,7 @@ namespace BradaTro.Web
                     System.Diagnostics.Trace.WriteLine("Source encoding: "+sourceCodePage, _cat);
 
                     // call appropriate display function
-                    if (body.Type == BodyType.HTMLBody)
+                    if (body.Type == BodyType.Html)
                     {
                         DisplayHtml(rawData, sourceCodePage, destCodePage, printMode);
                     }
@@ -289,7 +289,7 @@ namespace BradaTro.Web
             {
                 using (CPStream converter = new CPStream(Response.OutputStream, sourceCodePage, destCodePage))
                 {
-                    using (ScrubHelper scrubber = new ScrubHelper(printMode ? ScrubberMode.PrintPreview : ScrubberMode.FullHTML))
+                    using (ScrubHelper scrubber = new ScrubHelper(printMode ? ScrubberMode.Print : ScrubberMode.Normal))
                     {
                         // try scrubber first
                         if (!scrubber.ScrubStream(inStream, converter, out bool scrubberWarning))

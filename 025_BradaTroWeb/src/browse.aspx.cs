@@ -27,7 +27,7 @@ namespace BradaTro.Web
 		protected System.Web.UI.WebControls.LinkButton butLoginChange;
 		protected System.Web.UI.WebControls.Label txtBadBrowser;
 		protected System.Web.UI.WebControls.LinkButton lnkReset;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		protected BradaTro.Web.UserControls.EmailsList emailsList;
 		protected BradaTro.Web.UserControls.UsersList usersList;
 		protected BradaTro.Web.UserControls.ConnectionsList connectionsList;
@@ -41,7 +41,7 @@ namespace BradaTro.Web
 		/// </summary>
 		private void Page_Load(object sender, System.EventArgs e)
 		{
-			Trace.WriteLine("Loading. SessionID: " + this.Session.SessionID + 
+			System.Diagnostics.Trace.WriteLine("Loading. SessionID: " + this.Session.SessionID + 
 				", user:" + this.User.Identity.Name + ", ip:" + 
 				this.Request.UserHostAddress, _cat);
 
@@ -72,7 +72,7 @@ namespace BradaTro.Web
 				CacheHelper cache1 = new CacheHelper(this.Context, 0);
 				cache1.DatabaseReset();
 
-				Trace.WriteLine("Login change succesfull", _cat);
+				System.Diagnostics.Trace.WriteLine("Login change succesfull", _cat);
 				Response.Clear();
 				// Redirect to the bare path so the LogOff parameter is not sent again on the next
 				// load.
@@ -144,7 +144,7 @@ namespace BradaTro.Web
 
 		private void butLoginChange_Click(object sender, System.EventArgs e)
 		{
-			Trace.WriteLine("Logoff requested", _cat);
+			System.Diagnostics.Trace.WriteLine("Logoff requested", _cat);
 
 			Response.Clear();
 			// The current user name goes into the query string so Page_Load can tell a repeated
@@ -164,7 +164,7 @@ namespace BradaTro.Web
 		/// </summary>
 		private void Refresh()
 		{
-			Trace.WriteLine("Refresh", _cat);
+			System.Diagnostics.Trace.WriteLine("Refresh", _cat);
 			connectionsList.DataBind();
 			usersList.DataBind();
 
@@ -180,7 +180,7 @@ namespace BradaTro.Web
 			int connection = connectionsList.SelectedConnection;
 			AdaIdentity ident = usersList.SelectedUser;
 
-			Trace.WriteLine("RefreshEmails. " + 
+			System.Diagnostics.Trace.WriteLine("RefreshEmails. " + 
 				"User: " + ident + 
 				", Connection: " + connection,
 				_cat
@@ -198,7 +198,7 @@ namespace BradaTro.Web
 		/// </summary>
 		private void RefreshThreads()
 		{
-			Trace.WriteLine("RefreshThreads. " + 
+			System.Diagnostics.Trace.WriteLine("RefreshThreads. " + 
 				"Connection: " + connectionsList.SelectedConnection,
 				_cat
 				);
@@ -220,23 +220,23 @@ namespace BradaTro.Web
 				AdaToken[] tokens = usersList.GetSelectedTokens(out faToken);
 				if (!faToken)
 				{
-					Trace.WriteLine("Tokens: " + tokens.Length, _cat);
+					System.Diagnostics.Trace.WriteLine("Tokens: " + tokens.Length, _cat);
 					threads = GetThreads(connectionsList.SelectedConnection, tokens, numPage, pageSize, out totalMessages);
 				}
 				else
 				{
-					Trace.WriteLine("FA token passed", _cat);
+					System.Diagnostics.Trace.WriteLine("FA token passed", _cat);
 					threads = GetFAThreads(connectionsList.SelectedConnection, tokens[0], numPage, pageSize, out totalMessages);
 				}
 				// save to cache!
 				cache.SaveThreads(threads, usersList.SelectedUser.Guid, numPage);
 				cache.SaveThreadsCount(totalMessages, usersList.SelectedUser.Guid);
-				Trace.WriteLine("Threads saved to cache", _cat);
+				System.Diagnostics.Trace.WriteLine("Threads saved to cache", _cat);
 			}
 			else
 			{
 				totalMessages = cache.LoadThreadsCount(usersList.SelectedUser.Guid);
-				Trace.WriteLine("Threads loaded from cache", _cat);
+				System.Diagnostics.Trace.WriteLine("Threads loaded from cache", _cat);
 			}
 
 			ctlThreads.ThreadsDataSource = threads;
@@ -253,7 +253,7 @@ namespace BradaTro.Web
 		/// </summary>
 		private DalThreadsCollection GetThreads(int connectionId, AdaToken[] tokens, int page, int pageSize, out int totalThreads)
 		{
-			Trace.WriteLine("GetThreads. " +
+			System.Diagnostics.Trace.WriteLine("GetThreads. " +
 				"Connection:" + connectionId +
 				", page:" + page + 
 				", pagesize: " + pageSize
@@ -261,18 +261,18 @@ namespace BradaTro.Web
 			totalThreads = 0;
 			try
 			{
-				Trace.WriteLine("Loading DAL", _cat);
+				System.Diagnostics.Trace.WriteLine("Loading DAL", _cat);
 				DalHelper dalH = new DalHelper(this.Context);
 				IDalConnection connection = dalH.CreateDalConnection(connectionId);
 				// totalThreads is set to 0 before the call so the out value is defined even when
 				// an exception is caught and null is returned.
 				DalThreadsCollection ret = connection.GetThreads(page, pageSize, tokens, out totalThreads);
-				Trace.WriteLine("Total threads: " + totalThreads, _cat);
+				System.Diagnostics.Trace.WriteLine("Total threads: " + totalThreads, _cat);
 				return ret;
 			}
-			catch (GFI.Common.LocalizedException ae)
+			catch (LANDETRO.Common.LocalizedException ae)
 			{
-				Trace.WriteLine("Error: Application error : " + ae.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: Application error : " + ae.Message, _cat);
 
 				// Clearing the error keeps it from reaching the page Error event, so it is shown
 				// once through ErrorMessage.
@@ -282,7 +282,7 @@ namespace BradaTro.Web
 			}
 			catch (Exception e)
 			{
-				Trace.WriteLine("Unknown Error: " + e.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Unknown Error: " + e.Message, _cat);
 
 				Server.ClearError();
 				ErrorMessage.DisplayMessage(this.Page, e.Message);
@@ -295,7 +295,7 @@ namespace BradaTro.Web
 		/// </summary>
 		private DalThreadsCollection GetFAThreads(int connectionId, AdaToken faToken, int page, int pageSize, out int totalThreads)
 		{
-			Trace.WriteLine("GetFAThreads. " +
+			System.Diagnostics.Trace.WriteLine("GetFAThreads. " +
 				"Connection:" + connectionId +
 				", page:" + page + 
 				", pagesize: " + pageSize
@@ -303,16 +303,16 @@ namespace BradaTro.Web
 			totalThreads = 0;
 			try
 			{
-				Trace.WriteLine("Loading DAL", _cat);
+				System.Diagnostics.Trace.WriteLine("Loading DAL", _cat);
 				DalHelper dalH = new DalHelper(this.Context);
 				IDalConnection connection = dalH.CreateDalConnection(connectionId);
 				DalThreadsCollection ret = connection.GetThreads(page, pageSize, faToken, out totalThreads);
-				Trace.WriteLine("Total threads: " + totalThreads, _cat);
+				System.Diagnostics.Trace.WriteLine("Total threads: " + totalThreads, _cat);
 				return ret;
 			}
-			catch (GFI.Common.LocalizedException ae)
+			catch (LANDETRO.Common.LocalizedException ae)
 			{
-				Trace.WriteLine("Error: Application error : " + ae.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: Application error : " + ae.Message, _cat);
 
 				Server.ClearError();
 				ErrorMessage.DisplayMessage(this.Page, ae);
@@ -320,7 +320,7 @@ namespace BradaTro.Web
 			}
 			catch (Exception e)
 			{
-				Trace.WriteLine("Unknown Error: " + e.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Unknown Error: " + e.Message, _cat);
 
 				Server.ClearError();
 				ErrorMessage.DisplayMessage(this.Page, e.Message);
@@ -353,7 +353,7 @@ namespace BradaTro.Web
 		private void ctlThreads_RebindMessages(object sender, int threadId)
 		{
 			int connection = connectionsList.SelectedConnection;
-			Trace.WriteLine("RebindMessages. " + 
+			System.Diagnostics.Trace.WriteLine("RebindMessages. " + 
 				"Connection:" + connection + 
 				", thread:" + threadId, 
 				_cat);
@@ -364,30 +364,30 @@ namespace BradaTro.Web
 			if (messages == null)
 			{	// no messages from cache, continue!
 
-				Trace.WriteLine("Loading DAL", _cat);
+				System.Diagnostics.Trace.WriteLine("Loading DAL", _cat);
 				DalHelper dalH = new DalHelper(this.Context);
 				IDalConnection dalc = dalH.CreateDalConnection(connection);
 
-				Trace.WriteLine("Requesting tokens", _cat);
+				System.Diagnostics.Trace.WriteLine("Requesting tokens", _cat);
 				bool faToken;
 				AdaToken[] tokens = usersList.GetSelectedTokens(out faToken);
 				if (!faToken)
 				{
-					Trace.WriteLine("Tokens: " + tokens.Length, _cat);
+					System.Diagnostics.Trace.WriteLine("Tokens: " + tokens.Length, _cat);
 					messages = dalc.GetMessagesDS(threadId, tokens);
 				}
 				else
 				{
-					Trace.WriteLine("FA token passed", _cat);
+					System.Diagnostics.Trace.WriteLine("FA token passed", _cat);
 					messages = dalc.GetMessagesDS(threadId, tokens[0]);
 				}
 				// save to cache!
 				cache.SaveMessages(messages, usersList.SelectedUser.Guid, threadId);
-				Trace.WriteLine("Saved to cache", _cat);
+				System.Diagnostics.Trace.WriteLine("Saved to cache", _cat);
 			}
 			else
 			{
-				Trace.WriteLine("Loaded from cache", _cat);
+				System.Diagnostics.Trace.WriteLine("Loaded from cache", _cat);
 			}
 			ctlThreads.MessagesDataSource = messages;
 			// The data set is disposed right after it is assigned to the control, and it may also
@@ -401,7 +401,7 @@ namespace BradaTro.Web
 		private void ctlThreads_MessageSelected(object sender, string strID)
 		{
 			string strRedirect = "message.aspx?ID=" + strID + "&ConnectionID=" + connectionsList.SelectedConnection;
-			Trace.WriteLine("Message selected, redirect to: " + strRedirect, _cat);
+			System.Diagnostics.Trace.WriteLine("Message selected, redirect to: " + strRedirect, _cat);
 			Response.Redirect(strRedirect);
 		}
 
@@ -409,17 +409,17 @@ namespace BradaTro.Web
 
 		private void browse_Error(object sender, System.EventArgs e)
 		{
-			GFI.Common.LocalizedException mae = Server.GetLastError() as GFI.Common.LocalizedException;
+			LANDETRO.Common.LocalizedException mae = Server.GetLastError() as LANDETRO.Common.LocalizedException;
 			if (mae != null)
 			{
-				Trace.WriteLine("Error: Application error : " + mae.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: Application error : " + mae.Message, _cat);
 
 				Server.ClearError();
 				ErrorMessage.DisplayMessage(this.Page, mae);
 			}
 			else
 			{
-				Trace.WriteLine("Unknown Error: " + Server.GetLastError().Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Unknown Error: " + Server.GetLastError().Message, _cat);
 
 				Exception gex = Server.GetLastError() as Exception;
 				Server.ClearError();
@@ -445,7 +445,7 @@ namespace BradaTro.Web
 
 		private void lnkReset_Click(object sender, System.EventArgs e)
 		{
-			Trace.WriteLine("Full reset", _cat);
+			System.Diagnostics.Trace.WriteLine("Full reset", _cat);
 			AdaHelper adaHelper = new AdaHelper(this.Context);
 			adaHelper.ResetAdaSession();
 

@@ -5,7 +5,7 @@ namespace BradaTro.Web
 	using System.Web.UI.WebControls;
 	using System.Web.UI.HtmlControls;
 	using System.Diagnostics;
-	using GFI.Common.Web.Localization;
+	using LANDETRO.Common.Web.Localization;
 
 	/// <summary>
 	/// Summary description for calendar.
@@ -13,7 +13,7 @@ namespace BradaTro.Web
 	public class calendar : System.Web.UI.Page
 	{
 		protected System.Web.UI.WebControls.Calendar Calendar1;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		private const string strCat = "calendar";
 
 		private void Page_Load(object sender, System.EventArgs e)

@@ -5,7 +5,7 @@ namespace BradaTro.Web
 	using System.Web;
 	using System.Web.UI.WebControls;
 	using System.Web.UI.HtmlControls;
-	using GFI.Common.Web.Localization;
+	using LANDETRO.Common.Web.Localization;
 
 	/// <summary>
 	/// Summary description for help.
@@ -14,7 +14,7 @@ namespace BradaTro.Web
 	{
 		protected System.Web.UI.WebControls.Label 				txtHeading;
 		protected System.Web.UI.WebControls.Label 				txtText;
-		protected GFI.Common.Web.Localization.StringsProvider 	StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider 	StringsProvider1;
 		
 		#region Web Form Designer generated code
 		protected override void OnInit(EventArgs e)

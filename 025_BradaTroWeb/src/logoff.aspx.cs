@@ -7,7 +7,7 @@ namespace BradaTro.Web
 	using System.Web.UI;
 	using System.Web.UI.WebControls;
 	using System.Web.UI.HtmlControls;
-	using GFI.Common.Web.Localization;
+	using LANDETRO.Common.Web.Localization;
 
 	using BradaTro.Web.Code;
 
@@ -17,7 +17,7 @@ namespace BradaTro.Web
 	public class logoff : System.Web.UI.Page
 	{
 		protected System.Web.UI.WebControls.Label 				txtHeading;
-		protected GFI.Common.Web.Localization.StringsProvider 	StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider 	StringsProvider1;
 		protected System.Web.UI.HtmlControls.HtmlInputButton butClose;
         private const string _cat = "WebLogoff";
 		

@@ -16,7 +16,7 @@ using BradaTro.Utilities.RegExp;
 
 using BradaTro.Web.Code;
 using BradaTro.Web.UserControls;
-using GFI.Common.Web.Localization;
+using LANDETRO.Common.Web.Localization;
 
 
 namespace BradaTro.Web
@@ -30,7 +30,7 @@ namespace BradaTro.Web
 
 		private const string _cat = "WebMessage";			// trace category
 		protected System.Web.UI.WebControls.Label txtError;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		protected BradaTro.Web.UserControls.Header Header1;
 		protected BradaTro.Web.UserControls.ConnectionsList connectionsList;
 		protected BradaTro.Web.UserControls.UsersList usersList;
@@ -66,7 +66,7 @@ namespace BradaTro.Web
 		/// </summary>
 		private void Page_Load(object sender, System.EventArgs e)
 		{
-			Trace.WriteLine("Loading. SessionID: " + this.Session.SessionID +
+			System.Diagnostics.Trace.WriteLine("Loading. SessionID: " + this.Session.SessionID +
 				", user:" + this.User.Identity.Name + ", ip:" +
 				this.Request.UserHostAddress, _cat);
 
@@ -111,7 +111,7 @@ namespace BradaTro.Web
 			{
 				connID = Convert.ToInt32(strConn);
 
-				Trace.WriteLine("Loading DAL", _cat);
+				System.Diagnostics.Trace.WriteLine("Loading DAL", _cat);
 				DalHelper dalH = new DalHelper(this.Context);
 				connection = dalH.CreateDalConnection(connID);
 			}
@@ -139,7 +139,7 @@ namespace BradaTro.Web
 				return;
 			}
 
-			Trace.WriteLine(
+			System.Diagnostics.Trace.WriteLine(
 				"MessageID: " + messageId + 
 				", connection:" + connID,
 				_cat);
@@ -198,7 +198,7 @@ namespace BradaTro.Web
 		/// </summary>
 		private void Refresh()
 		{
-			Trace.WriteLine("Refresh", _cat);
+			System.Diagnostics.Trace.WriteLine("Refresh", _cat);
 
 			FillData();
 
@@ -213,7 +213,7 @@ namespace BradaTro.Web
 			// detail panels are hidden.
 			if (printMode)
 			{
-				Trace.WriteLine("Print mode", _cat);
+				System.Diagnostics.Trace.WriteLine("Print mode", _cat);
 
 				Header1.ShowTabs = false;
 				Header1.Refresh();
@@ -239,7 +239,7 @@ namespace BradaTro.Web
 				this.lnkPrint.HRef = strPrint;
 
 				// try to retrieve email, that shall be used as a sendto
-				Trace.WriteLine("Get user's email", _cat);
+				System.Diagnostics.Trace.WriteLine("Get user's email", _cat);
 				// The send-to box is pre-filled with the signed-in user's primary address.
 				string strEmail = (BradaTro.Web.Code.AdaHelper.CurrentUser.Identity as AdaIdentity).PrimaryEmail;
 				this.txtSendTo.Text = strEmail;
@@ -260,23 +260,23 @@ namespace BradaTro.Web
 		private void FillData()
 		{
 			int connection = this.connectionsList.SelectedConnection;
-			Trace.WriteLine("Fill data. " + 
+			System.Diagnostics.Trace.WriteLine("Fill data. " + 
 				"Connection:" + connection + 
 				", message:" + messageId, _cat);
 
-			Trace.WriteLine("Requesting tokens", _cat);
+			System.Diagnostics.Trace.WriteLine("Requesting tokens", _cat);
 			bool faToken;
 			// Unlike browse.aspx, this uses GetAllTokens rather than the selected user's tokens,
 			// so a message opened from a link is resolved against every token available.
 			AdaToken[] tokens = usersList.GetAllTokens(out faToken);
 			if (!faToken)
 			{
-				Trace.WriteLine("Tokens: " + tokens.Length, _cat);
+				System.Diagnostics.Trace.WriteLine("Tokens: " + tokens.Length, _cat);
 				this.emailMessage = this.connection.GetMessage(messageId, tokens);
 			}
 			else
 			{
-				Trace.WriteLine("FA token passed", _cat);
+				System.Diagnostics.Trace.WriteLine("FA token passed", _cat);
 				this.emailMessage = this.connection.GetMessage(messageId, tokens[0]);
 			}
 		}
@@ -341,7 +341,7 @@ namespace BradaTro.Web
 		private void ctlThreads_RebindMessages(object sender, int threadId)
 		{
 			int connection = this.connectionsList.SelectedConnection;
-			Trace.WriteLine("RebindMessages. " + 
+			System.Diagnostics.Trace.WriteLine("RebindMessages. " + 
 				"Connection:" + connection + 
 				", thread:" + threadId, _cat);
 
@@ -350,21 +350,21 @@ namespace BradaTro.Web
 
 			// always load - no caching in message view!
 			{
-				Trace.WriteLine("Loading DAL", _cat);
+				System.Diagnostics.Trace.WriteLine("Loading DAL", _cat);
 				DalHelper dalH = new DalHelper(this.Context);
 				IDalConnection dalc = dalH.CreateDalConnection(connection);
 
-				Trace.WriteLine("Requesting tokens", _cat);
+				System.Diagnostics.Trace.WriteLine("Requesting tokens", _cat);
 				bool faToken;
 				AdaToken[] tokens = usersList.GetAllTokens(out faToken);
 				if (!faToken)
 				{
-					Trace.WriteLine("Tokens: " + tokens.Length, _cat);
+					System.Diagnostics.Trace.WriteLine("Tokens: " + tokens.Length, _cat);
 					ds = dalc.GetMessagesDS(threadId, tokens);
 				}
 				else
 				{
-					Trace.WriteLine("FA token passed", _cat);
+					System.Diagnostics.Trace.WriteLine("FA token passed", _cat);
 					ds = dalc.GetMessagesDS(threadId, tokens[0]);
 				}
 			}
@@ -378,7 +378,7 @@ namespace BradaTro.Web
 		private void ctlThreads_MessageSelected(object sender, string strID)
 		{
 			string strRedirect = "message.aspx?ID=" + strID + "&ConnectionID=" + connectionsList.SelectedConnection;
-			Trace.WriteLine("Message selected, redirect to: " + strRedirect, _cat);
+			System.Diagnostics.Trace.WriteLine("Message selected, redirect to: " + strRedirect, _cat);
 			Response.Redirect(strRedirect);
 		}
 
@@ -396,17 +396,17 @@ namespace BradaTro.Web
 
 		private void message_Error(object sender, System.EventArgs e)
 		{
-			GFI.Common.LocalizedException mae = Server.GetLastError() as GFI.Common.LocalizedException;
+			LANDETRO.Common.LocalizedException mae = Server.GetLastError() as LANDETRO.Common.LocalizedException;
 			if (mae != null)
 			{
-				Trace.WriteLine("Error: Application error : " + mae.Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Error: Application error : " + mae.Message, _cat);
 
 				Server.ClearError();
 				ErrorMessage.DisplayMessage(this.Page, mae);
 			}
 			else
 			{
-				Trace.WriteLine("Unknown Error: " + Server.GetLastError().Message, _cat);
+				System.Diagnostics.Trace.WriteLine("Unknown Error: " + Server.GetLastError().Message, _cat);
 
 				Exception gex = Server.GetLastError() as Exception;
 				Server.ClearError();
@@ -417,12 +417,12 @@ namespace BradaTro.Web
 		private void ctlInternetHeaders_RebindCommand(object sender, System.EventArgs e)
 		{
 			int connection = this.connectionsList.SelectedConnection;
-			Trace.WriteLine("InternetHeaders. Fill data. " + 
+			System.Diagnostics.Trace.WriteLine("InternetHeaders. Fill data. " + 
 				"Connection:" + connection + 
 				", message:" + messageId, 
 				_cat);
 
-			Trace.WriteLine("Requesting tokens", _cat);
+			System.Diagnostics.Trace.WriteLine("Requesting tokens", _cat);
 			bool faToken;
 			AdaToken[] tokens = usersList.GetAllTokens(out faToken);
 			Stream stream = null;
@@ -434,14 +434,14 @@ namespace BradaTro.Web
 				// get source stream for message
 				if (!faToken)
 				{
-					Trace.WriteLine("Tokens: " + tokens.Length, _cat);
+					System.Diagnostics.Trace.WriteLine("Tokens: " + tokens.Length, _cat);
 					// The data layer reports through sourceSanitized whether the stored source was
 					// already sanitized, and SourceHelper is given that flag.
 					stream = this.connection.GetSourceStream(messageId, tokens, out sourceSanitized, out headers);
 				}
 				else
 				{
-					Trace.WriteLine("FA token passed", _cat);
+					System.Diagnostics.Trace.WriteLine("FA token passed", _cat);
 					stream = this.connection.GetSourceStream(messageId, tokens[0], out sourceSanitized, out headers);
 				}
 
@@ -462,12 +462,12 @@ namespace BradaTro.Web
 					stream.Close();		// should be closed by helper, but anyway
 
 					// use MIME splitter to handle all possible email structures
-					Trace.WriteLine("Loading splitter", _cat);
+					System.Diagnostics.Trace.WriteLine("Loading splitter", _cat);
 					mail1 = new MailSplitter(source);
 					// The headers taken from the MIME splitter replace the headers returned by
 					// GetSourceStream.
 					headers = mail1.Headers;
-					Trace.WriteLine("Headers length: " + headers.Length, _cat);
+					System.Diagnostics.Trace.WriteLine("Headers length: " + headers.Length, _cat);
 					// Leading and trailing CR, LF, tab and space are trimmed so the header block
 					// shows without blank edges.
 					this.ctlInternetHeaders.HeadersText = headers.Trim('\r', '\n', '\t', ' ');
@@ -490,7 +490,7 @@ namespace BradaTro.Web
 
 		private void butSend_Click(object sender, System.EventArgs e)
 		{
-			Trace.WriteLine("Forward selected. To: " + this.txtSendTo.Text, _cat);
+			System.Diagnostics.Trace.WriteLine("Forward selected. To: " + this.txtSendTo.Text, _cat);
 			if (this.Page.IsValid)
 			{
 				// A new Guid is stored in the session and passed to source.aspx. This ties the
@@ -505,7 +505,7 @@ namespace BradaTro.Web
 			}
 			else
 			{
-				Trace.WriteLine("Address is invalid", _cat);
+				System.Diagnostics.Trace.WriteLine("Address is invalid", _cat);
 			}
 		}
 

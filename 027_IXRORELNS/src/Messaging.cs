@@ -383,7 +383,7 @@ namespace IXROREL.NS
 			if( m_MsgStream != null )
 			{
 				m_MsgStream.Flush();
-				Marshal.ReleaseComObject( m_MsgStream );
+				if( Marshal.IsComObject( m_MsgStream ) ) Marshal.ReleaseComObject( m_MsgStream );
 				m_MsgStream = null;
 			}
 		}
@@ -407,6 +407,11 @@ namespace IXROREL.NS
 		internal MessagingSubsystem( NotificationServices host )
 		{
 			_host = host;
+		}
+
+		public override object InitializeLifetimeService()
+		{
+			return null;
 		}
 
 		//
@@ -711,9 +716,8 @@ namespace IXROREL.NS
 	
 		public MessageObject()
 		{
-			// This creates a new NotificationServices instance without calling Init, so
-			// GetMessaging returns whatever that instance holds.
-			NotificationServices ns = new NotificationServices();
+			// Inside the Attendant the initialised instance; elsewhere a proxy to it.
+			NotificationServices ns = NotificationServices._NS != null ? NotificationServices._NS : new NotificationServices();
 			_msgSubsystem = ns.GetMessaging();
 			_iInstance = _msgSubsystem.CreateMessage();
 		}

@@ -330,7 +330,7 @@ namespace IXROREL.NS
 			try
 			{
 				// prepare all attachment folder
-				string sAttPath = m_sTemplatePath + "\\Attachments";
+				string sAttPath = Path.Combine( m_sTemplatePath, "Attachments" );
 				// verify whether exists or not
 				if( !Directory.Exists( sAttPath ) )
 				{

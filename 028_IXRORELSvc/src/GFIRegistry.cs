@@ -10,10 +10,10 @@ namespace IXROREL.Svc
 	/// Used for performance purpose, this class can only read values from registry,
 	/// most of its method dose not do any checking....
 	/// </remark>
-	class GFIRegistry
+	public class LANDETRORegistry
 	{
 		private RegistryKey regKey;
-		public GFIRegistry(string reginifile)
+		public LANDETRORegistry(string reginifile)
 		{
 			IniFile iniReg = new IniFile(reginifile);
 			iniReg.Section = "registrykey";

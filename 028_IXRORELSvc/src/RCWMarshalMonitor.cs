@@ -4,7 +4,7 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Configuration;
 
-using GFI.Licensing;
+using LANDETRO.Licensing;
 using IXROREL.Svc;
 
 namespace IXROREL.Svc
@@ -76,7 +76,7 @@ namespace IXROREL.Svc
 					try
 					{
 						//get parent process parameters from registry
-						GFIRegistry gfiReg = new GFIRegistry(strConfigDir + "\\registrykey.ini");
+						LANDETRORegistry gfiReg = new LANDETRORegistry(System.IO.Path.Combine(strConfigDir, "registrykey.ini"));
 						string strProdType;
 						strProdType = ConfigurationSettings.AppSettings["ProductType"];
 						// The value name depends on ProductType, e.g. "Param" followed by that

@@ -11,7 +11,6 @@ using System.DirectoryServices; // for ADSI access
 using System.Resources;
 using System.Reflection;
 using Microsoft.Win32;
-using ProductHotFixes;
 
 namespace Troubleshooter
 {
@@ -900,10 +899,7 @@ namespace Troubleshooter
                             string[] fileEntries = Directory.GetFiles(sourcePath, wildcard);
                             for (int i = 0; i < fileEntries.Length; i++)
                             {
-                                int fileNameBegins = fileEntries[i].LastIndexOf("\\");
-                                // The substring keeps the leading backslash, so the name is joined
-                                // to the folder with a doubled separator.
-                                string singleFileName = fileEntries[i].Substring(fileNameBegins, fileEntries[i].Length - fileNameBegins);
+                                string singleFileName = Path.GetFileName(fileEntries[i]);
                                 // Existing copies are overwritten, so a repeated run replaces
                                 // files from the previous one.
                                 CF += FileCopy(fileEntries[i], SupportSubFolder + "\\" + singleFileName, true);
@@ -1510,9 +1506,9 @@ namespace Troubleshooter
                     // The whole cacls output is lowercased first. This lets the path match
                     // regardless of case, and all the replacements below use lower-case tokens.
                     tempstr = tempstr.Replace(fi.FullName.ToLower(), "               ");
-                    // An empty result, or the text cacls prints on non-NTFS drives (compared in
-                    // lowercase), adds no permission lines, only a line break.
-                    if (tempstr.Trim().Length > 0 && tempstr.Trim() != "the cacls command can be run only on disk drives that use the ntfs file system.")
+                    // An empty result, a cacls that failed to run, or the text cacls prints on
+                    // non-NTFS drives (compared in lowercase), adds no permission lines, only a line break.
+                    if (tempstr.Trim().Length > 0 && !tempstr.StartsWith("command line failed to execute:") && tempstr.Trim() != "the cacls command can be run only on disk drives that use the ntfs file system.")
                     {
 
                         SecurityOutput = tempstr;
@@ -1629,7 +1625,7 @@ namespace Troubleshooter
                     // Same path-to-15-spaces substitution as for folders, so the padding removal
                     // below can line up continuation lines.
                     tempstr = tempstr.Replace(fi.FullName.ToLower(), "               ");
-                    if (tempstr.Trim().Length > 0 && tempstr.Trim() != "the cacls command can be run only on disk drives that use the ntfs file system.")
+                    if (tempstr.Trim().Length > 0 && !tempstr.StartsWith("command line failed to execute:") && tempstr.Trim() != "the cacls command can be run only on disk drives that use the ntfs file system.")
                     {
                         SecurityOutput = tempstr;
                         SecurityOutput = SecurityOutput.Replace(":n", " [None] ");

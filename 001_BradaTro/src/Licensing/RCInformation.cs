@@ -4,6 +4,7 @@ using LANDETRO.Licensing;
 using BradaTro.Utilities;
 using BradaTro.CS;
 using IXROREL.Remoting;
+using IXROREL.Svc;
 using System.Configuration;
 using System.Security.Permissions;
 using System.Diagnostics;
@@ -101,7 +102,7 @@ namespace BradaTro.Licensing
 
 				// Since we are also going to use the RemoteComm object, get the ProductType and construct
 				// the registry key suffix (to be used when reading the configuration parameters)
-				LANDETRORegistry iniKey = new LANDETRORegistry(strPath + @"\registrykey.ini");
+				LANDETRORegistry iniKey = new LANDETRORegistry(System.IO.Path.Combine(strPath, "registrykey.ini"));
 				string strProdType;
 				string strParamName;
 				strProdType = System.Configuration.ConfigurationSettings.AppSettings["ProductType"];
@@ -152,7 +153,7 @@ namespace BradaTro.Licensing
 			{
 				// Only licence changes reload the key; the user counter does not depend on the key
 				// and is kept.
-				if (e.SectionChanged == CSType.License)
+				if (e.SectionChanged == CSType.Licensing)
 				{
 					// Assert that we have unmanaged code permission for accessing the configuration service.
 					SecurityPermission permission = new SecurityPermission(SecurityPermissionFlag.UnmanagedCode);

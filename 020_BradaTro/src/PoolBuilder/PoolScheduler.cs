@@ -79,7 +79,7 @@ namespace BradaTro.PoolBuilder
 			{
 				configuration = CSCoordinator.CreateInstance();
 
-				IDictionary channelProperties = ChannelServices.GetChannelSinkProperties( configuration );
+				IDictionary channelProperties = IXROREL.Remoting.ChannelSinkProperties.Get( configuration );
 				// This marks calls on the coordinator proxy as internal through its channel sink
 				// properties.
 				channelProperties["internal_calls"] = true;
@@ -88,7 +88,7 @@ namespace BradaTro.PoolBuilder
 				notifications = CSCoordinator.CreateNotifications();
 				DbPool = configuration.PoolConnections;
 				licInfo = RCInformation.CreateInstance();
-				IDictionary channelPropertiesLic = ChannelServices.GetChannelSinkProperties( licInfo );
+				IDictionary channelPropertiesLic = IXROREL.Remoting.ChannelSinkProperties.Get( licInfo );
 				channelPropertiesLic["internal_calls"] = true;
 				isExpired = false;
 				Trace.WriteLine("Pool Builder Started ", _cat);
@@ -222,13 +222,13 @@ namespace BradaTro.PoolBuilder
 
 									switch(DbPool.Databases[count].Type)
 									{
-										case DatabaseType.SQL:
-											a.Add(new Database(DatabaseType.SQL, DbPool.Databases[count].DatabaseName+ "_" + DateTime.Today.Month.ToString().PadLeft(2,'0') + DateTime.Now.Year.ToString(),
+										case DatabaseType.MSSql:
+											a.Add(new Database(DatabaseType.MSSql, DbPool.Databases[count].DatabaseName+ "_" + DateTime.Today.Month.ToString().PadLeft(2,'0') + DateTime.Now.Year.ToString(),
 												DbPool.Databases[count].Visible, DbPool.Databases[count].ConfigArchive, DbPool.Databases[count].ConfigBrowse));
 											break;
 											
-										case DatabaseType.MSDE:
-											a.Add(new Database(DatabaseType.MSDE, DbPool.Databases[count].DatabaseName+ "_" + DateTime.Today.Month.ToString().PadLeft(2,'0') + DateTime.Now.Year.ToString(),
+										case DatabaseType.Access:
+											a.Add(new Database(DatabaseType.Access, DbPool.Databases[count].DatabaseName+ "_" + DateTime.Today.Month.ToString().PadLeft(2,'0') + DateTime.Now.Year.ToString(),
 												DbPool.Databases[count].Visible, DbPool.Databases[count].ConfigArchive, DbPool.Databases[count].ConfigBrowse));
 											break;
 									}
@@ -371,7 +371,7 @@ namespace BradaTro.PoolBuilder
 
 		private void sendEmail(string adminEmail, string notPath, string currentDb, string poolDb)
 		{
-			string webAddress = "http://templates.example/mailarchiver/";
+			string webAddress = "http://templates.landetro.com/mailarchiver/";
 			Hashtable myTable = new Hashtable();
 			myTable["[DATE]"] = DateTime.Now;
 			myTable["[FROM]"] = adminEmail;
@@ -448,7 +448,7 @@ namespace BradaTro.PoolBuilder
 			{
 				// The cached sections are refreshed when the coordinator raises a change, so later
 				// ticks use the new settings.
-				if ( e.SectionChanged == CSType.Databases )
+				if ( e.SectionChanged == CSType.DALConnections )
 				{
 					Trace.WriteLine("CS Settings Changed", _cat);
 					csDatabases = configuration.DalConnections;

@@ -4,12 +4,18 @@ using IXROREL.Svc;
 namespace BradaTro.PoolBuilder
 {
 	/// <summary>
-	/// This is a console host that writes log calls to standard output.
+	/// This is a console host that writes log calls to standard output. It is handed to plug-ins in
+	/// other AppDomains (the upgrade tool's Enveloper), so it is marshalled by reference.
 	/// </summary>
-	public class SVCHost : IServiceHost
+	public class SVCHost : MarshalByRefObject, IServiceHost
 	{
 		public SVCHost ()
 		{}
+
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
 
 		public void LogEvent( string Message, int EventID)
 		{

@@ -9,21 +9,12 @@ using BradaTro.Utilities;
 namespace BradaTro.Web.Code
 {
 	/// <summary>
-	/// The mode the scrubber is working in
-	/// </summary>
-	public enum ScrubberMode
-	{
-		Normal,
-		Print,
-	}
-
-	/// <summary>
 	/// This ia helper class handling the scrubbing of HTML content
 	/// </summary>
 	public class ScrubHelper : IDisposable
 	{
 		private const string _cat = "WebScrubber";
-		private GFI.Utils.CHTMLScrubberClass scrubber;
+		private LANDETRO.Utils.CHTMLScrubberClass scrubber;
 
 		/// <summary>
 		/// Initializes a new instance of the ScrubHelper class.
@@ -58,7 +49,7 @@ namespace BradaTro.Web.Code
 				}
 
 				Trace.WriteLine("Configuring scrubber from: " + iniFile + " and: " + regKeyPath, _cat);
-				scrubber = new GFI.Utils.CHTMLScrubberClass();
+				scrubber = new LANDETRO.Utils.CHTMLScrubberClass();
 				scrubber.Config(iniFile, regKeyPath);
 			}
 			catch(COMException ex)

@@ -14,7 +14,7 @@ namespace BradaTro.Web.SearchControls
 		private const string _cat = "SearchControls";
 		protected System.Web.UI.WebControls.DropDownList dropComparisonOperator;
 		protected System.Web.UI.WebControls.TextBox txtValue;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		private string clauseType;
 
 		private void Page_Load(object sender, System.EventArgs e)

@@ -13,7 +13,7 @@ using BradaTro.Ada.Security;
 using BradaTro.Dal;
 
 using ICSharpCode.SharpZipLib.GZip;
-using GFI.Common.Web.Localization;
+using LANDETRO.Common.Web.Localization;
 
 namespace BradaTro.Web.Services
 {

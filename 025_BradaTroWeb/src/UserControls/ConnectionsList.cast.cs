@@ -14,7 +14,7 @@ namespace BradaTro.Web.UserControls
 	public class ConnectionsList : System.Web.UI.UserControl
 	{
 		protected System.Web.UI.WebControls.Label txtHeading;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		protected System.Web.UI.HtmlControls.HtmlTable tblMain;
 		protected Telerik.WebControls.RadComboBox comboConnections;
 

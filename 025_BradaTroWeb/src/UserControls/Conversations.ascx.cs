@@ -6,9 +6,9 @@ using System.Web;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 
-using GFI.WebComponents.aspnetTREE;
+using LANDETRO.WebComponents.aspnetTREE;
 using BradaTro.Web.Code;
-using TreeView = GFI.WebComponents.aspnetTREE.TreeView;
+using TreeView = LANDETRO.WebComponents.aspnetTREE.TreeView;
 
 namespace BradaTro.Web.UserControls
 {
@@ -19,9 +19,9 @@ namespace BradaTro.Web.UserControls
 	{
 		private const string _cat = "WebConversations";
 		protected BradaTro.Dal.DalMessagesDataSet DS;
-		protected GFI.WebComponents.aspnetTREE.TreeView tvMessages;
+		protected LANDETRO.WebComponents.aspnetTREE.TreeView tvMessages;
 		protected System.Web.UI.WebControls.DataGrid dgThreads;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		protected BradaTro.Dal.DalThreadsCollection threads;
 		protected bool bSingleThread = false;
 
@@ -296,7 +296,7 @@ namespace BradaTro.Web.UserControls
 
 		private void TreeView_SelectedNodeChanged(object sender, EventArgs e)
 		{
-			GFI.WebComponents.aspnetTREE.TreeViewNodeClickEventArgs eventArgs = (TreeViewNodeClickEventArgs)e;
+			LANDETRO.WebComponents.aspnetTREE.TreeViewNodeClickEventArgs eventArgs = (TreeViewNodeClickEventArgs)e;
 			OnMessageSelected(eventArgs.Node.Key);
 		}
 

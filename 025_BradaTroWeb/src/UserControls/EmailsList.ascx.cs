@@ -98,13 +98,13 @@ namespace BradaTro.Web.UserControls
         /// </summary>
         public void ResetCache()
         {
-            Trace.WriteLine("UsersList: Reset", _cat);
+            System.Diagnostics.Trace.WriteLine("UsersList: Reset", _cat);
             PopulateEmails(false);
         }
 
         private void PopulateEmails ( bool useCache )
         {
-            Trace.WriteLine("UsersList: populate", _cat);
+            System.Diagnostics.Trace.WriteLine("UsersList: populate", _cat);
             
             emailsCounts = null;
             // "*" and "%" are wildcard guids, not a single user, so no per-user counts are built.
@@ -120,7 +120,7 @@ namespace BradaTro.Web.UserControls
             // and database calls.
             if ( emailsCounts == null || !useCache)
             {
-                Trace.WriteLine("UsersList: Request ada", _cat);
+                System.Diagnostics.Trace.WriteLine("UsersList: Request ada", _cat);
                 AdaHelper ada = new AdaHelper(this.Context);
 
                 string[] emails = ada.GetEmailsByUser(User);
@@ -136,7 +136,7 @@ namespace BradaTro.Web.UserControls
                     token = User.Token;
                 }
 
-                Trace.WriteLine("UsersList: Request dal", _cat);
+                System.Diagnostics.Trace.WriteLine("UsersList: Request dal", _cat);
                 DalHelper dal = new DalHelper(this.Context);
 
                 IDalConnection dalConnection = dal.CreateDalConnection(connection);
@@ -152,8 +152,8 @@ namespace BradaTro.Web.UserControls
                     emailsCounts.Add(email, count);
                     total += count;
                 }
-                Trace.WriteLine("UsersList: Count - " + emailsCounts.Count, _cat);
-                Trace.WriteLine("UsersList: calculate total", _cat);
+                System.Diagnostics.Trace.WriteLine("UsersList: Count - " + emailsCounts.Count, _cat);
+                System.Diagnostics.Trace.WriteLine("UsersList: calculate total", _cat);
                 
                  // Total for the whole token; messages not under any listed address show up as the
                  // difference.
@@ -167,10 +167,10 @@ namespace BradaTro.Web.UserControls
 				}
 				
                 cache.SaveEmailCounts(emailsCounts, User.Guid);
-                Trace.WriteLine("UsersList: saved to cache", _cat);
+                System.Diagnostics.Trace.WriteLine("UsersList: saved to cache", _cat);
             }
             else
-                Trace.WriteLine("UsersList: loaded from cache. Count:"+ emailsCounts.Count, _cat);
+                System.Diagnostics.Trace.WriteLine("UsersList: loaded from cache. Count:"+ emailsCounts.Count, _cat);
 
         }
 

@@ -79,7 +79,7 @@ namespace BradaTro.Web.UserControls
             // Hidden tabs, for example when Header.ShowTabs is false, build no lists.
             if (this.Visible)
             {
-                Trace.WriteLine("Initializing", _cat);
+                System.Diagnostics.Trace.WriteLine("Initializing", _cat);
             
                 try
                 {
@@ -92,7 +92,7 @@ namespace BradaTro.Web.UserControls
                     //if user is admin, add admin tab
                     if (BradaTro.Web.Code.AdaHelper.IsAdministrator)
                     {
-                        Trace.WriteLine("User is Administrator", _cat);
+                        System.Diagnostics.Trace.WriteLine("User is Administrator", _cat);
                         leftTabs.Add(new PageTab(StringsProvider1.GetString(this.lstTabs, "Administration"), "~/Configuration"));
                     }
                     //bind left tabs
@@ -102,11 +102,11 @@ namespace BradaTro.Web.UserControls
                     rightTabs.Add(new PageTab(StringsProvider1.GetString(this.lstRightTabs, "Logoff"), "~/logoff.aspx"));
                             
                     this.lstRightTabs.DataSource = rightTabs;
-                    Trace.WriteLine("Ready", _cat);
+                    System.Diagnostics.Trace.WriteLine("Ready", _cat);
                 }
                 catch (LocalizedException le)
                 {
-                    Trace.WriteLine("Error: Application error : " + le.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Error: Application error : " + le.Message, _cat);
 
 					// On a failure the tab strip is replaced by a full-page error render without a
 					// header, because the header would bind these tabs again.
@@ -115,7 +115,7 @@ namespace BradaTro.Web.UserControls
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("Unknown Error: " + ex.Message, _cat);
+                    System.Diagnostics.Trace.WriteLine("Unknown Error: " + ex.Message, _cat);
 
 					this.Server.ClearError();
                     ErrorMessage.DisplayMessage(this.Page, ex.Message, 0, false);                
@@ -145,14 +145,14 @@ namespace BradaTro.Web.UserControls
             if (this.Server.GetLastError() is LocalizedException)
             {
                 LANDETRO.Common.LocalizedException agex = (LocalizedException)this.Server.GetLastError();
-                Trace.WriteLine("Error: Application error : " + agex.Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Error: Application error : " + agex.Message, _cat);
 
 				this.Server.ClearError();
                	ErrorMessage.DisplayMessage(this.Page, agex);             
             }
             else
             {
-                Trace.WriteLine("Unknown Error: " + this.Server.GetLastError().Message, _cat);
+                System.Diagnostics.Trace.WriteLine("Unknown Error: " + this.Server.GetLastError().Message, _cat);
 
 				Exception ex = this.Server.GetLastError();
                 this.Server.ClearError();

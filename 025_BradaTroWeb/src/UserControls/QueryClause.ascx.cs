@@ -5,7 +5,7 @@ namespace BradaTro.Web.UserControls
 	using System.Web;
 	using System.Web.UI.WebControls;
 	using System.Web.UI.HtmlControls;
-	using GFI.Common.Web.Localization;
+	using LANDETRO.Common.Web.Localization;
 	using BradaTro.Web.Code;
 
 	/// <summary>
@@ -16,7 +16,7 @@ namespace BradaTro.Web.UserControls
 		protected System.Web.UI.WebControls.DropDownList dropBooleanOperator;		
 		protected System.Web.UI.WebControls.DropDownList dropField;
 		protected System.Web.UI.WebControls.PlaceHolder phClause;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 
 		SearchControlHolder[] searchClauses;
 		ISearchControl searchControl;

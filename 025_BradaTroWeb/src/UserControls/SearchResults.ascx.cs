@@ -6,7 +6,7 @@ namespace BradaTro.Web.UserControls
 	using System.Web.UI.WebControls;
 	using System.Web.UI.HtmlControls;
 	using BradaTro.Dal;
-	using GFI.Common.Web.Localization;
+	using LANDETRO.Common.Web.Localization;
 
 	/// <summary>
 	///		Summary description for searchresults.
@@ -15,7 +15,7 @@ namespace BradaTro.Web.UserControls
 	{
 		protected System.Web.UI.WebControls.DataGrid dgResults;
 		protected System.Web.UI.HtmlControls.HtmlTable tblOptions;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 
 		protected System.Web.UI.WebControls.Label txtSortInstructions;
 

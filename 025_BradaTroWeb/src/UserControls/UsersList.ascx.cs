@@ -8,7 +8,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI;
 using System.Data;
 using BradaTro.Ada.Security;
-using GFI.Common.Web.Localization;
+using LANDETRO.Common.Web.Localization;
 using BradaTro.Web.Code;
 using Telerik.WebControls;
 
@@ -19,7 +19,7 @@ namespace BradaTro.Web.UserControls
 	/// </summary>
 	public class UsersList : System.Web.UI.UserControl
 	{
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		protected Telerik.WebControls.RadComboBox comboUsers;
 		protected BradaTro.Ada.Security.AdaIdentity[] userIdentities;
 		public event EventHandler UserChanged;

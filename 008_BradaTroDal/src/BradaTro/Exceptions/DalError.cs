@@ -26,6 +26,26 @@ namespace BradaTro.Exceptions
 
     AccessDenied = 7308,
 
-    IncompatibleVersion = 7309
+    IncompatibleVersion = 7309,
+
+    CONFIGURATION_INVALID = 7310,
+
+    XmlConfigurationError = 7311,
+
+    TestFailed = 7312,
+
+    GetStatsFailed = 7313,
+
+    ReEncryptionDataFoundOnDatabase = 7314,
+
+    // Names the builders and callers use for the values above.
+    Unloadable = FactoryFailed,
+    BuilderDoesNotExist = BuilderNotFound,
+    ConnectionUnavailable = BuilderFailed,
+    CannotConnect = ConnectionFailed,
+    CannotExecuteCommand = QueryFailed,
+    ErrorPerformOperation = QueryFailed,
+    Dal_GenericError = QueryFailed,
+    Dal_AccessViolation = AccessDenied
   }
 }

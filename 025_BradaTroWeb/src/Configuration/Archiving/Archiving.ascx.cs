@@ -29,7 +29,7 @@ namespace BradaTro.Web.Configuration.Archiving
 		protected TextBox txtNewData;
 		protected Button butAddException;
 		private IHostPage hostPage;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		protected Label txtSignatureOptions;
 		protected Label txtPasswordHeader;
 		protected TextBox txtPassword;

@@ -17,7 +17,7 @@ namespace BradaTro.Web.Configuration.Databases
 		protected System.Web.UI.WebControls.Label txtHeading;
 		protected System.Web.UI.WebControls.Panel Panel1;
 		protected System.Web.UI.WebControls.Button butAddNew;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		protected System.Web.UI.WebControls.DataGrid lstDatabases;
 		private IHostPage hostPage;
 	

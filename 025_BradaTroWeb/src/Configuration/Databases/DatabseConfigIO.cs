@@ -27,7 +27,7 @@ namespace BradaTro.Web.Configuration.Databases
 
 	public interface IDbWizardPage
 	{
-		void InitPage(Configuration.Databases.IDbHostPage host);
+		void InitPage(IDbHostPage host);
 		void DisplayPage();
 		bool ValidatePage();
 		void PersistData();

@@ -10,7 +10,7 @@ namespace BradaTro.Web.Configuration.Databases
 	{
 		protected System.Web.UI.WebControls.Label txtHeading;
 		protected System.Web.UI.WebControls.CheckBox checkVisible;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 
 		private IDbHostPage hostPage;
 

@@ -15,7 +15,7 @@ namespace BradaTro.Web.Configuration.Databases
 		protected System.Web.UI.WebControls.DropDownList ddlDatabaseType;
 		protected System.Web.UI.WebControls.Label txtNameNote;
 		protected System.Web.UI.WebControls.Label txtAccessNote;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 
 		private IDbHostPage hostPage;
 
@@ -71,11 +71,11 @@ namespace BradaTro.Web.Configuration.Databases
 			if(ddlDatabaseType.Items.Count==0)
 			{
 				System.Web.UI.WebControls.ListItem li1 = new System.Web.UI.WebControls.ListItem();
-				li1.Value = DatabaseType.SingleClientFileDatabase.ToString();
-				li1.Text = StringsProvider1.GetString(ddlDatabaseType,DatabaseType.SingleClientFileDatabase.ToString());
+				li1.Value = DatabaseType.Access.ToString();
+				li1.Text = StringsProvider1.GetString(ddlDatabaseType,DatabaseType.Access.ToString());
 				System.Web.UI.WebControls.ListItem li2 = new System.Web.UI.WebControls.ListItem();
-				li2.Value = DatabaseType.MSSQL.ToString();
-				li2.Text = StringsProvider1.GetString(ddlDatabaseType,DatabaseType.MSSQL.ToString());
+				li2.Value = DatabaseType.MSSql.ToString();
+				li2.Text = StringsProvider1.GetString(ddlDatabaseType,DatabaseType.MSSql.ToString());
 				// MSSQL is added first, so it is the default selection.
 				ddlDatabaseType.Items.AddRange(new System.Web.UI.WebControls.ListItem[]{li2,li1});
 			}
@@ -95,7 +95,7 @@ namespace BradaTro.Web.Configuration.Databases
 			ddlDatabaseType.Enabled = EnableTypeSelection;
 			
 			// Notes
-			if(ddlDatabaseType.SelectedValue == DatabaseType.SingleClientFileDatabase.ToString())
+			if(ddlDatabaseType.SelectedValue == DatabaseType.Access.ToString())
 				txtAccessNote.Visible = true;
 			else
 				txtAccessNote.Visible = false;

@@ -145,7 +145,7 @@ namespace BradaTro.Web.Configuration.Databases
 		{
 			get
 			{
-                if(DatabaseConfig.Type==DatabaseType.CSV)
+                if(DatabaseConfig.Type==DatabaseType.Access)
                 {
                     return string.Format(StringsProvider1.GetString(txtServer, "Local.FORMAT"), System.Environment.MachineName);
                 }
@@ -193,7 +193,7 @@ namespace BradaTro.Web.Configuration.Databases
 				if(dbXml.Length==0)
 				{
 					BradaTro.CS.Database defaultConfig=new BradaTro.CS.Database();
-					defaultConfig.Type=BradaTro.CS.DatabaseType.CSV;
+					defaultConfig.Type=BradaTro.CS.DatabaseType.Access;
 					return defaultConfig;
 				}
 				else

@@ -415,6 +415,8 @@ namespace BradaTro.Web.Configuration.Datasources
 	}
 }
 
+// Built from the data-source copies (011 ExOleDbLocation.cs, 012 ImapLocation.cs).
+#if DSCONFIG_LOCATIONS
 namespace BradaTro.DS
 {
 	/// <summary>
@@ -656,3 +658,4 @@ namespace BradaTro.DS
 		#endregion
 	}
 }
+#endif

@@ -320,8 +320,8 @@ namespace BradaTro.Web.Configuration.Datasources
 			{
 				BradaTro.CS.Location res = new BradaTro.CS.Location();
 				res.Active = false;
-				res.SourceType = LocationSourceType.TypePublic;		
-				res.Type = LocationType.Exchange;
+				res.SourceType = LocationSourceType.PublicFolder;		
+				res.Type = LocationType.File;
 				res.DatasourceName = "";
 				return res;
 			}
@@ -412,7 +412,7 @@ namespace BradaTro.Web.Configuration.Datasources
 				}	
 			
 				// attempt to extract the config
-				if(SourceConfig.Type == LocationType.Exchange && SourceConfig.Config!=null)
+				if(SourceConfig.Type == LocationType.File && SourceConfig.Config!=null)
 				{
 					this.exOleDbConfig = BradaTro.DS.ExOleDbLocation.LoadXml(SourceConfig.Config.OuterXml);
 					return exOleDbConfig;
@@ -442,7 +442,7 @@ namespace BradaTro.Web.Configuration.Datasources
 						exOleDbConfig.Mailbox = ExtraInfo["Mailbox"].ToString();
 					}
 				}
-				if(SourceConfig.Type == LocationType.Exchange)
+				if(SourceConfig.Type == LocationType.File)
 				{
 					XmlDocument doc= new XmlDocument();
 					doc.LoadXml(BradaTro.DS.ExOleDbLocation.SaveXml(exOleDbConfig));

@@ -31,7 +31,7 @@ namespace BradaTro.Web.Configuration.Exclude
  
 		// filled from config file
 		protected System.Web.UI.WebControls.Label txtHeading;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		
 		// filled from .aspx file
 		protected System.Web.UI.WebControls.RadioButton rbExcludeIf;

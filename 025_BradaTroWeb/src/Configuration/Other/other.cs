@@ -35,7 +35,7 @@ namespace BradaTro.Web.Configuration.Other
 		protected System.Web.UI.WebControls.Label Label1;
 		protected System.Web.UI.WebControls.Label txtBuild;
 		protected System.Web.UI.WebControls.Label Label3;
-		protected GFI.Common.Web.Localization.StringsProvider StringsProvider1;
+		protected LANDETRO.Common.Web.Localization.StringsProvider StringsProvider1;
 		protected System.Web.UI.WebControls.Label txtEmailOptions;
 		protected System.Web.UI.WebControls.Label txtAdminEmail;
 		protected System.Web.UI.WebControls.TextBox txtEmail;

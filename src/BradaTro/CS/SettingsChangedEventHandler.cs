@@ -1,0 +1,6 @@
+namespace BradaTro.CS
+{
+	using System;
+
+	public delegate void SettingsChangedEventHandler(object sender, SettingsEventArgs e);
+}
