@@ -393,7 +393,7 @@ namespace BradaTro.Ada.Security
 			// set key
 			if(respondWithKey)
 			{
-				responseHeaders["X-Response-Key"] = keyHandle.ToString(); 
+				responseHeaders["X-Response-Key"] = keyHandle.ToString() + "@" + System.Diagnostics.Process.GetCurrentProcess().Id; 
 			}
 			
 			return result;
@@ -408,7 +408,7 @@ namespace BradaTro.Ada.Security
 			// do your own stuff 
 			if((bool)state)
 			{
-				headers["X-Response-Key"] = keyHandle.ToString(); 
+				headers["X-Response-Key"] = keyHandle.ToString() + "@" + System.Diagnostics.Process.GetCurrentProcess().Id; 
 			}
 			// send back more stuff 
             sinkStack.AsyncProcessResponse(msg, headers, stream);

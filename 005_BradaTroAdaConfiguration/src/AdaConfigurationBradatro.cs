@@ -44,7 +44,7 @@ namespace BradaTro.Ada.Configuration
 
 		/// <summary>
 		/// Gets AES security key which is used for encryption.
-		/// If no key, return null, which will generate a default key by EncryptionSecurity class.
+		/// If no key is set, the configuration gives the default key of the EncryptionSecurity class.
 		/// </summary>
 		public byte[] GetSecurityKey( )
 		{

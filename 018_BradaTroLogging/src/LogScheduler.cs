@@ -455,6 +455,8 @@ namespace BradaTro.Logging
 								isExpired = true;
 							}
 
+							// A new-file signal stays set until reset, and would spin this wait
+							runEvent.Reset();
 							// Reflect current status
 							index = WaitHandle.WaitAny(handles, schedule, false);
 

@@ -1,8 +1,8 @@
 // Stand-in for Microsoft.Samples.Runtime.Remoting.Security, the Windows SSPI remoting sample that
 // authenticates each remoting call (not available off Windows). Here the client sink carries the
-// caller's user name in a header and the server sink hands it to the configured
-// IWindowsAuthentication, whose principal the call then runs under. It trusts the name, so the
-// server channel must only listen on 127.0.0.1.
+// caller's user name (and, for a Windows identity, the local account it stands for) in headers and
+// the server sink hands that identity to the configured IWindowsAuthentication, whose principal the
+// call then runs under. It trusts the headers, so the server channel must only listen on 127.0.0.1.
 using System;
 using System.Collections;
 using System.IO;
@@ -76,6 +76,7 @@ namespace Microsoft.Samples.Runtime.Remoting.Security
 	internal class SecurityClientChannelSink : IClientChannelSink
 	{
 		internal const string UserHeader = "X-Caller-Name";
+		internal const string AccountHeader = "X-Caller-Account";
 		private IClientChannelSink next;
 		private Hashtable properties = new Hashtable();
 
@@ -87,26 +88,30 @@ namespace Microsoft.Samples.Runtime.Remoting.Security
 		/// <summary>
 		/// The thread's signed-in user, else the account the process runs under.
 		/// </summary>
-		private static string CallerName()
+		private static void SetCaller(ITransportHeaders headers)
 		{
 			IIdentity identity = Thread.CurrentPrincipal.Identity;
-			if(identity.IsAuthenticated && identity.Name.Length > 0)
+			if(!identity.IsAuthenticated || identity.Name.Length == 0)
 			{
-				return identity.Name;
+				identity = WindowsIdentity.GetCurrent();
 			}
-			return WindowsIdentity.GetCurrent().Name;
+			headers[UserHeader] = identity.Name;
+			WindowsIdentity windows = identity as WindowsIdentity;
+			if(windows != null)
+			{
+				headers[AccountHeader] = new WindowsIdentity(windows.Token).Name;
+			}
 		}
 
 		public void ProcessMessage(IMessage msg, ITransportHeaders requestHeaders, Stream requestStream, out ITransportHeaders responseHeaders, out Stream responseStream)
 		{
-			requestHeaders[UserHeader] = CallerName();
-Console.WriteLine("DBG client sink " + CallerName()); // DEBUG-REMOVE
+			SetCaller(requestHeaders);
 			next.ProcessMessage(msg, requestHeaders, requestStream, out responseHeaders, out responseStream);
 		}
 
 		public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg, ITransportHeaders headers, Stream stream)
 		{
-			headers[UserHeader] = CallerName();
+			SetCaller(headers);
 			next.AsyncProcessRequest(sinkStack, msg, headers, stream);
 		}
 
@@ -146,13 +151,15 @@ Console.WriteLine("DBG client sink " + CallerName()); // DEBUG-REMOVE
 		public ServerProcessing ProcessMessage(IServerChannelSinkStack sinkStack, IMessage requestMsg, ITransportHeaders requestHeaders, Stream requestStream, out IMessage responseMsg, out ITransportHeaders responseHeaders, out Stream responseStream)
 		{
 			string name = requestHeaders[SecurityClientChannelSink.UserHeader] as string;
-Console.WriteLine("DBG server sink name=" + name + " domain=" + AppDomain.CurrentDomain.FriendlyName); // DEBUG-REMOVE
 			if(name == null)
 			{
 				throw new RemotingException("The caller is not authenticated");
 			}
+			// a Windows caller is the local account (its groups decide its Windows roles) under its own name
+			string account = requestHeaders[SecurityClientChannelSink.AccountHeader] as string;
+			IIdentity identity = account == null ? (IIdentity)new GenericIdentity(name, "Remoting") : new CallerIdentity(name, new WindowsIdentity(account).Token);
 			IPrincipal user;
-			handler.OnAuthenticate(new GenericIdentity(name, "Remoting"), out user);
+			handler.OnAuthenticate(identity, out user);
 			IPrincipal saved = Thread.CurrentPrincipal;
 			Thread.CurrentPrincipal = user;
 			try
@@ -183,6 +190,21 @@ Console.WriteLine("DBG server sink name=" + name + " domain=" + AppDomain.Curren
 		public IDictionary Properties
 		{
 			get { return properties; }
+		}
+	}
+
+	internal class CallerIdentity : WindowsIdentity
+	{
+		private string name;
+
+		internal CallerIdentity(string name, IntPtr token) : base(token, "Remoting", WindowsAccountType.Normal, true)
+		{
+			this.name = name;
+		}
+
+		public override string Name
+		{
+			get { return name; }
 		}
 	}
 }

@@ -26,7 +26,7 @@ namespace BradaTro.Web.Code
 			// Server and database are wrapped in double quotes. dbmssocn selects the TCP/IP
 			// network library.
 			connString.AppendFormat("server=\"{0}\";database=\"{1}\";Network Library =dbmssocn;",config.Server, config.Database); 
-			if (config.AuthenticationType == AuthenticationTypes.User)
+			if (config.AuthenticationType == MSSqlAuthentication.SqlServer)
 			{
 				// A login containing a double quote is wrapped in single quotes instead, so the
 				// quote does not end the value. The password follows the same rule.

@@ -13,7 +13,6 @@ using LANDETRO.Common.Web.Localization;
 using LANDETRO.Common;
 using BradaTro.Web.Controls;
 using BradaTro.Web.Code;
-using BradaTro.Landing;
 using BradaTro.Ada.Authentication;
 
 using BradaTro.CS;

@@ -167,7 +167,7 @@ namespace BradaTro.Web.UserControls
                                 
                 foreach ( DalAddress address in this.message.Addresses )
                 {
-                    if( address.Type == AddressType.EnvelopeFrom )
+                    if( address.Type == AddressType.EFrom )
                     {
                         arList.Add(address);
                     }
@@ -230,7 +230,7 @@ namespace BradaTro.Web.UserControls
                 
                 foreach ( DalAddress address in this.message.Addresses )
                 {
-                    if( address.Type == AddressType.EnvelopeTo )
+                    if( address.Type == AddressType.ETo )
                     {
                         arList.Add(address);
                     }

@@ -3,11 +3,8 @@ using BradaTro.Dal;
 using System.Data.SqlClient;
 using System.IO;
 using System.Configuration;
-using IXROREL.Svc.Base.Expressions;
 using System.Data;
 using BradaTro.Ada.Authentication;
-using IXROREL.Svc.Base.Ssn;
-using BradaTro.Upgrade.DomainManager;
 
 namespace BradaTroUpgrade.Classes
 {
@@ -472,7 +469,7 @@ namespace BradaTroUpgrade.Classes
             // matching the constructor.
             mssqlconfig.Login = m_user == null ? "" : m_user;
             mssqlconfig.Password = m_password == null ? "" : m_password;
-            mssqlconfig.AuthenticationType = m_user==null?MSSqlAuthentication.IntegratedSecurity:MSSqlAuthentication.DatabaseCredentials;
+            mssqlconfig.AuthenticationType = m_user==null?MSSqlAuthentication.WindowsProcess:MSSqlAuthentication.SqlServer;
             CGlobals.Trace("CreateEnvironment()", "Create MA3 environment if required.");
             dle = new CDLE(mssqlconfig);
             try

@@ -4,7 +4,6 @@ namespace BradaTroUpgrade.Classes
     using System.Linq;
     using BradaTro.Dal;
     using BradaTro.Dle;
-    using BradaTro.ConfigurationServices;
 
     public class CDLE : IDisposable
     {
@@ -36,7 +35,7 @@ namespace BradaTroUpgrade.Classes
             m_database = sql.Database;
             m_user = sql.Login;
             m_password = sql.Password;
-            m_sspi = sql.AuthenticationType == MSSqlAuthentication.IntegratedSecurity;
+            m_sspi = sql.AuthenticationType == MSSqlAuthentication.WindowsProcess;
 
             try
             {
@@ -120,7 +119,7 @@ namespace BradaTroUpgrade.Classes
                 if (m_dleDBMan != null)
                 {
                     // force release of the COM object
-                    while (System.Runtime.InteropServices.Marshal.ReleaseComObject(m_dleDBMan) > 0) ;
+                    while (System.Runtime.InteropServices.Marshal.IsComObject(m_dleDBMan) && System.Runtime.InteropServices.Marshal.ReleaseComObject(m_dleDBMan) > 0) ;
                     m_dleDBMan = null;
                 }
             }

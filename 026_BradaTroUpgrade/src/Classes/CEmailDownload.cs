@@ -9,7 +9,7 @@ using System.Threading;
 using CDOEXLib;
 using ADODB;
 using ICSharpCode.SharpZipLib.GZip;
-using BradaTro.Dal.MSSql;
+using BradaTro.Dal;
 
 namespace BradaTroUpgrade.Classes
 {
@@ -273,6 +273,7 @@ namespace BradaTroUpgrade.Classes
                   id = (double) queue.Dequeue();
                     CGlobals.Trace("Download", String.Format("[{0}]", id), _CAT);
                   
+                  downloaded = true;
                   try
                   {
                     msg = new MessageClass();
@@ -433,7 +434,7 @@ namespace BradaTroUpgrade.Classes
                       rdr = sqlCmd[(int)SelectStatements.Body].ExecuteReader(CommandBehavior.SequentialAccess);
                       while(rdr.Read())
                       {
-                        if(rdr.GetInt32(0) == (int)BodyType.TEXT)
+                        if(rdr.GetInt32(0) == (int)BodyType.Txt)
                         {
                           long lRead = 0;
                           ADODB.Stream bpStream = null;
@@ -482,7 +483,7 @@ namespace BradaTroUpgrade.Classes
                               {
                                 bpStream.Close();
                               }
-                              while(Marshal.ReleaseComObject(bpStream) > 0);
+                              while(Marshal.IsComObject(bpStream) && Marshal.ReleaseComObject(bpStream) > 0);
                             }
                           }
                         }
@@ -535,7 +536,7 @@ namespace BradaTroUpgrade.Classes
                               {
                                 bpStream.Close();
                               }
-                              while(Marshal.ReleaseComObject(bpStream) > 0);
+                              while(Marshal.IsComObject(bpStream) && Marshal.ReleaseComObject(bpStream) > 0);
                             }
                           }
                         }
@@ -576,7 +577,7 @@ namespace BradaTroUpgrade.Classes
                         {
                           dstStream.Close();
                         }
-                        while(Marshal.ReleaseComObject(dstStream) > 0);
+                        while(Marshal.IsComObject(dstStream) && Marshal.ReleaseComObject(dstStream) > 0);
                         dstStream = null;
                       }
                     // This runs whether the message succeeded or failed. Every dequeued id is

@@ -545,7 +545,7 @@ namespace BradaTroUpgrade.Classes
 			{
 				do
 				{
-					if(envelope.Header.Addresses[count].Type!=AddressType.From && envelope.Header.Addresses[count].Type!=AddressType.Sender)
+					if(envelope.Header.Addresses[count].Type!=AddressType.Sender && envelope.Header.Addresses[count].Type!=AddressType.EnvelopeSender)
 					{
 						szRecipients+=envelope.Header.Addresses[count].Email + " ";
 					}

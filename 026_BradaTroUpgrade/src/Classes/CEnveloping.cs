@@ -7,6 +7,7 @@ using BradaTro.Utilities;
 using BradaTro.Ada.Elements;
 using BradaTro.Enveloping;
 using IXROREL.Svc;
+using BradaTro.PoolBuilder;
 
 namespace BradaTroUpgrade.Classes
 {
@@ -31,7 +32,7 @@ namespace BradaTroUpgrade.Classes
 			m_EnvDomain = AppDomain.CreateDomain( "Enveloping domain" , null, eduSetup);
 			m_PlugIn = m_EnvDomain.CreateInstanceFromAndUnwrap("BradaTro.Enveloping.exe", "BradaTro.Enveloping.Enveloper") as IServicePlugin;
 			m_load = true;
-			CSvcHost host = new CSvcHost();
+			SVCHost host = new SVCHost();
 			try
 			{
 				m_PlugIn.Init(host);

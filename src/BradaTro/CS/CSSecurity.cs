@@ -8,11 +8,6 @@ namespace BradaTro.CS
 	[Serializable()]
 	public class CSSecurity
 	{
-		// Key used while KeyType is Default. 24 bytes, the size MACTripleDES (AdaHashProvider) takes.
-		private static readonly byte[] defaultKey = {
-			0x5B, 0x1E, 0xC4, 0x72, 0x9A, 0x3D, 0xE8, 0x06, 0x41, 0xB7, 0x2C, 0xF9,
-			0x83, 0x6A, 0x15, 0xD0, 0x4E, 0xA2, 0x97, 0x38, 0xCB, 0x61, 0x0F, 0xE5 };
-
 		private ManagedGroup[] accessGroups = new ManagedGroup[0];
 		private string fullAccessGroup;
 		private EncryptionKeyType keyType;
@@ -46,7 +41,7 @@ namespace BradaTro.CS
 		}
 
 		/// <summary>
-		/// The key in use; never null (the built-in key unless a custom one is set and chosen).
+		/// The key in use; never null (EncryptionSecurity's default key unless a custom one is set and chosen).
 		/// </summary>
 		[XmlIgnore()]
 		public byte[] SecurityKey
@@ -55,7 +50,7 @@ namespace BradaTro.CS
 			{
 				if (keyType == EncryptionKeyType.Custom && customKey != null)
 					return (byte[])customKey.Clone();
-				return (byte[])defaultKey.Clone();
+				return BradaTro.Ada.Encryption.EncryptionSecurity.DefaultKey;
 			}
 		}
 
@@ -65,7 +60,7 @@ namespace BradaTro.CS
 		public void SetPDKey(string password)
 		{
 			byte[] salt = Encoding.UTF8.GetBytes("BradaTro.CS.CSSecurity");
-			customKey = new Rfc2898DeriveBytes(password, salt, 1000).GetBytes(defaultKey.Length);
+			customKey = new Rfc2898DeriveBytes(password, salt, 1000).GetBytes(BradaTro.Ada.Encryption.EncryptionSecurity.DefaultKey.Length);
 		}
 	}
 }

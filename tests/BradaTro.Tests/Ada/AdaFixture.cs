@@ -138,7 +138,6 @@ namespace BradaTro.Tests.Ada
 			public void Configure()
 			{
 				RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
-				if(Environment.GetEnvironmentVariable("ADA_TRACE") != null) System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener()); // DEBUG-REMOVE
 			}
 
 			/// <summary>
@@ -170,8 +169,21 @@ namespace BradaTro.Tests.Ada
 			/// </summary>
 			public T As<T>(string user, Func<T> f)
 			{
+				return As(user == null ? new GenericPrincipal(new GenericIdentity(""), null) : new GenericPrincipal(new GenericIdentity(user, "Basic"), null), f);
+			}
+
+			/// <summary>
+			/// Runs f as a Windows user signed in to the web, which maps it to a local account.
+			/// </summary>
+			public T AsWindowsUser<T>(string user, string localAccount, Func<T> f)
+			{
+				return As(new WindowsPrincipal(new SignedIn(user, new WindowsIdentity(localAccount).Token)), f);
+			}
+
+			private T As<T>(IPrincipal principal, Func<T> f)
+			{
 				IPrincipal saved = Thread.CurrentPrincipal;
-				Thread.CurrentPrincipal = user == null ? new GenericPrincipal(new GenericIdentity(""), null) : new GenericPrincipal(new GenericIdentity(user, "Basic"), null);
+				Thread.CurrentPrincipal = principal;
 				try
 				{
 					return f();
@@ -195,6 +207,24 @@ namespace BradaTro.Tests.Ada
 			public override object InitializeLifetimeService()
 			{
 				return null;
+			}
+		}
+
+		/// <summary>
+		/// As the web's sign-in gives it: the account name over the local account's token.
+		/// </summary>
+		private class SignedIn : WindowsIdentity
+		{
+			private string name;
+
+			public SignedIn(string name, IntPtr token) : base(token, "Basic", WindowsAccountType.Normal, true)
+			{
+				this.name = name;
+			}
+
+			public override string Name
+			{
+				get { return name; }
 			}
 		}
 	}

@@ -16,6 +16,7 @@ namespace BradaTro.Tests.Attendant
 	{
 		public readonly string Dir;
 		public readonly int Port;
+		/// <summary>When the Attendant said it was running (its watchdog had started).</summary>
 		public readonly DateTime Started;
 		public readonly Process Process;
 		private readonly StringBuilder output = new StringBuilder();
@@ -43,7 +44,6 @@ namespace BradaTro.Tests.Attendant
 			start.UseShellExecute = false;
 			start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
 			Process = Process.Start(start);
-			Started = DateTime.Now;
 			Process.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
 			Process.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
 			Process.BeginOutputReadLine();
@@ -52,6 +52,7 @@ namespace BradaTro.Tests.Attendant
 				Thread.Sleep(100);
 			if (!Output.Contains("Attendant running"))
 				throw new Exception("The Attendant did not start:\n" + Output);
+			Started = DateTime.Now;
 		}
 
 		public string Output

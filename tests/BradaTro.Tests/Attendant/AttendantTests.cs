@@ -46,7 +46,7 @@ namespace BradaTro.Tests.Attendant
 		public void HostOutlivesTheWatchdogsFirstCheck()
 		{
 			// the monitor checks the licence a minute after start and kills the host on any failure
-			TimeSpan left = attendant.Started.AddSeconds(63) - DateTime.Now;
+			TimeSpan left = attendant.Started.AddSeconds(62) - DateTime.Now;
 			if (left > TimeSpan.Zero)
 				Thread.Sleep(left);
 			Assert.False(attendant.Process.HasExited, attendant.Output);

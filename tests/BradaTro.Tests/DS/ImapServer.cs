@@ -23,12 +23,17 @@ namespace BradaTro.Tests.DS
 
 		public static void EnsureStarted()
 		{
-			try
+			// test classes run in parallel: one start at a time
+			lock (typeof(ImapServer))
 			{
-				using (new TcpClient("127.0.0.1", Port)) {}
-			}
-			catch (SocketException)
-			{
+				try
+				{
+					using (new TcpClient("127.0.0.1", Port)) {}
+					return;
+				}
+				catch (SocketException)
+				{
+				}
 				string repo = Path.GetDirectoryName(new Uri(typeof(ImapServer).Assembly.CodeBase).LocalPath);
 				while (!File.Exists(Path.Combine(repo, "tests/dovecot/start.sh")))
 					repo = Path.GetDirectoryName(repo);

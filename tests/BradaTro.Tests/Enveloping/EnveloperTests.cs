@@ -2,7 +2,9 @@ namespace BradaTro.Tests.Enveloping
 {
 	using System;
 	using System.Collections.Generic;
+	using System.Diagnostics;
 	using System.IO;
+	using System.Threading;
 	using System.Text;
 	using BradaTro.Enveloping;
 	using BradaTro.Utilities;
@@ -128,6 +130,34 @@ namespace BradaTro.Tests.Enveloping
 			// owners and direction from the envelope addresses
 			Assert.Equal(EnvelopingFixture.Bob + ", " + EnvelopingFixture.Carol, Owners(env));
 			Assert.Equal(EmailDirection.ExternalIn, env.Header.Direction);
+		}
+
+		[Fact]
+		public void ExeStartEnvelopesAMailInAnInstallation()
+		{
+			string dest = Path.Combine(f.Dir, "install");
+			Process install = Process.Start(new ProcessStartInfo("/bin/sh", Path.Combine(f.Repo, "tools/install.sh") + " " + dest + " " + f.Port) { UseShellExecute = false, RedirectStandardOutput = true });
+			install.StandardOutput.ReadToEnd();
+			install.WaitForExit();
+			string drop = Path.Combine(dest, "data/DSTargetDir");
+			File.Copy(f.MailFile("plain"), Path.Combine(drop, "plain.raw"));
+
+			ProcessStartInfo start = new ProcessStartInfo("mono", "BradaTro.Enveloping.exe");
+			start.WorkingDirectory = Path.Combine(dest, "bin");
+			start.UseShellExecute = false;
+			start.RedirectStandardInput = start.RedirectStandardOutput = true;
+			Process exe = Process.Start(start);
+			exe.OutputDataReceived += delegate {};
+			exe.BeginOutputReadLine();
+			for (int i = 0; i < 600 && Directory.GetFiles(drop).Length > 0 && !exe.HasExited; i++)
+				Thread.Sleep(100);
+			exe.StandardInput.WriteLine();
+			Assert.True(exe.WaitForExit(20000));
+			Assert.Equal(0, exe.ExitCode);
+
+			Envelope env = Envelope.Load(Path.Combine(dest, "data/EnvelopeTargetDir/plain.envelope"));
+			Assert.Equal(EnvelopingFixture.Alice + ", " + EnvelopingFixture.Carol + ", " + EnvelopingFixture.Bob + "*", Owners(env));
+			Assert.Equal(EmailDirection.Internal, env.Header.Direction);
 		}
 
 		[Fact]

@@ -93,8 +93,7 @@ namespace BradaTro.Tests.Enveloping
 				.Replace("../settings", SettingsDir)
 				.Replace("../data/DSTargetDir", DSTargetDir)
 				.Replace("../data/EnvelopeTargetDir", EnvelopeTargetDir)
-				.Replace("127.0.0.1:8085", "127.0.0.1:" + Port)
-				.Replace("System.Diagnostics.ConsoleTraceListener\"", "System.Diagnostics.TextWriterTraceListener\" initializeData=\"/tmp/envtrace.log\""); //DEBUG
+				.Replace("127.0.0.1:8085", "127.0.0.1:" + Port);
 			AppDomain plugin = NewDomain("Enveloper", config);
 			IServicePlugin enveloper = (IServicePlugin)plugin.CreateInstanceFromAndUnwrap(Path.Combine(bin, "BradaTro.Enveloping.exe"), "BradaTro.Enveloping.Enveloper");
 			IServiceHost host = (IServiceHost)plugin.CreateInstanceAndUnwrap("BradaTro", "BradaTro.PoolBuilder.SVCHost");
@@ -119,10 +118,9 @@ namespace BradaTro.Tests.Enveloping
 
 		private bool Done()
 		{
-			return File.Exists(Path.Combine(EnvelopeTargetDir, "plain.envelope"))
-				&& File.Exists(Path.Combine(EnvelopeTargetDir, "attachments.envelope"))
-				&& File.Exists(Path.Combine(EnvelopeTargetDir, "journal.envelope"))
-				&& File.Exists(Path.Combine(DSTargetDir, "notmail.retry"));
+			// an item is done when its input is gone (after its envelope is saved) or is a .retry
+			return Directory.GetFiles(DSTargetDir, "*.raw").Length == 0
+				&& Directory.GetFiles(DSTargetDir, "*.queue").Length == 0;
 		}
 
 		private AppDomain NewDomain(string name, string config)

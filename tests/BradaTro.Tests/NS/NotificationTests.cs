@@ -45,7 +45,7 @@ namespace BradaTro.Tests.NS
 			}
 			string[] files = Directory.GetFiles(attendant.PickupDir, "*.eml");
 			Assert.Single(files);
-			string eml = File.ReadAllText(files[0]); File.WriteAllText("/tmp/last.eml", eml);
+			string eml = File.ReadAllText(files[0]);
 			Assert.StartsWith("x-sender:archiver@example.com\r\nx-receiver:alice@example.com\r\nx-receiver:bob@example.com\r\nx-smtp-envelope: end\r\n", eml.Replace("\r\n", "\n").Replace("\n", "\r\n"));
 			return eml;
 		}
@@ -61,8 +61,13 @@ namespace BradaTro.Tests.NS
 
 			Assert.Contains("Subject: Fw: Quarterly report", eml);
 			Assert.Contains("Carol (DOMAIN\\carol) forwards you", eml);
-			Assert.Contains("message/rfc822", eml);
-			Assert.Contains("figures attached", eml);
+			// the attached part: its headers, then its content up to the next boundary
+			string part = eml.Substring(eml.IndexOf("Content-Type: message/rfc822")).Replace("\r\n", "\n");
+			string content = part.Substring(part.IndexOf("\n\n") + 2);
+			content = content.Substring(0, content.IndexOf("\n--"));
+			if (part.Substring(0, part.IndexOf("\n\n")).Contains("base64"))
+				content = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(content));
+			Assert.Contains("figures attached", content);
 			Assert.DoesNotContain("[", eml.Substring(eml.IndexOf("Subject:")));
 		}
 

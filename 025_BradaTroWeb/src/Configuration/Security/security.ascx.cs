@@ -11,7 +11,6 @@ using System.Security.Principal;
 using Telerik.WebControls;
 using LANDETRO.Common.Web.Localization;
 
-using BradaTro.Utilities.Localization;
 using BradaTro.Ada.Security;
 using BradaTro.CS;
 using BradaTro.Web.Code;

@@ -22,12 +22,10 @@ namespace BradaTro.Tests.DS
 		[Fact]
 		public void PluginMovesEveryMessageOfTheActiveMailboxIntoDSTargetDir()
 		{
-			string[] raw = new string[0];
-			for (int i = 0; i < 600 && (raw.Length < attendant.Held.Count || ImapServer.Count(attendant.Mailbox) > 0); i++)
-			{
+			// one pass takes the locations in order: the IMAP mailbox, the inactive one, the Exchange store
+			for (int i = 0; i < 600 && !attendant.Output.Contains("Error in DSScheduler"); i++)
 				Thread.Sleep(100);
-				raw = Directory.GetFiles(attendant.TargetDir, "*.raw");
-			}
+			string[] raw = Directory.GetFiles(attendant.TargetDir, "*.raw");
 
 			List<byte[]> files = raw.Select(File.ReadAllBytes).ToList();
 			Assert.Equal(attendant.Held.Count, files.Count);
@@ -37,7 +35,6 @@ namespace BradaTro.Tests.DS
 			Assert.Empty(Directory.GetFiles(attendant.TargetDir, "*.tmp"));
 			Assert.Equal(1, ImapServer.Count(attendant.InactiveMailbox));
 			// the Exchange store is not here: its provider ends in its DSException, logged by the host
-			File.WriteAllText("/tmp/ds-att-output.txt", attendant.Output);
 			Assert.Contains("Error in DSScheduler: BradaTro.Exceptions.DSException", attendant.Output);
 		}
 
