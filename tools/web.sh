@@ -4,7 +4,7 @@
 #                      web.config with the installation's paths and a machine key of its own,
 #                      remoting.config pointed at the Attendant's port (kept once the site has one:
 #                      remotingconfig.aspx edits it)
-#   DEST/www/nginx     nginx's configuration, logs and FastCGI socket
+#   DEST/nginx         nginx's configuration, logs, FastCGI socket and the machine key
 # then starts fastcgi-mono-server4 (the ASP.NET host) and nginx on 127.0.0.1:PORT, serving the
 # site under the virtual directory /archive, until Enter or a signal.
 # Usage: tools/web.sh DEST [PORT]     (PORT defaults to 8080; the Attendant's port is read from
@@ -15,7 +15,7 @@ SRC=$(cd "$(dirname "$0")/.." && pwd)
 DEST=$(cd "$1" && pwd)
 PORT=${2:-8080}
 SITE="$DEST/www/archive"
-NGINX="$DEST/www/nginx"
+NGINX="$DEST/nginx"
 ATTENDANT=$(sed -n 's/.*<channel ref="tcp" port="\([0-9]*\)".*/\1/p' "$DEST/bin/IXROREL.Svc.exe.config" | head -n 1)
 
 mkdir -p "$SITE/bin" "$NGINX/tmp"
@@ -63,7 +63,6 @@ http {
 		index browse.aspx main.aspx default.htm;
 		location = / { return 302 /archive/; }
 		location ~* ^/archive/(bin|App_Data)(/|\$) { return 404; }
-		location ^~ /nginx/ { return 404; }
 		# what IIS hands to ASP.NET; the rest is served as files
 		location ~* \.(aspx|ashx|asmx|axd|asax|ascx|config|cs)\$ {
 			fastcgi_pass unix:$NGINX/fastcgi.sock;

@@ -97,7 +97,7 @@ namespace BradaTro.Dal
 			// then ends the process, so it is not called there.
 			if (Type.GetType("Mono.Runtime") != null)
 			{
-				throw new DalException(DalError.ConnectionUnavailable,
+				throw new DalException(DalError.BuilderFailed,
 					new NotSupportedException("OleDb is not available on Mono"));
 			}
 			return new OleDbConnection(this.connectionString);
@@ -240,12 +240,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: VerifyFullAccess. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: VerifyFullAccess. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -313,12 +313,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: VerifyFullAccess. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: VerifyFullAccess. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -456,12 +456,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetThreads. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch(System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetThreads. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -492,7 +492,7 @@ namespace BradaTro.Dal
 
 			if (!this.VerifyFullAccess(faToken))
 			{
-				throw new DalException(DalError.Dal_AccessViolation);
+				throw new DalException(DalError.AccessDenied);
 			}
 
 			OleDbConnection connection = null;
@@ -534,12 +534,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetThreads. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetThreads. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -623,12 +623,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetMessagesDS. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetMessagesDS. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -657,7 +657,7 @@ namespace BradaTro.Dal
 			
 			if (!this.VerifyFullAccess(faToken))
 			{
-				throw new DalException(DalError.Dal_AccessViolation);
+				throw new DalException(DalError.AccessDenied);
 			}
 
 			OleDbConnection readConnection = null;
@@ -683,12 +683,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetMessagesDS. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetMessagesDS. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -783,12 +783,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetMessage. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetMessage. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -817,7 +817,7 @@ namespace BradaTro.Dal
 			bool hasPrimary = false;
 			if (!ResolveMessageUsers(messageId, tokens, out hasPrimary))
 			{
-				throw new DalException(DalError.Dal_AccessViolation);
+				throw new DalException(DalError.AccessDenied);
 			}
 			return GetMessage(messageId, hasPrimary);
 		}
@@ -834,7 +834,7 @@ namespace BradaTro.Dal
 			
 			if (!VerifyFullAccess(faToken))
 			{
-				throw new DalException(DalError.Dal_AccessViolation);
+				throw new DalException(DalError.AccessDenied);
 			}
 			return GetMessage(messageId, true);
 		}
@@ -900,12 +900,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetBodyStream. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetBodyStream. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -934,7 +934,7 @@ namespace BradaTro.Dal
 			bool hasPrimary = false;
 			if (!ResolveMessageUsers(messageId, tokens, out hasPrimary))
 			{
-				throw new DalException(DalError.Dal_AccessViolation);
+				throw new DalException(DalError.AccessDenied);
 			}
 			return GetBodyStream(messageId, out body);
 		}
@@ -952,7 +952,7 @@ namespace BradaTro.Dal
 			
 			if (!VerifyFullAccess(faToken))
 			{
-				throw new DalException(DalError.Dal_AccessViolation);
+				throw new DalException(DalError.AccessDenied);
 			}
 			return GetBodyStream(messageId, out body);
 		}
@@ -1018,12 +1018,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetSourceStream. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetSourceStream. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -1054,7 +1054,7 @@ namespace BradaTro.Dal
 			bool hasPrimary = false;
 			if (!this.ResolveMessageUsers(messageId, tokens, out hasPrimary))
 			{
-				throw new DalException(DalError.Dal_AccessViolation);
+				throw new DalException(DalError.AccessDenied);
 			}
 
 			return GetSourceStream(messageId, out compressed, out signature);
@@ -1074,7 +1074,7 @@ namespace BradaTro.Dal
 			
 			if (!VerifyFullAccess(faToken))
 			{
-				throw new DalException(DalError.Dal_AccessViolation);
+				throw new DalException(DalError.AccessDenied);
 			}
 			return GetSourceStream(messageId, out compressed, out signature);
 		}
@@ -1466,12 +1466,12 @@ namespace BradaTro.Dal
 			catch(OleDbException oe)
 			{
 				Trace.WriteLine("Error: PerformQuery. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch(System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: PerformQuery. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{	
@@ -1555,12 +1555,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetMessagesCount. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetMessagesCount. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -1618,12 +1618,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetMessagesCount. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetMessagesCount. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -1651,7 +1651,7 @@ namespace BradaTro.Dal
 
 			if (!VerifyFullAccess(faToken))
 			{
-				throw new DalException(DalError.Dal_AccessViolation);
+				throw new DalException(DalError.AccessDenied);
 			}
 
 			OleDbConnection connection = null;
@@ -1679,12 +1679,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: GetMessageCountTotal. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: GetMessageCountTotal. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{
@@ -1756,7 +1756,7 @@ namespace BradaTro.Dal
 							// "ABC" and "ABCD", then "ABC" resets "ABCD". Double quotes are
 							// doubled so the index stays inside the string literal.
 							string strUpdateSQL = string.Format(
-				                "UPDATE arc SET parent_id = {0} WHERE (thread_id = {1}) AND (INSTR(thread_index,\"{2}\")<>0) AND (LEN(thread_index)>\"{3}\")",
+				                "UPDATE arc SET parent_id = {0} WHERE (thread_id = {1}) AND (INSTR(thread_index,\"{2}\")<>0) AND (LEN(thread_index)>{3})",
 								id, thread, thrindex.Replace("\"", "\"\""), len);
 			
 							Trace.WriteLine("Maintenance, Update:" + strUpdateSQL, _cat);
@@ -1802,7 +1802,7 @@ namespace BradaTro.Dal
 				catch (Exception ex)
 				{
 					Trace.WriteLine("Error-Maintenance internal,ADO: " + ex.Message, _cat);
-					throw new DalException(DalError.Dal_GenericError, ex);
+					throw new DalException(DalError.QueryFailed, ex);
 				}
 				finally
 				{
@@ -1832,7 +1832,7 @@ namespace BradaTro.Dal
 			catch (Exception e)
 			{
 				Trace.WriteLine("Error-Maintenance,ADO: " + e.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, e);
+				throw new DalException(DalError.QueryFailed, e);
 			}
 			Trace.WriteLine("Maintenance. Completed", _cat);
 		}
@@ -1922,12 +1922,12 @@ namespace BradaTro.Dal
 			catch (OleDbException oe)
 			{
 				Trace.WriteLine("Error: UpdateTokens. Error execute: " + oe.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, oe);
+				throw new DalException(DalError.QueryFailed, oe);
 			}
 			catch (System.Data.DataException de)
 			{
 				Trace.WriteLine("Error: UpdateTokens. Error execute: " + de.Message, _cat);
-				throw new DalException(DalError.Dal_GenericError, de);
+				throw new DalException(DalError.QueryFailed, de);
 			}
 			finally
 			{

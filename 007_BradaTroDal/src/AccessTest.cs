@@ -40,7 +40,7 @@ namespace BradaTro.Dal
 			// then ends the process, so it is not called there.
 			if (Type.GetType("Mono.Runtime") != null)
 			{
-				throw new DalException(DalError.ConnectionUnavailable,
+				throw new DalException(DalError.BuilderFailed,
 					new NotSupportedException("OleDb is not available on Mono"));
 			}
 			return new OleDbConnection(connectionString);

@@ -85,7 +85,7 @@ namespace BradaTro.Dal
 			try
 			{
 				// SettingsDS must be filled before LoadComponents enumerates its builder rows.
-				// Only IO and XML failures are wrapped as Unloadable; anything else propagates
+				// Only IO and XML failures are wrapped as FactoryFailed; anything else propagates
 				// unchanged.
 				SettingsDS.ReadXml(settings, XmlReadMode.IgnoreSchema);
 				LoadComponents();
@@ -93,12 +93,12 @@ namespace BradaTro.Dal
 			catch (IOException ioe) 
 			{
 				Trace.WriteLine("Error: Load settings IO - " + ioe.Message, _cat);
-				throw new DalException(DalError.Unloadable, ioe);
+				throw new DalException(DalError.FactoryFailed, ioe);
 			}
 			catch (XmlException xmle)
 			{
 				Trace.WriteLine("Error: Load settings Format - " + xmle.Message, _cat);
-				throw new DalException(DalError.Unloadable, xmle);
+				throw new DalException(DalError.FactoryFailed, xmle);
 			}
 
 			Trace.WriteLine("Loading current configuration", _cat);
@@ -185,7 +185,7 @@ namespace BradaTro.Dal
 			catch (ConfigurationException eInit)
 			{
 				Trace.WriteLine("Error-Init. Cannot load configuration: " + eInit.Message, _cat);
-				throw new DalException(DalError.Unloadable, eInit);
+				throw new DalException(DalError.FactoryFailed, eInit);
 			}
 		}
 
@@ -311,7 +311,7 @@ namespace BradaTro.Dal
 					Trace.WriteLine("LoadComponents. Initialize builder",
 						_cat);
 					// A builder that refuses Init is not registered, so its type later fails with
-					// BuilderDoesNotExist.
+					// BuilderNotFound.
 					if (!builder.Init(configDir))
 					{
 						Trace.WriteLine(
@@ -453,7 +453,7 @@ namespace BradaTro.Dal
 				Trace.WriteLine("Warning: CreateConnection: builder does not exist: "
 					+ type, _cat);
 
-				throw new DalException(DalError.BuilderDoesNotExist);
+				throw new DalException(DalError.BuilderNotFound);
 			}
 
 			// ask builder to create new Connection
@@ -474,7 +474,7 @@ namespace BradaTro.Dal
 			catch (Exception eInit)
 			{
 				Trace.WriteLine("Error: Cannot create connection - " + eInit, _cat);
-				throw new DalException(DalError.ConnectionUnavailable, eInit);
+				throw new DalException(DalError.BuilderFailed, eInit);
 			}
 			catch
 			{
@@ -541,7 +541,7 @@ namespace BradaTro.Dal
 				Trace.WriteLine("Warning: CreateTest: builder does not exist: "
 					+ type, _cat);
 
-				throw new DalException(DalError.BuilderDoesNotExist);
+				throw new DalException(DalError.BuilderNotFound);
 			}
 
 			// ask builder to create new test
@@ -560,7 +560,7 @@ namespace BradaTro.Dal
 			catch (Exception eInit)
 			{
 				Trace.WriteLine("Error: Cannot create test - " + eInit.Message, _cat);
-				throw new DalException(DalError.ConnectionUnavailable, eInit);
+				throw new DalException(DalError.BuilderFailed, eInit);
 			}
 			catch
 			{

@@ -258,12 +258,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetThreads. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetThreads. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -326,12 +326,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetThreads. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetThreads. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -385,12 +385,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetMessagesDS. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetMessagesDS. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -440,12 +440,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetMessagesDS. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetMessagesDS. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -541,12 +541,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetMessage. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetMessage. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -587,12 +587,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetMessage. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetMessage. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -685,7 +685,7 @@ namespace BradaTro.Dal
 					else
 					{
 						Trace.WriteLine ("GetBodyStream. Body not found", _cat);
-						// When no row is found, the body is reported as NoBody with an empty
+						// When no row is found, the body is reported as Empty with an empty
 						// charset, and the returned stream is null. Callers must check for null.
 						body = new DalBody (BodyType.Empty, "");
 						stream = null;
@@ -695,12 +695,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetBodyStream. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetBodyStream. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -791,12 +791,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetBodyStreamFA. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetBodyStreamFA. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -886,12 +886,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine("Error: GetSourceStream. Error execute: " + e.Message, _cat);
-				throw new DalException(DalError.ErrorPerformOperation, e);
+				throw new DalException(DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine("Error: GetSourceStream. Error execute: " + e.Message, _cat);
-				throw new DalException(DalError.ErrorPerformOperation, e);
+				throw new DalException(DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -977,12 +977,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine("Error: GetSourceStreamFA. Error execute: " + e.Message, _cat);
-				throw new DalException(DalError.ErrorPerformOperation, e);
+				throw new DalException(DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine("Error: GetSourceStreamFA. Error execute: " + e.Message, _cat);
-				throw new DalException(DalError.ErrorPerformOperation, e);
+				throw new DalException(DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1032,12 +1032,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetSupportedClauseTypes. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetSupportedClauseTypes. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1144,12 +1144,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: PerformQuery. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: PerformQuery. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1240,12 +1240,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: PerformQueryFA. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: PerformQueryFA. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1297,12 +1297,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetMessagesCount. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetMessagesCount. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1350,12 +1350,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetMessagesCountByOwner. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetMessagesCount. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1402,12 +1402,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: GetMessageCountTotal. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: GetMessageCountTotal. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1446,12 +1446,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: Maintenance. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: Maintenance. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1499,12 +1499,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: SetupFullTextIndex. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: SetupFullTextIndex. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1572,12 +1572,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: UpdateTokens. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: UpdateTokens. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1622,12 +1622,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: CreateArchivingUser. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: CreateArchivingUser. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{
@@ -1666,12 +1666,12 @@ namespace BradaTro.Dal
 			catch (SqlException e)
 			{
 				Trace.WriteLine ("Error: CreateBrowsingUser. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			catch (DataException e)
 			{
 				Trace.WriteLine ("Error: CreateBrowsingUser. Error execute: " + e.Message, _cat);
-				throw new DalException (DalError.ErrorPerformOperation, e);
+				throw new DalException (DalError.QueryFailed, e);
 			}
 			finally
 			{

@@ -80,7 +80,7 @@ namespace BradaTro.Dal
             try
             {
                 // Only opens a connection; a login or network failure surfaces as
-                // DalError.CannotConnect.
+                // DalError.ConnectionFailed.
                 connection = PrepareConnection();
                 // Test connection and access
                 connection.Open();
@@ -89,12 +89,12 @@ namespace BradaTro.Dal
             catch (SqlException err)
             {
                 Trace.WriteLine("Test failed: " + err.Message, _cat);
-                throw new DalException(DalError.CannotConnect, err);
+                throw new DalException(DalError.ConnectionFailed, err);
             }
             catch (System.Data.DataException err)
             {
                 Trace.WriteLine("Test failed: " + err.Message, _cat);
-                throw new DalException(DalError.CannotConnect, err);
+                throw new DalException(DalError.ConnectionFailed, err);
             }
             finally
             {
@@ -117,7 +117,7 @@ namespace BradaTro.Dal
                 command = PrepareCommand(connection, spTestArchiving);
                 // Test connection and access
                 connection.Open();
-                // A failure inside the procedure is reported as CannotConnect as well, so callers
+                // A failure inside the procedure is reported as ConnectionFailed as well, so callers
                 // cannot tell a missing permission from an unreachable server.
                 command.ExecuteNonQuery();
                 Trace.WriteLine("Connection tested ok", _cat);
@@ -125,12 +125,12 @@ namespace BradaTro.Dal
             catch (SqlException err)
             {
                 Trace.WriteLine("Test failed: " + err.Message, _cat);
-                throw new DalException(DalError.CannotConnect, err);
+                throw new DalException(DalError.ConnectionFailed, err);
             }
             catch (System.Data.DataException err)
             {
                 Trace.WriteLine("Test failed: " + err.Message, _cat);
-                throw new DalException(DalError.CannotConnect, err);
+                throw new DalException(DalError.ConnectionFailed, err);
             }
             finally
             {
@@ -165,12 +165,12 @@ namespace BradaTro.Dal
             catch (SqlException err)
             {
                 Trace.WriteLine("Test failed: " + err.Message, _cat);
-                throw new DalException(DalError.CannotConnect, err);
+                throw new DalException(DalError.ConnectionFailed, err);
             }
             catch (System.Data.DataException err)
             {
                 Trace.WriteLine("Test failed: " + err.Message, _cat);
-                throw new DalException(DalError.CannotConnect, err);
+                throw new DalException(DalError.ConnectionFailed, err);
             }
             finally
             {
@@ -215,13 +215,13 @@ namespace BradaTro.Dal
             {
                 Trace.WriteLine("Error: GetStatistics. Error execute: " + err.Message, _cat);
                 // Procedure errors here map to CannotExecuteCommand, unlike the test methods,
-                // which report CannotConnect.
-                throw new DalException(DalError.CannotExecuteCommand, err);
+                // which report ConnectionFailed.
+                throw new DalException(DalError.QueryFailed, err);
             }
             catch (System.Data.DataException err)
             {
                 Trace.WriteLine("Error: GetStatistics. Error execute: " + err.Message, _cat);
-                throw new DalException(DalError.CannotExecuteCommand, err);
+                throw new DalException(DalError.QueryFailed, err);
             }
             finally
             {

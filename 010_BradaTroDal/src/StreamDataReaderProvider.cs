@@ -75,12 +75,12 @@ namespace BradaTro.Dal
             catch (SqlException err)
             {
                 Trace.WriteLine("Error: StreamDataReaderProvider. Error open: " + err.Message, _cat);
-                throw new DalException(DalError.CannotExecuteCommand, err);
+                throw new DalException(DalError.QueryFailed, err);
             }
             catch (System.Data.DataException err)
             {
                 Trace.WriteLine("Error: StreamDataReaderProvider. Error open: " + err.Message, _cat);
-                throw new DalException(DalError.CannotExecuteCommand, err);
+                throw new DalException(DalError.QueryFailed, err);
             }
         }
 
@@ -132,12 +132,12 @@ namespace BradaTro.Dal
             catch (SqlException err)
             {
                 Trace.WriteLine("Error: StreamDataReaderProvider. Error open: " + err.Message, _cat);
-                throw new DalException(DalError.CannotExecuteCommand, err);
+                throw new DalException(DalError.QueryFailed, err);
             }
             catch (System.Data.DataException err)
             {
                 Trace.WriteLine("Error: StreamDataReaderProvider. Error open: " + err.Message, _cat);
-                throw new DalException(DalError.CannotExecuteCommand, err);
+                throw new DalException(DalError.QueryFailed, err);
             }
             return reader;
         }

@@ -1,7 +1,8 @@
 // Stand-in for LANDETRO.Common.Web.Localization.StringsProvider, the vendor's string-table component
-// for web pages, which cannot be had here. It reads the site's App_Data/strings.txt, one
-// "key<TAB>text" a line, where key is "Class.ControlID.Key", "ControlID.Key" or "Key" (without
-// ".Key" when the key asked for is empty); the most specific key present wins.
+// for web pages, which cannot be had here. A server control that renders nothing (pages declare it).
+// It reads the site's App_Data/strings.txt, one "key<TAB>text" a line, where key is
+// "Class.ControlID.Key", "ControlID.Key" or "Key" (without ".Key" when the key asked for is empty);
+// the most specific key present wins.
 namespace LANDETRO.Common.Web.Localization
 {
 	using System;
@@ -12,7 +13,7 @@ namespace LANDETRO.Common.Web.Localization
 	using System.Web;
 	using System.Web.UI;
 
-	public class StringsProvider : Component, ISupportInitialize
+	public class StringsProvider : Control, ISupportInitialize
 	{
 		private static Hashtable strings;
 

@@ -85,7 +85,7 @@ namespace BradaTro.Web.UserControls
                 {
                     //add left tabs
                     ArrayList leftTabs = new ArrayList();
-                    leftTabs.Add(new PageTab(StringsProvider1.GetString(this.lstTabs, "Browse"), "~/main.aspx"));
+                    leftTabs.Add(new PageTab(StringsProvider1.GetString(this.lstTabs, "Browse"), "~/browse.aspx"));
                     leftTabs.Add(new PageTab(StringsProvider1.GetString(this.lstTabs, "Search"), "~/search.aspx"));
                     leftTabs.Add(new PageTab(StringsProvider1.GetString(this.lstTabs, "ListAccounts"), "~/accounts.aspx"));
                                         

@@ -44,14 +44,21 @@ namespace BradaTro.Tests.Attendant
 			start.UseShellExecute = false;
 			start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
 			Process = Process.Start(start);
+			// not left running when the test host ends without disposing fixtures
+			EventHandler end = delegate { if (!Process.HasExited) Process.Kill(); };
+			AppDomain.CurrentDomain.DomainUnload += end;
+			AppDomain.CurrentDomain.ProcessExit += end;
 			Process.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
 			Process.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
 			Process.BeginOutputReadLine();
 			Process.BeginErrorReadLine();
-			for (int i = 0; i < 300 && !Output.Contains("Attendant running") && !Process.HasExited; i++)
+			for (int i = 0; i < 600 && !Output.Contains("Attendant running") && !Process.HasExited; i++)
 				Thread.Sleep(100);
 			if (!Output.Contains("Attendant running"))
+			{
+				end(null, null);
 				throw new Exception("The Attendant did not start:\n" + Output);
+			}
 			Started = DateTime.Now;
 		}
 

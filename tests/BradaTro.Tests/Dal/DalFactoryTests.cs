@@ -78,11 +78,11 @@ namespace BradaTro.Tests.Dal
 			user.Start(dir, false);
 
 			DalException e = Assert.Throws<DalException>(delegate { user.TestDatabase(0); });
-			Assert.Equal((int)DalError.CannotConnect, e.GetMessageEventLogID());
+			Assert.Equal((int)DalError.ConnectionFailed, e.GetMessageEventLogID());
 			Assert.IsType<System.Data.SqlClient.SqlException>(e.InnerException);
 
 			e = Assert.Throws<DalException>(delegate { user.BrowseThreads(0); });
-			Assert.Equal((int)DalError.ErrorPerformOperation, e.GetMessageEventLogID());
+			Assert.Equal((int)DalError.QueryFailed, e.GetMessageEventLogID());
 			Assert.IsType<System.Data.SqlClient.SqlException>(e.InnerException);
 		}
 
@@ -93,9 +93,9 @@ namespace BradaTro.Tests.Dal
 			user.Start(dir, false);
 
 			DalException e = Assert.Throws<DalException>(delegate { user.TestDatabase(0); });
-			Assert.Equal((int)DalError.ConnectionUnavailable, e.GetMessageEventLogID());
+			Assert.Equal((int)DalError.BuilderFailed, e.GetMessageEventLogID());
 			e = Assert.Throws<DalException>(delegate { user.BrowseThreads(0); });
-			Assert.Equal((int)DalError.ConnectionUnavailable, e.GetMessageEventLogID());
+			Assert.Equal((int)DalError.BuilderFailed, e.GetMessageEventLogID());
 			// no half-built OleDb object is left for a finalizer to end the process with
 			user.CollectGarbage();
 		}
@@ -105,13 +105,13 @@ namespace BradaTro.Tests.Dal
 		{
 			user.Start(dir, false);
 
-			Assert.Equal((int)DalError.BuilderDoesNotExist, user.CreateTestError("Oracle", sql.Config));
+			Assert.Equal((int)DalError.BuilderNotFound, user.CreateTestError("Oracle", sql.Config));
 			Assert.Equal((int)DalError.XmlConfigurationError, user.CreateTestError("MSSql", AccessConfig));
 			Assert.Equal((int)DalError.CONFIGURATION_INVALID, user.CreateTestError("Access", "<AccessDatabase>"));
 		}
 
 		[Fact]
-		public void BuilderRowsThatCannotLoadAreSkippedAndAMissingSettingsFileIsUnloadable()
+		public void BuilderRowsThatCannotLoadAreSkippedAndAMissingSettingsFileFailsTheFactory()
 		{
 			File.WriteAllText(Path.Combine(dir, "DalSettings.xml"), @"<DalSettings>
   <DalBuilder><Type>Gone</Type><Path>BradaTro.Dal.Gone.dll</Path><BuilderObject>BradaTro.Dal.GoneBuilder</BuilderObject></DalBuilder>
@@ -119,14 +119,14 @@ namespace BradaTro.Tests.Dal
   <DalBuilder><Type>MSSql</Type><Path>BradaTro.Dal.MSSql.dll</Path><BuilderObject>BradaTro.Dal.MSSqlBuilder</BuilderObject></DalBuilder>
 </DalSettings>");
 			user.Start(dir, false);
-			Assert.Equal((int)DalError.BuilderDoesNotExist, user.CreateTestError("Gone", sql.Config));
-			Assert.Equal((int)DalError.BuilderDoesNotExist, user.CreateTestError("Wrong", sql.Config));
-			Assert.Equal((int)DalError.CannotConnect, user.CreateTestError("MSSql", sql.Config));
+			Assert.Equal((int)DalError.BuilderNotFound, user.CreateTestError("Gone", sql.Config));
+			Assert.Equal((int)DalError.BuilderNotFound, user.CreateTestError("Wrong", sql.Config));
+			Assert.Equal((int)DalError.ConnectionFailed, user.CreateTestError("MSSql", sql.Config));
 			user.Stop();
 
 			File.Delete(Path.Combine(dir, "DalSettings.xml"));
 			DalException e = Assert.Throws<DalException>(delegate { user.Start(dir, false); });
-			Assert.Equal((int)DalError.Unloadable, e.GetMessageEventLogID());
+			Assert.Equal((int)DalError.FactoryFailed, e.GetMessageEventLogID());
 		}
 
 		/// <summary>

@@ -47,7 +47,7 @@ namespace BradaTro.Tests.Dal
 				{
 					page.Configure(config);
 					DalException e = Assert.Throws<DalException>(delegate { page.TestArchiving(sql.Config); });
-					Assert.Equal((int)DalError.CannotConnect, e.GetMessageEventLogID());
+					Assert.Equal((int)DalError.ConnectionFailed, e.GetMessageEventLogID());
 				}
 				Assert.True(page.LastTestWasRemote());
 			}
@@ -71,7 +71,9 @@ namespace BradaTro.Tests.Dal
 
 			public void TestArchiving(string sqlConfig)
 			{
-				test = new DalTests().CreateTest("MSSql", sqlConfig);
+				// as DalHelper does: Mono's JIT skips the proxy for a call chained on 'new'
+				DalTests remoteFactory = new DalTests();
+				test = remoteFactory.CreateTest("MSSql", sqlConfig);
 				test.TestArchiving();
 			}
 

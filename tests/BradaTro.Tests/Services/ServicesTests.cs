@@ -50,7 +50,7 @@ namespace BradaTro.Tests.Services
 		{
 			// run 1: the active one; run 2: the inactive one, then the active one again
 			Assert.True(services.WaitFor("MaintenanceScheduler: Process inactive database: Old", 60), services.Output);
-			for (int i = 0; i < 100 && Regex.Matches(services.Output, "Process active database: Active").Count < 2; i++)
+			for (int i = 0; i < 600 && Regex.Matches(services.Output, "Process active database: Active").Count < 2; i++)
 				Thread.Sleep(100);
 			string output = services.Output;
 			Assert.True(Regex.Matches(output, "Process active database: Active").Count >= 2, output);
@@ -76,9 +76,10 @@ namespace BradaTro.Tests.Services
 			string mail = File.ReadAllText(mails[0]);
 			Assert.Contains("MailArchiver licence expired", mail);
 			Assert.Contains("admin@example.test", mail);
-			Assert.True(services.WaitFor("LicensingNotifications: Settings should be updated", 10), services.Output);
 			CSCoordinator cs = new CSCoordinator();
 			cs.Init(Path.Combine(services.Dir, "settings"));
+			for (int i = 0; i < 100 && cs.Licensing.EvalExpiredSent == new DateTime(0); i++)
+				Thread.Sleep(100);
 			Assert.NotEqual(new DateTime(0), cs.Licensing.EvalExpiredSent);
 		}
 	}

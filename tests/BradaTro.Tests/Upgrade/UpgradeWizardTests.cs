@@ -15,7 +15,7 @@ namespace BradaTro.Tests.Upgrade
 		private string dir = Path.Combine(Path.GetTempPath(), "upgrade-" + Guid.NewGuid().ToString("N"));
 		private string settings;
 		private AppDomain domain;
-		private UpgradeDomain wizard;
+		private UpgradeWizard wizard;
 
 		public UpgradeWizardTests()
 		{
@@ -26,7 +26,7 @@ namespace BradaTro.Tests.Upgrade
 			string config = Path.Combine(dir, "BradaTroUpgrade.exe.config");
 			File.WriteAllText(config, File.ReadAllText(Path.Combine(repo, "src/BradaTroUpgrade/App.config")).Replace("../settings", settings));
 			TestDisplay.Ensure();
-			wizard = UpgradeDomain.Create(config, out domain);
+			wizard = UpgradeWizard.Create(config, out domain);
 		}
 
 		public void Dispose()

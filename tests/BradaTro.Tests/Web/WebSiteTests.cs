@@ -70,7 +70,7 @@ namespace BradaTro.Tests.Web
 			Assert.Equal(200, r.Status);
 			Assert.Contains("Archive", r.Body);
 			// the database does not answer: the DAL's error, with its event id
-			Assert.Contains(((int)BradaTro.Exceptions.DalError.ErrorPerformOperation).ToString(), r.Body);
+			Assert.Contains(((int)BradaTro.Exceptions.DalError.QueryFailed).ToString(), r.Body);
 		}
 
 		[Fact]

@@ -36,16 +36,6 @@ namespace BradaTro.Exceptions
 
     GetStatsFailed = 7313,
 
-    ReEncryptionDataFoundOnDatabase = 7314,
-
-    // Names the builders and callers use for the values above.
-    Unloadable = FactoryFailed,
-    BuilderDoesNotExist = BuilderNotFound,
-    ConnectionUnavailable = BuilderFailed,
-    CannotConnect = ConnectionFailed,
-    CannotExecuteCommand = QueryFailed,
-    ErrorPerformOperation = QueryFailed,
-    Dal_GenericError = QueryFailed,
-    Dal_AccessViolation = AccessDenied
+    ReEncryptionDataFoundOnDatabase = 7314
   }
 }

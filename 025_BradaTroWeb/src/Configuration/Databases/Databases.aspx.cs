@@ -30,14 +30,14 @@ namespace BradaTro.Web.Configuration.Databases
 					function GetConfigXml()
 					{
 						if(document.getElementsByName('configXml')!=null)
-							return document.getElementsByName('configXml')(0).value
+							return document.getElementsByName('configXml')[0].value
 						else
 							return '';
 					}
 					function GetConfigId()
 					{
 						if(document.getElementsByName('configId')!=null)
-							return document.getElementsByName('configId')(0).value
+							return document.getElementsByName('configId')[0].value
 						else
 							return -1;
 					}
@@ -47,14 +47,14 @@ namespace BradaTro.Web.Configuration.Databases
 					function SaveConfigXml(xml)
 					{{
 						if(document.getElementsByName('{0}')!=null)
-							document.getElementsByName('{0}')(0).value = xml;
+							document.getElementsByName('{0}')[0].value = xml;
 						{1};
 					}}
 
 					function Delete()
 					{{
 						if(document.getElementsByName('configDelete')!=null)
-							document.getElementsByName('configDelete')(0).value = 'yes';
+							document.getElementsByName('configDelete')[0].value = 'yes';
 						{1};
 					}}
 				</script>";

@@ -44,14 +44,14 @@ namespace BradaTro.Web.Configuration.PoolSettings
 					function GetConfigXml()
 					{
 						if(document.getElementsByName('configXml')!=null)
-							return document.getElementsByName('configXml')(0).value
+							return document.getElementsByName('configXml')[0].value
 						else
 							return '';
 					}
 					function GetConfigId()
 					{
 						if(document.getElementsByName('configId')!=null)
-							return document.getElementsByName('configId')(0).value
+							return document.getElementsByName('configId')[0].value
 						else
 							return -1;
 					}
@@ -69,14 +69,14 @@ namespace BradaTro.Web.Configuration.PoolSettings
 					function SaveConfigXml(xml)
 					{{
 						if(document.getElementsByName('{0}')!=null)
-							document.getElementsByName('{0}')(0).value = xml;
+							document.getElementsByName('{0}')[0].value = xml;
 						{1};
 					}}
 
 					function Delete()
 					{{
 						if(document.getElementsByName('configDelete')!=null)
-							document.getElementsByName('configDelete')(0).value = 'yes';
+							document.getElementsByName('configDelete')[0].value = 'yes';
 						{1};
 					}}
 				</script>";
@@ -104,14 +104,14 @@ namespace BradaTro.Web.Configuration.PoolSettings
 					function GetConfigSchXml()
 					{
 						if(document.getElementsByName('configSchXml')!=null)
-							return document.getElementsByName('configSchXml')(0).value
+							return document.getElementsByName('configSchXml')[0].value
 						else
 							return '';
 					}
 					function GetConfigEnabled()
 					{
 						if(document.getElementsByName('configEnabled')!=null)
-							return document.getElementsByName('configEnabled')(0).value
+							return document.getElementsByName('configEnabled')[0].value
 						else
 							return '';
 					}
@@ -129,9 +129,9 @@ namespace BradaTro.Web.Configuration.PoolSettings
 					function SaveConfigSchXml(xml, enabled)
 					{{
 						if(document.getElementsByName('{0}')!=null)
-							document.getElementsByName('{0}')(0).value = xml;
+							document.getElementsByName('{0}')[0].value = xml;
 						if(document.getElementsByName('{1}')!=null)
-							document.getElementsByName('{1}')(0).value = enabled;
+							document.getElementsByName('{1}')[0].value = enabled;
 						{2};
 					}}
 				</script>";

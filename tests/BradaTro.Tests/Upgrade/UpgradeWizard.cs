@@ -1,37 +1,28 @@
 namespace BradaTro.Tests.Upgrade
 {
 	using System;
-	using System.Collections.Generic;
-	using System.Diagnostics;
-	using System.IO;
 	using System.Reflection;
 	using System.Threading;
 	using System.Windows.Forms;
-	using BradaTroUpgrade.Classes;
 	using BradaTroUpgrade.Forms;
 
 	/// <summary>
-	/// The upgrade tool in an AppDomain of its own with the given .config (as BradaTroUpgrade.exe
-	/// runs with BradaTroUpgrade.exe.config): its wizard driven through the controls, and the
-	/// upgrade run that the wizard's verify and migrate pages start.
+	/// The upgrade wizard in an AppDomain of its own with the given .config (as BradaTroUpgrade.exe
+	/// runs with BradaTroUpgrade.exe.config), driven through its controls.
 	/// </summary>
-	public class UpgradeDomain : MarshalByRefObject
+	public class UpgradeWizard : MarshalByRefObject
 	{
 		private FrmMain form;
-		private CDBUpgrade upgrade;
-		private List<string> messages = new List<string>();
-		private List<string> traces = new List<string>();
 
-		public static UpgradeDomain Create(string configFile, out AppDomain domain)
+		public static UpgradeWizard Create(string configFile, out AppDomain domain)
 		{
 			AppDomainSetup setup = new AppDomainSetup();
 			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
 			setup.ConfigurationFile = configFile;
 			domain = AppDomain.CreateDomain("upgrade", null, setup);
-			return (UpgradeDomain)domain.CreateInstanceAndUnwrap(typeof(UpgradeDomain).Assembly.FullName, typeof(UpgradeDomain).FullName);
+			return (UpgradeWizard)domain.CreateInstanceAndUnwrap(typeof(UpgradeWizard).Assembly.FullName, typeof(UpgradeWizard).FullName);
 		}
 
-		#region The wizard
 		public void Open()
 		{
 			form = new FrmMain();
@@ -109,74 +100,6 @@ namespace BradaTro.Tests.Upgrade
 				Thread.Sleep(10);
 			}
 		}
-		#endregion
-
-		#region The upgrade run
-		/// <summary>
-		/// As the verify page does: the upgrade (Enveloper, upload, download) and its verification;
-		/// gives the verification's result and collects its messages.
-		/// </summary>
-		public bool Verify(string server, string user, string password, string ma2db, string ma3db)
-		{
-			Trace.Listeners.Add(new Collector(traces));
-			upgrade = new CDBUpgrade(server, user, password, ma2db, ma3db);
-			upgrade.AddOnProgress(delegate(object sender, CDBUpgradeEventArgs e)
-			{
-				lock (messages)
-					messages.Add(e.Message);
-			});
-			return upgrade.Verify();
-		}
-
-		public long FilesFound
-		{
-			get { return upgrade.FilesFound; }
-		}
-
-		public void Migrate()
-		{
-			upgrade.Migrate();
-		}
-
-		/// <summary>As the wizard does on close.</summary>
-		public void Stop()
-		{
-			upgrade.Stop();
-			upgrade.UnloadDomains();
-		}
-
-		public string[] Messages
-		{
-			get { lock (messages) return messages.ToArray(); }
-		}
-
-		public string[] Traces
-		{
-			get { lock (traces) return traces.ToArray(); }
-		}
-
-		private class Collector : TraceListener
-		{
-			private List<string> lines;
-
-			public Collector(List<string> lines)
-			{
-				this.lines = lines;
-			}
-
-			public override void Write(string message)
-			{
-				WriteLine(message);
-			}
-
-			public override void WriteLine(string message)
-			{
-				lock (lines)
-					lines.Add(message);
-			}
-		}
-		#endregion
-
 		public override object InitializeLifetimeService()
 		{
 			return null;
