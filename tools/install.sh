@@ -28,6 +28,9 @@ set_key() # key value: in every .config of bin
 set_key SettingsDir "$DEST/settings"
 set_key ProductPath "$DEST/product"
 for k in DSTargetDir EnvelopeTargetDir TempPath; do set_key $k "$DEST/data/$k"; done
+# the upgrade tool envelopes in folders of its own, apart from the Attendant's plug-ins
+mkdir -p "$DEST/data/Upgrade/DSTargetDir" "$DEST/data/Upgrade/EnvelopeTargetDir"
+sed -i -E "s#(<add +key=\"(DSTargetDir|EnvelopeTargetDir)\" +value=\")[^\"]*#\1$DEST/data/Upgrade/\2#" "$DEST/bin/BradaTroUpgrade.exe.config"
 # DirectoryEngine names its assembly relative to ProductPath: point it at bin
 sed -i -E "s#(<add +key=\"DirectoryEngine\" +value=\")([^/\"][^\"]*)#\1$DEST/bin/\2#" "$DEST"/bin/*.config
 sed -i -e "s#127\.0\.0\.1:8085#127.0.0.1:$PORT#g" -e "s#port=\"8085\"#port=\"$PORT\"#g" "$DEST"/bin/*.config

@@ -1,4 +1,5 @@
-<%@ Page Language="C#" AutoEventWireup="false" Inherits="BradaTro.Web.Configuration.main" %>
+<%@ Page Language="C#" AutoEventWireup="false" EnableEventValidation="false" Inherits="BradaTro.Web.Configuration.main" %>
+<%-- Mono validates every radio button group of a grid row, also those the browser posts no value for (none checked), and refuses the postback: event validation is off here. --%>
 <%@ Register TagPrefix="loc" Namespace="LANDETRO.Common.Web.Localization" Assembly="LANDETRO.Common" %>
 <%@ Register TagPrefix="uc" TagName="Header" Src="~/UserControls/Header.ascx" %>
 <%@ Register TagPrefix="uc" TagName="AdminTabs" Src="~/Configuration/AdminTabs.ascx" %>

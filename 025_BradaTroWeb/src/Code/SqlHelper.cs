@@ -23,9 +23,9 @@ namespace BradaTro.Web.Code
 		public SqlHelper(MSSqlConfiguration config)
 		{
 			StringBuilder connString = new StringBuilder();
-			// Server and database are wrapped in double quotes. dbmssocn selects the TCP/IP
-			// network library.
-			connString.AppendFormat("server=\"{0}\";database=\"{1}\";Network Library =dbmssocn;",config.Server, config.Database); 
+			// Server and database are wrapped in double quotes. No Network Library keyword: Mono's
+			// SqlClient refuses it.
+			connString.AppendFormat("server=\"{0}\";database=\"{1}\";",config.Server, config.Database); 
 			if (config.AuthenticationType == MSSqlAuthentication.SqlServer)
 			{
 				// A login containing a double quote is wrapped in single quotes instead, so the

@@ -377,6 +377,7 @@ namespace BradaTroUpgrade.Classes
 								// marks. Each processed file is then re-marked 'F' outside any
 								// transaction.
 								sqlTransaction.Rollback();
+								sqlCommands[(int)StoredProcedures.MarkComplete].Transaction = null;
 								foreach (string fn in processedFiles) 
 								{
 									MarkCompleted(Path.GetFileNameWithoutExtension(fn), ref sqlCommands[(int)StoredProcedures.MarkComplete], false);

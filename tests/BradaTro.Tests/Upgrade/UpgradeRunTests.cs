@@ -3,6 +3,7 @@ namespace BradaTro.Tests.Upgrade
 	using System;
 	using System.IO;
 	using System.Linq;
+	using System.Text.RegularExpressions;
 	using BradaTro.Tests.Attendant;
 	using BradaTro.Tests.Dal;
 	using BradaTroUpgrade.Classes;
@@ -30,9 +31,9 @@ namespace BradaTro.Tests.Upgrade
 			string envelopes = Directory.CreateDirectory(Path.Combine(dir, "EnvelopeTargetDir")).FullName;
 			string bin = Path.Combine(attendant.Dir, "bin");
 			// Upload off: its worker opens the MA3 connection outside any try, which would end the process.
-			string config = File.ReadAllText(Path.Combine(bin, "BradaTroUpgrade.exe.config"))
-				.Replace(Path.Combine(attendant.Dir, "data/DSTargetDir"), raw)
-				.Replace(Path.Combine(attendant.Dir, "data/EnvelopeTargetDir"), envelopes)
+			string config = File.ReadAllText(Path.Combine(bin, "BradaTroUpgrade.exe.config"));
+			config = Regex.Replace(config, "(key=\"DSTargetDir\" value=\")[^\"]*", "${1}" + raw);
+			config = Regex.Replace(config, "(key=\"EnvelopeTargetDir\" value=\")[^\"]*", "${1}" + envelopes)
 				.Replace("<add key=\"Upload\" value=\"true\" />", "<add key=\"Upload\" value=\"false\" />")
 				.Replace("<add name=\"console\" type=\"System.Diagnostics.ConsoleTraceListener\" />", "");
 			string repo = AppDomain.CurrentDomain.BaseDirectory;

@@ -33,7 +33,7 @@ namespace BradaTro.Tests.Web
 		private static string SqlError(string page)
 		{
 			string error = ErrorShown(page);
-			Assert.StartsWith(((int)DalError.QueryFailed) + ": ErrorPerformOperation: ", error);
+			Assert.StartsWith(((int)DalError.QueryFailed) + ": QueryFailed: ", error);
 			return error;
 		}
 
@@ -105,7 +105,7 @@ namespace BradaTro.Tests.Web
 			form[second + "$dropField"] = "Access.SentDateTime";
 			r = site.Request("POST", "search.aspx", Alice, cookies, form, null);
 			Assert.Contains("calendar.aspx?control=" + second + "$scontrol$txtValue&quot;", r.Body);
-			Assert.Matches("<option value=\"=\">on</option>\\s*<option value=\"&gt;\">after</option>", r.Body);
+			Assert.Matches("<option value=\"=\">on</option>\\s*<option value=\">\">after</option>", r.Body);
 
 			form = WebSiteFixture.HiddenFields(r.Body);
 			form[fields[0].Groups[1].Value + "$scontrol$txtValue"] = "budget";
@@ -171,7 +171,7 @@ namespace BradaTro.Tests.Web
 			Assert.Equal(500, r.Status);
 			Assert.Contains("BradaTro.Exceptions.DalException: BuilderFailed ---&gt; System.NotSupportedException: OleDb is not available on Mono", r.Body);
 			r = Soap("GetMessage", "<connectionId>1</connectionId><messageId>1</messageId>");
-			Assert.Contains("BradaTro.Exceptions.DalException: ErrorPerformOperation ---&gt; System.Data.SqlClient.SqlException", r.Body);
+			Assert.Contains("BradaTro.Exceptions.DalException: QueryFailed ---&gt; System.Data.SqlClient.SqlException", r.Body);
 			// a database the user is not shown
 			Assert.Contains("Invalid/insisible connection id", Soap("GetClauses", "<connectionId>7</connectionId>").Body);
 		}

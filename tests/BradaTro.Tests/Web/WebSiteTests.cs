@@ -68,9 +68,9 @@ namespace BradaTro.Tests.Web
 
 			r = site.Request("GET", "browse.aspx", Alice, cookies, null);
 			Assert.Equal(200, r.Status);
-			Assert.Contains("Archive", r.Body);
-			// the database does not answer: the DAL's error, with its event id
-			Assert.Contains(((int)BradaTro.Exceptions.DalError.QueryFailed).ToString(), r.Body);
+			// the configuration service's database does not answer: the DAL's error, with its event id,
+			// shown by ErrorMessage in place of the form
+			Assert.Matches("txtEventId\">" + (int)BradaTro.Exceptions.DalError.QueryFailed + ": </span><span id=\"[^\"]*txtError\">QueryFailed: ", r.Body);
 		}
 
 		[Fact]

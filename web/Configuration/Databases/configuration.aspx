@@ -1,4 +1,5 @@
-<%@ Page Language="C#" AutoEventWireup="false" Inherits="BradaTro.Web.Configuration.Databases.Configuration" %>
+<%@ Page Language="C#" AutoEventWireup="false" EnableEventValidation="false" Inherits="BradaTro.Web.Configuration.Databases.Configuration" %>
+<%-- Mono validates every radio button group of a grid row, also those the browser posts no value for (none checked), and refuses the postback: event validation is off here. --%>
 <%@ Register TagPrefix="loc" Namespace="LANDETRO.Common.Web.Localization" Assembly="LANDETRO.Common" %>
 <!DOCTYPE html>
 <html>
