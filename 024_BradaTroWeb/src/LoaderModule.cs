@@ -157,7 +157,8 @@ namespace BradaTro.Web
 			string path = app.Request.FilePath;
 			path = path.Remove(0, app.Request.ApplicationPath.Length+1).ToLower();
 			
-			bool isAspx = path.IndexOf(".ashx") >=0;
+			// Script resources (WebResource.axd) come without a session, like the check handlers.
+			bool isAspx = path.IndexOf(".ashx") >=0 || path.EndsWith(".axd");
 			bool isAsmx = path.IndexOf(".asmx") >=0;		
 
 			switch (path)

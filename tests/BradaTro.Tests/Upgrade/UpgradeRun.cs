@@ -30,8 +30,9 @@ namespace BradaTro.Tests.Upgrade
 			Console.WriteLine("Verified: " + upgrade.Verify());
 			Console.WriteLine("FilesFound: " + upgrade.FilesFound);
 			upgrade.Migrate();
-			string envelopes = System.Configuration.ConfigurationSettings.AppSettings["EnvelopeTargetDir"];
-			for (int i = 0; i < 600 && Directory.GetFiles(envelopes, "*.envelope").Length == 0; i++)
+			// the Enveloper deletes its input once the envelope is saved (stopping earlier aborts it)
+			string raw = System.Configuration.ConfigurationSettings.AppSettings["DSTargetDir"];
+			for (int i = 0; i < 600 && Directory.GetFiles(raw, "*.raw").Length + Directory.GetFiles(raw, "*.queue").Length > 0; i++)
 				Thread.Sleep(100);
 			upgrade.Stop();
 			upgrade.UnloadDomains();

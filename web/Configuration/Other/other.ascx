@@ -15,11 +15,11 @@
 			<asp:Label id="txtEmailNote" runat="server" CssClass="note">Notices go to this address, and forwarded messages come from it.</asp:Label></td></tr>
 	<tr><td><asp:Label id="txtServer" runat="server">SMTP server</asp:Label></td>
 		<td><asp:TextBox id="txtSmtpServer" runat="server" Columns="40" Text='<%# Config.SmtpServer %>' />
-			<asp:RequiredFieldValidator id="serverReqValidator" runat="server" ControlToValidate="txtSmtpServer" Display="Dynamic" /></td></tr>
+			<asp:RequiredFieldValidator EnableClientScript="false" id="serverReqValidator" runat="server" ControlToValidate="txtSmtpServer" Display="Dynamic" /></td></tr>
 	<tr><td><asp:Label id="txtPort" runat="server">SMTP port</asp:Label></td>
 		<td><asp:TextBox id="txtSmtpPort" runat="server" Columns="6" Text='<%# Config.SmtpPort %>' />
-			<asp:RangeValidator id="portValidator" runat="server" ControlToValidate="txtSmtpPort" Type="Integer" MinimumValue="1" MaximumValue="65535" Display="Dynamic" />
-			<asp:RequiredFieldValidator id="portReqValidator" runat="server" ControlToValidate="txtSmtpPort" Display="Dynamic" /></td></tr>
+			<asp:RangeValidator EnableClientScript="false" id="portValidator" runat="server" ControlToValidate="txtSmtpPort" Type="Integer" MinimumValue="1" MaximumValue="65535" Display="Dynamic" />
+			<asp:RequiredFieldValidator EnableClientScript="false" id="portReqValidator" runat="server" ControlToValidate="txtSmtpPort" Display="Dynamic" /></td></tr>
 </table>
 <h4><asp:Label id="txtLicensing" runat="server">Licence</asp:Label></h4>
 <table>

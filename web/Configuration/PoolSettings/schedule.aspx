@@ -16,8 +16,8 @@
 		<tr><td colspan="2"><h4><asp:Label id="txtSchedule" runat="server">Schedule</asp:Label></h4></td></tr>
 		<tr><td><asp:Label id="txtRecurrence" runat="server">Every</asp:Label></td>
 			<td><asp:TextBox id="Month" runat="server" Columns="3" /> <asp:Label id="txtMonth" runat="server">month(s)</asp:Label>
-				<asp:RequiredFieldValidator id="MonthReqValidator" runat="server" ControlToValidate="Month" Display="Dynamic" ErrorMessage="Enter the number of months." />
-				<asp:CompareValidator id="MonthValidator" runat="server" ControlToValidate="Month" Type="Integer" Operator="GreaterThanEqual" ValueToCompare="1" Display="Dynamic" ErrorMessage="Enter a whole number of at least 1." /></td></tr>
+				<asp:RequiredFieldValidator EnableClientScript="false" id="MonthReqValidator" runat="server" ControlToValidate="Month" Display="Dynamic" ErrorMessage="Enter the number of months." />
+				<asp:CompareValidator EnableClientScript="false" id="MonthValidator" runat="server" ControlToValidate="Month" Type="Integer" Operator="GreaterThanEqual" ValueToCompare="1" Display="Dynamic" ErrorMessage="Enter a whole number of at least 1." /></td></tr>
 		<tr><td><asp:Label id="txtDay" runat="server">Day</asp:Label></td><td>1</td></tr>
 		<tr><td><asp:Label id="txtStartTime" runat="server">At</asp:Label></td><td><asp:DropDownList id="Time" runat="server" /></td></tr>
 		<tr><td><asp:Label id="txtAction" runat="server">Enabled</asp:Label></td><td><asp:CheckBox id="ScheduleAction" runat="server" /></td></tr>
