@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Security.Principal;
 using System.Threading;
@@ -40,29 +38,6 @@ namespace BradaTro.Tests.Ada
 	<group id='" + Staff + @"' name='LAB\Staff' displayName='Staff'><member ref='" + Admin + @"'/><member ref='" + Sales + @"'/><member ref='" + Dave + @"'/></group>
 </directory>";
 
-		private const string ServerConfig =
-@"<configuration>
-	<appSettings>
-		<add key='SettingsDir' value='{0}'/>
-		<add key='ProductPath' value='{1}'/>
-		<add key='DirectoryEngine' value='ActiveDirectory.dll;ActiveDirectory.DirectoryFileEngine'/>
-		<add key='InternalIdentity' value='LAB\archiver'/>
-	</appSettings>
-	<system.runtime.remoting>
-		<application>
-			<channels>
-				<channel ref='tcp' port='{2}' bindTo='127.0.0.1'>
-					<serverProviders>
-						<provider type='BradaTro.Ada.Security.AdaServerSinkProvider, BradaTro' algorithm='Rijndael' keySize='256'/>
-						<provider type='Microsoft.Samples.Runtime.Remoting.Security.SecurityServerChannelSinkProvider, Microsoft.Samples.Runtime.Remoting.Security' authenticationHandler='BradaTro.Ada.Security.AdaHandler, BradaTro'/>
-						<formatter ref='binary' typeFilterLevel='Full'/>
-					</serverProviders>
-				</channel>
-			</channels>
-		</application>
-	</system.runtime.remoting>
-</configuration>";
-
 		private const string ClientConfig =
 @"<configuration>
 	<system.runtime.remoting>
@@ -93,14 +68,10 @@ namespace BradaTro.Tests.Ada
 			dir = Path.Combine(Path.GetTempPath(), "ada-" + Guid.NewGuid().ToString("N"));
 			System.IO.Directory.CreateDirectory(dir);
 			File.WriteAllText(Path.Combine(dir, "Directory.xml"), Directory);
-			string bin = AppDomain.CurrentDomain.BaseDirectory;
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			int port = TestHost.FreePort();
 
 			Side host;
-			NewDomain("Attendant", string.Format(ServerConfig, dir, bin, port), out host);
+			NewDomain("Attendant", TestHost.ServerConfig(dir, AppDomain.CurrentDomain.BaseDirectory, port, "\n\t\t<add key='InternalIdentity' value='LAB\\archiver'/>"), out host);
 			host.StartAttendant(dir);
 			NewDomain("Plugin", string.Format(ClientConfig, port, "true"), out Plugin);
 			NewDomain("Web", string.Format(ClientConfig, port, "false"), out Web);
@@ -108,12 +79,7 @@ namespace BradaTro.Tests.Ada
 
 		private AppDomain NewDomain(string name, string config, out Side side)
 		{
-			string configFile = Path.Combine(dir, name + ".config");
-			File.WriteAllText(configFile, config);
-			AppDomainSetup setup = new AppDomainSetup();
-			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
-			setup.ConfigurationFile = configFile;
-			AppDomain domain = AppDomain.CreateDomain(name, null, setup);
+			AppDomain domain = TestHost.NewDomain(dir, name, config);
 			side = (Side)domain.CreateInstanceAndUnwrap(typeof(Side).Assembly.FullName, typeof(Side).FullName);
 			side.Configure();
 			return domain;
@@ -133,13 +99,8 @@ namespace BradaTro.Tests.Ada
 		/// <summary>
 		/// Runs inside one of the domains.
 		/// </summary>
-		public class Side : MarshalByRefObject
+		public class Side : DomainSide
 		{
-			public void Configure()
-			{
-				RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
-			}
-
 			/// <summary>
 			/// What the Attendant does for the Ada components, after the security settings are saved.
 			/// </summary>
@@ -202,11 +163,6 @@ namespace BradaTro.Tests.Ada
 			public T Run<A, T>(Func<A, T> f, A arg)
 			{
 				return f(arg);
-			}
-
-			public override object InitializeLifetimeService()
-			{
-				return null;
 			}
 		}
 

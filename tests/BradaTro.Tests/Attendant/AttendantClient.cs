@@ -2,8 +2,6 @@ namespace BradaTro.Tests.Attendant
 {
 	using System;
 	using System.Collections;
-	using System.IO;
-	using System.Runtime.Remoting;
 	using BradaTro.CS;
 	using BradaTro.Licensing;
 	using IXROREL.NS;
@@ -12,37 +10,11 @@ namespace BradaTro.Tests.Attendant
 	/// A client of the Attendant in an AppDomain of its own, configured like the product's clients:
 	/// well-known proxies for the published components over a tcp channel with the Ada client sinks.
 	/// </summary>
-	public class AttendantClient : MarshalByRefObject
+	public class AttendantClient : DomainSide
 	{
-		private const string Config = @"<configuration><system.runtime.remoting><application>
-  <client url='tcp://127.0.0.1:{0}'>
-    <wellknown type='BradaTro.CS.CSCoordinator, BradaTro' url='tcp://127.0.0.1:{0}/CSCoordinator.rem' />
-    <wellknown type='BradaTro.Licensing.RCInformation, BradaTro' url='tcp://127.0.0.1:{0}/RCInformation.rem' />
-    <wellknown type='IXROREL.NS.NotificationServices, IXROREL.NS' url='tcp://127.0.0.1:{0}/NotificationServices.rem' />
-  </client>
-  <channels><channel ref='tcp'><clientProviders>
-    <formatter ref='binary' />
-    <provider type='BradaTro.Ada.Security.AdaClientSinkProvider, BradaTro' />
-    <provider type='Microsoft.Samples.Runtime.Remoting.Security.SecurityClientChannelSinkProvider, Microsoft.Samples.Runtime.Remoting.Security' />
-  </clientProviders></channel></channels>
-</application></system.runtime.remoting></configuration>";
-
 		public static AttendantClient Create(AttendantFixture attendant, out AppDomain domain)
 		{
-			string config = Path.Combine(attendant.Dir, "client" + Guid.NewGuid().ToString("N") + ".config");
-			File.WriteAllText(config, string.Format(Config, attendant.Port));
-			AppDomainSetup setup = new AppDomainSetup();
-			setup.ApplicationBase = Path.GetDirectoryName(new Uri(typeof(AttendantClient).Assembly.CodeBase).LocalPath);
-			setup.ConfigurationFile = config;
-			domain = AppDomain.CreateDomain("client", null, setup);
-			AttendantClient client = (AttendantClient)domain.CreateInstanceAndUnwrap(typeof(AttendantClient).Assembly.FullName, typeof(AttendantClient).FullName);
-			client.Configure(config);
-			return client;
-		}
-
-		public void Configure(string config)
-		{
-			RemotingConfiguration.Configure(config, false);
+			return attendant.CreateClient<AttendantClient>("client", out domain, typeof(CSCoordinator), typeof(RCInformation), typeof(NotificationServices));
 		}
 
 		public int SmtpPort()

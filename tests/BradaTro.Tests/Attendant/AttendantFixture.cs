@@ -3,40 +3,53 @@ namespace BradaTro.Tests.Attendant
 	using System;
 	using System.Diagnostics;
 	using System.IO;
-	using System.Net;
-	using System.Net.Sockets;
 	using System.Text;
 	using System.Threading;
 
 	/// <summary>
 	/// An installation laid out by tools/install.sh in a temp folder (on a free port) and the
-	/// Attendant started in it as the README says; stopped with Enter.
+	/// Attendant started in it as the README says; stopped with Enter. Fixtures that change the
+	/// installation first lay it out with the protected constructor and then call Start.
 	/// </summary>
 	public class AttendantFixture : IDisposable
 	{
+		private const string ClientConfig = @"<configuration><system.runtime.remoting><application>
+  <client url='tcp://127.0.0.1:{0}'>{1}
+  </client>
+  <channels><channel ref='tcp'><clientProviders>
+    <formatter ref='binary' />
+    <provider type='BradaTro.Ada.Security.AdaClientSinkProvider, BradaTro' />
+    <provider type='Microsoft.Samples.Runtime.Remoting.Security.SecurityClientChannelSinkProvider, Microsoft.Samples.Runtime.Remoting.Security' />
+  </clientProviders></channel></channels>
+</application></system.runtime.remoting></configuration>";
+
 		public readonly string Dir;
 		public readonly int Port;
 		/// <summary>When the Attendant said it was running (its watchdog had started).</summary>
-		public readonly DateTime Started;
-		public readonly Process Process;
+		public DateTime Started { get; private set; }
+		public Process Process { get; private set; }
 		private readonly StringBuilder output = new StringBuilder();
 
-		public AttendantFixture()
+		public AttendantFixture() : this("attendant-")
 		{
-			string repo = Path.GetDirectoryName(new Uri(typeof(AttendantFixture).Assembly.CodeBase).LocalPath);
-			while (!File.Exists(Path.Combine(repo, "tools/install.sh")))
-				repo = Path.GetDirectoryName(repo);
-			Dir = Path.Combine(Path.GetTempPath(), "attendant-" + Guid.NewGuid().ToString("N"));
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			Start();
+		}
 
-			Process install = Process.Start(new ProcessStartInfo("/bin/sh", Path.Combine(repo, "tools/install.sh") + " " + Dir + " " + Port) { UseShellExecute = false });
+		protected AttendantFixture(string prefix)
+		{
+			Dir = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"));
+			Port = TestHost.FreePort();
+			Process install = Process.Start(new ProcessStartInfo("/bin/sh", Path.Combine(TestHost.Repo, "tools/install.sh") + " " + Dir + " " + Port) { UseShellExecute = false });
 			install.WaitForExit();
 			if (install.ExitCode != 0)
 				throw new Exception("install.sh failed");
+		}
 
+		/// <summary>
+		/// Starts the Attendant and waits (generously, for a small machine) until it says it is running.
+		/// </summary>
+		protected void Start()
+		{
 			ProcessStartInfo start = new ProcessStartInfo("mono", "IXROREL.Svc.exe");
 			start.WorkingDirectory = Path.Combine(Dir, "bin");
 			start.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -52,11 +65,10 @@ namespace BradaTro.Tests.Attendant
 			Process.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
 			Process.BeginOutputReadLine();
 			Process.BeginErrorReadLine();
-			for (int i = 0; i < 600 && !Output.Contains("Attendant running") && !Process.HasExited; i++)
-				Thread.Sleep(100);
-			if (!Output.Contains("Attendant running"))
+			if (!WaitFor("Attendant running", 120))
 			{
-				end(null, null);
+				// a fixture whose constructor fails is not disposed
+				Dispose();
 				throw new Exception("The Attendant did not start:\n" + Output);
 			}
 			Started = DateTime.Now;
@@ -72,9 +84,34 @@ namespace BradaTro.Tests.Attendant
 			get { return Path.Combine(Dir, "product/Pickup"); }
 		}
 
-		public void Dispose()
+		/// <summary>
+		/// Waits until the Attendant's output contains the text.
+		/// </summary>
+		public bool WaitFor(string text, int seconds)
 		{
-			if (!Process.HasExited)
+			for (int i = 0; i < seconds * 10 && !Output.Contains(text) && !Process.HasExited; i++)
+				Thread.Sleep(100);
+			return Output.Contains(text);
+		}
+
+		/// <summary>
+		/// A T in an AppDomain of its own configured like the product's clients: well-known proxies
+		/// for the given components (published as TypeName.rem) over a tcp channel with the Ada client sinks.
+		/// </summary>
+		public T CreateClient<T>(string name, out AppDomain domain, params Type[] components) where T : DomainSide
+		{
+			StringBuilder wellknown = new StringBuilder();
+			foreach (Type type in components)
+				wellknown.AppendFormat("\n    <wellknown type='{0}, {1}' url='tcp://127.0.0.1:{2}/{3}.rem' />", type.FullName, type.Assembly.GetName().Name, Port, type.Name);
+			domain = TestHost.NewDomain(Dir, name, string.Format(ClientConfig, Port, wellknown));
+			T client = (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+			client.Configure();
+			return client;
+		}
+
+		public virtual void Dispose()
+		{
+			if (Process != null && !Process.HasExited)
 			{
 				Process.StandardInput.WriteLine();
 				if (!Process.WaitForExit(20000))

@@ -2,51 +2,30 @@ namespace BradaTro.Tests.DS
 {
 	using System;
 	using System.Collections.Generic;
-	using System.Diagnostics;
 	using System.IO;
-	using System.Net;
-	using System.Net.Sockets;
-	using System.Text;
 	using System.Text.RegularExpressions;
-	using System.Threading;
 	using System.Xml;
 	using BradaTro.CS;
 	using BradaTro.DS;
+	using BradaTro.Tests.Attendant;
 
 	/// <summary>
 	/// An installation laid out by tools/install.sh whose data sources are an active IMAP mailbox
 	/// (three messages), an inactive one (one message) and an active Exchange store; the Attendant is
 	/// started in it with the data-source plug-in alone (the Enveloper would take the .raw files away).
 	/// </summary>
-	public class DSAttendantFixture : IDisposable
+	public class DSAttendantFixture : AttendantFixture
 	{
-		public readonly string Dir;
-		public readonly int Port;
 		public readonly string Mailbox;
 		public readonly string InactiveMailbox;
 		public readonly List<byte[]> Held;
-		public readonly Process Process;
-		private readonly StringBuilder output = new StringBuilder();
 
-		public DSAttendantFixture()
+		public DSAttendantFixture() : base("ds-attendant-")
 		{
 			ImapServer.EnsureStarted();
 			Mailbox = ImapServer.CreateMailbox(new byte[][] { ImapServer.Message(1, 300), ImapServer.Message(2, 51200), ImapServer.Message(3, 130000) }, out Held);
 			List<byte[]> inactive;
 			InactiveMailbox = ImapServer.CreateMailbox(new byte[][] { ImapServer.Message(4, 300) }, out inactive);
-
-			string repo = Path.GetDirectoryName(new Uri(typeof(DSAttendantFixture).Assembly.CodeBase).LocalPath);
-			while (!File.Exists(Path.Combine(repo, "tools/install.sh")))
-				repo = Path.GetDirectoryName(repo);
-			Dir = Path.Combine(Path.GetTempPath(), "ds-attendant-" + Guid.NewGuid().ToString("N"));
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			Process install = Process.Start(new ProcessStartInfo("/bin/sh", Path.Combine(repo, "tools/install.sh") + " " + Dir + " " + Port) { UseShellExecute = false });
-			install.WaitForExit();
-			if (install.ExitCode != 0)
-				throw new Exception("install.sh failed");
 
 			string config = Path.Combine(Dir, "bin/IXROREL.Svc.exe.config");
 			string text = File.ReadAllText(config);
@@ -55,22 +34,7 @@ namespace BradaTro.Tests.DS
 			File.WriteAllText(config, text);
 
 			WriteDataSources();
-
-			ProcessStartInfo start = new ProcessStartInfo("mono", "IXROREL.Svc.exe");
-			start.WorkingDirectory = Path.Combine(Dir, "bin");
-			start.EnvironmentVariables["MONO_IOMAP"] = "all";
-			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "registry");
-			start.UseShellExecute = false;
-			start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
-			Process = Process.Start(start);
-			Process.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
-			Process.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
-			Process.BeginOutputReadLine();
-			Process.BeginErrorReadLine();
-			for (int i = 0; i < 300 && !Output.Contains("Attendant running") && !Process.HasExited; i++)
-				Thread.Sleep(100);
-			if (!Output.Contains("Attendant running"))
-				throw new Exception("The Attendant did not start:\n" + Output);
+			Start();
 		}
 
 		/// <summary>
@@ -109,25 +73,14 @@ namespace BradaTro.Tests.DS
 			return location;
 		}
 
-		public string Output
-		{
-			get { lock (output) return output.ToString(); }
-		}
-
 		public string TargetDir
 		{
 			get { return Path.Combine(Dir, "data/DSTargetDir"); }
 		}
 
-		public void Dispose()
+		public override void Dispose()
 		{
-			if (!Process.HasExited)
-			{
-				Process.StandardInput.WriteLine();
-				if (!Process.WaitForExit(20000))
-					Process.Kill();
-			}
-			Directory.Delete(Dir, true);
+			base.Dispose();
 			ImapServer.Delete(Mailbox);
 			ImapServer.Delete(InactiveMailbox);
 		}

@@ -34,10 +34,7 @@ namespace BradaTro.Tests.DS
 				catch (SocketException)
 				{
 				}
-				string repo = Path.GetDirectoryName(new Uri(typeof(ImapServer).Assembly.CodeBase).LocalPath);
-				while (!File.Exists(Path.Combine(repo, "tests/dovecot/start.sh")))
-					repo = Path.GetDirectoryName(repo);
-				Process start = Process.Start(new ProcessStartInfo("/bin/bash", Path.Combine(repo, "tests/dovecot/start.sh")) { UseShellExecute = false });
+				Process start = Process.Start(new ProcessStartInfo("/bin/bash", Path.Combine(TestHost.Repo, "tests/dovecot/start.sh")) { UseShellExecute = false });
 				start.WaitForExit();
 				if (start.ExitCode != 0)
 					throw new Exception("tests/dovecot/start.sh failed");

@@ -1,7 +1,6 @@
 namespace BradaTro.Tests.Dal
 {
 	using System;
-	using System.IO;
 	using System.Runtime.Remoting;
 	using BradaTro.Dal;
 	using BradaTro.Exceptions;
@@ -13,17 +12,6 @@ namespace BradaTro.Tests.Dal
 	/// </summary>
 	public class DalTestsRemoteTests : IClassFixture<AttendantFixture>
 	{
-		private const string ClientConfig = @"<configuration><system.runtime.remoting><application>
-  <client url='tcp://127.0.0.1:{0}'>
-    <wellknown type='BradaTro.Dal.DalTests, BradaTro' url='tcp://127.0.0.1:{0}/DalTests.rem' />
-  </client>
-  <channels><channel ref='tcp'><clientProviders>
-    <formatter ref='binary' />
-    <provider type='BradaTro.Ada.Security.AdaClientSinkProvider, BradaTro' />
-    <provider type='Microsoft.Samples.Runtime.Remoting.Security.SecurityClientChannelSinkProvider, Microsoft.Samples.Runtime.Remoting.Security' />
-  </clientProviders></channel></channels>
-</application></system.runtime.remoting></configuration>";
-
 		private readonly AttendantFixture attendant;
 
 		public DalTestsRemoteTests(AttendantFixture attendant)
@@ -34,18 +22,12 @@ namespace BradaTro.Tests.Dal
 		[Fact]
 		public void RemoteTestOfAnMSSqlDatabaseReportsTheDalsErrorToTheCaller()
 		{
-			string config = Path.Combine(attendant.Dir, "dalclient.config");
-			File.WriteAllText(config, string.Format(ClientConfig, attendant.Port));
-			AppDomainSetup setup = new AppDomainSetup();
-			setup.ApplicationBase = Path.GetDirectoryName(new Uri(typeof(WebPage).Assembly.CodeBase).LocalPath);
-			setup.ConfigurationFile = config;
-			AppDomain domain = AppDomain.CreateDomain("web", null, setup);
+			AppDomain domain;
+			WebPage page = attendant.CreateClient<WebPage>("web", out domain, typeof(DalTests));
 			try
 			{
-				WebPage page = (WebPage)domain.CreateInstanceAndUnwrap(typeof(WebPage).Assembly.FullName, typeof(WebPage).FullName);
 				using (SilentSqlServer sql = new SilentSqlServer())
 				{
-					page.Configure(config);
 					DalException e = Assert.Throws<DalException>(delegate { page.TestArchiving(sql.Config); });
 					Assert.Equal((int)DalError.ConnectionFailed, e.GetMessageEventLogID());
 				}
@@ -60,14 +42,9 @@ namespace BradaTro.Tests.Dal
 		/// <summary>
 		/// What the web's DalHelper.CreateRemoteDalTest does, in a domain configured like the web.
 		/// </summary>
-		public class WebPage : MarshalByRefObject
+		public class WebPage : DomainSide
 		{
 			private IDalTest test;
-
-			public void Configure(string config)
-			{
-				RemotingConfiguration.Configure(config, false);
-			}
 
 			public void TestArchiving(string sqlConfig)
 			{

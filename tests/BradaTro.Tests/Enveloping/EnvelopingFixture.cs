@@ -2,8 +2,6 @@ namespace BradaTro.Tests.Enveloping
 {
 	using System;
 	using System.IO;
-	using System.Net;
-	using System.Net.Sockets;
 	using System.Runtime.Remoting;
 	using System.Threading;
 	using BradaTro.Ada.Services;
@@ -29,28 +27,6 @@ namespace BradaTro.Tests.Enveloping
 	<user id='" + Carol + @"' name='LAB\carol' displayName='Carol Clark' mail='carol@lab.local'><proxy>sales-desk@lab.local</proxy></user>
 </directory>";
 
-		private const string ServerConfig =
-@"<configuration>
-	<appSettings>
-		<add key='SettingsDir' value='{0}'/>
-		<add key='ProductPath' value='{1}'/>
-		<add key='DirectoryEngine' value='ActiveDirectory.dll;ActiveDirectory.DirectoryFileEngine'/>
-	</appSettings>
-	<system.runtime.remoting>
-		<application>
-			<channels>
-				<channel ref='tcp' port='{2}' bindTo='127.0.0.1'>
-					<serverProviders>
-						<provider type='BradaTro.Ada.Security.AdaServerSinkProvider, BradaTro' algorithm='Rijndael' keySize='256'/>
-						<provider type='Microsoft.Samples.Runtime.Remoting.Security.SecurityServerChannelSinkProvider, Microsoft.Samples.Runtime.Remoting.Security' authenticationHandler='BradaTro.Ada.Security.AdaHandler, BradaTro'/>
-						<formatter ref='binary' typeFilterLevel='Full'/>
-					</serverProviders>
-				</channel>
-			</channels>
-		</application>
-	</system.runtime.remoting>
-</configuration>";
-
 		public static readonly string[] Mails = { "plain", "attachments", "journal", "notmail" };
 
 		public readonly string Repo;
@@ -63,9 +39,7 @@ namespace BradaTro.Tests.Enveloping
 
 		public EnvelopingFixture()
 		{
-			Repo = Path.GetDirectoryName(new Uri(typeof(EnvelopingFixture).Assembly.CodeBase).LocalPath);
-			while (!File.Exists(Path.Combine(Repo, "tools/install.sh")))
-				Repo = Path.GetDirectoryName(Repo);
+			Repo = TestHost.Repo;
 			Dir = Path.Combine(Path.GetTempPath(), "enveloping-" + Guid.NewGuid().ToString("N"));
 			SettingsDir = Path.Combine(Dir, "settings");
 			DSTargetDir = Path.Combine(Dir, "DSTargetDir");
@@ -76,13 +50,10 @@ namespace BradaTro.Tests.Enveloping
 			File.Copy(Path.Combine(Repo, "settings/ESettings.xml"), Path.Combine(SettingsDir, "ESettings.xml"));
 			File.WriteAllText(Path.Combine(SettingsDir, "Directory.xml"), DirectoryXml);
 
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			Port = TestHost.FreePort();
 
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
-			server = NewDomain("Attendant", string.Format(ServerConfig, SettingsDir, bin, Port));
+			server = TestHost.NewDomain(Dir, "Attendant", TestHost.ServerConfig(SettingsDir, bin, Port, ""));
 			((Server)server.CreateInstanceAndUnwrap(typeof(Server).Assembly.FullName, typeof(Server).FullName)).Start(SettingsDir);
 
 			foreach (string mail in Mails)
@@ -94,7 +65,7 @@ namespace BradaTro.Tests.Enveloping
 				.Replace("../data/DSTargetDir", DSTargetDir)
 				.Replace("../data/EnvelopeTargetDir", EnvelopeTargetDir)
 				.Replace("127.0.0.1:8085", "127.0.0.1:" + Port);
-			AppDomain plugin = NewDomain("Enveloper", config);
+			AppDomain plugin = TestHost.NewDomain(Dir, "Enveloper", config);
 			IServicePlugin enveloper = (IServicePlugin)plugin.CreateInstanceFromAndUnwrap(Path.Combine(bin, "BradaTro.Enveloping.exe"), "BradaTro.Enveloping.Enveloper");
 			IServiceHost host = (IServiceHost)plugin.CreateInstanceAndUnwrap("BradaTro", "BradaTro.PoolBuilder.SVCHost");
 			try
@@ -123,16 +94,6 @@ namespace BradaTro.Tests.Enveloping
 				&& Directory.GetFiles(DSTargetDir, "*.queue").Length == 0;
 		}
 
-		private AppDomain NewDomain(string name, string config)
-		{
-			string configFile = Path.Combine(Dir, name + ".config");
-			File.WriteAllText(configFile, config);
-			AppDomainSetup setup = new AppDomainSetup();
-			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
-			setup.ConfigurationFile = configFile;
-			return AppDomain.CreateDomain(name, null, setup);
-		}
-
 		public void Dispose()
 		{
 			AppDomain.Unload(server);
@@ -148,19 +109,14 @@ namespace BradaTro.Tests.Enveloping
 		/// <summary>
 		/// What the Attendant does for AdaInformation; runs in the "Attendant" domain.
 		/// </summary>
-		public class Server : MarshalByRefObject
+		public class Server : DomainSide
 		{
 			public void Start(string configDir)
 			{
-				RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
+				Configure();
 				AdaInformation information = new AdaInformation();
 				information.Init(configDir);
 				RemotingServices.Marshal(information, "AdaInformation.rem");
-			}
-
-			public override object InitializeLifetimeService()
-			{
-				return null;
 			}
 		}
 	}

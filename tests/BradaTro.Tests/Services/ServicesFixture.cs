@@ -1,45 +1,25 @@
 namespace BradaTro.Tests.Services
 {
 	using System;
-	using System.Diagnostics;
 	using System.IO;
-	using System.Net;
-	using System.Net.Sockets;
-	using System.Text;
 	using System.Text.RegularExpressions;
-	using System.Threading;
 	using System.Xml;
 	using BradaTro.CS;
 	using BradaTro.Dle;
+	using BradaTro.Tests.Attendant;
 
 	/// <summary>
 	/// An installation laid out by tools/install.sh (free port) with the five service plug-ins listed in
 	/// the Attendant's config, short intervals, an admin address, three databases (one hidden, the last
 	/// active) and one item spooled by the DLE; then the Attendant is started as the README says.
 	/// </summary>
-	public class ServicesFixture : IDisposable
+	public class ServicesFixture : AttendantFixture
 	{
 		public const string Owner = "0b7d2a9e-4c1f-4e57-9a3b-2f6c8d1e5a70";
-		public readonly string Dir;
 		public readonly string SpoolItem;
-		public readonly Process Process;
-		private readonly StringBuilder output = new StringBuilder();
 
-		public ServicesFixture()
+		public ServicesFixture() : base("services-")
 		{
-			string repo = Path.GetDirectoryName(new Uri(typeof(ServicesFixture).Assembly.CodeBase).LocalPath);
-			while (!File.Exists(Path.Combine(repo, "tools/install.sh")))
-				repo = Path.GetDirectoryName(repo);
-			Dir = Path.Combine(Path.GetTempPath(), "services-" + Guid.NewGuid().ToString("N"));
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			Process install = Process.Start(new ProcessStartInfo("/bin/sh", Path.Combine(repo, "tools/install.sh") + " " + Dir + " " + port) { UseShellExecute = false });
-			install.WaitForExit();
-			if (install.ExitCode != 0)
-				throw new Exception("install.sh failed");
-
 			string settings = Path.Combine(Dir, "settings");
 			Edit(Path.Combine(settings, "TransferSettings.xml"), "Interval=\"[^\"]*\"", "Interval=\"0.05\"");
 			Edit(Path.Combine(settings, "MaintenanceSettings.xml"), "Interval=\"[^\"]*\" InactiveDbRun=\"[^\"]*\"", "Interval=\"0.05\" InactiveDbRun=\"2\"");
@@ -72,34 +52,7 @@ namespace BradaTro.Tests.Services
 			dle.Log(bag);
 			SpoolItem = Directory.GetDirectories(Path.Combine(Dir, "product/Spool/40"))[0];
 
-			ProcessStartInfo start = new ProcessStartInfo("mono", "IXROREL.Svc.exe");
-			start.WorkingDirectory = Path.Combine(Dir, "bin");
-			start.EnvironmentVariables["MONO_IOMAP"] = "all";
-			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "registry");
-			start.UseShellExecute = false;
-			start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
-			Process = Process.Start(start);
-			Process.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
-			Process.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
-			Process.BeginOutputReadLine();
-			Process.BeginErrorReadLine();
-			if (!WaitFor("Attendant running", 30))
-				throw new Exception("The Attendant did not start:\n" + Output);
-		}
-
-		public string Output
-		{
-			get { lock (output) return output.ToString(); }
-		}
-
-		/// <summary>
-		/// Waits until the Attendant's output contains the text.
-		/// </summary>
-		public bool WaitFor(string text, int seconds)
-		{
-			for (int i = 0; i < seconds * 10 && !Output.Contains(text) && !Process.HasExited; i++)
-				Thread.Sleep(100);
-			return Output.Contains(text);
+			Start();
 		}
 
 		// an SQL Server database named <name>Db on a port where nothing listens
@@ -113,17 +66,6 @@ namespace BradaTro.Tests.Services
 		private static void Edit(string file, string pattern, string replacement)
 		{
 			File.WriteAllText(file, new Regex(pattern).Replace(File.ReadAllText(file), replacement, 1));
-		}
-
-		public void Dispose()
-		{
-			if (!Process.HasExited)
-			{
-				Process.StandardInput.WriteLine();
-				if (!Process.WaitForExit(20000))
-					Process.Kill();
-			}
-			Directory.Delete(Dir, true);
 		}
 	}
 }

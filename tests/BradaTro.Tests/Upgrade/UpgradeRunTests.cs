@@ -36,10 +36,7 @@ namespace BradaTro.Tests.Upgrade
 			config = Regex.Replace(config, "(key=\"EnvelopeTargetDir\" value=\")[^\"]*", "${1}" + envelopes)
 				.Replace("<add key=\"Upload\" value=\"true\" />", "<add key=\"Upload\" value=\"false\" />")
 				.Replace("<add name=\"console\" type=\"System.Diagnostics.ConsoleTraceListener\" />", "");
-			string repo = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(repo, "tools/install.sh")))
-				repo = Path.GetDirectoryName(repo);
-			File.Copy(Path.Combine(repo, "tests/BradaTro.Tests/Enveloping/Mails/plain.raw"), Path.Combine(raw, "7.raw"));
+			File.Copy(Path.Combine(TestHost.Repo, "tests/BradaTro.Tests/Enveloping/Mails/plain.raw"), Path.Combine(raw, "7.raw"));
 
 			string output;
 			using (SilentSqlServer sql = new SilentSqlServer())

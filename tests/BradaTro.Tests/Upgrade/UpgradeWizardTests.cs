@@ -19,12 +19,9 @@ namespace BradaTro.Tests.Upgrade
 
 		public UpgradeWizardTests()
 		{
-			string repo = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(repo, "tools/install.sh")))
-				repo = Path.GetDirectoryName(repo);
 			settings = Directory.CreateDirectory(Path.Combine(dir, "settings")).FullName;
 			string config = Path.Combine(dir, "BradaTroUpgrade.exe.config");
-			File.WriteAllText(config, File.ReadAllText(Path.Combine(repo, "src/BradaTroUpgrade/App.config")).Replace("../settings", settings));
+			File.WriteAllText(config, File.ReadAllText(Path.Combine(TestHost.Repo, "src/BradaTroUpgrade/App.config")).Replace("../settings", settings));
 			TestDisplay.Ensure();
 			wizard = UpgradeWizard.Create(config, out domain);
 		}

@@ -5,7 +5,6 @@ namespace BradaTro.Tests.Web
 	using System.Diagnostics;
 	using System.IO;
 	using System.Net;
-	using System.Net.Sockets;
 	using System.Text;
 	using System.Text.RegularExpressions;
 	using System.Threading;
@@ -29,28 +28,27 @@ namespace BradaTro.Tests.Web
 		private readonly Process web;
 		private readonly StringBuilder output = new StringBuilder();
 
-		public WebSiteFixture()
+		public WebSiteFixture() : this(ArchiveDatabase, 0)
+		{
+		}
+
+		/// <summary>
+		/// The site with the databases made by the given function (with the Attendant and the SQL
+		/// port up), the one at index active the active one.
+		/// </summary>
+		protected WebSiteFixture(Func<WebSiteFixture, Database[]> makeDatabases, int active)
 		{
 			try
 			{
-				XmlDocument config = new XmlDocument();
-				config.LoadXml(Sql.Config);
 				CSDatabases databases = new CSDatabases();
-				databases.Databases = new Database[] { new Database(DatabaseType.MSSql, "Archive", true, config.DocumentElement, config.DocumentElement) };
-				databases.ActiveDatabase = 0;
+				databases.Databases = makeDatabases(this);
+				databases.ActiveDatabase = active;
 				using (Stream file = File.Create(Path.Combine(Attendant.Dir, "settings/BradaTro.Configuration.DALConnections.xml")))
 					new XmlSerializer(typeof(CSDatabases)).Serialize(file, databases);
 
-				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-				probe.Start();
-				Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-				probe.Stop();
+				Port = TestHost.FreePort();
 				Site = Path.Combine(Attendant.Dir, "www/archive");
-
-				string repo = Path.GetDirectoryName(new Uri(typeof(WebSiteFixture).Assembly.CodeBase).LocalPath);
-				while (!File.Exists(Path.Combine(repo, "tools/web.sh")))
-					repo = Path.GetDirectoryName(repo);
-				ProcessStartInfo start = new ProcessStartInfo("/bin/sh", Path.Combine(repo, "tools/web.sh") + " " + Attendant.Dir + " " + Port);
+				ProcessStartInfo start = new ProcessStartInfo("/bin/sh", Path.Combine(TestHost.Repo, "tools/web.sh") + " " + Attendant.Dir + " " + Port);
 				start.UseShellExecute = false;
 				start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
 				web = Process.Start(start);
@@ -59,7 +57,7 @@ namespace BradaTro.Tests.Web
 				web.BeginOutputReadLine();
 				web.BeginErrorReadLine();
 				// ready once the sign-in module answers (the first request starts the application)
-				for (int i = 0; i < 120; i++)
+				for (int i = 0; i < 240; i++)
 				{
 					Thread.Sleep(500);
 					try
@@ -80,6 +78,14 @@ namespace BradaTro.Tests.Web
 			}
 		}
 
+		// one SQL Server database on the port where no server answers
+		private static Database[] ArchiveDatabase(WebSiteFixture site)
+		{
+			XmlDocument config = new XmlDocument();
+			config.LoadXml(site.Sql.Config);
+			return new Database[] { new Database(DatabaseType.MSSql, "Archive", true, config.DocumentElement, config.DocumentElement) };
+		}
+
 		public string Output
 		{
 			get { lock (output) return output.ToString(); }
@@ -98,6 +104,14 @@ namespace BradaTro.Tests.Web
 		/// </summary>
 		public Response Request(string method, string path, string user, CookieContainer cookies, IDictionary<string, string> form)
 		{
+			return Request(method, path, user, cookies, form, null);
+		}
+
+		/// <summary>
+		/// As above; the form is posted url-encoded, or body as it is (with its content type).
+		/// </summary>
+		public Response Request(string method, string path, string user, CookieContainer cookies, IDictionary<string, string> form, string[] body)
+		{
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Port + (path.StartsWith("/") ? "" : "/archive/") + path);
 			request.Method = method;
 			request.AllowAutoRedirect = false;
@@ -107,11 +121,15 @@ namespace BradaTro.Tests.Web
 				request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user));
 			if (form != null)
 			{
-				StringBuilder body = new StringBuilder();
+				StringBuilder text = new StringBuilder();
 				foreach (KeyValuePair<string, string> field in form)
-					body.Append(body.Length == 0 ? "" : "&").Append(Uri.EscapeDataString(field.Key)).Append('=').Append(Uri.EscapeDataString(field.Value));
-				byte[] bytes = Encoding.UTF8.GetBytes(body.ToString());
-				request.ContentType = "application/x-www-form-urlencoded";
+					text.Append(text.Length == 0 ? "" : "&").Append(Uri.EscapeDataString(field.Key)).Append('=').Append(Uri.EscapeDataString(field.Value));
+				body = new string[] { "application/x-www-form-urlencoded", text.ToString() };
+			}
+			if (body != null)
+			{
+				byte[] bytes = Encoding.UTF8.GetBytes(body[1]);
+				request.ContentType = body[0];
 				using (Stream s = request.GetRequestStream())
 					s.Write(bytes, 0, bytes.Length);
 			}
