@@ -419,20 +419,15 @@ namespace BradaTro.Ada.Security
 	public class AdaClientSinkProvider: IClientChannelSinkProvider
     {
 		private IClientChannelSinkProvider nextProvider;
-		// provider attribute internalCalls="true": every call through this channel is internal
-		private bool internalCalls;
 						
 		public AdaClientSinkProvider(IDictionary properties, ICollection providerData)
 		{ 
-			internalCalls = (string)properties["internalCalls"] == "true";
 		}
 		
 		public IClientChannelSink CreateSink(IChannelSender channel, string url, object remoteChannelData)
         {    
 			IClientChannelSink nextSink = nextProvider.CreateSink(channel, url, remoteChannelData); 
-			AdaClientSink sink = new AdaClientSink(nextSink);
-			sink.InternalCalls = internalCalls;
-			return sink;
+			return new AdaClientSink(nextSink);
 		} 
 		
 		public IClientChannelSinkProvider Next

@@ -50,7 +50,7 @@ namespace BradaTro.Tests.Ada
 				<channel ref='tcp'>
 					<clientProviders>
 						<formatter ref='binary'/>
-						<provider type='BradaTro.Ada.Security.AdaClientSinkProvider, BradaTro' internalCalls='{1}'/>
+						<provider type='BradaTro.Ada.Security.AdaClientSinkProvider, BradaTro'/>
 						<provider type='Microsoft.Samples.Runtime.Remoting.Security.SecurityClientChannelSinkProvider, Microsoft.Samples.Runtime.Remoting.Security'/>
 					</clientProviders>
 				</channel>
@@ -73,8 +73,8 @@ namespace BradaTro.Tests.Ada
 			Side host;
 			NewDomain("Attendant", TestHost.ServerConfig(dir, AppDomain.CurrentDomain.BaseDirectory, port, "\n\t\t<add key='InternalIdentity' value='LAB\\archiver'/>"), out host);
 			host.StartAttendant(dir);
-			NewDomain("Plugin", string.Format(ClientConfig, port, "true"), out Plugin);
-			NewDomain("Web", string.Format(ClientConfig, port, "false"), out Web);
+			NewDomain("Plugin", string.Format(ClientConfig, port), out Plugin);
+			NewDomain("Web", string.Format(ClientConfig, port), out Web);
 		}
 
 		private AppDomain NewDomain(string name, string config, out Side side)

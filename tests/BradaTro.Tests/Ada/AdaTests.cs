@@ -22,6 +22,13 @@ namespace BradaTro.Tests.Ada
 		// Clients as the callers write them: the new proxy is kept in a local before the call
 		// (Mono 6.8 runs a call chained onto "new X()" on the proxy object itself).
 		private static AdaPrincipal Authenticate() { AdaAuthentication a = new AdaAuthentication(); return a.Authenticate(); }
+		// A plug-in marks its proxy for internal calls, as LogScheduler and the other plug-ins do.
+		private static AdaPrincipal AuthenticateInternal()
+		{
+			AdaAuthentication a = new AdaAuthentication();
+			IXROREL.Remoting.ChannelSinkProperties.Get(a)["internal_calls"] = true;
+			return a.Authenticate();
+		}
 		private static AdaToken HashString(string s) { AdaAuthentication a = new AdaAuthentication(); return a.HashString(s); }
 		private static AdaToken FullAccessToken() { AdaAuthentication a = new AdaAuthentication(); return a.FullAccessToken; }
 		private static AdaIdentity[] GetAccounts() { AdaInformation i = new AdaInformation(); return i.GetAccounts(); }
@@ -88,10 +95,10 @@ namespace BradaTro.Tests.Ada
 		[Fact]
 		public void PluginMakesInternalCallsAsSystem()
 		{
-			AdaPrincipal plugin = f.Plugin.As<AdaPrincipal>(null, Authenticate);
+			AdaPrincipal plugin = f.Plugin.As<AdaPrincipal>(null, AuthenticateInternal);
 			Assert.Equal(@"ADA\System", plugin.Identity.Name);
 			Assert.True(plugin.IsInRole("System"));
-			Assert.Equal(@"ADA\System", f.Plugin.As(@"LAB\alice", Authenticate).Identity.Name);
+			Assert.Equal(@"ADA\System", f.Plugin.As(@"LAB\alice", AuthenticateInternal).Identity.Name);
 
 			Assert.True(f.Web.As<AdaPrincipal>(null, Authenticate).IsInRole("Guest"));
 			Assert.True(f.Web.As(@"LAB\archiver", Authenticate).IsInRole("System"));
