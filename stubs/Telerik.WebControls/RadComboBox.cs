@@ -1,6 +1,7 @@
 // Stand-in for Telerik's RadComboBox (Telerik.WebControls), a commercial load-on-demand combo box
 // that cannot be had here. It renders a plain <select>: the items a page adds, or, for a
-// load-on-demand combo, every page of items its ItemsRequested handler hands out.
+// load-on-demand combo, every page of items its ItemsRequested handler hands out. With
+// AllowCustomText it renders a text box offering the items, so that any text can be typed.
 namespace Telerik.WebControls
 {
 	using System;
@@ -98,6 +99,13 @@ namespace Telerik.WebControls
 			set { ViewState["AutoPostBack"] = value; }
 		}
 
+		/// <summary>Text that matches no item may be typed; the selection then follows the text.</summary>
+		public bool AllowCustomText
+		{
+			get { object o = ViewState["AllowCustomText"]; return o != null && (bool)o; }
+			set { ViewState["AllowCustomText"] = value; }
+		}
+
 		public string LoadingMessage
 		{
 			get { return (string)ViewState["LoadingMessage"]; }
@@ -129,7 +137,7 @@ namespace Telerik.WebControls
 			selectedIndex = -1;
 			for (int i = 0; i < items.Count; i++)
 			{
-				if (items[i].Value == value)
+				if (AllowCustomText ? items[i].Text == text : items[i].Value == value)
 				{
 					selectedIndex = i;
 					text = items[i].Text;
@@ -185,6 +193,30 @@ namespace Telerik.WebControls
 			base.AddAttributesToRender(writer);
 		}
 
+		protected override void Render(HtmlTextWriter writer)
+		{
+			if (!AllowCustomText)
+			{
+				base.Render(writer);
+				return;
+			}
+			writer.AddAttribute(HtmlTextWriterAttribute.Type, "text");
+			writer.AddAttribute(HtmlTextWriterAttribute.Value, text);
+			writer.AddAttribute("list", ClientID + "_items");
+			AddAttributesToRender(writer);
+			writer.RenderBeginTag(HtmlTextWriterTag.Input);
+			writer.RenderEndTag();
+			writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID + "_items");
+			writer.RenderBeginTag("datalist");
+			foreach (RadComboBoxItem item in items)
+			{
+				writer.AddAttribute(HtmlTextWriterAttribute.Value, item.Text);
+				writer.RenderBeginTag(HtmlTextWriterTag.Option);
+				writer.RenderEndTag();
+			}
+			writer.RenderEndTag();
+		}
+
 		protected override void RenderContents(HtmlTextWriter writer)
 		{
 			bool found = false;
@@ -237,9 +269,13 @@ namespace Telerik.WebControls
 		public bool LoadPostData(string postDataKey, NameValueCollection postCollection)
 		{
 			string posted = postCollection[postDataKey];
-			if (posted == null || posted == value)
+			if (posted == null || posted == (AllowCustomText ? text : value))
 			{
 				return false;
+			}
+			if (AllowCustomText)
+			{
+				text = posted;
 			}
 			value = posted;
 			SelectByValue();

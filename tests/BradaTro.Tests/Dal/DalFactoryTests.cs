@@ -22,7 +22,7 @@ namespace BradaTro.Tests.Dal
 		private string dir;
 		private AppDomain domain;
 		private DalUser user;
-		private SilentSqlServer sql = new SilentSqlServer();
+		private SqlStandIn sql = new SqlStandIn();
 
 		public DalFactoryTests()
 		{
@@ -56,9 +56,9 @@ namespace BradaTro.Tests.Dal
 		public void ListsTheVisibleDatabasesWithTheActiveOneAndResetsWhenTheyChange()
 		{
 			user.SetDatabases(dir, new Database[] {
-				Db(DatabaseType.MSSql, "First", true, sql.Config),
+				Db(DatabaseType.MSSql, "First", true, sql.BrowseConfig),
 				Db(DatabaseType.Access, "Hidden", false, AccessConfig),
-				Db(DatabaseType.MSSql, "Third", true, sql.Config) }, 2);
+				Db(DatabaseType.MSSql, "Third", true, sql.BrowseConfig) }, 2);
 			user.Start(dir, false);
 
 			// ids are positions in the configured list, hidden ones left out
@@ -72,18 +72,14 @@ namespace BradaTro.Tests.Dal
 		}
 
 		[Fact]
-		public void MSSqlDatabaseReachesSqlClientAndReportsTheDalsError()
+		public void MSSqlDatabaseAnswersAndAWrongPasswordGivesTheDalsConnectionError()
 		{
-			user.SetDatabases(dir, new Database[] { Db(DatabaseType.MSSql, "Archive", true, sql.Config) }, 0);
+			user.SetDatabases(dir, new Database[] { Db(DatabaseType.MSSql, "Archive", true, sql.BrowseConfig) }, 0);
 			user.Start(dir, false);
 
-			DalException e = Assert.Throws<DalException>(delegate { user.TestDatabase(0); });
-			Assert.Equal((int)DalError.ConnectionFailed, e.GetMessageEventLogID());
-			Assert.IsType<System.Data.SqlClient.SqlException>(e.InnerException);
-
-			e = Assert.Throws<DalException>(delegate { user.BrowseThreads(0); });
-			Assert.Equal((int)DalError.QueryFailed, e.GetMessageEventLogID());
-			Assert.IsType<System.Data.SqlClient.SqlException>(e.InnerException);
+			user.TestDatabase(0);
+			Assert.Equal(0, user.BrowseThreads(0));
+			Assert.Equal((int)DalError.ConnectionFailed, user.CreateTestError("MSSql", sql.Config("browser", "wrong")));
 		}
 
 		[Fact]
@@ -105,7 +101,7 @@ namespace BradaTro.Tests.Dal
 		{
 			user.Start(dir, false);
 
-			Assert.Equal((int)DalError.BuilderNotFound, user.CreateTestError("Oracle", sql.Config));
+			Assert.Equal((int)DalError.BuilderNotFound, user.CreateTestError("Oracle", sql.BrowseConfig));
 			Assert.Equal((int)DalError.XmlConfigurationError, user.CreateTestError("MSSql", AccessConfig));
 			Assert.Equal((int)DalError.CONFIGURATION_INVALID, user.CreateTestError("Access", "<AccessDatabase>"));
 		}
@@ -119,9 +115,9 @@ namespace BradaTro.Tests.Dal
   <DalBuilder><Type>MSSql</Type><Path>BradaTro.Dal.MSSql.dll</Path><BuilderObject>BradaTro.Dal.MSSqlBuilder</BuilderObject></DalBuilder>
 </DalSettings>");
 			user.Start(dir, false);
-			Assert.Equal((int)DalError.BuilderNotFound, user.CreateTestError("Gone", sql.Config));
-			Assert.Equal((int)DalError.BuilderNotFound, user.CreateTestError("Wrong", sql.Config));
-			Assert.Equal((int)DalError.ConnectionFailed, user.CreateTestError("MSSql", sql.Config));
+			Assert.Equal((int)DalError.BuilderNotFound, user.CreateTestError("Gone", sql.BrowseConfig));
+			Assert.Equal((int)DalError.BuilderNotFound, user.CreateTestError("Wrong", sql.BrowseConfig));
+			Assert.Equal(0, user.CreateTestError("MSSql", sql.BrowseConfig));
 			user.Stop();
 
 			File.Delete(Path.Combine(dir, "DalSettings.xml"));
@@ -184,10 +180,11 @@ namespace BradaTro.Tests.Dal
 				factory.CreateTest(id).Test();
 			}
 
-			public void BrowseThreads(int id)
+			public int BrowseThreads(int id)
 			{
 				int total;
 				factory.CreateConnection(id).GetThreads(1, 20, new AdaToken[] { (AdaToken)12345L }, out total);
+				return total;
 			}
 
 			public int CreateTestError(string type, string config)

@@ -20,15 +20,16 @@ namespace BradaTro.Tests.Dal
 		}
 
 		[Fact]
-		public void RemoteTestOfAnMSSqlDatabaseReportsTheDalsErrorToTheCaller()
+		public void RemoteTestPassesForTheArchivingLoginAndReportsTheDalsErrorForAWrongPassword()
 		{
 			AppDomain domain;
 			WebPage page = attendant.CreateClient<WebPage>("web", out domain, typeof(DalTests));
 			try
 			{
-				using (SilentSqlServer sql = new SilentSqlServer())
+				using (SqlStandIn sql = new SqlStandIn())
 				{
-					DalException e = Assert.Throws<DalException>(delegate { page.TestArchiving(sql.Config); });
+					page.TestArchiving(sql.ArchiveConfig);
+					DalException e = Assert.Throws<DalException>(delegate { page.TestArchiving(sql.Config("archiver", "wrong")); });
 					Assert.Equal((int)DalError.ConnectionFailed, e.GetMessageEventLogID());
 				}
 				Assert.True(page.LastTestWasRemote());

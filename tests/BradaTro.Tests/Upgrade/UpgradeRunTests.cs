@@ -39,7 +39,7 @@ namespace BradaTro.Tests.Upgrade
 			File.Copy(Path.Combine(TestHost.Repo, "tests/BradaTro.Tests/Enveloping/Mails/plain.raw"), Path.Combine(raw, "7.raw"));
 
 			string output;
-			using (SilentSqlServer sql = new SilentSqlServer())
+			using (SqlStandIn sql = new SqlStandIn())
 				output = UpgradeRun.Run(bin, config, "127.0.0.1," + sql.Port, "sa", "secret", "MailArchive2", "MailArchive3");
 
 			string[] lines = output.Split('\n');

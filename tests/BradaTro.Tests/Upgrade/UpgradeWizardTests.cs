@@ -63,7 +63,7 @@ namespace BradaTro.Tests.Upgrade
 		[Fact]
 		public void ServerPageReportsAServerThatCannotBeReachedAndStays()
 		{
-			using (SilentSqlServer sql = new SilentSqlServer())
+			using (SqlStandIn sql = new SqlStandIn())
 			{
 				wizard.Open();
 				wizard.Click("m_btnNext");

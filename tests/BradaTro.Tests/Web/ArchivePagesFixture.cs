@@ -5,31 +5,63 @@ namespace BradaTro.Tests.Web
 	using System.Net;
 	using System.Text.RegularExpressions;
 	using System.Xml;
+	using BradaTro.Ada.Security;
 	using BradaTro.CS;
 
 	/// <summary>
-	/// WebSiteFixture with two archive databases: an Access one, active (its DAL reports its
-	/// clause types without a database; everything else ends in its "no OleDb on Mono" error), and
-	/// a SQL Server one on a port where no server answers.
+	/// WebSiteFixture with two archive databases: the SQL Server stand-in's, active, holding three
+	/// messages written through the write procedures (Bob's thread of two: his mail with an
+	/// attachment and Carol's HTML reply; and Carol's mail to Alice), its full-access token stored as
+	/// the database wizard stores it; and an Access one (no OleDb on Mono: it ends in its own error).
 	/// </summary>
 	public class ArchivePagesFixture : WebSiteFixture
 	{
-		public const int AccessId = 0;
-		public const int SqlId = 1;
+		public const int SqlId = 0;
+		public const int AccessId = 1;
+		public const string Alice = "3f6a8d2c1b9e4f70a5d3c2b1e0f9a8b7";
+		public const string Bob = "7b2e9f4a6c1d4b3e8f0a9c8d7e6f5a4b";
+		public const string Carol = "e4d3c2b1a0f94e8d9c7b6a5f4e3d2c1b";
+		public const string ThreadIndex = "01C1D2E3F40A0B0C0D0E0F101112131415161718191A1B1C";
+		public readonly int Budget, Reply, Lunch;
 
-		public ArchivePagesFixture() : base(Databases, AccessId)
+		public ArchivePagesFixture() : base(Databases, SqlId)
 		{
+			CSCoordinator cs = new CSCoordinator();
+			cs.Init(Path.Combine(Attendant.Dir, "settings"));
+			AdaHashProvider hash = new AdaHashProvider(cs.Security.SecurityKey);
+			Func<string, long> token = delegate(string id) { return (long)hash.GenerateToken(id); };
+			Sql.Execute("UpdateUser", "@usrid", 0, "@hash", token("FULLACCESS"));
+
+			Budget = Sql.Write(ThreadIndex, 11, "Budget 2026", "Budget 2026", new DateTime(2026, 3, 2, 9, 0, 0),
+				new object[][] { new object[] { "bob@lab.local", 0, "Bob Baker" }, new object[] { "carol@lab.local", 1, "Carol Clark" } },
+				new object[][] { new object[] { Bob, token(Bob), true }, new object[] { Carol, token(Carol), false } },
+				new object[][] { new object[] { "figures.csv", 17 } }, "Please find the figures attached.", false,
+				"From: Bob Baker <bob@lab.local>\r\nTo: Carol Clark <carol@lab.local>\r\nSubject: Budget 2026\r\nMIME-Version: 1.0\r\n" +
+				"Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n--b1\r\nContent-Type: text/plain\r\n\r\nPlease find the figures attached.\r\n" +
+				"--b1\r\nContent-Type: text/csv\r\nContent-Disposition: attachment; filename=\"figures.csv\"\r\n\r\nitem,cost\r\npens,12\r\n--b1--\r\n");
+			Reply = Sql.Write(ThreadIndex + "0A0B0C0D0E", 11, "Budget 2026", "RE: Budget 2026", new DateTime(2026, 3, 3, 10, 0, 0),
+				new object[][] { new object[] { "carol@lab.local", 0, "Carol Clark" }, new object[] { "bob@lab.local", 1, "Bob Baker" } },
+				new object[][] { new object[] { Carol, token(Carol), true }, new object[] { Bob, token(Bob), false } },
+				new object[0][], "<p>Thanks, <b>approved</b>.</p>", true,
+				"From: Carol Clark <carol@lab.local>\r\nTo: Bob Baker <bob@lab.local>\r\nSubject: RE: Budget 2026\r\nContent-Type: text/html\r\n\r\n<p>Thanks, <b>approved</b>.</p>\r\n");
+			Lunch = Sql.Write("01C1D2E3F4AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", 22, "Lunch on Friday", "Lunch on Friday", new DateTime(2026, 3, 4, 12, 0, 0),
+				new object[][] { new object[] { "carol@lab.local", 0, "Carol Clark" }, new object[] { "alice@lab.local", 1, "Alice Archer" } },
+				new object[][] { new object[] { Carol, token(Carol), true }, new object[] { Alice, token(Alice), false } },
+				new object[0][], "Shall we meet at noon?", false,
+				"From: Carol Clark <carol@lab.local>\r\nTo: Alice Archer <alice@lab.local>\r\nSubject: Lunch on Friday\r\n\r\nShall we meet at noon?\r\n");
 		}
 
 		private static Database[] Databases(WebSiteFixture site)
 		{
 			XmlDocument access = new XmlDocument();
 			access.LoadXml("<AccessDatabase xmlns=\"http://www.landetro.com/bradatro\"><File>" + Path.Combine(site.Attendant.Dir, "data/archive.mdb") + "</File></AccessDatabase>");
-			XmlDocument sql = new XmlDocument();
-			sql.LoadXml(site.Sql.Config);
+			XmlDocument archive = new XmlDocument();
+			archive.LoadXml(site.Sql.ArchiveConfig);
+			XmlDocument browse = new XmlDocument();
+			browse.LoadXml(site.Sql.BrowseConfig);
 			return new Database[] {
-				new Database(DatabaseType.Access, "Old archive", true, access.DocumentElement, access.DocumentElement),
-				new Database(DatabaseType.MSSql, "Archive", true, sql.DocumentElement, sql.DocumentElement) };
+				new Database(DatabaseType.MSSql, "Archive", true, archive.DocumentElement, browse.DocumentElement),
+				new Database(DatabaseType.Access, "Old archive", true, access.DocumentElement, access.DocumentElement) };
 		}
 
 		/// <summary>

@@ -12,7 +12,7 @@ namespace BradaTro.Tests.Web
 
 	/// <summary>
 	/// The site of WebSiteFixture with the configuration service holding settings in every section
-	/// (the database of WebSiteFixture on a port where no SQL Server answers), the IMAP test host up,
+	/// (the database of WebSiteFixture on the SQL Server stand-in), the IMAP test host up,
 	/// and an administrator signed in through the start-up checks.
 	/// </summary>
 	public class ConfigPagesFixture : WebSiteFixture
@@ -49,7 +49,7 @@ namespace BradaTro.Tests.Web
 			Write("DataSources", sources);
 
 			CSDbPool pool = new CSDbPool();
-			pool.Databases = new PoolDatabase[] { new PoolDatabase(Element(Sql.Config), Element(Sql.Config), DatabaseType.MSSql, true, "Pool A", 1) };
+			pool.Databases = new PoolDatabase[] { new PoolDatabase(Element(Sql.ArchiveConfig), Element(Sql.BrowseConfig), DatabaseType.MSSql, true, "Pool A", 1) };
 			pool.Schedule = new PoolSchedule("02:00", "2026-01-01", 3);
 			pool.Enabled = "True";
 			pool.NextSwapDate = "2030-01-01 02:00";

@@ -15,14 +15,14 @@ namespace BradaTro.Tests.Web
 	using BradaTro.Tests.Dal;
 
 	/// <summary>
-	/// The Attendant (AttendantFixture) with one archive database on a port where no SQL Server
-	/// answers, and the web site served from the same installation by tools/web.sh on a free port,
+	/// The Attendant (AttendantFixture) with one archive database, on the SQL Server stand-in, and
+	/// the web site served from the same installation by tools/web.sh on a free port,
 	/// stopped with Enter.
 	/// </summary>
 	public class WebSiteFixture : IDisposable
 	{
 		public readonly AttendantFixture Attendant = new AttendantFixture();
-		public readonly SilentSqlServer Sql = new SilentSqlServer();
+		public readonly SqlStandIn Sql = new SqlStandIn();
 		public readonly int Port;
 		public readonly string Site;
 		private readonly Process web;
@@ -78,12 +78,14 @@ namespace BradaTro.Tests.Web
 			}
 		}
 
-		// one SQL Server database on the port where no server answers
+		// the SQL Server stand-in's database: archiving and browsing logins
 		private static Database[] ArchiveDatabase(WebSiteFixture site)
 		{
-			XmlDocument config = new XmlDocument();
-			config.LoadXml(site.Sql.Config);
-			return new Database[] { new Database(DatabaseType.MSSql, "Archive", true, config.DocumentElement, config.DocumentElement) };
+			XmlDocument archive = new XmlDocument();
+			archive.LoadXml(site.Sql.ArchiveConfig);
+			XmlDocument browse = new XmlDocument();
+			browse.LoadXml(site.Sql.BrowseConfig);
+			return new Database[] { new Database(DatabaseType.MSSql, "Archive", true, archive.DocumentElement, browse.DocumentElement) };
 		}
 
 		public string Output

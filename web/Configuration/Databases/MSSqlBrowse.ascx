@@ -6,7 +6,7 @@
 <h3><asp:Label id="txtHeading" runat="server">SQL Server</asp:Label></h3>
 <p>
 	<asp:Label id="txtServerHeader" runat="server">Server</asp:Label><br />
-	<rad:RadComboBox id="comboServers" runat="server" />
+	<rad:RadComboBox id="comboServers" runat="server" AllowCustomText="true" />
 </p>
 <h4><asp:Label id="txtCredentialsHeading" runat="server">Sign in to the server</asp:Label></h4>
 <asp:RadioButton id="rbWindows" runat="server" GroupName="authentication" AutoPostBack="true" Checked='<%# Config.AuthenticationType != MSSqlAuthentication.SqlServer %>' /><br />
