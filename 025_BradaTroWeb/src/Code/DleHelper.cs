@@ -129,7 +129,7 @@ namespace BradaTro.Web.Code
             {
                 // ReleaseComObject returns the remaining count, so looping until it reaches 0
                 // drops every wrapper reference to the native engine.
-                while (System.Runtime.InteropServices.Marshal.ReleaseComObject(dleDBMan) > 0) { }
+                while (System.Runtime.InteropServices.Marshal.IsComObject(dleDBMan) && System.Runtime.InteropServices.Marshal.ReleaseComObject(dleDBMan) > 0) { }
                 dleDBMan = null;
             }
             // This is set even when dleDBMan is null, so repeated Dispose calls do nothing.

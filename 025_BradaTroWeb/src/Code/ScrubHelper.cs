@@ -116,7 +116,7 @@ namespace BradaTro.Web.Code
 			{
 				// ReleaseComObject returns the remaining reference count. Looping to zero drops
 				// every reference held by this wrapper.
-				while (Marshal.ReleaseComObject(scrubber) > 0) {}
+				while (Marshal.IsComObject(scrubber) && Marshal.ReleaseComObject(scrubber) > 0) {}
 				// Nulling the field makes a second Dispose, including the one from the finalizer,
 				// do nothing.
 				scrubber = null;

@@ -45,7 +45,9 @@ namespace BradaTro.Utilities
 			int charCount = decoder.GetChars(buffer, offset, count, chars, 0, flush);
 			byte[] bytes = new byte[encoder.GetByteCount(chars, 0, charCount, flush)];
 			int byteCount = encoder.GetBytes(chars, 0, charCount, bytes, 0, flush);
-			output.Write(bytes, 0, byteCount);
+			// Mono's HTTP response stream refuses an empty write at offset 0
+			if (byteCount > 0)
+				output.Write(bytes, 0, byteCount);
 		}
 
 		public override void Flush()

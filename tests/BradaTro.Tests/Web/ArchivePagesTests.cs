@@ -7,12 +7,13 @@ namespace BradaTro.Tests.Web
 	using Xunit;
 
 	/// <summary>
-	/// The archive pages as a signed-in browser opens them from the site's start. There is no
-	/// database server: each page that needs one shows the DAL's error through ErrorMessage.
+	/// The archive pages as a signed-in browser opens them from the site's start, over the messages
+	/// of ArchivePagesFixture in the SQL Server stand-in's archive.
 	/// </summary>
 	public class ArchivePagesTests : IClassFixture<ArchivePagesFixture>
 	{
 		private const string Alice = @"LAB\alice:alice";
+		private const string Bob = @"LAB\bob:bob";
 		private readonly ArchivePagesFixture site;
 
 		public ArchivePagesTests(ArchivePagesFixture site)
@@ -30,94 +31,152 @@ namespace BradaTro.Tests.Web
 			return WebUtility.HtmlDecode(m.Groups[1].Value + m.Groups[2].Value);
 		}
 
-		private static string SqlError(string page)
+		private WebSiteFixture.Response Get(string user, CookieContainer cookies, string page, int id)
 		{
-			string error = ErrorShown(page);
-			Assert.StartsWith(((int)DalError.QueryFailed) + ": QueryFailed: ", error);
-			return error;
+			return site.Request("GET", page + "?ID=" + id + "&ConnectionID=" + ArchivePagesFixture.SqlId, user, cookies, null, null);
 		}
 
 		[Fact]
-		public void BrowseShowsTheTabsAndTheArchivesError()
+		public void BrowseShowsTheUsersOwnConversationsAndEveryoneForFullAccess()
 		{
-			WebSiteFixture.Response r = site.Request("GET", "browse.aspx", Alice, site.SignIn(Alice), null, null);
+			CookieContainer cookies = site.SignIn(Bob);
+			WebSiteFixture.Response r = site.Request("GET", "browse.aspx", Bob, cookies, null, null);
 			Assert.Equal(200, r.Status);
-			Assert.Contains("<a id=\"Header1_ctlPageTabs_lstTabs_ctl00_lnkTab_0\" href=\"browse.aspx\">Browse</a>", r.Body);
 			Assert.Contains("href=\"search.aspx\">Search</a>", r.Body);
-			Assert.Contains("href=\"logoff.aspx\" target=\"_blank\">Log off</a>", r.Body);
-			Assert.Equal(NoOleDb, ErrorShown(r.Body));
+			string text = ConfigPagesFixture.Text(r.Body);
+			Assert.Contains("Address Messages bob@lab.local 2", text);
+			Assert.Contains("Budget 2026 2 03/03/2026 10:00", text);
+			Assert.DoesNotContain("Lunch on Friday", text);
+
+			// the conversation opens as its messages
+			Match topic = Regex.Match(r.Body, "__doPostBack\\(&#39;(ctlThreads\\$dgThreads\\$ctl02\\$lnkTopic)&#39;");
+			Dictionary<string, string> form = WebSiteFixture.HiddenFields(r.Body);
+			form["__EVENTTARGET"] = topic.Groups[1].Value;
+			text = ConfigPagesFixture.Text(site.Request("POST", "browse.aspx", Bob, cookies, form, null).Body);
+			Assert.Contains("RE: Budget 2026", text);
+			Assert.Matches("Budget 2026.*bob@lab.local", text);
+
+			// Alice, of the full-access group, picks all mailboxes
+			cookies = site.SignIn(Alice);
+			r = site.Request("GET", "browse.aspx", Alice, cookies, null, null);
+			form = WebSiteFixture.HiddenFields(r.Body);
+			form["__EVENTTARGET"] = "usersList$comboUsers";
+			form["usersList$comboUsers"] = "*";
+			form["connectionsList$comboConnections"] = "0";
+			text = ConfigPagesFixture.Text(site.Request("POST", "browse.aspx", Alice, cookies, form, null).Body);
+			Assert.Contains("Lunch on Friday 1 03/04/2026 12:00", text);
+			Assert.Contains("Budget 2026 2 03/03/2026 10:00", text);
 		}
 
 		[Fact]
-		public void MessageChecksItsLinkAndAsksTheDatabase()
+		public void MessageShowsItsAddressesAndAttachmentsAndNotAnotherUsersMessage()
 		{
-			CookieContainer cookies = site.SignIn(Alice);
-			WebSiteFixture.Response r = site.Request("GET", "message.aspx?ID=x&ConnectionID=" + ArchivePagesFixture.SqlId, Alice, cookies, null, null);
+			CookieContainer cookies = site.SignIn(Bob);
+			string text = ConfigPagesFixture.Text(Get(Bob, cookies, "message.aspx", site.Budget).Body);
+			Assert.Contains("Subject: Budget 2026 From: Bob Baker <bob@lab.local> To: Carol Clark <carol@lab.local>", text);
+			Assert.Contains("Sent: 03/02/2026 09:00", text);
+			Assert.Contains("Attachments: figures.csv", text);
+
+			text = ConfigPagesFixture.Text(Get(Bob, cookies, "message.aspx", site.Lunch).Body);
+			Assert.Contains("The message is not in the archive, or you may not read it.", text);
+			WebSiteFixture.Response r = site.Request("GET", "message.aspx?ID=x&ConnectionID=0", Bob, cookies, null, null);
 			Assert.Contains("<span id=\"txtError\" class=\"error\">The link does not name a message of an archive you can read.</span>", r.Body);
-			// the lists that give the tokens: both archives, and Alice (full access) among all mailboxes
-			Assert.Matches("<option value=\"1\">\\s*Archive\\s*</option>", r.Body);
-			Assert.Matches("<option value=\"3f6a8d2c1b9e4f70a5d3c2b1e0f9a8b7\" selected=\"selected\">\\s*Alice Archer", r.Body);
-
-			r = site.Request("GET", "message.aspx?ID=1&ConnectionID=" + ArchivePagesFixture.SqlId, Alice, cookies, null, null);
-			Assert.Equal(200, r.Status);
-			SqlError(r.Body);
-			Assert.Contains("Header1_ctlPageTabs", r.Body);
 		}
 
 		[Fact]
-		public void BodySourceAndAttachmentAskTheDatabase()
+		public void BodySourceAndAttachmentComeFromTheArchive()
 		{
-			CookieContainer cookies = site.SignIn(Alice);
-			foreach (string page in new string[] { "body.aspx?ID=1&ConnectionID=1&cp=utf-8", "source.aspx?ID=1&ConnectionID=1", "attachment.aspx?ID=1&ConnectionID=1&AID=0" })
-				SqlError(site.Request("GET", page, Alice, cookies, null, null).Body);
+			CookieContainer cookies = site.SignIn(Bob);
+			Assert.Contains("<p>Thanks, <b>approved</b>.</p>", Get(Bob, cookies, "body.aspx", site.Reply).Body);
+			Assert.Contains("<pre>Please find the figures attached.</pre>", Get(Bob, cookies, "body.aspx", site.Budget).Body);
+
+			WebSiteFixture.Response r = Get(Bob, cookies, "source.aspx", site.Budget);
+			Assert.Equal("attachment; filename=mailarchive_" + site.Budget + "_0.eml", r.Headers["Content-Disposition"]);
+			Assert.StartsWith("From: Bob Baker <bob@lab.local>\r\nTo: Carol Clark", r.Body);
+
+			r = site.Request("GET", "attachment.aspx?ID=" + site.Budget + "&ConnectionID=0&AID=0", Bob, cookies, null, null);
+			Assert.Equal("attachment; filename=figures.csv", r.Headers["Content-Disposition"]);
+			Assert.Equal("item,cost\r\npens,12", r.Body);
+
+			// no signature was archived with it
+			r = site.Request("GET", "source.aspx?ID=" + site.Budget + "&ConnectionID=0&verify=yes", Bob, cookies, null, null);
+			Assert.Contains("The message was archived without a signature.", ConfigPagesFixture.Text(r.Body));
 		}
 
 		[Fact]
-		public void SignatureCheckEndsInVerifyFailedWithoutTheSource()
+		public void SearchCombinesItsClausesAndSortsTheResults()
 		{
-			WebSiteFixture.Response r = site.Request("GET", "source.aspx?ID=1&ConnectionID=1&verify=yes", Alice, site.SignIn(Alice), null, null);
-			Assert.Contains("<span id=\"txtError\" class=\"error\">The signature could not be checked", r.Body);
-		}
-
-		[Fact]
-		public void SearchBuildsClausesFromTheSearchControlsAndQueriesTheArchive()
-		{
-			CookieContainer cookies = site.SignIn(Alice);
-			WebSiteFixture.Response r = site.Request("GET", "search.aspx", Alice, cookies, null, null);
-			// the Access DAL's clause types, named by their controls and sorted; Subject first chosen
-			foreach (string option in new string[] { "value=\"Access.Attachment\">Attachment name", "value=\"Access.From\">From",
-				"value=\"Access.MessageID\">Message ID", "value=\"Access.Recipient\">Recipient", "value=\"Access.SentDateTime\">Sent at",
-				"value=\"Access.SentDate\">Sent on", "selected=\"selected\" value=\"Access.Subject\">Subject" })
+			CookieContainer cookies = site.SignIn(Bob);
+			WebSiteFixture.Response r = site.Request("GET", "search.aspx", Bob, cookies, null, null);
+			foreach (string option in new string[] { "value=\"MSSQL.Attachment\">Attachment name", "value=\"MSSQL.From\">From",
+				"value=\"MSSQL.SentDate\">Sent on", "selected=\"selected\" value=\"MSSQL.Subject\">Subject" })
 				Assert.Contains("<option " + option + "</option>", r.Body);
-			Assert.Matches("<option value=\"LIKE\">contains</option>\\s*<option value=\"=\">is</option>", r.Body);
 
+			// subject contains "budget", and not sent by Carol, and sent after March 1st
 			Dictionary<string, string> form = WebSiteFixture.HiddenFields(r.Body);
 			form["btnAddClause"] = "More conditions";
-			r = site.Request("POST", "search.aspx", Alice, cookies, form, null);
+			r = site.Request("POST", "search.aspx", Bob, cookies, form, null);
+			form = WebSiteFixture.HiddenFields(r.Body);
+			form["btnAddClause"] = "More conditions";
+			r = site.Request("POST", "search.aspx", Bob, cookies, form, null);
 			MatchCollection fields = Regex.Matches(r.Body, "<select name=\"([^\"]*)\\$dropField\"");
-			Assert.Equal(2, fields.Count);
-			Assert.Matches("<option value=\"AND\">and</option>\\s*<option value=\"AND NOT\">and not</option>", r.Body);
-
-			// the second clause on the sending time: the date control and its calendar
-			string second = fields[1].Groups[1].Value;
+			Assert.Equal(3, fields.Count);
+			string first = fields[0].Groups[1].Value, second = fields[1].Groups[1].Value, third = fields[2].Groups[1].Value;
 			form = WebSiteFixture.HiddenFields(r.Body);
-			form["__EVENTTARGET"] = second + "$dropField";
-			form[second + "$dropField"] = "Access.SentDateTime";
-			r = site.Request("POST", "search.aspx", Alice, cookies, form, null);
-			Assert.Contains("calendar.aspx?control=" + second + "$scontrol$txtValue&quot;", r.Body);
-			Assert.Matches("<option value=\"=\">on</option>\\s*<option value=\">\">after</option>", r.Body);
-
+			form["__EVENTTARGET"] = third + "$dropField";
+			form[second + "$dropField"] = "MSSQL.From";
+			form[third + "$dropField"] = "MSSQL.SentDate";
+			r = site.Request("POST", "search.aspx", Bob, cookies, form, null);
 			form = WebSiteFixture.HiddenFields(r.Body);
-			form[fields[0].Groups[1].Value + "$scontrol$txtValue"] = "budget";
+			form[first + "$dropField"] = "MSSQL.Subject";
+			form[first + "$scontrol$dropComparisonOperator"] = "LIKE";
+			form[first + "$scontrol$txtValue"] = "budget";
+			form[second + "$dropBooleanOperator"] = "AND NOT";
+			form[second + "$dropField"] = "MSSQL.From";
+			form[second + "$scontrol$dropComparisonOperator"] = "LIKE";
+			form[second + "$scontrol$txtValue"] = "carol";
+			form[third + "$dropBooleanOperator"] = "AND";
+			form[third + "$dropField"] = "MSSQL.SentDate";
+			form[third + "$scontrol$dropComparisonOperator"] = ">";
+			form[third + "$scontrol$txtValue"] = "2026-03-01";
 			form["btnPerformQuery"] = "Search";
-			r = site.Request("POST", "search.aspx", Alice, cookies, form, null);
-			Assert.Contains("<span id=\"lblError\" class=\"error\">The search failed: BuilderFailed (OleDb is not available on Mono)", r.Body);
+			r = site.Request("POST", "search.aspx", Bob, cookies, form, null);
+			string text = ConfigPagesFixture.Text(r.Body);
+			Assert.Contains("Messages found: 1.", text);
+			Assert.Contains("03/02/2026 09:00 bob@lab.local carol@lab.local Budget 2026", text);
+
+			// without the sender clause both match, newest first; a click on Date reverses the order
+			form = WebSiteFixture.HiddenFields(r.Body);
+			form[first + "$scontrol$txtValue"] = "budget";
+			form[second + "$dropBooleanOperator"] = "AND";
+			form[second + "$scontrol$txtValue"] = "lab.local";
+			form[third + "$scontrol$dropComparisonOperator"] = ">";
+			form[third + "$scontrol$txtValue"] = "2026-03-01";
+			form["btnPerformQuery"] = "Search";
+			r = site.Request("POST", "search.aspx", Bob, cookies, form, null);
+			Assert.Matches("RE: Budget 2026.*message.aspx\\?ID=" + site.Budget + "&", r.Body.Replace("\n", " "));
+			form = WebSiteFixture.HiddenFields(r.Body);
+			form["__EVENTTARGET"] = "ctlResults$dgResults$ctl01$ctl00";
+			r = site.Request("POST", "search.aspx", Bob, cookies, form, null);
+			Assert.Matches(">Budget 2026<.*>RE: Budget 2026<", r.Body.Replace("\n", " "));
 		}
 
 		[Fact]
-		public void AccountsAskTheArchiveForTheCounts()
+		public void AccountsCountTheMessagesOfEachMailbox()
 		{
-			WebSiteFixture.Response r = site.Request("GET", "accounts.aspx", Alice, site.SignIn(Alice), null, null);
+			string text = ConfigPagesFixture.Text(site.Request("GET", "accounts.aspx", Bob, site.SignIn(Bob), null, null).Body);
+			Assert.Contains("Name Account E-mail address Messages Bob Baker LAB\\bob bob@lab.local 2", text);
+			Assert.DoesNotContain("Carol Clark LAB", text);
+			// full access: every owner's count
+			text = ConfigPagesFixture.Text(site.Request("GET", "accounts.aspx", Alice, site.SignIn(Alice), null, null).Body);
+			Assert.Contains("Alice Archer LAB\\alice Alice.Archer@lab.local 1 Bob Baker LAB\\bob bob@lab.local 2 Carol Clark LAB\\carol carol@lab.local 3", text);
+		}
+
+		[Fact]
+		public void OldAccessArchiveEndsInItsOwnError()
+		{
+			WebSiteFixture.Response r = site.Request("GET", "message.aspx?ID=1&ConnectionID=" + ArchivePagesFixture.AccessId, Alice, site.SignIn(Alice), null, null);
+			Assert.Equal(200, r.Status);
 			Assert.Equal(NoOleDb, ErrorShown(r.Body));
 		}
 
@@ -159,20 +218,24 @@ namespace BradaTro.Tests.Web
 		}
 
 		[Fact]
-		public void SearchService()
+		public void SearchServiceAnswersTheSameSearchAPageAtATime()
 		{
-			Assert.Contains("<HelloWorldResult>Hello World</HelloWorldResult>", Soap("HelloWorld", "").Body);
-			Assert.Contains("<GetConnectionsListResult><DalConnectionName><Id>0</Id><Name>Old archive</Name></DalConnectionName><DalConnectionName><Id>1</Id><Name>Archive</Name></DalConnectionName></GetConnectionsListResult><activeConnection>0</activeConnection>",
+			Assert.Contains("<GetConnectionsListResult><DalConnectionName><Id>0</Id><Name>Archive</Name></DalConnectionName><DalConnectionName><Id>1</Id><Name>Old archive</Name></DalConnectionName></GetConnectionsListResult><activeConnection>0</activeConnection>",
 				Soap("GetConnectionsList", "").Body);
-			Assert.Contains("<GetClausesResult><string>Access.Subject</string><string>Access.SentDate</string>", Soap("GetClauses", "<connectionId>0</connectionId>").Body);
+			Assert.Contains("<GetClausesResult><string>MSSQL.Subject</string>", Soap("GetClauses", "<connectionId>0</connectionId>").Body);
 
-			WebSiteFixture.Response r = Soap("PerformQuery", "<connectionId>0</connectionId><clauses><DalClause><Type>Access.Subject</Type><Operator>LIKE</Operator><Parameter>%budget%</Parameter></DalClause></clauses>" +
+			// the second page of one: the older of the two
+			WebSiteFixture.Response r = Soap("PerformQuery", "<connectionId>0</connectionId><clauses><DalClause><Type>MSSQL.Subject</Type><Operator>LIKE</Operator><Parameter>%budget%</Parameter></DalClause></clauses>" +
+				"<strSort>Date</strSort><sortDesc>true</sortDesc><pageNumber>2</pageNumber><pageSize>1</pageSize>");
+			Assert.Contains("<PerformQueryResult><DalSimpleMessage><MessageId>" + site.Budget + "</MessageId><ThreadId>11</ThreadId><SentDate>2026-03-02T09:00:00</SentDate><Recipients>carol@lab.local</Recipients><From>bob@lab.local</From><Subject>Budget 2026</Subject>", r.Body);
+			Assert.Contains("</PerformQueryResult><total>2</total>", r.Body);
+			r = Soap("GetMessage", "<connectionId>0</connectionId><messageId>" + site.Reply + "</messageId>");
+			Assert.Contains("<Subject>RE: Budget 2026</Subject>", r.Body);
+			// the Access archive ends in its own error; a database the user is not shown
+			r = Soap("PerformQuery", "<connectionId>1</connectionId><clauses><DalClause><Type>Access.Subject</Type><Operator>LIKE</Operator><Parameter>%budget%</Parameter></DalClause></clauses>" +
 				"<strSort>Date</strSort><sortDesc>true</sortDesc><pageNumber>1</pageNumber><pageSize>20</pageSize>");
 			Assert.Equal(500, r.Status);
 			Assert.Contains("BradaTro.Exceptions.DalException: BuilderFailed ---&gt; System.NotSupportedException: OleDb is not available on Mono", r.Body);
-			r = Soap("GetMessage", "<connectionId>1</connectionId><messageId>1</messageId>");
-			Assert.Contains("BradaTro.Exceptions.DalException: QueryFailed ---&gt; System.Data.SqlClient.SqlException", r.Body);
-			// a database the user is not shown
 			Assert.Contains("Invalid/insisible connection id", Soap("GetClauses", "<connectionId>7</connectionId>").Body);
 		}
 	}

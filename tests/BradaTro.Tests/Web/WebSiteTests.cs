@@ -68,9 +68,9 @@ namespace BradaTro.Tests.Web
 
 			r = site.Request("GET", "browse.aspx", Alice, cookies, null);
 			Assert.Equal(200, r.Status);
-			// the configuration service's database does not answer: the DAL's error, with its event id,
-			// shown by ErrorMessage in place of the form
-			Assert.Matches("txtEventId\">" + (int)BradaTro.Exceptions.DalError.QueryFailed + ": </span><span id=\"[^\"]*txtError\">QueryFailed: ", r.Body);
+			// the configuration service's database, empty: its conversations, none yet
+			Assert.Contains("<td>Conversation <a id=\"ctlThreads_dgThreads_ctl01_lnkRefresh\"", r.Body);
+			Assert.DoesNotContain("txtEventId", r.Body);
 		}
 
 		[Fact]
