@@ -18,6 +18,7 @@ namespace BradaTro.Tests.Dal
 		public readonly int Port = TestHost.FreePort();
 		public readonly string DataDir;
 		private readonly Process process;
+		private readonly bool copied;
 		private readonly StringBuilder output = new StringBuilder();
 
 		public SqlStandIn() : this(null)
@@ -30,6 +31,7 @@ namespace BradaTro.Tests.Dal
 			{
 				dataDir = Path.Combine(Path.GetTempPath(), "sqldata-" + Guid.NewGuid().ToString("N"));
 				Copy(Path.Combine(TestHost.Repo, "sqldata"), dataDir);
+				copied = true;
 			}
 			DataDir = dataDir;
 			string bin = Path.GetDirectoryName(new Uri(typeof(SqlStandIn).Assembly.CodeBase).LocalPath);
@@ -153,6 +155,8 @@ namespace BradaTro.Tests.Dal
 				if (!process.WaitForExit(10000))
 					process.Kill();
 			}
+			if (copied)
+				Directory.Delete(DataDir, true);
 		}
 	}
 }

@@ -22,6 +22,7 @@ namespace BradaTro.Tests.Services
 	public class LogChain : MarshalByRefObject, IServiceHost
 	{
 		public const string Owner = "5d0c1f7a-9b3e-4a62-8e1d-7c4b2a6f9e30";
+		public const string ThreadIndex = "01C1D2E3F40A0B0C0D0E0F101112131415161718191A1B1C";
 		private const string Config = @"<configuration><appSettings>
   <add key='SettingsDir' value='{0}/settings' /><add key='ProductPath' value='{0}/product' /><add key='EnvelopeTargetDir' value='{0}/envelopes' />
 </appSettings></configuration>";
@@ -116,9 +117,10 @@ namespace BradaTro.Tests.Services
 		/// <summary>
 		/// An envelope as the Enveloper leaves it (.eml, .body, .envelope written last): from the first
 		/// address to the others, owned by owner, with one attachment; the source is text that
-		/// compresses well, or random bytes when incompressible.
+		/// compresses well, or random bytes when incompressible. A reply's thread index extends its
+		/// parent's (the first 44 characters name the thread).
 		/// </summary>
-		public static string WriteEnvelope(string dir, string name, string[] addresses, string owner, bool incompressible, EmailDirection direction = EmailDirection.ExternalIn)
+		public static string WriteEnvelope(string dir, string name, string[] addresses, string owner, bool incompressible, EmailDirection direction = EmailDirection.ExternalIn, string threadIndex = ThreadIndex)
 		{
 			string source = Path.Combine(dir, name + ".eml");
 			if (incompressible)
@@ -138,7 +140,7 @@ namespace BradaTro.Tests.Services
 			envelope.Header.MessageId = "<" + name + "@example.test>";
 			envelope.Header.Subject = "RE: " + name;
 			envelope.Header.ThreadSubject = name;
-			envelope.Header.ThreadIndex = "01C1D2E3F40A0B0C0D0E0F101112131415161718191A1B1C";
+			envelope.Header.ThreadIndex = threadIndex;
 			envelope.Header.MessageDate = new DateTime(2026, 1, 2, 3, 4, 5);
 			envelope.Header.Size = (int)new FileInfo(source).Length;
 			envelope.Header.Direction = direction;

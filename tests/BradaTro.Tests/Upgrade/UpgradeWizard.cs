@@ -8,7 +8,8 @@ namespace BradaTro.Tests.Upgrade
 
 	/// <summary>
 	/// The upgrade wizard in an AppDomain of its own with the given .config (as BradaTroUpgrade.exe
-	/// runs with BradaTroUpgrade.exe.config), driven through its controls.
+	/// runs with BradaTroUpgrade.exe.config), or made in a program of the installation's bin,
+	/// driven through its controls.
 	/// </summary>
 	public class UpgradeWizard : MarshalByRefObject
 	{
@@ -50,6 +51,31 @@ namespace BradaTro.Tests.Upgrade
 			object target = form.Controls.Find(control, true)[0];
 			target.GetType().GetProperty(property).SetValue(target, value, null);
 			Pump();
+		}
+
+		/// <summary>Opens a combo box's list as a click on its arrow does (the DropDown event), without showing it.</summary>
+		public void DropDown(string combo)
+		{
+			object target = form.Controls.Find(combo, true)[0];
+			typeof(ComboBox).GetMethod("OnDropDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, new object[] { EventArgs.Empty });
+			Pump();
+		}
+
+		public string[] Items(string combo)
+		{
+			ComboBox box = (ComboBox)form.Controls.Find(combo, true)[0];
+			string[] items = new string[box.Items.Count];
+			for (int i = 0; i < items.Length; i++)
+				items[i] = box.Items[i].ToString();
+			return items;
+		}
+
+		/// <summary>Runs the form's events until the property has the value (work of the wizard's own threads); false after the seconds.</summary>
+		public bool WaitFor(string control, string property, object value, int seconds)
+		{
+			for (int i = 0; i < seconds * 10 && !value.Equals(Get(control, property)); i++)
+				Pump();
+			return value.Equals(Get(control, property));
 		}
 
 		public string Page

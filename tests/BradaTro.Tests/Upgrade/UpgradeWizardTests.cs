@@ -2,13 +2,16 @@ namespace BradaTro.Tests.Upgrade
 {
 	using System;
 	using System.IO;
+	using System.Linq;
+	using BradaTro.Tests.Attendant;
 	using BradaTro.Tests.Dal;
 	using BradaTro.Tests.Troubleshooter;
+	using BradaTroUpgrade.Classes;
 	using Xunit;
 
 	/// <summary>
 	/// The upgrade wizard as Main starts it, with the shipped BradaTroUpgrade.exe.config pointed
-	/// at a settings folder of its own.
+	/// at a settings folder of its own, or with an installation's.
 	/// </summary>
 	public class UpgradeWizardTests : IDisposable
 	{
@@ -61,22 +64,69 @@ namespace BradaTro.Tests.Upgrade
 		}
 
 		[Fact]
-		public void ServerPageReportsAServerThatCannotBeReachedAndStays()
+		public void ServerPageReportsAServerThatRefusesTheLoginAndStays()
 		{
-			using (SqlStandIn sql = new SqlStandIn())
+			using (SqlStandIn sql = Sql())
 			{
 				wizard.Open();
 				wizard.Click("m_btnNext");
 				string server = "127.0.0.1," + sql.Port;
-				wizard.Set("m_cmbSQLServer", "Text", server);
-				wizard.Set("m_rbSQLLogin", "Checked", true);
-				wizard.Set("m_tbUserID", "Text", "sa");
-				wizard.Set("m_tbPassword", "Text", "secret");
+				SignIn(wizard, server, "wrong");
 
 				string box = wizard.ClickAndReadMessageBox("m_btnNext");
 				Assert.Equal("LANDETRO MailArchiver Upgrade: Cannot communicate with " + server + " server.\nPlease try a different server.", box);
 				Assert.Equal("tabPage6", wizard.Page);
 			}
+		}
+
+		[Fact]
+		public void WizardWalksFromTheServerThroughTheDatabasesItListsAndTheirVerificationToTheUpgrade()
+		{
+			// as BradaTroUpgrade.exe of an installation whose Attendant runs (the upgrade's Enveloper
+			// domain takes the process's application base, and the upgrade asks the Attendant for settings)
+			using (AttendantFixture attendant = new AttendantFixture())
+			using (SqlStandIn sql = Sql())
+			{
+				string bin = Path.Combine(attendant.Dir, "bin");
+				string output = UpgradeRun.Run(typeof(UpgradeWizardTests).GetMethod("Walk"), bin, File.ReadAllText(Path.Combine(bin, "BradaTroUpgrade.exe.config")), "127.0.0.1," + sql.Port);
+				Assert.True(output.Contains("Walked\n"), output);
+				Assert.Equal(new[] {
+					"tabPage7", "old: MailArchive2", "tabPage9", "new: MailArchive2 MailArchive3 master", "tabPage10",
+					"verified: True " + CGlobals.VERIFY_END, "tabPage11", "finished: True" }, output.Split('\n').Where(l => l.StartsWith("> ")).Select(l => l.Substring(2)).ToArray());
+			}
+		}
+
+		/// <summary>
+		/// The walk (a program's Main, args: the server): welcome, the server with the login sa/admin,
+		/// the old archive and the new database from the lists the wizard fills, the verification,
+		/// the upgrade; writes each page reached, the lists and the outcomes as "> " lines.
+		/// </summary>
+		public static void Walk(string[] args)
+		{
+			UpgradeWizard wizard = new UpgradeWizard();
+			wizard.Open();
+			wizard.Click("m_btnNext");
+			SignIn(wizard, args[0], "admin");
+			wizard.Click("m_btnNext");
+			Console.WriteLine("> " + wizard.Page);
+			wizard.DropDown("m_cmbMA2DB");
+			Console.WriteLine("> old: " + string.Join(" ", wizard.Items("m_cmbMA2DB")));
+			wizard.Set("m_cmbMA2DB", "SelectedItem", "MailArchive2");
+			wizard.Click("m_btnNext");
+			Console.WriteLine("> " + wizard.Page);
+			wizard.DropDown("m_cmbMA3DB");
+			Console.WriteLine("> new: " + string.Join(" ", wizard.Items("m_cmbMA3DB")));
+			wizard.Set("m_cmbMA3DB", "SelectedItem", "MailArchive3");
+			wizard.Click("m_btnNext");
+			Console.WriteLine("> " + wizard.Page);
+			bool verified = wizard.WaitFor("m_btnNext", "Enabled", true, 60);
+			Console.WriteLine("> verified: " + verified + " " + ((string)wizard.Get("m_rtbDBVerification", "Text")).Trim().Split('\n').Last());
+			wizard.Click("m_btnNext");
+			Console.WriteLine("> " + wizard.Page);
+			// nothing to move: the upgrade finishes on its first check
+			Console.WriteLine("> finished: " + wizard.WaitFor("m_btnCancel", "Text", "&Finish", 30));
+			wizard.Close();
+			Console.WriteLine("Walked");
 		}
 
 		[Fact]
@@ -113,6 +163,27 @@ namespace BradaTro.Tests.Upgrade
 			Assert.Equal("", wizard.Get("m_tbPassword", "Text"));
 			Assert.Equal("MailArchive2", wizard.Get("m_cmbMA2DB", "Text"));
 			wizard.Close();
+		}
+
+		// the SQL Server stand-in with its administrator sa/admin, an empty old archive (version 7)
+		// and an empty database
+		private SqlStandIn Sql()
+		{
+			string data = Path.Combine(dir, "sqldata");
+			Directory.CreateDirectory(Path.Combine(data, "MailArchive2/ma2"));
+			Directory.CreateDirectory(Path.Combine(data, "MailArchive3"));
+			File.WriteAllText(Path.Combine(data, "MailArchive2/version.txt"), "7\n");
+			File.WriteAllText(Path.Combine(data, "logins.txt"), "sa\tadmin\n");
+			return new SqlStandIn(data);
+		}
+
+		// the server page filled in: the server, its administrator sa with the password
+		private static void SignIn(UpgradeWizard wizard, string server, string password)
+		{
+			wizard.Set("m_cmbSQLServer", "Text", server);
+			wizard.Set("m_rbSQLLogin", "Checked", true);
+			wizard.Set("m_tbUserID", "Text", "sa");
+			wizard.Set("m_tbPassword", "Text", password);
 		}
 	}
 }
