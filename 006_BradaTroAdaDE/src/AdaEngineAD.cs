@@ -544,7 +544,7 @@ namespace BradaTro.Ada.DE
 		/// Escapes the LDAP filter special characters. The backslash is replaced first so that the
 		/// backslashes added by the later replacements are not escaped again.
 		/// </summary>
-		private static string EscapeFilterValue(string value)
+		internal static string EscapeFilterValue(string value)
 		{
 			if (value == null)
 				return value;

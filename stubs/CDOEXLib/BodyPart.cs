@@ -169,6 +169,10 @@ namespace CDOEXLib
 			{
 				part.Content = new MimeContent(new MemoryStream(bytes));
 				part.ContentTransferEncoding = part.GetBestEncoding(EncodingConstraint.SevenBit);
+				// a message (message/rfc822, as its Content-Type field may set it) is not encoded (RFC 2046, 5.2.1)
+				string type = part.Headers[HeaderId.ContentType];
+				if (type != null && type.TrimStart().StartsWith("message/rfc822", StringComparison.OrdinalIgnoreCase) && part.ContentTransferEncoding != ContentEncoding.SevenBit)
+					part.ContentTransferEncoding = ContentEncoding.EightBit;
 			}
 			else if (message != null)
 				message.Message = MimeMessage.Load(new MemoryStream(bytes));

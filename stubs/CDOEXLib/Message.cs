@@ -120,8 +120,8 @@ namespace CDOEXLib
 			set { mime.Subject = value; }
 		}
 
-		/// <summary>Addresses as "Name" &lt;address&gt; (the address alone when there is no name),
-		/// separated by ", "; ";" and "," both separate on input.</summary>
+		/// <summary>Addresses as "Name" &lt;address&gt; ("" when there is no name), separated by
+		/// ", "; ";" and "," both separate on input.</summary>
 		public string From
 		{
 			get { return FormatAddresses(mime.From); }
@@ -193,7 +193,7 @@ namespace CDOEXLib
 		/// part to be filled through its decoded content stream.</summary>
 		public IBodyPart AddAttachment(string url, string userName, string password)
 		{
-			MimePart part = url == null || url.Length == 0
+			MimeEntity part = url == null || url.Length == 0
 				? new MimePart("application", "octet-stream")
 				: FilePart(url);
 			part.ContentDisposition = new ContentDisposition(ContentDisposition.Attachment);
@@ -209,7 +209,7 @@ namespace CDOEXLib
 			if (html == null)
 				throw new COMException("The message has no HTML body.", E_FAIL);
 
-			MimePart part = FilePart(url);
+			MimeEntity part = FilePart(url);
 			part.ContentDisposition = new ContentDisposition(ContentDisposition.Inline);
 			if (referenceType == CdoReferenceType.cdoRefTypeLocation)
 				part.Headers[HeaderId.ContentLocation] = reference;
@@ -292,9 +292,17 @@ namespace CDOEXLib
 			return read is byte[] ? (byte[])read : new byte[0];
 		}
 
-		private static MimePart FilePart(string url)
+		/// <summary>The file as a part; a message (message/rfc822) as a message part, unencoded.</summary>
+		private static MimeEntity FilePart(string url)
 		{
 			string path = url.StartsWith("file://", StringComparison.OrdinalIgnoreCase) ? url.Substring(7) : url;
+			if (MimeTypes.GetMimeType(path) == "message/rfc822")
+			{
+				MessagePart message = new MessagePart();
+				message.Message = MimeMessage.Load(path);
+				message.ContentType.Name = Path.GetFileName(path);
+				return message;
+			}
 			MimePart part = new MimePart(MimeTypes.GetMimeType(path));
 			part.Content = new MimeContent(new MemoryStream(File.ReadAllBytes(path)));
 			part.ContentTransferEncoding = ContentEncoding.Base64;
@@ -314,10 +322,7 @@ namespace CDOEXLib
 			{
 				if (sb.Length > 0)
 					sb.Append(", ");
-				if (mb.Name != null && mb.Name.Length > 0)
-					sb.AppendFormat("\"{0}\" <{1}>", mb.Name, mb.Address);
-				else
-					sb.Append(mb.Address);
+				sb.AppendFormat("\"{0}\" <{1}>", mb.Name, mb.Address);
 			}
 			return sb.ToString();
 		}

@@ -131,11 +131,15 @@ namespace SqlServer
 			}
 		}
 
-		/// <summary>The version row of a database's version.txt: id and version for *, else version; no row without it.</summary>
+		/// <summary>
+		/// The version row of an old archive's version.txt: id and version for *, else version; no row
+		/// without it. The table belongs to the previous versions: a database of the current schema has
+		/// none (the web's wizard takes one that has it for a previous version).
+		/// </summary>
 		static void VersionRow(Ctx c, Match x)
 		{
 			Db db = x.Groups[3].Success ? c.Engine.Open(x.Groups[3].Value.Replace("]]", "]")) : c.Db;
-			int? version = db == null ? null : db.Version;
+			int? version = db == null || db.Version >= Procedures.Schema ? null : db.Version;
 			bool star = x.Groups[2].Value == "*";
 			if (x.Groups[1].Success && version == null) return;
 			ResultSet rs = star ? c.Set(new Column("id", T.NVarChar), new Column("version", T.Int)) : c.Set(new Column("version", T.Int));

@@ -6,6 +6,7 @@ using System.Data.OleDb;
 using System.Configuration;
 
 using BradaTro.Dal;
+using BradaTro.Exceptions;
 
 #endregion Using directives
 
@@ -41,6 +42,13 @@ namespace BradaTro.Web.Code
 
 		private System.Data.OleDb.OleDbConnection PrepareConnection()
 		{
+			// Mono has no OleDb: the constructor throws and the half-built object's finalizer
+			// then ends the process, so it is not called there.
+			if( Type.GetType( "Mono.Runtime" ) != null )
+			{
+				throw new DalException( DalError.BuilderFailed,
+					new NotSupportedException( "OleDb is not available on Mono" ) );
+			}
 			return new System.Data.OleDb.OleDbConnection( connectionString );
 		}
 

@@ -89,6 +89,16 @@ namespace BradaTro.Tests.Enveloping
 		}
 
 		[Fact]
+		public void MailWithBareAddressesKeepsThemAndItsOwners()
+		{
+			Envelope env = Load("bare");
+
+			Assert.Equal("Recipient:<alice@lab.local>, Sender:<bob@lab.local>", Addresses(env));
+			Assert.Equal(EnvelopingFixture.Alice + ", " + EnvelopingFixture.Bob + "*", Owners(env));
+			Assert.Equal(EmailDirection.Internal, env.Header.Direction);
+		}
+
+		[Fact]
 		public void MailWithAttachmentsListsThemAndKeepsTheHtmlBody()
 		{
 			Envelope env = Load("attachments");

@@ -65,8 +65,8 @@ namespace BradaTro.Tests.NS
 			string part = eml.Substring(eml.IndexOf("Content-Type: message/rfc822")).Replace("\r\n", "\n");
 			string content = part.Substring(part.IndexOf("\n\n") + 2);
 			content = content.Substring(0, content.IndexOf("\n--"));
-			if (part.Substring(0, part.IndexOf("\n\n")).Contains("base64"))
-				content = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(content));
+			// a message part is not encoded (RFC 2046)
+			Assert.DoesNotContain("base64", part.Substring(0, part.IndexOf("\n\n")));
 			Assert.Contains("figures attached", content);
 			Assert.DoesNotContain("[", eml.Substring(eml.IndexOf("Subject:")));
 		}

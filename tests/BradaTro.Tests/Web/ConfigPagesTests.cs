@@ -1,5 +1,6 @@
 namespace BradaTro.Tests.Web
 {
+	using System;
 	using System.Collections.Generic;
 	using System.IO;
 	using System.Net;
@@ -156,8 +157,16 @@ namespace BradaTro.Tests.Web
 			Assert.Contains("The configuration has changed.", ConfigPagesFixture.Text(changed));
 		}
 
+		/// <summary>Posts the test pages' automatic postbacks (one step each) until the last; gives its text.</summary>
+		private string RunSteps(string path, ref string page)
+		{
+			for (Match step; (step = Regex.Match(page, "<script[^>]*>__doPostBack\\('([^']*)',''\\);</script>")).Success; )
+				page = site.Post(path, page, step.Groups[1].Value, null).Body;
+			return ConfigPagesFixture.Text(page);
+		}
+
 		[Fact]
-		public void DatabaseWizardWalksItsStepsToTheDalConnectionError()
+		public void DatabaseWizardWalksItsStepsOnTheTypedServer()
 		{
 			string opener = Tab(2);
 			opener = site.Post(Main, opener, "ctlWizardStep2$lstDatabases$ctl01$ctl00", null).Body;
@@ -167,32 +176,57 @@ namespace BradaTro.Tests.Web
 
 			Dictionary<string, string> next = Fields("btnNext", "Next >");
 			page = site.Post(path, page, "", next).Body;
-			Assert.Contains("127.0.0.1," + site.Sql.Port, page);
-			// a SQL Server login (the Windows sign-in does not reach SQL Server from here)
-			page = site.Post(path, page, "", Fields("btnNext", "Next >", "ctlWizardStepMSSqlBrowse$authentication", "rbSql",
-				"ctlWizardStepMSSqlBrowse$txtLogin", "archiver", "ctlWizardStepMSSqlBrowse$txtPassword", "secret")).Body;
-			Assert.Contains("The databases of the server could not be listed", ConfigPagesFixture.Text(page));
+			// the server is typed; a SQL Server login (the Windows sign-in does not reach SQL Server from here)
+			page = site.Post(path, page, "ctlWizardStepMSSqlBrowse$rbSql", Fields("ctlWizardStepMSSqlBrowse$authentication", "rbSql")).Body;
+			page = site.Post(path, page, "", Fields("btnNext", "Next >", "ctlWizardStepMSSqlBrowse$comboServers", "127.0.0.1," + site.Sql.Port,
+				"ctlWizardStepMSSqlBrowse$txtLogin", "sa", "ctlWizardStepMSSqlBrowse$txtPassword", "admin")).Body;
+			Assert.Contains("Name Owner Size Archive sa", ConfigPagesFixture.Text(page));
 			page = site.Post(path, page, "", next).Body;
-			Assert.Contains("Preparing the database", ConfigPagesFixture.Text(page));
+			Assert.Contains("Connecting to the database : done Creating the tables : done Checking the version : done Checking the tables : done " +
+				"Updating the access tokens : done Setting up full-text search : done The database is ready.", RunSteps(path, ref page));
 
-			// the test runs one step per automatic postback
-			Match step = Regex.Match(page, "<script[^>]*>__doPostBack\\('([^']*)',''\\);</script>");
-			Assert.True(step.Success);
-			page = ConfigPagesFixture.Text(site.Post(path, page, step.Groups[1].Value, null).Body);
-			Assert.Contains("Connecting to the database : failed " + DalError.ConnectionFailed, page);
+			// two new logins: created, then tested (the archiving one in the Attendant)
+			page = site.Post(path, page, "", next).Body;
+			page = site.Post(path, page, "", Fields("btnNext", "Next >", "ctlWizardStepMSSqlCredentials$txtLoginArchiving", "archiver2",
+				"ctlWizardStepMSSqlCredentials$txtPasswordArchiving", "secret2", "ctlWizardStepMSSqlCredentials$txtLoginBrowsing", "browser2",
+				"ctlWizardStepMSSqlCredentials$txtPasswordBrowsing", "secret2")).Body;
+			Assert.Contains("Creating the archiving login : done Creating the browsing login : done Testing the archiving login : done " +
+				"Testing the browsing login : done The logins are ready.", RunSteps(path, ref page));
+			Assert.Contains("Users can browse and search this database", ConfigPagesFixture.Text(site.Post(path, page, "", next).Body));
 		}
 
 		[Fact]
-		public void StatsShowsThatTheDatabaseDoesNotAnswer()
+		public void DatabaseWizardsAccessPathEndsInTheDalsErrorAndTheSiteLivesOn()
 		{
+			string opener = site.Post(Main, Tab(2), "", Fields("ctlWizardStep2$butAddNew", "Add database")).Body;
+			const string path = "Configuration/Databases/configuration.aspx";
+			string page = OpenPopup(path, Fields("configXml", Hidden(opener, "configXml"), "configId", "-1"));
+			page = site.Post(path, page, "", Fields("btnNext", "Next >", "ctlWizardStepDbSelect$txtDatabaseName", "Files", "ctlWizardStepDbSelect$ddlDatabaseType", "Access")).Body;
+			page = site.Post(path, page, "", Fields("btnNext", "Next >", "ctlWizardStepAccessBrowse$txtFileName", Path.Combine(site.Attendant.Dir, "data/new.mdb"))).Body;
+			// one step per automatic postback: the connection step asks to create the file, then
+			// the tables step opens it
+			const string step = "<script[^>]*>__doPostBack\\('([^']*)',''\\);</script>";
+			page = site.Post(path, page, Regex.Match(page, step).Groups[1].Value, null).Body;
+			page = site.Post(path, page, "", Fields("ctlWizardStepDbTest$butCreateFile", "Create")).Body;
+			page = site.Post(path, page, Regex.Match(page, step).Groups[1].Value, null).Body;
+			Assert.Contains("Creating the tables : failed " + DalError.BuilderFailed, ConfigPagesFixture.Text(page));
+			// the web host lives on
+			Tab(2);
+		}
+
+		[Fact]
+		public void StatsShowsTheDatabasesMessagesAndDates()
+		{
+			site.Sql.Write("01C1D2E3F40A0B0C0D0E0F101112131415161718191A1B1C", 7, "Stats", "Stats", new DateTime(2026, 2, 3, 4, 5, 6),
+				new object[][] { new object[] { "bob@lab.local", 0, "Bob Baker" }, new object[] { "carol@lab.local", 1, "Carol Clark" } },
+				new object[0][], new object[0][], "counted", false, "Subject: Stats\r\n\r\ncounted\r\n");
 			string opener = Tab(2);
 			opener = site.Post(Main, opener, "ctlWizardStep2$lstDatabases$ctl01$ctl01", null).Body;
 			Assert.Contains("/archive/Configuration/Databases/stats.aspx", opener);
 			string page = OpenPopup("Configuration/Databases/stats.aspx", Fields("configXml", Hidden(opener, "configXml")));
 			page = ConfigPagesFixture.Text(page);
 			Assert.Contains("Name Archive Server 127.0.0.1," + site.Sql.Port + " Type SQL Server", page);
-			Assert.Contains("Messages 0", page);
-			Assert.Contains("Tables The database does not answer, or its tables are not the archive's.", page);
+			Assert.Contains("Messages 1 First message 02/03/2026 04:05:06 Last message 02/03/2026 04:05:06 Tables ready", page);
 		}
 	}
 }

@@ -15,8 +15,8 @@
 	<table>
 		<tr><td><asp:Label id="txtImapServerHeader" runat="server">Server</asp:Label></td><td><asp:TextBox id="txtImapServer" runat="server" Text='<%# ImapConfig.Server %>' /></td></tr>
 		<tr><td><asp:Label id="txtImapPortHeader" runat="server">Port</asp:Label></td><td><asp:TextBox id="txtImapPort" runat="server" Columns="6" Text='<%# ImapConfig.Port %>' />
-			<asp:RangeValidator EnableClientScript="false" id="rangePort" runat="server" ControlToValidate="txtImapPort" Type="Integer" MinimumValue="1" MaximumValue="65535" Display="Dynamic" ErrorMessage="The port is a number from 1 to 65535." />
-			<asp:RequiredFieldValidator EnableClientScript="false" id="reqPort" runat="server" ControlToValidate="txtImapPort" Display="Dynamic" ErrorMessage="Enter the port." /></td></tr>
+			<asp:RangeValidator id="rangePort" runat="server" ControlToValidate="txtImapPort" Type="Integer" MinimumValue="1" MaximumValue="65535" Display="Dynamic" ErrorMessage="The port is a number from 1 to 65535." />
+			<asp:RequiredFieldValidator id="reqPort" runat="server" ControlToValidate="txtImapPort" Display="Dynamic" ErrorMessage="Enter the port." /></td></tr>
 		<tr><td></td><td><asp:CheckBox id="checkImapSsl" runat="server" Text="Use SSL" Checked='<%# ImapConfig.UseSSL %>' /></td></tr>
 		<tr><td><asp:Label id="txtImapUserHeader" runat="server">User</asp:Label></td><td><asp:TextBox id="txtImapUser" runat="server" Text='<%# ImapConfig.User %>' /></td></tr>
 		<tr><td><asp:Label id="txtImapPasswordHeader" runat="server">Password</asp:Label></td><td><asp:TextBox id="txtImapPassword" runat="server" TextMode="Password" Text='<%# ImapConfig.Password %>' /></td></tr>
@@ -25,6 +25,6 @@
 </asp:PlaceHolder>
 <p>
 	<asp:Button id="btnTest" runat="server" Text="Test" />
-	<asp:Label id="txtResult" runat="server" CssClass="result" />
-	<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+	<asp:Label id="txtResult" runat="server" EnableViewState="false" CssClass="result" />
+	<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />
 </p>
