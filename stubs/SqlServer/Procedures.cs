@@ -251,7 +251,7 @@ namespace SqlServer
 			c.Set(C("DatabaseName", T.NVarChar), C("MessagesCount", T.Int), C("FirstDate", T.DateTime), C("LastDate", T.DateTime),
 				C("DatabaseDate", T.NVarChar), C("DatabaseSize", T.NVarChar)).Rows.Add(new object[]
 			{
-				db.Name, ms.Count, ms.Min(m => m.Date), ms.Max(m => m.Date),
+				db.Name, ms.Count, ms.Count == 0 ? (object)null : ms.Min(m => m.Date), ms.Count == 0 ? (object)null : ms.Max(m => m.Date),
 				Directory.GetCreationTime(db.Dir).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
 				Catalog.Megabytes(db.Dir)
 			});

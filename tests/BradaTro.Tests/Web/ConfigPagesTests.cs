@@ -214,19 +214,23 @@ namespace BradaTro.Tests.Web
 			Tab(2);
 		}
 
+		private string Stats()
+		{
+			string opener = site.Post(Main, Tab(2), "ctlWizardStep2$lstDatabases$ctl01$ctl01", null).Body;
+			Assert.Contains("/archive/Configuration/Databases/stats.aspx", opener);
+			return ConfigPagesFixture.Text(OpenPopup("Configuration/Databases/stats.aspx", Fields("configXml", Hidden(opener, "configXml"))));
+		}
+
 		[Fact]
 		public void StatsShowsTheDatabasesMessagesAndDates()
 		{
+			string page = Stats();
+			Assert.Contains("Name Archive Server 127.0.0.1," + site.Sql.Port + " Type SQL Server", page);
+			Assert.Matches("Messages 0 First message .* Tables ready", page);
 			site.Sql.Write("01C1D2E3F40A0B0C0D0E0F101112131415161718191A1B1C", 7, "Stats", "Stats", new DateTime(2026, 2, 3, 4, 5, 6),
 				new object[][] { new object[] { "bob@lab.local", 0, "Bob Baker" }, new object[] { "carol@lab.local", 1, "Carol Clark" } },
 				new object[0][], new object[0][], "counted", false, "Subject: Stats\r\n\r\ncounted\r\n");
-			string opener = Tab(2);
-			opener = site.Post(Main, opener, "ctlWizardStep2$lstDatabases$ctl01$ctl01", null).Body;
-			Assert.Contains("/archive/Configuration/Databases/stats.aspx", opener);
-			string page = OpenPopup("Configuration/Databases/stats.aspx", Fields("configXml", Hidden(opener, "configXml")));
-			page = ConfigPagesFixture.Text(page);
-			Assert.Contains("Name Archive Server 127.0.0.1," + site.Sql.Port + " Type SQL Server", page);
-			Assert.Contains("Messages 1 First message 02/03/2026 04:05:06 Last message 02/03/2026 04:05:06 Tables ready", page);
+			Assert.Contains("Messages 1 First message 02/03/2026 04:05:06 Last message 02/03/2026 04:05:06 Tables ready", Stats());
 		}
 	}
 }
