@@ -395,9 +395,9 @@ namespace SqlServer
 			if (!db.Threads.ContainsKey(thread))
 			{
 				db.Threads[thread] = topic;
-				c.Change(db, () => db.Threads.Remove(thread));
+				c.Change(db, () => { if (!db.Messages.Values.Any(x => x != m && x.ThreadId == thread)) db.Threads.Remove(thread); });
 			}
-			if (db.Queue.Add(thread)) c.Change(db, () => db.Queue.Remove(thread));
+			if (db.Queue.Add(thread)) c.Change(db, () => { if (!db.Messages.Values.Any(x => x != m && x.ThreadId == thread)) db.Queue.Remove(thread); });
 			db.TablesDirty = true;
 			c.Out("@id", m.Id);
 		}
@@ -424,7 +424,7 @@ namespace SqlServer
 			{
 				u = new User { Id = Math.Max(1, db.Users.Count == 0 ? 1 : db.Users.Keys.Max() + 1), Hash = hash, Name = name };
 				db.Users[u.Id] = u;
-				c.Change(db, () => db.Users.Remove(u.Id));
+				c.Change(db, () => { if (!db.Messages.Values.Any(x => x.Owners.Any(y => y.UsrId == u.Id))) db.Users.Remove(u.Id); });
 			}
 			else if (u.Hash != hash)
 			{
