@@ -378,7 +378,8 @@ namespace BradaTro.Logging
 					// Flush pushes buffered output into the stream before ToArray reads it.
 					xmlWriter.Flush();
 
-					obj = Encoding.Default.GetString(stream.ToArray());
+					// Mono's default encoding writes a byte order mark first, which the text does not keep.
+					obj = Encoding.Default.GetString(stream.ToArray()).TrimStart('\uFEFF');
 				}
 				catch (Exception ex)
 				{

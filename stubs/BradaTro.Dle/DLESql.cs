@@ -220,10 +220,7 @@ namespace BradaTro.Dle
 				Add(c, "@compressed", SqlDbType.Bit, 0, it.Bool("Compressed"));
 				pointer = Add(c, "@pointer", SqlDbType.Binary, 16, null);
 				pointer.Direction = ParameterDirection.Output;
-				// Under Mono LogSubmit's text of the signature XML starts with a byte order mark, which
-				// the web's XmlReader refuses; the stored text goes without it.
-				string signature = it.Text("Signature");
-				Add(c, "@signature", SqlDbType.NVarChar, 8000, signature == null ? null : signature.TrimStart('\uFEFF'));
+				Add(c, "@signature", SqlDbType.NVarChar, 8000, it.Text("Signature"));
 				c.ExecuteNonQuery();
 				Upload(tx, "UploadEmailSource", pointer.Value, source, it.Bool("SourceEncoded"));
 			}

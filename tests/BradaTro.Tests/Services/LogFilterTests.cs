@@ -126,7 +126,7 @@ namespace BradaTro.Tests.Services
 			chain.Configure(archiving);
 			string item = Run("signed", new string[] { "from@example.test" }, LogChain.Owner, false);
 
-			EmailSignature signature = (EmailSignature)new XmlSerializer(typeof(EmailSignature)).Deserialize(new StringReader(LogChain.Property(item, "Signature").TrimStart((char)0xFEFF)));
+			EmailSignature signature = (EmailSignature)new XmlSerializer(typeof(EmailSignature)).Deserialize(new StringReader(LogChain.Property(item, "Signature")));
 			byte[] source = File.ReadAllBytes(Path.Combine(item, LogChain.Property(item, "SourceData_FilePath")));
 			Assert.Equal(new HMACSHA1(chain.SecurityKey()).ComputeHash(source), signature.Signature);
 		}

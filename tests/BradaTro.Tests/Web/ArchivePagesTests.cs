@@ -145,7 +145,7 @@ namespace BradaTro.Tests.Web
 			Assert.Contains("Messages found: 1.", text);
 			Assert.Contains("03/02/2026 09:00 bob@lab.local carol@lab.local Budget 2026", text);
 
-			// without the sender clause both match, newest first; a click on Date reverses the order
+			// with "and from contains lab.local" both match, newest first; a click on Date reverses the order
 			form = WebSiteFixture.HiddenFields(r.Body);
 			form[first + "$scontrol$txtValue"] = "budget";
 			form[second + "$dropBooleanOperator"] = "AND";
