@@ -15,7 +15,7 @@
 		<uc:ConnectionsList id="connectionsList" runat="server" />
 		<uc:UsersList id="usersList" runat="server" />
 	</div>
-	<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+	<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />
 </form>
 </body>
 </html>

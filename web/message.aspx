@@ -32,7 +32,7 @@
 		<uc:ConnectionsList id="connectionsList" runat="server" />
 		<uc:UsersList id="usersList" runat="server" />
 	</div>
-	<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+	<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />
 	<uc:Conversations id="ctlThreads" runat="server" ShowSingleThread="true" />
 	<uc:MessageHeader id="ctlMessageHeader" runat="server" />
 	<asp:Panel id="plhUtils" runat="server" CssClass="utils">

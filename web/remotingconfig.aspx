@@ -12,8 +12,8 @@
 	<asp:Button id="butTest" runat="server" Text="Test" />
 	<asp:Button id="butSave" runat="server" Text="Save" />
 	<p>
-		<asp:Label id="txtError" runat="server" Visible="false" CssClass="error">The Attendant cannot be reached at this address, or the settings could not be saved.</asp:Label>
-		<asp:Label id="txtSuccess" runat="server" Visible="false">Done.</asp:Label>
+		<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error">The Attendant cannot be reached at this address, or the settings could not be saved.</asp:Label>
+		<asp:Label id="txtSuccess" runat="server" EnableViewState="false" Visible="false">Done.</asp:Label>
 	</p>
 </form>
 </body>

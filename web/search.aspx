@@ -39,7 +39,7 @@
 	<table id="tblResults" runat="server" visible="false" width="100%">
 		<tr>
 			<td>
-				<asp:Label id="lblError" runat="server" CssClass="error" />
+				<asp:Label id="lblError" runat="server" EnableViewState="false" CssClass="error" />
 				<asp:Label id="txtResults" runat="server" />
 				<asp:Label id="txtResultsOverflow" runat="server" Visible="false" CssClass="warning" />
 			</td>

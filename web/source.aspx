@@ -17,7 +17,7 @@
 		<uc:ConnectionsList id="connectionsList" runat="server" />
 		<uc:UsersList id="usersList" runat="server" />
 	</div>
-	<p><asp:Label id="txtError" runat="server" Visible="false" CssClass="error" /></p>
+	<p><asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" /></p>
 	<p><asp:Label id="txtResult" runat="server" /></p>
 	<p><a href="javascript:history.back()"><asp:Label id="txtBack" runat="server">Back to the message</asp:Label></a></p>
 </form>

@@ -3,6 +3,9 @@
 // caller's user name (and, for a Windows identity, the local account it stands for) in headers and
 // the server sink hands that identity to the configured IWindowsAuthentication, whose principal the
 // call then runs under. It trusts the headers, so the server channel must only listen on 127.0.0.1.
+// The caller is the Windows identity the thread impersonates (which the web's sign-in stand-in keeps
+// in the named data slot "WebSignIn.Impersonated"), else the thread's signed-in user, else the
+// process's account.
 using System;
 using System.Collections;
 using System.IO;
@@ -86,11 +89,12 @@ namespace Microsoft.Samples.Runtime.Remoting.Security
 		}
 
 		/// <summary>
-		/// The thread's signed-in user, else the account the process runs under.
+		/// The identity the thread impersonates, else its signed-in user, else the account the
+		/// process runs under.
 		/// </summary>
 		private static void SetCaller(ITransportHeaders headers)
 		{
-			IIdentity identity = Thread.CurrentPrincipal.Identity;
+			IIdentity identity = Thread.GetData(Thread.GetNamedDataSlot("WebSignIn.Impersonated")) as IIdentity ?? Thread.CurrentPrincipal.Identity;
 			if(!identity.IsAuthenticated || identity.Name.Length == 0)
 			{
 				identity = WindowsIdentity.GetCurrent();

@@ -204,7 +204,7 @@ namespace SqlServer
 			foreach (string name in c.Engine.DatabaseNames())
 			{
 				string dir = Dir(c, name);
-				DateTime created = dir == null ? DateTime.Today : Directory.GetCreationTime(dir);
+				DateTime created = dir == null ? DateTime.Today : SqlServer.Db.TablesMade(dir);
 				rs.Rows.Add(new object[] { name, Megabytes(dir), "sa", id++, created.ToString("MMM dd yyyy", Inv),
 					"Status=ONLINE, Updateability=READ_WRITE, UserAccess=MULTI_USER", (byte)100 });
 			}

@@ -252,7 +252,7 @@ namespace SqlServer
 				C("DatabaseDate", T.NVarChar), C("DatabaseSize", T.NVarChar)).Rows.Add(new object[]
 			{
 				db.Name, ms.Count, ms.Count == 0 ? (object)null : ms.Min(m => m.Date), ms.Count == 0 ? (object)null : ms.Max(m => m.Date),
-				Directory.GetCreationTime(db.Dir).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+				Db.TablesMade(db.Dir).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
 				Catalog.Megabytes(db.Dir)
 			});
 		}

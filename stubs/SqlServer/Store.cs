@@ -126,6 +126,13 @@ namespace SqlServer
 			set { Write(F("version.txt"), new[] { value.Value.ToString(Inv) }); }
 		}
 
+		/// <summary>When the archive tables of the folder dir were made (version.txt written); the folder's time while there are none.</summary>
+		public static DateTime TablesMade(string dir)
+		{
+			string version = System.IO.Path.Combine(dir, "version.txt");
+			return File.Exists(version) ? File.GetLastWriteTime(version) : Directory.GetCreationTime(dir);
+		}
+
 		public bool TablesPresent
 		{
 			get { return Version != null && Directory.Exists(F("messages")) && File.Exists(F("threads.txt")) && File.Exists(F("users.txt")); }

@@ -5,7 +5,9 @@
 // local (Unix) account. Mono treats members of the Unix group root as BUILTIN\Administrators.
 // A request without valid credentials gets the 401 challenge, as IIS sends it with anonymous
 // access off. Every other 401 from the site gets the challenge header too, so the browser asks
-// again.
+// again. Impersonate() does not switch the process's account: it keeps the identity in the thread's
+// named data slot "WebSignIn.Impersonated" until the request ends, and the remoting security
+// stand-in sends it as the caller, as Windows sends the impersonated user.
 namespace WebSignIn
 {
 	using System;
@@ -23,6 +25,13 @@ namespace WebSignIn
 		{
 			app.AuthenticateRequest += new EventHandler(OnAuthenticateRequest);
 			app.PreSendRequestHeaders += new EventHandler(OnPreSendRequestHeaders);
+			app.BeginRequest += new EventHandler(EndImpersonation);
+			app.EndRequest += new EventHandler(EndImpersonation);
+		}
+
+		private void EndImpersonation(object sender, EventArgs e)
+		{
+			Thread.SetData(Thread.GetNamedDataSlot(SignedInIdentity.ImpersonationSlot), null);
 		}
 
 		public void Dispose()
@@ -89,6 +98,7 @@ namespace WebSignIn
 	/// </summary>
 	public class SignedInIdentity : WindowsIdentity
 	{
+		internal const string ImpersonationSlot = "WebSignIn.Impersonated";
 		private string name;
 
 		public SignedInIdentity(string name, IntPtr token) : base(token, "Basic", WindowsAccountType.Normal, true)
@@ -103,10 +113,12 @@ namespace WebSignIn
 
 		/// <summary>
 		/// The web process keeps running as its own account. The user reaches the Attendant as
-		/// the thread's principal, which the remoting security stand-in sends along.
+		/// this identity, kept in the thread's slot for the rest of the request, which the remoting
+		/// security stand-in sends along.
 		/// </summary>
 		public override WindowsImpersonationContext Impersonate()
 		{
+			Thread.SetData(Thread.GetNamedDataSlot(ImpersonationSlot), this);
 			return WindowsIdentity.GetCurrent().Impersonate();
 		}
 	}

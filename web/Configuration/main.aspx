@@ -19,8 +19,8 @@
 	</div>
 	<p>
 		<asp:Label id="txtChanged" runat="server" Visible="false" CssClass="note">The configuration has changed. Press OK to save it.</asp:Label>
-		<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
-		<asp:Label id="txtResult" runat="server" Visible="false" CssClass="result" />
+		<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />
+		<asp:Label id="txtResult" runat="server" EnableViewState="false" Visible="false" CssClass="result" />
 	</p>
 	<p class="buttons">
 		<asp:Button id="btnOk" runat="server" Text="OK" />

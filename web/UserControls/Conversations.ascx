@@ -22,7 +22,7 @@
 				<uc:NumericPager id="ctlPager" runat="server" PageCount='<%# dgThreads.PageCount %>' CurrentPage='<%# dgThreads.CurrentPageIndex %>' />
 			</FooterTemplate>
 		</asp:TemplateColumn>
-		<asp:BoundColumn DataField="Count" HeaderText="Messages" />
-		<asp:BoundColumn DataField="LastDate" HeaderText="Last message" DataFormatString="{0:g}" />
+		<asp:BoundColumn DataField="Count" HeaderText="Messages" ReadOnly="true" />
+		<asp:BoundColumn DataField="LastDate" HeaderText="Last message" DataFormatString="{0:g}" ReadOnly="true" />
 	</Columns>
 </asp:DataGrid>

@@ -104,6 +104,7 @@ namespace BradaTro.Web.UserControls
 				{
 					if(firstControl)
 					{
+						dropField.ClearSelection();
 						li.Selected = true;
 					}
 				}

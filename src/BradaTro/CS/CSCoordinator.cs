@@ -2,8 +2,11 @@ namespace BradaTro.CS
 {
 	using System;
 	using System.IO;
+	using System.Security;
 	using System.Text;
+	using System.Threading;
 	using System.Xml;
+	using BradaTro.Ada.Security;
 	using BradaTro.Exceptions;
 	using IXROREL.Remoting;
 
@@ -80,8 +83,20 @@ namespace BradaTro.CS
 
 		public CSSecurity Security
 		{
-			get{ return (CSSecurity)Read(CSType.Security); }
-			set{ Write(CSType.Security, value); }
+			get{ DemandSecurityAccess(); return (CSSecurity)Read(CSType.Security); }
+			set{ DemandSecurityAccess(); Write(CSType.Security, value); }
+		}
+
+		/// <summary>
+		/// The Security section holds the key every token is hashed with. A remote caller (the
+		/// remoting sinks run its call under the AdaPrincipal that AdaAuthentication gives it) must
+		/// be an Administrator or an internal call (System); in-process readers pass.
+		/// </summary>
+		private static void DemandSecurityAccess()
+		{
+			AdaPrincipal caller = Thread.CurrentPrincipal as AdaPrincipal;
+			if (caller != null && !caller.IsInRole("Administrator") && !caller.IsInRole("System"))
+				throw new SecurityException("Only an administrator may use the Security section.");
 		}
 
 		public CSDataSources DataSources

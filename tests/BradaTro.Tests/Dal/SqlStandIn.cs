@@ -88,9 +88,10 @@ namespace BradaTro.Tests.Dal
 		/// <summary>
 		/// Writes one message into the database Archive through the write procedures, as the upgrade
 		/// tool's upload does: addresses (email, type, name), owners (directory id, hash, primary),
-		/// attachments (file name, size), the body and the MIME source. Returns the new message id.
+		/// attachments (file name, size), the body and the MIME source with its signature (EmailSignature
+		/// XML, or null). Returns the new message id.
 		/// </summary>
-		public int Write(string threadIndex, int threadId, string topic, string subject, DateTime date, object[][] addresses, object[][] owners, object[][] attachments, string body, bool html, string source)
+		public int Write(string threadIndex, int threadId, string topic, string subject, DateTime date, object[][] addresses, object[][] owners, object[][] attachments, string body, bool html, string source, string signature = null)
 		{
 			StringBuilder recipients = new StringBuilder();
 			foreach (object[] a in addresses)
@@ -113,19 +114,9 @@ namespace BradaTro.Tests.Dal
 				for (int i = 0; i < attachments.Length; i++)
 					Call(connection, transaction, "AddEmailAttachment", "@id", id, "@attid", i, "@filename", attachments[i][0], "@attsize", attachments[i][1]).ExecuteNonQuery();
 				Upload(Call(connection, transaction, "AddEmailBody", "@id", id, "@texttype", html ? ".htm" : ".txt", "@charset", "utf-8"), "UploadEmailBody", body);
-				Upload(Call(connection, transaction, "AddEmailSource", "@id", id, "@compressed", false, "@signature", DBNull.Value), "UploadEmailSource", source);
+				Upload(Call(connection, transaction, "AddEmailSource", "@id", id, "@compressed", false, "@signature", (object)signature ?? DBNull.Value), "UploadEmailSource", source);
 				transaction.Commit();
 				return id;
-			}
-		}
-
-		/// <summary>Calls a procedure of the database Archive as the server's administrator (sa), as the database wizard does.</summary>
-		public void Execute(string procedure, params object[] parameters)
-		{
-			using (SqlConnection connection = new SqlConnection("server=\"127.0.0.1," + Port + "\";database=\"Archive\";uid=\"sa\";pwd=\"admin\";"))
-			{
-				connection.Open();
-				Call(connection, null, procedure, parameters).ExecuteNonQuery();
 			}
 		}
 

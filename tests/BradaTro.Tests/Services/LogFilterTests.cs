@@ -119,16 +119,16 @@ namespace BradaTro.Tests.Services
 		}
 
 		[Fact]
-		public void TheSignatureIsTheHmacOfTheSourceWithTheSecurityKey()
+		public void TheSignatureOfACompressedSourceIsTheHmacOfItsDecompressedBytes()
 		{
-			CSArchiving archiving = new CSArchiving();
-			archiving.Compress = false;
-			chain.Configure(archiving);
+			chain.Configure(new CSArchiving());
 			string item = Run("signed", new string[] { "from@example.test" }, LogChain.Owner, false);
+			Assert.Equal("True", LogChain.Property(item, "Compressed"));
 
+			// as source.aspx verifies: decompress, then hash with the security key
 			EmailSignature signature = (EmailSignature)new XmlSerializer(typeof(EmailSignature)).Deserialize(new StringReader(LogChain.Property(item, "Signature")));
-			byte[] source = File.ReadAllBytes(Path.Combine(item, LogChain.Property(item, "SourceData_FilePath")));
-			Assert.Equal(new HMACSHA1(chain.SecurityKey()).ComputeHash(source), signature.Signature);
+			using (GZipInputStream source = new GZipInputStream(File.OpenRead(Path.Combine(item, LogChain.Property(item, "SourceData_FilePath")))))
+				Assert.Equal(new HMACSHA1(chain.SecurityKey()).ComputeHash(source), signature.Signature);
 		}
 
 		private static ExcludeEntry Entry(ExcludeEntryType type, string data)

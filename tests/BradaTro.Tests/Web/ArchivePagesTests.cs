@@ -14,6 +14,7 @@ namespace BradaTro.Tests.Web
 	{
 		private const string Alice = @"LAB\alice:alice";
 		private const string Bob = @"LAB\bob:bob";
+		private const string Administrator = @"LAB\administrator:administrator";
 		private readonly ArchivePagesFixture site;
 
 		public ArchivePagesTests(ArchivePagesFixture site)
@@ -52,9 +53,13 @@ namespace BradaTro.Tests.Web
 			Match topic = Regex.Match(r.Body, "__doPostBack\\(&#39;(ctlThreads\\$dgThreads\\$ctl02\\$lnkTopic)&#39;");
 			Dictionary<string, string> form = WebSiteFixture.HiddenFields(r.Body);
 			form["__EVENTTARGET"] = topic.Groups[1].Value;
-			text = ConfigPagesFixture.Text(site.Request("POST", "browse.aspx", Bob, cookies, form, null).Body);
+			r = site.Request("POST", "browse.aspx", Bob, cookies, form, null);
+			text = ConfigPagesFixture.Text(r.Body);
 			Assert.Contains("RE: Budget 2026", text);
 			Assert.Matches("Budget 2026.*bob@lab.local", text);
+			// its count and last date stay text
+			Assert.Contains("2 03/03/2026 10:00", text);
+			Assert.DoesNotContain("<input name=\"ctlThreads$dgThreads$ctl02$", r.Body);
 
 			// Alice, of the full-access group, picks all mailboxes
 			cookies = site.SignIn(Alice);
@@ -101,6 +106,17 @@ namespace BradaTro.Tests.Web
 			// no signature was archived with it
 			r = site.Request("GET", "source.aspx?ID=" + site.Budget + "&ConnectionID=0&verify=yes", Bob, cookies, null, null);
 			Assert.Contains("The message was archived without a signature.", ConfigPagesFixture.Text(r.Body));
+		}
+
+		[Fact]
+		public void OnlyAnAdministratorChecksASignature()
+		{
+			string verify = "source.aspx?ID=" + site.Reply + "&ConnectionID=0&Verify=yes";
+			string text = ConfigPagesFixture.Text(site.Request("GET", verify, Bob, site.SignIn(Bob), null, null).Body);
+			Assert.Contains("Only an administrator can check the signature of a message.", text);
+			Assert.DoesNotContain("The signature matches", text);
+			text = ConfigPagesFixture.Text(site.Request("GET", verify, Administrator, site.SignIn(Administrator), null, null).Body);
+			Assert.Contains("The signature matches: the message has not changed since it was archived. SIMPLE SIGNATURE", text);
 		}
 
 		[Fact]

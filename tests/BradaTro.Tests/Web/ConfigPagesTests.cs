@@ -5,6 +5,7 @@ namespace BradaTro.Tests.Web
 	using System.IO;
 	using System.Net;
 	using System.Text.RegularExpressions;
+	using System.Threading;
 	using BradaTro.Exceptions;
 	using Xunit;
 
@@ -178,9 +179,15 @@ namespace BradaTro.Tests.Web
 			page = site.Post(path, page, "", next).Body;
 			// the server is typed; a SQL Server login (the Windows sign-in does not reach SQL Server from here)
 			page = site.Post(path, page, "ctlWizardStepMSSqlBrowse$rbSql", Fields("ctlWizardStepMSSqlBrowse$authentication", "rbSql")).Body;
-			page = site.Post(path, page, "", Fields("btnNext", "Next >", "ctlWizardStepMSSqlBrowse$comboServers", "127.0.0.1," + site.Sql.Port,
-				"ctlWizardStepMSSqlBrowse$txtLogin", "sa", "ctlWizardStepMSSqlBrowse$txtPassword", "admin")).Body;
+			Func<string, Dictionary<string, string>> server = delegate(string password) {
+				return Fields("btnNext", "Next >", "ctlWizardStepMSSqlBrowse$comboServers", "127.0.0.1," + site.Sql.Port,
+					"ctlWizardStepMSSqlBrowse$txtLogin", "sa", "ctlWizardStepMSSqlBrowse$txtPassword", password); };
+			page = site.Post(path, page, "", server("wrong")).Body;
+			Assert.Contains("The databases of the server could not be listed: Login failed for user 'sa'.", ConfigPagesFixture.Text(page));
+			// back, and the right password: the list, without the old error
+			page = site.Post(path, site.Post(path, page, "", Fields("btnPrev", "< Back")).Body, "", server("admin")).Body;
 			Assert.Contains("Name Owner Size Archive sa", ConfigPagesFixture.Text(page));
+			Assert.DoesNotContain("could not be listed", ConfigPagesFixture.Text(page));
 			page = site.Post(path, page, "", next).Body;
 			Assert.Contains("Connecting to the database : done Creating the tables : done Checking the version : done Checking the tables : done " +
 				"Updating the access tokens : done Setting up full-text search : done The database is ready.", RunSteps(path, ref page));
@@ -193,6 +200,11 @@ namespace BradaTro.Tests.Web
 			Assert.Contains("Creating the archiving login : done Creating the browsing login : done Testing the archiving login : done " +
 				"Testing the browsing login : done The logins are ready.", RunSteps(path, ref page));
 			Assert.Contains("Users can browse and search this database", ConfigPagesFixture.Text(site.Post(path, page, "", next).Body));
+
+			// with full-text search set up, search offers both subject clauses and preselects the last
+			page = site.Request("GET", "search.aspx", ConfigPagesFixture.Administrator, site.Cookies, null).Body;
+			Assert.Contains("<option value=\"MSSQL.Subject\">Subject</option>", page);
+			Assert.Contains("<option selected=\"selected\" value=\"MSSQL.FullText.Subject\">", page);
 		}
 
 		[Fact]
@@ -227,10 +239,15 @@ namespace BradaTro.Tests.Web
 			string page = Stats();
 			Assert.Contains("Name Archive Server 127.0.0.1," + site.Sql.Port + " Type SQL Server", page);
 			Assert.Matches("Messages 0 First message .* Tables ready", page);
+			// the tables' creation, which a new message does not move
+			string created = Regex.Match(page, "Created [^A-Z]*").Value;
+			Thread.Sleep(1100);
 			site.Sql.Write("01C1D2E3F40A0B0C0D0E0F101112131415161718191A1B1C", 7, "Stats", "Stats", new DateTime(2026, 2, 3, 4, 5, 6),
 				new object[][] { new object[] { "bob@lab.local", 0, "Bob Baker" }, new object[] { "carol@lab.local", 1, "Carol Clark" } },
 				new object[0][], new object[0][], "counted", false, "Subject: Stats\r\n\r\ncounted\r\n");
-			Assert.Contains("Messages 1 First message 02/03/2026 04:05:06 Last message 02/03/2026 04:05:06 Tables ready", Stats());
+			page = Stats();
+			Assert.Contains("Messages 1 First message 02/03/2026 04:05:06 Last message 02/03/2026 04:05:06 Tables ready", page);
+			Assert.Contains(created, page);
 		}
 	}
 }

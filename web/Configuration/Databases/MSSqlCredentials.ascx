@@ -20,4 +20,4 @@
 	<asp:CheckBox id="checkCreateBrowsing" runat="server" Text="Create this login" Checked='<%# CreateBrowsingLogin %>' />
 </asp:PlaceHolder>
 <p><asp:Label id="txtRolesNote" runat="server" CssClass="note">Logins that are created get only the rights the archive needs.</asp:Label></p>
-<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />

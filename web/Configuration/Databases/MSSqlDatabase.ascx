@@ -12,4 +12,4 @@
 		</Columns>
 	</asp:DataGrid>
 </asp:Panel>
-<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />

@@ -18,5 +18,5 @@
 	<asp:Button id="butAddNew" runat="server" Text="Add database" />
 	<asp:Button id="btnConfirmChange" runat="server" Visible="false" Text="Change the active database and save" />
 </p>
-<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />
 <p><asp:Label id="txtNote" runat="server" CssClass="note">New messages go to the active database. Visible databases are searched and browsed.</asp:Label></p>

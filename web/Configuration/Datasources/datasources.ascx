@@ -15,5 +15,5 @@
 	</asp:DataGrid>
 </asp:Panel>
 <p><asp:Button id="butAddOther" runat="server" Text="Add data source" /></p>
-<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />
 <p><asp:Label id="txtNote" runat="server" CssClass="note">Active data sources are read for new messages to archive.</asp:Label></p>

@@ -22,4 +22,4 @@
 	<rad:RadComboBox id="comboUsers" runat="server" Visible="false" />
 	<asp:Button id="butAddException" runat="server" Text="Add" />
 </p>
-<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />

@@ -11,7 +11,7 @@
 <table>
 	<tr><td><asp:Label id="txtAdminEmail" runat="server">Administrator's e-mail address</asp:Label></td>
 		<td><asp:TextBox id="txtEmail" runat="server" Columns="40" Text='<%# Config.AdminEmail %>' />
-			<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" /><br />
+			<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" /><br />
 			<asp:Label id="txtEmailNote" runat="server" CssClass="note">Notices go to this address, and forwarded messages come from it.</asp:Label></td></tr>
 	<tr><td><asp:Label id="txtServer" runat="server">SMTP server</asp:Label></td>
 		<td><asp:TextBox id="txtSmtpServer" runat="server" Columns="40" Text='<%# Config.SmtpServer %>' />

@@ -29,5 +29,5 @@
 	<asp:ImageButton id="btnDown" runat="server" ImageUrl="~/images/down.gif" AlternateText="Down" />
 </asp:Panel>
 <p><asp:Button id="btnAddNew" runat="server" Text="Add database" /></p>
-<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />
 <p><asp:Label id="txtNote" runat="server" CssClass="note">The databases take turns as the active database, in this order.</asp:Label></p>

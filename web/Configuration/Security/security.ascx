@@ -26,4 +26,4 @@
 	<rad:RadComboBox id="comboGroup" runat="server" />
 	<asp:Button id="butAddGroup" runat="server" Text="Add" />
 </p>
-<asp:Label id="txtError" runat="server" Visible="false" CssClass="error" />
+<asp:Label id="txtError" runat="server" EnableViewState="false" Visible="false" CssClass="error" />
