@@ -15,8 +15,9 @@ namespace BradaTro.Tests.Web
 	/// <summary>
 	/// WebSiteFixture with two archive databases: the SQL Server stand-in's, active, holding three
 	/// messages written through the write procedures (Bob's thread of two: his mail with an
-	/// attachment and Carol's signed HTML reply, which the administrator holds too; and Carol's mail to Alice), with the full-access token the
-	/// shipped database holds; and an Access one (no OleDb on Mono: it ends in its own error).
+	/// attachment and Carol's signed HTML reply, which the administrator holds too; and Carol's
+	/// mail to Alice), with the full-access token the shipped database holds; and an Access one
+	/// (no OleDb on Mono: it ends in its own error).
 	/// </summary>
 	public class ArchivePagesFixture : WebSiteFixture
 	{
