@@ -75,6 +75,10 @@ namespace BradaTroUpgrade.Forms {
         private System.Windows.Forms.Label m_lVerifyNextButton;
 
         private bool bUpgrading  = false;
+        // Set under m_closingLock once the form starts closing; from then on nothing of the
+        // wizard's own threads reaches the controls.
+        private bool bClosing    = false;
+        private object m_closingLock = new object();
         private CConfig m_config = null;
 
         public FrmMain() {
@@ -992,8 +996,26 @@ namespace BradaTroUpgrade.Forms {
 			}
 		}
 
+        /// <summary>
+        /// Runs on the form's thread what the wizard's own threads do to the controls. From another
+        /// thread the work is posted with BeginInvoke, in the order of the calls, and not waited
+        /// for: the Closing handler waits for the download and upload threads. Nothing is posted
+        /// or run once the form is closing.
+        /// </summary>
+        private void RunOnFormThread( MethodInvoker work ) {
+            lock( m_closingLock ) {
+                if( bClosing == false && this.InvokeRequired == true ) {
+                    this.BeginInvoke( new Action<MethodInvoker>(RunOnFormThread), new object[]{ work } );
+                    return;
+                }
+            }
+            if( bClosing == false ) {
+                work();
+            }
+        }
+
         private void VerifyDBUpgrade() {
-            this.Cursor = Cursors.WaitCursor;
+            RunOnFormThread( delegate { this.Cursor = Cursors.WaitCursor; } );
             
             // The upgrade object is built only once, on the first verification. Going Back and
             // changing the server, login or databases afterwards still runs against the values
@@ -1013,22 +1035,26 @@ namespace BradaTroUpgrade.Forms {
                 m_DBUpgrade.AddOnProgress(m_DBProgressEventHandler);
             }
 
-            if( m_DBUpgrade.Verify() == true ) {
-                //if the database is valid then users can move to next step
-                SetNavButtons(NavigationButtons.BOTH);
-            }
-            else {
-                //if the database is NOT valid then users CANNOT move to next step
-                SetNavButtons(NavigationButtons.NONE);
-                // Next stays disabled on failure, so the hint to press Next is hidden.
-                m_lVerifyNextButton.Visible = false;
-            }
+            bool verified = m_DBUpgrade.Verify();
+            // Posted after the report lines, so Next comes only once the last line is shown.
+            RunOnFormThread( delegate {
+                if( verified == true ) {
+                    //if the database is valid then users can move to next step
+                    SetNavButtons(NavigationButtons.BOTH);
+                }
+                else {
+                    //if the database is NOT valid then users CANNOT move to next step
+                    SetNavButtons(NavigationButtons.NONE);
+                    // Next stays disabled on failure, so the hint to press Next is hidden.
+                    m_lVerifyNextButton.Visible = false;
+                }
 
-            this.Cursor = Cursors.Default;
+                this.Cursor = Cursors.Default;
+            } );
         }
 
         private void MigrateDB() {
-            this.Cursor = Cursors.WaitCursor;
+            RunOnFormThread( delegate { this.Cursor = Cursors.WaitCursor; } );
 
             if( m_DBUpgrade != null ) {
                 bUpgrading = true;
@@ -1050,20 +1076,22 @@ namespace BradaTroUpgrade.Forms {
                         filesFound = 0;
                 }
 
-                if( filesFound > 0 ) {
-                    m_lFoundEmails.Visible = true;
-                    m_lFoundEmails.Text = "Read " + filesFound + " emails which were found from previous upgrade.";
-                }
-                else {
-                    m_lFoundEmails.Visible = false;
-                }
+                RunOnFormThread( delegate {
+                    if( filesFound > 0 ) {
+                        m_lFoundEmails.Visible = true;
+                        m_lFoundEmails.Text = "Read " + filesFound + " emails which were found from previous upgrade.";
+                    }
+                    else {
+                        m_lFoundEmails.Visible = false;
+                    }
+                } );
 
                 m_DBUpgrade.Migrate();
 
-                SetNavButtons(NavigationButtons.DISABLE);
+                RunOnFormThread( delegate { SetNavButtons(NavigationButtons.DISABLE); } );
             }
 
-            this.Cursor = Cursors.Default;
+            RunOnFormThread( delegate { this.Cursor = Cursors.Default; } );
         }
 
         private void FillDBList() {
@@ -1213,6 +1241,13 @@ namespace BradaTroUpgrade.Forms {
 
         private void Event_DBMessageUpdate( Object sender, CDBUpgradeEventArgs e )
         {
+            // Raised on the verification, download, upload and timer threads: the handler runs
+            // again on the form's thread.
+            if( this.InvokeRequired == true ) {
+                RunOnFormThread( delegate { Event_DBMessageUpdate( sender, e ); } );
+                return;
+            }
+
             // Messages are routed by the page on screen. On the verification page they append as
             // report lines, on the progress page they move the bars, and on any other page they
             // are dropped.
@@ -1428,6 +1463,10 @@ namespace BradaTroUpgrade.Forms {
         /// not saved.
         /// </summary>
         private void Event_FrmMain_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
+            lock( m_closingLock ) {
+                bClosing = true;
+            }
+
             m_config.Settings.ma2db         = m_cmbMA2DB.Text.Trim();
             m_config.Settings.ma3db         = m_cmbMA3DB.Text.Trim();
             m_config.Settings.ma2server     = m_cmbSQLServer.Text.Trim();
