@@ -62,26 +62,29 @@ namespace BradaTro.Ada.DE
 			ArrayList res = new ArrayList();
 			
 			Trace.WriteLine("ResolveEmail: " + sEmail, _cat);
-			// The list is filled only once; an empty directory result leaves it empty, so every
-			// later call searches the directory again.
-			if(_persons.Count==0)
-			{
-				Trace.WriteLine("ResolveEmail: first time call, loading data...", _cat);
-				LoadData();
-			}
-
 			int id = -1;
-			try
+			lock(_persons)
 			{
-				Person p = new Person();
-				p.Mail = sEmail.ToLower();
-				// BinarySearch relies on _persons being sorted by the same PersonComparer in
-				// LoadData; a negative result means no entry has this mail.
-				id = _persons.BinarySearch(p, new PersonComparer());
-			}
-			catch(Exception ex)
-			{
-				Trace.WriteLine(ex, _cat);
+				// The list is filled only once; an empty directory result leaves it empty, so every
+				// later call searches the directory again.
+				if(_persons.Count==0)
+				{
+					Trace.WriteLine("ResolveEmail: first time call, loading data...", _cat);
+					LoadData();
+				}
+
+				try
+				{
+					Person p = new Person();
+					p.Mail = sEmail.ToLower();
+					// BinarySearch relies on _persons being sorted by the same PersonComparer in
+					// LoadData; a negative result means no entry has this mail.
+					id = _persons.BinarySearch(p, new PersonComparer());
+				}
+				catch(Exception ex)
+				{
+					Trace.WriteLine(ex, _cat);
+				}
 			}
 		
 			if(id >= 0)
@@ -195,13 +198,14 @@ namespace BradaTro.Ada.DE
 						catch(Exception ex)
 						{
 							Trace.WriteLine(string.Format("ERROR: LoadData: failed to fill data[{0}]", ex.Message), _cat);
-							// An exception here leaves entries already added unsorted in the list,
-							// and the next call skips loading because Count is no longer zero.
+							// An exception here discards entries already added, so the next call
+							// loads again because Count is zero.
+							_persons.Clear();
 							throw;	//continue throwing so the task fails and does not get in inconsistent state
 						}
 						Trace.WriteLine(string.Format("LoadData: num entries[{0}], sorting data...", _persons.Count), _cat);
 						// Sorting must finish before the lock is released, because callers
-						// binary-search the list without taking the lock.
+						// binary-search the list under the same lock.
 						_persons.Sort(new PersonComparer());
 					}									
 				}
