@@ -135,7 +135,7 @@ namespace BradaTro.DS
 				// on without loading the whole mailbox first.
 				recordset.CursorLocation = ADODB.CursorLocationEnum.adUseServer;
                 Trace.WriteLine("Executing: " + query, _cat);
-                recordset.Open(query, connection,ADODB.CursorTypeEnum.adOpenForwardOnly,ADODB.LockTypeEnum.adLockBatchOptimistic,(int) ADODB.ExecuteOptionEnum.adAsyncFetch);
+                recordset.Open(query, connection,ADODB.CursorTypeEnum.adOpenForwardOnly,ADODB.LockTypeEnum.adLockOptimistic,(int) ADODB.ExecuteOptionEnum.adAsyncFetch);
                 Trace.WriteLine("executed command", _cat);
 			    
                 //process message by message
