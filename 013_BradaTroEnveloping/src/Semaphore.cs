@@ -82,6 +82,8 @@ namespace BradaTro.Enveloping
                 if (Interlocked.Increment(ref _iInitialCount) > _iMaxCount)
                 {
                     _event.Reset();
+                    if (Interlocked.CompareExchange(ref _iInitialCount, 0, 0) <= _iMaxCount)
+                        _event.Set();
                     _event.WaitOne();
                 }
             }
