@@ -343,8 +343,9 @@ namespace BradaTro.Logging
 				{
 					filter = Activator.CreateInstance(filterType) as ILogFilter;
 					Trace.WriteLine("LoadFilters. Initialize filter", pluginName);
-					// sourceDir is assigned in Start, so when Init runs before Start the filters
-					// receive whatever value the field holds at that point.
+					// sourceDir is read here as well as in Start, because Init runs before Start
+					// and the filters need the envelope queue folder.
+					sourceDir = ConfigurationSettings.AppSettings["EnvelopeTargetDir"];
 					if (!filter.Init(sourceDir))
 					{
 						Trace.WriteLine("Warning: LoadFilters. Cannot initialize: " + filterPath + ", " + filterRow.FilterObject, pluginName);
