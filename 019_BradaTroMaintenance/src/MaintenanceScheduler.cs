@@ -41,7 +41,8 @@ namespace BradaTro.Maintenance
 		{
 			MaintenanceScheduler scheduler = new MaintenanceScheduler();
 
-			scheduler.Init(null);
+			if (!scheduler.Init(null))
+				return;
 			scheduler.Start();
 
 			System.Console.WriteLine("The host application is currently running. Press Enter to exit.");
