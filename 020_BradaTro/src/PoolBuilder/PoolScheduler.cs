@@ -122,6 +122,14 @@ namespace BradaTro.PoolBuilder
 
 		public void Stop()
 		{
+			if(aTimer != null)
+			{
+				aTimer.Enabled = false;
+				aTimer.Dispose();
+				aTimer = null;
+			}
+			if(notifications != null)
+				notifications.SettingsChanged -= new SettingsChangedEventHandler( csc_SettingsChanged );
 			Trace.WriteLine("Pool Builder Plugin stopped ", _cat);
 		}
 
@@ -210,8 +218,8 @@ namespace BradaTro.PoolBuilder
 										break;
 									}
 							}
-							// This is the same exact-minute match against the swap date itself.
-							if(System.Convert.ToDateTime(DbPool.NextSwapDate).CompareTo(System.Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd HH:mm")))==0)
+							// The swap runs once the swap date has been reached or passed.
+							if(System.Convert.ToDateTime(DbPool.NextSwapDate).CompareTo(System.Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd HH:mm")))<=0)
 							{
 									if(testConnection(count))
 									{
