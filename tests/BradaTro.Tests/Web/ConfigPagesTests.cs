@@ -106,6 +106,18 @@ namespace BradaTro.Tests.Web
 		}
 
 		[Fact]
+		public void ScheduleDialogSelectsTheStoredStartYearAndThisYearForANewSchedule()
+		{
+			const string path = "Configuration/PoolSettings/schedule.aspx";
+			string opener = site.Post(Main, Tab(3), "", Fields("ctlWizardStep3$btnChangeSch", "Change schedule")).Body;
+			string page = OpenPopup(path, Fields("configSchXml", Hidden(opener, "configSchXml"), "configEnabled", Hidden(opener, "configEnabled")));
+			Assert.Contains("<option selected=\"selected\" value=\"2026\">2026</option>", page);
+
+			page = OpenPopup(path, Fields("configSchXml", "", "configEnabled", ""));
+			Assert.Contains("<option selected=\"selected\" value=\"" + DateTime.Today.Year + "\">", page);
+		}
+
+		[Fact]
 		public void SaveIsRefusedBehindTheLicenceCheck()
 		{
 			string before = File.ReadAllText(site.SettingsFile("Archiving"));

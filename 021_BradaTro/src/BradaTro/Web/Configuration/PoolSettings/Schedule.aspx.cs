@@ -146,20 +146,32 @@ namespace BradaTro.Web.Configuration.PoolSettings
 
                     // bind view to schedule
                     startMonth.SelectedIndex = Convert.ToDateTime(schedule.StartDate).Month - 1;
-                    // SelectedValue must match an item that exists in the list. Years outside
-                    // 2005–2013 and start times not in "HH:mm" on the hour cannot be shown.
-                    startYear.SelectedValue = Convert.ToDateTime(schedule.StartDate).Year.ToString();
+                    // SelectedValue must match an item that exists in the list. Start times not
+                    // in "HH:mm" on the hour cannot be shown.
+                    SelectYear(Convert.ToDateTime(schedule.StartDate).Year);
                     Month.Text = schedule.Month.ToString();
                     Time.SelectedValue = schedule.StartTime.ToString();
                 }
                 else if(Request.Form["configSchXml"] != null)
                 {
                     startMonth.SelectedIndex = DateTime.Today.Month - 1;
-                    startYear.SelectedValue = DateTime.Today.Year.ToString();
+                    SelectYear(DateTime.Today.Year);
                     Month.Text = "1";
                     Time.SelectedIndex = 0;
                 }
             }
+		}
+
+		/// <summary>
+		/// Selects the year in the start year list, adding it when it lies outside the listed years.
+		/// </summary>
+		private void SelectYear(int year)
+		{
+			if (startYear.Items.FindByValue(year.ToString()) == null)
+			{
+				startYear.Items.Add(new ListItem(year.ToString(), year.ToString()));
+			}
+			startYear.SelectedValue = year.ToString();
 		}
 
 		protected override void OnInit(EventArgs e)
