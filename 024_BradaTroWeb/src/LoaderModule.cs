@@ -155,7 +155,7 @@ namespace BradaTro.Web
 			Trace.WriteLine("PreRequest: " + app.Request.RawUrl, _cat);			
 
 			string path = app.Request.FilePath;
-			path = path.Remove(0, app.Request.ApplicationPath.Length+1).ToLower();
+			path = path.Remove(0, app.Request.ApplicationPath.TrimEnd('/').Length+1).ToLower();
 			
 			// Script resources (WebResource.axd) come without a session, like the check handlers.
 			bool isAspx = path.IndexOf(".ashx") >=0 || path.EndsWith(".axd");
