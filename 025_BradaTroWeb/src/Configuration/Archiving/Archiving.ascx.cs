@@ -115,9 +115,9 @@ namespace BradaTro.Web.Configuration.Archiving
 		/// <returns>Boolean</returns>
 		public bool ValidatePage()
 		{
-			// Validation checks the stored KeyType. When it is custom, an empty box fails the
-			// page.
-			if (this.ConfigSecurity.KeyType == EncryptionKeyType.Custom)
+			// Validation checks the selected key mode. When custom is selected, an empty box fails
+			// the page.
+			if (rbCustom.Checked)
 			{
 				if (txtPassword.Text == "")
 				{
