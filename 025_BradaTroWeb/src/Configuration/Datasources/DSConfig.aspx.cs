@@ -218,8 +218,12 @@ namespace BradaTro.Web.Configuration.Datasources
 			
 			cImap.Server = txtImapServer.Text;
 			// Throws on an empty or non-numeric port; the required and range validators are what
-			// keep this from failing on a normal postback.
-			cImap.Port = Int32.Parse( txtImapPort.Text );
+			// keep this from failing on a normal postback. They only run while IMAP is selected,
+			// so otherwise the previous port is carried over.
+			if ( rbImap.Checked )
+				cImap.Port = Int32.Parse( txtImapPort.Text );
+			else if ( ImapConfig != null )
+				cImap.Port = ImapConfig.Port;
 			cImap.UseSSL = checkImapSsl.Checked;
 			cImap.User = txtImapUser.Text;
 			cImap.Password = password;
