@@ -613,8 +613,7 @@ namespace BradaTro.Web.Configuration.Datasources
 			}
 			// An existing source cannot go back past the last step, so only new sources can walk
 			// back to the selection step.
-			if (StepIndex <= firstPage) return;
-			StepIndex--;
+			if (StepIndex > firstPage) StepIndex--;
 			ShowPage(StepIndex);
 		}
 
