@@ -89,9 +89,7 @@ namespace BradaTro.Web.SearchControls
 						in_s = in_s.Trim().Replace("\\","\\\\").Replace("%","\\%").Replace("_","\\_")
 							.Replace("^","\\^").Replace("[","\\[").Replace("]","\\]");
 					else
-						in_s = in_s.Trim().Replace("*","[*]").Replace("[","[[]")
-							.Replace("]","[]]").Replace("?","[?]").Replace("#","[#]")
-							.Replace("!","[!]").Replace("%","[%]").Replace("_","[_]");
+						in_s = EscapeBracketLike(in_s.Trim());
 					// LIKE matches anywhere in the field, so abc becomes %abc%. Trimming applies
 					// only to LIKE, and "=" sends the raw text.
 					tblclause.Parameter = '%' + in_s + '%';
@@ -102,6 +100,19 @@ namespace BradaTro.Web.SearchControls
 					tblclause.Operator = "!" + tblclause.Operator;
 				return tblclause;
 			}
+		}
+
+		private static string EscapeBracketLike(string s)
+		{
+			System.Text.StringBuilder sb = new System.Text.StringBuilder();
+			foreach (char c in s)
+			{
+				if ("*[]?#!%_".IndexOf(c) >= 0)
+					sb.Append('[').Append(c).Append(']');
+				else
+					sb.Append(c);
+			}
+			return sb.ToString();
 		}
 
 		public string DisplayName
