@@ -125,6 +125,7 @@ namespace BradaTro.Web.UserControls
 
 			comboConnections.Items.Clear();
 			SelectedConnection = -1;
+			bool found = false;
 
 			for(int i = 0; i<connections.Length; i++)
 			{
@@ -135,6 +136,7 @@ namespace BradaTro.Web.UserControls
 				if(connections[i].Id == activeConnection)
 				{
 					SelectedConnection = activeConnection;
+					found = true;
 					comboConnections.SelectedIndex = i;
 					comboConnections.Value = SelectedConnection.ToString();
 					comboConnections.Text = connections[i].Name;
@@ -144,7 +146,7 @@ namespace BradaTro.Web.UserControls
 			// empty list leaves the selection unchanged.
 			if(connections.Length > 0)
 			{
-				if(SelectedConnection == -1)
+				if(!found)
 				{
 					SelectedConnection = connections[0].Id;
 					comboConnections.Value = SelectedConnection.ToString();
