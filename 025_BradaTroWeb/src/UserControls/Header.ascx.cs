@@ -55,13 +55,12 @@ namespace BradaTro.Web.UserControls
         #endregion
 
         /// <summary>
-        /// Tabs are hidden here, so ShowTabs must be set before the Init event, declaratively or
-        /// earlier in code.
+        /// Tabs are shown or hidden here, so ShowTabs must be set before the Init event,
+        /// declaratively or earlier in code, or Refresh called after it changes.
         /// </summary>
         private void Page_Init(object sender, System.EventArgs e)
         {
-            if (!ShowTabs)
-                { ctlPageTabs.Visible = false ;}
+            ctlPageTabs.Visible = ShowTabs;
         }
         
         private void Page_Load(object sender, System.EventArgs e)
