@@ -74,9 +74,8 @@ namespace BradaTro.Web.UserControls
 			set
 			{				
 				this.ViewState["DisplayBoolean"] = value;
-				// Any assignment hides the operator, even true; the stored value is only read back
-				// through the getter.
-				dropBooleanOperator.Visible = false;
+				// The operator picker is shown or hidden to match the assigned value.
+				dropBooleanOperator.Visible = value;
 			}
 		}
 	
