@@ -222,8 +222,9 @@ namespace BradaTro.Web
 					Response.Buffer = false;
 					Response.Clear();
 					Response.ContentType			= "application/octet-stream";
-					Response.AddHeader			("Content-Disposition", "attachment; filename=" + 
-						message.Attachments[this.attachmentId].FileName);
+					string encodedFileName = EncodeFileName(message.Attachments[this.attachmentId].FileName);
+					Response.AddHeader			("Content-Disposition", "attachment; filename=\"" + 
+						encodedFileName + "\"; filename*=UTF-8''" + encodedFileName);
 					
 					// Trying to config content-length
 					if (rawAttachment.Length > 0)
@@ -265,6 +266,15 @@ namespace BradaTro.Web
 		{
 			txtError.Text = strError;
 			txtError.Visible = true;
+		}
+
+		/// <summary>
+		/// Percent-encode a file name for the Content-Disposition header.
+		/// </summary>
+		private static string EncodeFileName(string fileName)
+		{
+			string encoded = HttpUtility.UrlEncode(fileName == null ? "" : fileName, System.Text.Encoding.UTF8);
+			return encoded.Replace("+", "%20").Replace("'", "%27").Replace("(", "%28").Replace(")", "%29").Replace("*", "%2A");
 		}
 
         private void attachment_Error(object sender, System.EventArgs e)

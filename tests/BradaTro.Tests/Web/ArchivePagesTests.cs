@@ -100,7 +100,7 @@ namespace BradaTro.Tests.Web
 			Assert.StartsWith("From: Bob Baker <bob@lab.local>\r\nTo: Carol Clark", r.Body);
 
 			r = site.Request("GET", "attachment.aspx?ID=" + site.Budget + "&ConnectionID=0&AID=0", Bob, cookies, null, null);
-			Assert.Equal("attachment; filename=figures.csv", r.Headers["Content-Disposition"]);
+			Assert.Equal("attachment; filename=\"figures.csv\"; filename*=UTF-8''figures.csv", r.Headers["Content-Disposition"]);
 			Assert.Equal("item,cost\r\npens,12", r.Body);
 
 			// no signature was archived with it
