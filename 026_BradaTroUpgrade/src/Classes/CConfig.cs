@@ -28,9 +28,13 @@ namespace BradaTroUpgrade.Classes
         /// </summary>
         public CConfig()
         {
-            // The folder comes from the "SettingsDir" app setting. If that key is absent, this
-            // assigns null over the "." default and Path.Combine in Read and Write then throws.
-            m_dataFolder = ConfigurationSettings.AppSettings.Get("SettingsDir");
+            // The folder comes from the "SettingsDir" app setting. If that key is absent, the
+            // "." default is kept.
+            string settingsDir = ConfigurationSettings.AppSettings.Get("SettingsDir");
+            if (settingsDir != null)
+            {
+                m_dataFolder = settingsDir;
+            }
             Read();
         }
 
