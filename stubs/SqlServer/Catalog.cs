@@ -22,6 +22,7 @@ namespace SqlServer
 			+ @"select (\*|version) from " + Db + @"\[?\w+_dle_db_version\]? where \[?id\]?='([^']*)'(?: end)?$");
 		static readonly Regex CreateList = R(@"^if not exists\(select name from sysobjects where name=n?'completedindexlist' and type='u'\) ?create table completedindexlist\(.*\)$");
 		static readonly Regex DeleteStates = R(@"^delete from completedindexlist where state='\w?'(?: or state='\w?')*$");
+		static readonly Regex Release = R(@"^delete from completedindexlist where \[?id\]?=@id and state=''$");
 		static readonly Regex CountLeft = R(@"^select convert\(float,count\(\[?id\]?\)\) ?from arc " + NotDone + "$");
 		static readonly Regex TopLeft = R(@"^select top (\d+) \[?id\]? from arc " + NotDone + @" ?order by \[?id\]?$");
 		static readonly Regex InsertLeft = R(@"^insert into completedindexlist select top (\d+) \[?id\]?,'' ?from arc " + NotDone + @" ?order by \[?id\]?$");
@@ -69,6 +70,13 @@ namespace SqlServer
 				Db db = Old(c, null, false);
 				foreach (var row in db.Completed.Where(r => states.Contains(r.Value.Trim().ToLowerInvariant())).ToList())
 					Set(c, db, row.Key, null);
+			}
+			else if (Release.IsMatch(q))
+			{
+				Db db = Old(c, null, false);
+				double id = c.Double("@id");
+				string state;
+				if (db.Completed.TryGetValue(id, out state) && state.Trim().Length == 0) Set(c, db, id, null);
 			}
 			else if (CountLeft.IsMatch(q))
 			{

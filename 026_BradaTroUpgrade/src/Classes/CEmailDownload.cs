@@ -226,6 +226,34 @@ namespace BradaTroUpgrade.Classes
 				m_threadPool[i].Start();
 			}
 		}
+		// Removes ids that were added to CompletedIndexList for this batch but not processed, so a
+		// later batch picks them up again.
+		private void ReleaseQueuedIds(System.Collections.Queue queue, SqlConnection connection)
+		{
+			try
+			{
+				if(connection.State != ConnectionState.Open)
+				{
+					connection.Close();
+					connection.Open();
+				}
+				using(SqlCommand cmd = connection.CreateCommand())
+				{
+					cmd.CommandText = "delete from CompletedIndexList where [id] = @id and state = ''";
+					cmd.CommandType = System.Data.CommandType.Text;
+					cmd.Parameters.Add("@id", System.Data.SqlDbType.Float);
+					while(queue.Count > 0)
+					{
+						cmd.Parameters["@id"].Value = (double) queue.Dequeue();
+						cmd.ExecuteNonQuery();
+					}
+				}
+			}
+			catch(Exception exp)
+			{
+				CGlobals.TraceError("ReleaseQueuedIds()", exp.Message, _CAT );
+			}
+		}
 		//
 		// Thread functions
 		private void DownloadProcess()
@@ -621,6 +649,10 @@ namespace BradaTroUpgrade.Classes
             {
               rdr.Close();
             }
+							if(queue.Count > 0)
+							{
+								ReleaseQueuedIds(queue, marchSqlConnection);
+							}
 							marchSqlConnection.Close();
 					  }
 				  }
