@@ -305,8 +305,18 @@ namespace BradaTroUpgrade.Classes
 
 					processedFiles.Clear();
 				
-					sqlConnection.Open();
-					sqlTransaction=sqlConnection.BeginTransaction();
+					try
+					{
+						sqlConnection.Open();
+						sqlTransaction=sqlConnection.BeginTransaction();
+					}
+					catch (Exception e)
+					{
+						CGlobals.TraceError("UploadBatch()::Open", e.Message, _CAT);
+						sqlConnection.Close();
+						waitTime = 500;
+						continue;
+					}
 				
 					InitSqlCommands(ref sqlCommands, ref sqlConnection, ref sqlTransaction); 
 
