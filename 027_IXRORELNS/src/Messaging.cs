@@ -75,7 +75,8 @@ namespace IXROREL.NS
 		{
 			get
 			{
-				string s = ((object)m_BodyPart.Fields[sHeader].Value).ToString();
+				object o = m_BodyPart.Fields[sHeader].Value;
+				string s = ( o == null ) ? null : o.ToString();
 				if( s == null )
 					s = "";
 
