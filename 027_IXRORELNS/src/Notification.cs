@@ -259,7 +259,7 @@ namespace IXROREL.NS
 					return;
 				}
 				// pattern to find src='cid:image-url'
-				Regex r = new Regex( "<.* src=\"(.*?)\".*>", RegexOptions.IgnoreCase | RegexOptions.Compiled );
+				Regex r = new Regex( "<[^>]*? src=\"(.*?)\"[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled );
 				// AppendImgs is only reached when bValid is true. With a subject or text part but
 				// no html part, m_sHtmlBody is null, and the outer catch logs that failure.
 				Match m = r.Match( m_sHtmlBody.ToString() );
