@@ -306,7 +306,7 @@ namespace Troubleshooter
             WorkerThreadFinished = false;
 
             // display the progress bar
-            progressBar1.Visible = true;
+            this.Invoke(new MethodInvoker(delegate { progressBar1.Visible = true; }));
 
             // Load the XML document
             XmlDocument xmlDoc = ReadXmlFile("troublecfg.xml");
@@ -378,17 +378,23 @@ namespace Troubleshooter
 
                 // From the fifth class on, the list scrolls so the class just finished is the
                 // fourth visible row. For example, i = 5 gives TopIndex 2.
-                if (i > 3)
-                    DataCollectionList.TopIndex = i - 3;
-                // Index i matches the list row only because SetActive added one row per Class node
-                // from the same file, in the same order.
-                DataCollectionList.SetItemCheckState(i, CheckState.Checked);
+                this.Invoke(new MethodInvoker(delegate
+                {
+                    if (i > 3)
+                        DataCollectionList.TopIndex = i - 3;
+                    // Index i matches the list row only because SetActive added one row per Class node
+                    // from the same file, in the same order.
+                    DataCollectionList.SetItemCheckState(i, CheckState.Checked);
+                }));
                 i++;
             }
 
             // Enable the back button
-            this.SetWizardButtons(WizardButtons.Back | WizardButtons.Next | WizardButtons.Cancel);
-            this.ParentForm.Cursor = Cursors.Arrow;
+            this.Invoke(new MethodInvoker(delegate
+            {
+                this.SetWizardButtons(WizardButtons.Back | WizardButtons.Next | WizardButtons.Cancel);
+                this.ParentForm.Cursor = Cursors.Arrow;
+            }));
             // Must be set before the click below. Otherwise WizardNext would start another
             // gathering run.
             WorkerThreadFinished = true;
@@ -452,7 +458,7 @@ namespace Troubleshooter
 
                 }
 
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
             // Close the output string
@@ -568,7 +574,7 @@ namespace Troubleshooter
                     }
                 }
 
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
 
                 OSI += "==============================================================================\r\n\r\n";
             }
@@ -696,7 +702,7 @@ namespace Troubleshooter
                     }
                 }
 
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
             RPI += "\r\n";
@@ -806,7 +812,7 @@ namespace Troubleshooter
                     SI += String.Format("\r\nFailed to execute [{0}]\r\nOutput file [{1}]\r\n", arguments, directive);
                 }
 
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
             // Cleared on a normal finish too, so a later cancel does not wait on it.
@@ -842,7 +848,7 @@ namespace Troubleshooter
                 // Each command's captured output, or its failure text, is appended as is.
                 NI += CallCommandLine(app, parameters);
 
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
             NI += "\r\n";
@@ -920,7 +926,7 @@ namespace Troubleshooter
                         CF += String.Format("File copying failed\r\nException [{0}]\r\n", exp);
                     }
                 }
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
 
@@ -1008,7 +1014,7 @@ namespace Troubleshooter
                         CRS += String.Format("Failed to enumerate.\r\n{0}\r\n", exp);
                     }
                 }
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
             CRS += "\r\n";
@@ -1121,7 +1127,7 @@ namespace Troubleshooter
                         CEL += String.Format("WMI Query failed.");
                     }
                 }
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
 
@@ -1235,7 +1241,7 @@ namespace Troubleshooter
                         COI += String.Format("WMI Query failed.");
                     }
                 }
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
             COI += "\r\n";
@@ -1279,7 +1285,7 @@ namespace Troubleshooter
                     RecursiveFileListing(sourcePath, Recursive, ref PLI);
                 }
 
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
             PLI += "\r\n";
@@ -1327,10 +1333,13 @@ namespace Troubleshooter
                         location = location.Replace("[$suiteRoot$]", ClassSubElement.ParentNode.SelectSingleNode("suitekey").InnerText);
                         RegistryKey webrk = null;
                         webrk = Registry.LocalMachine.OpenSubKey(location);
-                        // The value is read outside the try below. A missing key or value is not
-                        // caught by this method.
-                        itemPath = itemPath.Replace("[$WebsiteNum$]", webrk.GetValue(websitevalue).ToString());
-                        webrk.Close();
+                        // The value is read outside the try below. A missing key leaves the
+                        // placeholder in the path; a missing value is not caught by this method.
+                        if (webrk != null)
+                        {
+                            itemPath = itemPath.Replace("[$WebsiteNum$]", webrk.GetValue(websitevalue).ToString());
+                            webrk.Close();
+                        }
                     }
 
                     // check if we are merging the virtual directory option
@@ -1343,8 +1352,11 @@ namespace Troubleshooter
                         location = location.Replace("[$suiteRoot$]", ClassSubElement.ParentNode.SelectSingleNode("suitekey").InnerText);
                         RegistryKey virtrk = null;
                         virtrk = Registry.LocalMachine.OpenSubKey(location);
-                        itemPath = itemPath.Replace("[$VirtualDir$]", virtrk.GetValue(virtualvalue).ToString());
-                        virtrk.Close();
+                        if (virtrk != null)
+                        {
+                            itemPath = itemPath.Replace("[$VirtualDir$]", virtrk.GetValue(virtualvalue).ToString());
+                            virtrk.Close();
+                        }
                     }
 
                     IIS += displaylabel + " [" + itemPath + "] \r\n\r\n";
@@ -1364,7 +1376,7 @@ namespace Troubleshooter
                     IIS += "\r\n";
                     
                 }
-                progressBar1.PerformStep();
+                this.Invoke(new MethodInvoker(progressBar1.PerformStep));
             }
 
             IIS += "\r\n";
