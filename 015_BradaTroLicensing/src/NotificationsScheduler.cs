@@ -68,7 +68,8 @@ namespace BradaTro.Licensing
 			// Console harness. With a null host, settings come from the SettingsDir app setting or
 			// the base directory, and host logging is skipped.
 			NotificationsScheduler s = new NotificationsScheduler();
-			s.Init(null);
+			if (!s.Init(null))
+				return;
 			s.Start();
 			Console.WriteLine("The host application is currently running. Press Enter to exit.");
 			Console.ReadLine();

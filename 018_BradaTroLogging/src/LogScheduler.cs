@@ -58,7 +58,8 @@ namespace BradaTro.Logging
 		static void Main(string[] args)
 		{
 			LogScheduler host = new LogScheduler();
-			host.Init(null);
+			if (!host.Init(null))
+				return;
 			host.Start();
 
 			// Write the message to stdout

@@ -63,7 +63,8 @@ namespace BradaTro.Transfer
 		static void Main(string[] args)
 		{
 			TransferScheduler ts = new TransferScheduler();
-			ts.Init( null );
+			if (!ts.Init( null ))
+				return;
 			ts.Start();
 
 			Console.WriteLine( "The host application is currently running. Press Enter to exit." );
