@@ -60,11 +60,11 @@ namespace BradaTroUpgrade.Classes
         /// <summary>
         /// The connection string to MA2.
         /// </summary>
-        private string m_ConnectionString2 = null;
+        private string m_ma2ConnectionString = null;
         /// <summary>
         /// The connection string to MA3.
         /// </summary>
-        private string m_ConnectionString3 = null;
+        private string m_ma3ConnectionString = null;
         /// <summary>
         /// The name of the MA2 database.
         /// </summary>
@@ -166,26 +166,26 @@ namespace BradaTroUpgrade.Classes
             // login is used for both databases.
             if (user == null)
             {
-                m_ConnectionString2 = "Initial Catalog=" + MA2db + ";Data Source=" + server + ";Integrated Security=SSPI;";
-                m_ConnectionString3 = "Initial Catalog=" + MA3db + ";Data Source=" + server + ";Integrated Security=SSPI;";
+                m_ma2ConnectionString = "Initial Catalog=" + MA2db + ";Data Source=" + server + ";Integrated Security=SSPI;";
+                m_ma3ConnectionString = "Initial Catalog=" + MA3db + ";Data Source=" + server + ";Integrated Security=SSPI;";
             }
             else
             {
-                m_ConnectionString2 = "Initial Catalog=" + MA2db + ";Data Source=" + server +
+                m_ma2ConnectionString = "Initial Catalog=" + MA2db + ";Data Source=" + server +
                     ";User ID=" + user + ";Password=" + password + ";";
-                m_ConnectionString3 = "Initial Catalog=" + MA3db + ";Data Source=" + server +
+                m_ma3ConnectionString = "Initial Catalog=" + MA3db + ";Data Source=" + server +
                     ";User ID=" + user + ";Password=" + password + ";";
             }
             //Create an enveloping object.
             m_enveloping = new CEnveloping();
             //Create an upload object.
-            m_upload = new CEmailUpload(m_ConnectionString3, m_MA2DB);
+            m_upload = new CEmailUpload(m_ma3ConnectionString, m_MA2DB);
             // The handler delegates are kept in fields so the same instances remain available for
             // later removal.
             m_UploadProgressEventHandler = new CEmailUpload.ProgressEventHandler(Event_UploadMessageUpdate);
             m_upload.AddOnProgress(m_UploadProgressEventHandler);
             //Create a download object.
-            m_downlaod = new CEmailDownload(m_ConnectionString2);
+            m_downlaod = new CEmailDownload(m_ma2ConnectionString);
             m_DownloadProgressEventHandler = new CEmailDownload.ProgressEventHandler(Event_DownloadMessageUpdate);
             m_downlaod.AddOnProgress(m_DownloadProgressEventHandler);
             //The timer object.
@@ -263,11 +263,11 @@ namespace BradaTroUpgrade.Classes
         public void UpdateEmailCount()
         {
             CGlobals.Trace("UpdateEmailCount()", ">> Updating email count...");
-            SqlConnection m_sqlConnection2 = new SqlConnection(m_ConnectionString2);
+            SqlConnection ma2Connection = new SqlConnection(m_ma2ConnectionString);
             SqlCommand cmd = new SqlCommand();
             cmd.CommandType = CommandType.Text;
-            cmd.Connection = m_sqlConnection2;
-            m_sqlConnection2.Open();
+            cmd.Connection = ma2Connection;
+            ma2Connection.Open();
 
             try
             {
@@ -287,22 +287,22 @@ namespace BradaTroUpgrade.Classes
             }
             finally
             {
-                m_sqlConnection2.Close();
+                ma2Connection.Close();
             }
         }
 
         public void RemoveUncompletedEmails()
         {
-            SqlConnection conn2 = new SqlConnection(m_ConnectionString2);
+            SqlConnection ma2Connection = new SqlConnection(m_ma2ConnectionString);
             SqlCommand cmd = new SqlCommand();
-            cmd.Connection = conn2;
+            cmd.Connection = ma2Connection;
             cmd.CommandType = CommandType.Text;
             // Both "D" and empty states are cleared, so those emails will be processed again on
             // the next run.
             cmd.CommandText = "delete from CompletedIndexList where state = 'D' or state = ''";
             try
             {
-                conn2.Open();
+                ma2Connection.Open();
                 cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -311,7 +311,7 @@ namespace BradaTroUpgrade.Classes
             }
             finally
             {
-                conn2.Close();
+                ma2Connection.Close();
             }
         }
 
@@ -415,13 +415,13 @@ namespace BradaTroUpgrade.Classes
         {
             string targetDirDS = ConfigurationSettings.AppSettings.Get("DSTargetDir");
             string targetDirEnv = ConfigurationSettings.AppSettings.Get("EnvelopeTargetDir");
-            DirectoryInfo myDir1 = new DirectoryInfo(targetDirDS);
-            DirectoryInfo myDir2 = new DirectoryInfo(targetDirEnv);
+            DirectoryInfo dsDir = new DirectoryInfo(targetDirDS);
+            DirectoryInfo envelopeDir = new DirectoryInfo(targetDirEnv);
             // The existing raw, queue and eml file sizes seed the shared folder size before the
             // workers start.
-            long orgSize = GetDirectorySize(myDir1, "*.raw");
-            orgSize += GetDirectorySize(myDir1, "*.queue");
-            long orgEnvSize = GetDirectorySize(myDir2, "*.eml");
+            long orgSize = GetDirectorySize(dsDir, "*.raw");
+            orgSize += GetDirectorySize(dsDir, "*.queue");
+            long orgEnvSize = GetDirectorySize(envelopeDir, "*.eml");
             AddFolderSize(orgSize + orgEnvSize);
             // Enveloping starts first, then download, then the optional upload. The timer starts
             // last so completion is not checked before work has begun.
@@ -522,20 +522,20 @@ namespace BradaTroUpgrade.Classes
             long result = 0;
             string targetDirDS = ConfigurationSettings.AppSettings.Get("DSTargetDir");
             DirectoryInfo myDir = new DirectoryInfo(targetDirDS);
-            FileInfo[] fari = myDir.GetFiles("*.raw");
+            FileInfo[] pendingFiles = myDir.GetFiles("*.raw");
             // This resets the total to the file counts alone. The caller adds the database count
             // later.
-            m_totalEmails = fari.Length;
-            result = fari.Length;
-            fari = myDir.GetFiles("*.queue");
-            m_totalEmails += fari.Length;
-            result += fari.Length;
+            m_totalEmails = pendingFiles.Length;
+            result = pendingFiles.Length;
+            pendingFiles = myDir.GetFiles("*.queue");
+            m_totalEmails += pendingFiles.Length;
+            result += pendingFiles.Length;
 
             string targetDirEnv = ConfigurationSettings.AppSettings.Get("EnvelopeTargetDir");
             myDir = new DirectoryInfo(targetDirEnv);
-            fari = myDir.GetFiles("*.envelope");
-            m_totalEmails += fari.Length;
-            result += fari.Length;
+            pendingFiles = myDir.GetFiles("*.envelope");
+            m_totalEmails += pendingFiles.Length;
+            result += pendingFiles.Length;
             return result;
         }
 
@@ -546,7 +546,7 @@ namespace BradaTroUpgrade.Classes
         {
             bool success = false;
             CGlobals.Trace("CreateCompletedIndexTable()", ">> Creating complete index table...");
-            SqlConnection m_sqlConnection2 = new SqlConnection(m_ConnectionString2);
+            SqlConnection ma2Connection = new SqlConnection(m_ma2ConnectionString);
             SqlCommand cmd = new SqlCommand();
             cmd.CommandType = CommandType.Text;
             string str;
@@ -564,11 +564,11 @@ namespace BradaTroUpgrade.Classes
                 "     id float NOT NULL PRIMARY KEY,\n" +
                 "     state char(1) DEFAULT '')";
             cmd.CommandText = str;
-            cmd.Connection = m_sqlConnection2;
+            cmd.Connection = ma2Connection;
 
             try
             {
-                m_sqlConnection2.Open();
+                ma2Connection.Open();
                 cmd.ExecuteNonQuery();
                 CGlobals.Trace("CreateCompletedIndexTable()", "<< Complete index table created.");
                 CGlobals.Trace("CreateCompletedIndexTable()", ">> Delete any empty state ids.");
@@ -595,8 +595,8 @@ namespace BradaTroUpgrade.Classes
             }
             finally
             {
-                m_sqlConnection2.Close();
-                m_sqlConnection2.Dispose();
+                ma2Connection.Close();
+                ma2Connection.Dispose();
                 cmd.Dispose();
             }
             return success;

@@ -60,11 +60,11 @@ namespace BradaTroUpgrade.Classes
 			sqlCommands[(int)SelectStatements.GetBatch].CommandType = System.Data.CommandType.Text;
 
       //6
-      sqlCommands[5] = sqlConnection.CreateCommand();
-      sqlCommands[5].CommandText =
+      sqlCommands[(int)SelectStatements.AddIds] = sqlConnection.CreateCommand();
+      sqlCommands[(int)SelectStatements.AddIds].CommandText =
 			  "insert into CompletedIndexList select top " + m_batchSize 
         + " [id], '' from arc " + sqlConditionClause + " order by [id]";
-			sqlCommands[5].CommandType = System.Data.CommandType.Text;
+			sqlCommands[(int)SelectStatements.AddIds].CommandType = System.Data.CommandType.Text;
 
       //5 =====================
       sqlCommands[(int)SelectStatements.MarkDownload] = sqlConnection.CreateCommand();
@@ -128,7 +128,7 @@ namespace BradaTroUpgrade.Classes
 		// Events
 		public delegate void ProgressEventHandler(object sender, CDBUpgradeEventArgs e);
 
-		private   ProgressEventHandler  m_OnProgressHandler3;
+		private   ProgressEventHandler  m_OnProgressHandler;
 
 		public event ProgressEventHandler OnProgressHandler 
 		{
@@ -136,23 +136,23 @@ namespace BradaTroUpgrade.Classes
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
 			add
 			{
-				m_OnProgressHandler3 += value; 
+				m_OnProgressHandler += value; 
 			}
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
 			remove
 			{
-				m_OnProgressHandler3 -= value; 
+				m_OnProgressHandler -= value; 
 			}
 		}
 
 		public void AddOnProgress( ProgressEventHandler handler )
 		{
-			m_OnProgressHandler3 += handler;
+			m_OnProgressHandler += handler;
 		}
 
 		public void RemoveOnProgress( ProgressEventHandler handler )
 		{
-			m_OnProgressHandler3 -= handler;
+			m_OnProgressHandler -= handler;
 		}
 
 
@@ -192,9 +192,9 @@ namespace BradaTroUpgrade.Classes
 		/// </summary>
 		protected void OnProgress(CDBUpgradeEventArgs e) 
 		{
-			if (m_OnProgressHandler3 != null) 
+			if (m_OnProgressHandler != null) 
 			{
-				m_OnProgressHandler3(this, e);
+				m_OnProgressHandler(this, e);
 			}
 		}
 		private void RaiseProgressEvent(long number)
@@ -260,9 +260,9 @@ namespace BradaTroUpgrade.Classes
 		{
 				// Each worker builds its own connection and command set. The connection is opened
 				// and closed once per batch.
-				SqlConnection marchSqlConnection = new SqlConnection(m_connectionString); 
+				SqlConnection ma2Connection = new SqlConnection(m_connectionString); 
 				SqlCommand[] sqlCmd = null;
-				InitSqlCommands(ref sqlCmd, ref marchSqlConnection);
+				InitSqlCommands(ref sqlCmd, ref ma2Connection);
 				CDOEXLib.Message msg;
 				ADODB.Stream dstStream = null;
 				bool downloaded = true;
@@ -281,7 +281,7 @@ namespace BradaTroUpgrade.Classes
 					  SqlDataReader rdr = null;	
 					  try
 					  {
-							marchSqlConnection.Open();
+							ma2Connection.Open();
 						  rdr = sqlCmd[(int)SelectStatements.GetBatch].ExecuteReader();
 
 						  while(rdr.Read())
@@ -294,7 +294,7 @@ namespace BradaTroUpgrade.Classes
                 // This must run after the batch reader is closed and before any per-id update. It
                 // adds the ids just queued to CompletedIndexList with an empty state, and
                 // MarkDownload later sets that state to D or F.
-                sqlCmd[5].ExecuteNonQuery();
+                sqlCmd[(int)SelectStatements.AddIds].ExecuteNonQuery();
 
                 do
                 {
@@ -591,7 +591,7 @@ namespace BradaTroUpgrade.Classes
                     // A failure while the connection is still open only marks this message as
                     // failed. If the connection has closed, the exception goes to the batch-level
                     // catch, which ends this batch.
-                    if(marchSqlConnection.State == System.Data.ConnectionState.Closed)
+                    if(ma2Connection.State == System.Data.ConnectionState.Closed)
                     {
                       throw exp;
                     }
@@ -651,9 +651,9 @@ namespace BradaTroUpgrade.Classes
             }
 							if(queue.Count > 0)
 							{
-								ReleaseQueuedIds(queue, marchSqlConnection);
+								ReleaseQueuedIds(queue, ma2Connection);
 							}
-							marchSqlConnection.Close();
+							ma2Connection.Close();
 					  }
 				  }
 				} while(!m_MRE.WaitOne(nTimeout, false)); //new batch of IDs
@@ -666,7 +666,7 @@ namespace BradaTroUpgrade.Classes
 					sqlCmd[i].Dispose();
 				}
 
-				marchSqlConnection.Dispose();
+				ma2Connection.Dispose();
 		}
 		#endregion
 	}

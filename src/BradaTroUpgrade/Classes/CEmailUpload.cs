@@ -536,7 +536,7 @@ namespace BradaTroUpgrade.Classes
 		/// Combines the CRC bytes little-endian into an int. For example, bytes 01 02 00 00 give
 		/// 0x0201, which is 513.
 		/// </summary>
-		private int Generate8bHash(string source)
+		private int GenerateCrc32Hash(string source)
 		{
 			UnicodeEncoding converter = new UnicodeEncoding();
 			byte [] buffer = converter.GetBytes(source);
@@ -574,7 +574,7 @@ namespace BradaTroUpgrade.Classes
 			CGlobals.Trace("AddEmailMessage()", ">>Adding...",_CAT);
 			// Only the first 44 characters of the thread index are hashed. An index shorter than
 			// 44 throws, and that fails the whole batch.
-			sqlCommand.Parameters["@thread_id"].Value = Generate8bHash((envelope.Header.ThreadIndex).Substring(0, 44));
+			sqlCommand.Parameters["@thread_id"].Value = GenerateCrc32Hash((envelope.Header.ThreadIndex).Substring(0, 44));
 			sqlCommand.Parameters["@thread_index"].Value = envelope.Header.ThreadIndex;
 			sqlCommand.Parameters["@date"].Value = envelope.Header.MessageDate;
 			sqlCommand.Parameters["@priority"].Value = envelope.Header.Priority;

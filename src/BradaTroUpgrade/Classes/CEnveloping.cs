@@ -25,11 +25,11 @@ namespace BradaTroUpgrade.Classes
 		public CEnveloping()
 		{	
 			CGlobals.Trace("CEnveloping", "initialising...");
-			AppDomainSetup eduSetup = new AppDomainSetup();
+			AppDomainSetup envelopingDomainSetup = new AppDomainSetup();
 			// The child domain shares this process's config file, so the plugin reads the same
 			// settings.
-			eduSetup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-			m_EnvDomain = AppDomain.CreateDomain( "Enveloping domain" , null, eduSetup);
+			envelopingDomainSetup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+			m_EnvDomain = AppDomain.CreateDomain( "Enveloping domain" , null, envelopingDomainSetup);
 			m_PlugIn = m_EnvDomain.CreateInstanceFromAndUnwrap("BradaTro.Enveloping.exe", "BradaTro.Enveloping.Enveloper") as IServicePlugin;
 			m_load = true;
 			SVCHost host = new SVCHost();
