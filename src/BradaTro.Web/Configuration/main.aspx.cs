@@ -445,7 +445,7 @@ namespace BradaTro.Web.Configuration
 			catch(ApplicationException ex)
 			{
 				txtError.Visible = true;
-				txtError.Text = string.Format(StringsProvider1.GetString(txtError, "FORMAT"), (object)ex.Message);
+				txtError.Text = string.Format(StringsProvider1.GetString(txtError, "FORMAT"), ex.Message);
 
 				System.Diagnostics.Trace.WriteLine(
 					"Error: settings: " + ex.Message,

@@ -239,14 +239,14 @@ namespace BradaTro.Web.UserControls
 				DS.DalMessages.Columns.Add(szMsg);
 			}
 
-			string toMDev = StringsProvider1.GetString(dgThreads, "Messages.NoSubject");
+			string noSubjectText = StringsProvider1.GetString(dgThreads, "Messages.NoSubject");
 			foreach(BradaTro.Dal.DalMessagesDataSet.DalMessagesRow msg in DS.DalMessages)
 			{
                 // Subjects longer than 50 characters are cut to 50 before HTML-encoding, so the
                 // ellipsis is added after encoding and escapes are never split.
                 if (msg.IsSubjectNull() || msg.Subject.Trim().Equals("") )
 				{
-					msg.Subject=toMDev;
+					msg.Subject=noSubjectText;
                 }
                 else if (msg.Subject.Length > 50)
 				{

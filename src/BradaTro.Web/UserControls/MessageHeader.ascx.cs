@@ -105,13 +105,10 @@ namespace BradaTro.Web.UserControls
         {
             get
             {
-                string tmpSubject = "";
                 if ( this.message == null )
-                    return tmpSubject;
+                    return "";
                 
-				tmpSubject = this.message.Subject;
-				
-				return tmpSubject;
+				return this.message.Subject;
             }
         }
 
@@ -119,13 +116,10 @@ namespace BradaTro.Web.UserControls
         {
             get
             {
-                int tmpSize = 0 ;
                 if ( this.message == null )
-                    return tmpSize;
+                    return 0;
                 
-                tmpSize = this.message.Size;
-                
-                return tmpSize;
+                return this.message.Size;
 
             }
         }

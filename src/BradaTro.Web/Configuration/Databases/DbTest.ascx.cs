@@ -579,13 +579,11 @@ namespace BradaTro.Web.Configuration.Databases {
         }
         
         private bool CreateFile() {
-            bool bRet = false;
             // The CreateFile step is reached only from the Access create-file question, so any
             // other type simply reports failure.
             if (Type != BradaTro.CS.DatabaseType.MSAccess) {
                 // Should never get here, how did the user do this.
-                bRet = false;
-                return bRet;
+                return false;
             }
             // File.Create throws an exception if the file exists.
             using (FileStream f = File.Create(AccessConfig.File)) {
@@ -593,8 +591,7 @@ namespace BradaTro.Web.Configuration.Databases {
             // It's been specifically decided not to do anything else than creating the file.
             // DeleteAllTables will take care of cleaning the file, and DatabaseUpgrade will be called by DatabaseManager and that will call CreateTables.
             File.Delete(AccessConfig.File);
-            bRet = true;
-            return bRet;
+            return true;
         }
         
         /// <summary>

@@ -103,11 +103,11 @@ namespace BradaTro.Web.Configuration.Databases
 
 			
 				if(CreateArchivingLogin)
-					LoadStep((TestStep)Enum.Parse(typeof(TestStep),TestStep.CreateArchiving.ToString()));
+					LoadStep(TestStep.CreateArchiving);
 				else if(CreateBrowsingLogin)
-					LoadStep((TestStep)Enum.Parse(typeof(TestStep),TestStep.CreateBrowsing.ToString()));
+					LoadStep(TestStep.CreateBrowsing);
 				else
-					LoadStep((TestStep)Enum.Parse(typeof(TestStep),TestStep.TestArchiving.ToString()));
+					LoadStep(TestStep.TestArchiving);
 			}
 			else
 			{
@@ -124,7 +124,7 @@ namespace BradaTro.Web.Configuration.Databases
 				else
 				{
 					txtDone.Visible=true;
-					Page.RegisterHiddenField("step", ((TestStep)TestStep.Finished).ToString());
+					Page.RegisterHiddenField("step", TestStep.Finished.ToString());
 				}
 			}
 			hostPage.EnableNext=ValidatePage();

@@ -465,7 +465,7 @@ namespace BradaTro.Web.Configuration.PoolSettings
 				// of a month at StartTime. The 'yyy' pattern pads the year to at least three
 				// digits, so a four-digit year prints in full.
 				dateString = sch.StartDate + " " + sch.StartTime;
-				Config.NextSwapDate = getNextSwapDate(Convert.ToDateTime(dateString), 1, Convert.ToInt32(sch.Month)).ToString("yyy-MM-dd HH:mm");
+				Config.NextSwapDate = getNextSwapDate(Convert.ToDateTime(dateString), 1, sch.Month).ToString("yyy-MM-dd HH:mm");
 				Config.Enabled = enabled;
 			}
 		} //pbSchXml_TextChanged
@@ -532,11 +532,11 @@ namespace BradaTro.Web.Configuration.PoolSettings
                 if (Convert.ToBoolean(Config.Enabled))
                 {
                     // Get date from settings
-                    DateTime dateFormat = Convert.ToDateTime(Config.NextSwapDate);
+                    DateTime swapDate = Convert.ToDateTime(Config.NextSwapDate);
                     // Add a month depending on priority
-                    dateFormat = dateFormat.AddMonths(Config.Schedule.Month * (Config.Databases[i].Priority - 1));
+                    swapDate = swapDate.AddMonths(Config.Schedule.Month * (Config.Databases[i].Priority - 1));
                     // Format date to remove time
-                    dr[4] = dateFormat.ToString("dd-MMM-yyyy");
+                    dr[4] = swapDate.ToString("dd-MMM-yyyy");
                 }
                 else
 				    dr[4] = "Not Set";
@@ -562,22 +562,22 @@ namespace BradaTro.Web.Configuration.PoolSettings
 		protected void GetScheduleData()
 		{
 			//Check conditions for activaitng Change Schedule button
-			bool Act = Convert.ToBoolean(Config.Enabled);
-			string ns;
-			ns = Config.NextSwapDate;
+			bool scheduleEnabled = Convert.ToBoolean(Config.Enabled);
+			string nextSwapDate;
+			nextSwapDate = Config.NextSwapDate;
 			// The panel shows when the schedule is enabled, or when a NextSwapDate exists and
 			// StartTime is not "00:01". The add button shows only when disabled and one of those
 			// two is missing.
-			if ((Act == true)
-				|| ((ns != null) && (Config.Schedule.StartTime != "00:01"))) {
+			if ((scheduleEnabled == true)
+				|| ((nextSwapDate != null) && (Config.Schedule.StartTime != "00:01"))) {
 					SchPanel.Visible = true;
 			}
 			else {
 				SchPanel.Visible = false;
 			}
 
-			if (Act==false) {
-				if ((ns == null) || (Config.Schedule.StartTime == "00:01")) {
+			if (scheduleEnabled==false) {
+				if ((nextSwapDate == null) || (Config.Schedule.StartTime == "00:01")) {
 					btnAddSchedule.Visible = true;
 				}
 			}
@@ -590,7 +590,7 @@ namespace BradaTro.Web.Configuration.PoolSettings
 			// throwing.
 			NSD.Text = Convert.ToDateTime(Config.NextSwapDate).ToString("dd-MMM-yyyy");
 			Time.Text = Convert.ToDateTime(Config.NextSwapDate).ToShortTimeString();
-			if (Act == true) {
+			if (scheduleEnabled == true) {
 				txtEnabled.Text = StringsProvider1.GetString(txtEnabled,"Yes");
 			}
 			else {
