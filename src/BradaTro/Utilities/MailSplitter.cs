@@ -3,7 +3,6 @@ using System.IO;
 using System.Diagnostics;
 
 using ADODB;
-using CDOM = CDOEXLib;
 
 namespace BradaTro.Utilities
 {
@@ -16,7 +15,7 @@ namespace BradaTro.Utilities
 			try
 			{
 				Trace.WriteLine("Creating auxilary message...",_cat);
-				_msg = new CDOM.Message ();
+				_msg = new CDOEXLib.Message ();
 				System.Runtime.InteropServices.UCOMIStream stream = new ManagedIStream (strm);
 				_msg.DataSource.OpenObject( stream, "IStream");
 			}
@@ -86,9 +85,9 @@ namespace BradaTro.Utilities
 				// Switching to binary before wrapping keeps the bytes unconverted by any charset.
 				iStrm.Type = StreamTypeEnum.adTypeBinary;
 				
-				ADOStream strmMine = new ADOStream(iStrm);
+				ADOStream attachmentStream = new ADOStream(iStrm);
 
-				return strmMine;
+				return attachmentStream;
 			}
 			else
 				Trace.WriteLine("WARNING: Did not seem to have found the attachment", _cat);
@@ -97,7 +96,7 @@ namespace BradaTro.Utilities
 		#endregion
 
 		#region Private Members
-		private CDOM.IMessage _msg = null;
+		private CDOEXLib.IMessage _msg = null;
 		private string _sHeaders = string.Empty;
 
 		/// <summary>
@@ -105,7 +104,7 @@ namespace BradaTro.Utilities
 		/// iTargetIdx. Returns false to stop the walk, either because the target was found or
 		/// because an error occurred; resultStream stays null in the error case.
 		/// </summary>
-		bool EnumerateAttachments(CDOM.IBodyPart bodyPart, ref int iCurrentIdx, int iTargetIdx, ref ADODB.Stream resultStream)
+		bool EnumerateAttachments(CDOEXLib.IBodyPart bodyPart, ref int iCurrentIdx, int iTargetIdx, ref ADODB.Stream resultStream)
 		{
 			string sFileName = bodyPart.FileName ;
 
@@ -117,10 +116,10 @@ namespace BradaTro.Utilities
 				{
 					//an embedded message itself is considered an attachemnt, 
 					//so give it a file name based on its subject
-					CDOM.Message message = new CDOM.MessageClass();
+					CDOEXLib.Message message = new CDOEXLib.MessageClass();
 					try
 					{
-						CDOM.IDataSource dataSource = message.DataSource;
+						CDOEXLib.IDataSource dataSource = message.DataSource;
 						dataSource.OpenObject(bodyPart, "IBodyPart");
 
 						sFileName = message.Subject+".eml";
@@ -163,7 +162,7 @@ namespace BradaTro.Utilities
 				{
 					// Parts inside a named attachment are never visited, so attachments nested in
 					// an embedded message are not counted.
-					foreach( CDOM.IBodyPart subPart in bodyPart.BodyParts)
+					foreach( CDOEXLib.IBodyPart subPart in bodyPart.BodyParts)
 					{
 						if(!EnumerateAttachments(subPart, ref iCurrentIdx, iTargetIdx,  ref resultStream))
 							return false;
