@@ -266,11 +266,11 @@ namespace BradaTro.DS
             finally
             {
                 // Each cleanup step has its own try block, so a failure closing the recordset
-                // still lets the connection be closed and released. State 1 means open.
+                // still lets the connection be closed and released.
                 try
                 {
                     Trace.WriteLine("Closing recordset", _cat);
-                    if(recordset != null && recordset.State == 1)
+                    if(recordset != null && recordset.State == (int)ObjectStateEnum.adStateOpen)
                     {
                         recordset.Close();
                     }
@@ -294,7 +294,7 @@ namespace BradaTro.DS
                 recordset = null;
                 try
                 {
-                    if(connection != null && connection.State == 1)
+                    if(connection != null && connection.State == (int)ObjectStateEnum.adStateOpen)
                     {
                         Trace.WriteLine("Closing connection", _cat);
                         connection.Close();

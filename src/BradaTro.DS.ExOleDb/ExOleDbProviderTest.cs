@@ -98,7 +98,7 @@ namespace BradaTro.DS
                 try
                 {
                     Trace.WriteLine("Closing recordset", _cat);
-                    if(recordset != null && recordset.State == 1)
+                    if(recordset != null && recordset.State == (int)ObjectStateEnum.adStateOpen)
                     {
                         recordset.Close();
                     }
@@ -122,7 +122,7 @@ namespace BradaTro.DS
                recordset = null;
                 try
                 {
-                    if(connection != null && connection.State == 1)
+                    if(connection != null && connection.State == (int)ObjectStateEnum.adStateOpen)
                     {
                         Trace.WriteLine("Closing connection", _cat);
                         connection.Close();

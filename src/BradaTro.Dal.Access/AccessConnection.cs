@@ -876,8 +876,8 @@ namespace BradaTro.Dal
 						// A null buffer makes GetBytes return the field length, which sizes the
 						// stream up front. The data is then copied in 1 KB chunks until GetBytes
 						// returns 0.
-						int rs = (int)r.GetBytes(binOrdinal, 0, null, 0, 0);//get the length of data
-						MemoryStream ms = new MemoryStream(rs);
+						int dataLength = (int)r.GetBytes(binOrdinal, 0, null, 0, 0);//get the length of data
+						MemoryStream ms = new MemoryStream(dataLength);
 
 						int bufferSize = 1024;
 						byte[] outbyte = new byte[bufferSize];
@@ -994,8 +994,8 @@ namespace BradaTro.Dal
 						}
 
 						int binOrdinal = r.GetOrdinal("Data");
-						int rs = (int)r.GetBytes(binOrdinal, 0, null, 0, 0);//get the length of data
-						MemoryStream ms = new MemoryStream(rs);
+						int dataLength = (int)r.GetBytes(binOrdinal, 0, null, 0, 0);//get the length of data
+						MemoryStream ms = new MemoryStream(dataLength);
 
 						int bufferSize = 1024;
 						byte[] outbyte = new byte[bufferSize];

@@ -113,12 +113,11 @@ namespace BradaTro.Enveloping
 				{
 					EnveloperSettings es = new EnveloperSettings();
 					es.ReadXml(settingsFile);
-					EnveloperSettings.SettingsRow sr = (EnveloperSettings.SettingsRow)es.Settings.Rows[0];
+					EnveloperSettings.SettingsRow sr = es.Settings[0];
 
-					float flInterval = sr.Interval;
 					// The setting is in minutes and may be fractional: 0.5 gives 30 seconds and
 					// 2.5 gives 150. The cast drops any fraction of a second.
-					_iInterval = (int)(((float)60) * flInterval);
+					_iInterval = (int)(60 * sr.Interval);
 
 					int iMaxRequests = sr.MaxRequests;
 

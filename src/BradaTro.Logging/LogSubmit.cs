@@ -87,7 +87,7 @@ namespace BradaTro.Logging
 			// assignment, Dispose still releases it.
 			disposed = false;
 
-			string productPath = (string) ConfigurationSettings.AppSettings["ProductPath"]; 
+			string productPath = ConfigurationSettings.AppSettings["ProductPath"]; 
 			// AppSettings returns null when ProductPath is missing, and Path.Combine then throws
 			// ArgumentNullException outside the try, so it is not wrapped in LoggingException.
 			productPath = Path.Combine(productPath, "registrykey.ini");
@@ -209,10 +209,10 @@ namespace BradaTro.Logging
 		{
 			Trace.WriteLine("Adding header fields", _cat);
 
-			object obj = new object();
+			object obj;
 			
 			// provider for archiver
-			obj = (int) LANDETRO_DLE_PLUGIN_ARCHIVER;
+			obj = LANDETRO_DLE_PLUGIN_ARCHIVER;
 			propertyBag.Write(LANDETRO_DLE_COMMON_ID, ref obj);
 
 			// MessageId
@@ -234,7 +234,7 @@ namespace BradaTro.Logging
 			propertyBag.Write(LANDETRO_DLE_ARC_Thread_Index, ref obj);
 
 			// ThreadID
-			int threadId = Generate8bHash(
+			int threadId = GenerateCrc32Hash(
 				envelope.Header.ThreadIndex.Substring(0, 44)
 				);
 			Trace.WriteLine("Thread ID:" + threadId, _cat);
@@ -278,7 +278,7 @@ namespace BradaTro.Logging
 		{
 			Trace.WriteLine("Adding addresses", _cat);
 
-			object obj = new object();
+			object obj;
 			int count = envelope.Header.Addresses.Count;
 			if (count == 0)
 			{
@@ -295,7 +295,7 @@ namespace BradaTro.Logging
 
 				for( int i = 0; i < count; ++i )
 				{
-					EmailAddress address =	(EmailAddress) envelope.Header.Addresses[i];
+					EmailAddress address =	envelope.Header.Addresses[i];
 					emails[i, 0] = address.Email;
 					emails[i, 1] = (int) address.Type;
 					emails[i, 2] = address.DisplayName;
@@ -316,7 +316,7 @@ namespace BradaTro.Logging
 		{
 			Trace.WriteLine("Adding source", _cat);
 
-			object obj = new object();
+			object obj;
 			// File.Exists returns false for a null or empty path, so a missing path is treated
 			// like a missing file.
 			if (!File.Exists(envelope.Source.File))
@@ -412,7 +412,7 @@ namespace BradaTro.Logging
 		private void AddBody(Envelope envelope, IDLEPropertyBag propertyBag)
 		{
 			Trace.WriteLine("Adding body", _cat);
-			object obj = new object();
+			object obj;
 
 			// Without a body file, TextType is written as empty and BodyEncoded and Charset are
 			// left unset.
@@ -477,7 +477,7 @@ namespace BradaTro.Logging
 		{
 			Trace.WriteLine("Adding attachments", _cat);
 
-			object obj = new object();
+			object obj;
 			
 			// attachments count
 			int count = envelope.Attachments.Count;
@@ -513,7 +513,7 @@ namespace BradaTro.Logging
 		{
 			Trace.WriteLine("Adding owners", _cat);
 
-			object obj = new object();
+			object obj;
 			int count = envelope.Owners.Count;
 			if (count == 0)
 			{
@@ -527,7 +527,7 @@ namespace BradaTro.Logging
 
 				for( int i = 0; i < count; ++i )
 				{
-					EmailUser user = (EmailUser) envelope.Owners[i];
+					EmailUser user = envelope.Owners[i];
 					owners[i, 0] = user.Guid;
 					owners[i, 1] = user.IsPrimary;
 				}
@@ -542,7 +542,7 @@ namespace BradaTro.Logging
 		/// </summary>
 		/// <param name="source">Thread index part from the header</param>
 		/// <returns>Hash value in integer</returns>
-		private int Generate8bHash(string source)
+		private int GenerateCrc32Hash(string source)
 		{
 			// UnicodeEncoding gives UTF-16 little-endian, two bytes per character, so 44
 			// characters hash as 88 bytes.
@@ -560,7 +560,7 @@ namespace BradaTro.Logging
 				// Byte i is shifted left by 8*i, so the hash bytes are read little-endian. For a
 				// 4-byte hash of 0x01, 0x02, 0x03, 0x04 the result is 0x04030201. The shifted
 				// bytes never overlap, so += acts as a bitwise OR.
-				result += (((int) hData[i]) << i*8);
+				result += (hData[i] << i*8);
 			}
 
 			return result;

@@ -269,7 +269,7 @@ namespace BradaTro.PoolBuilder
 									// The day argument is always 1, so the next swap falls on the
 									// first day of a month. The "yyy" format still gives a
 									// four-digit year for modern dates.
-									string newSwapDate = getNextSwapDate(System.Convert.ToDateTime(date),1,System.Convert.ToInt32(DbPool.Schedule.Month)).ToString("yyy-MM-dd HH:mm");
+									string newSwapDate = getNextSwapDate(System.Convert.ToDateTime(date),1,DbPool.Schedule.Month).ToString("yyy-MM-dd HH:mm");
 
 									// When the pool runs out, the schedule is disabled and no next
 									// date is set.

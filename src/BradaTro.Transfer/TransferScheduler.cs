@@ -308,11 +308,11 @@ namespace BradaTro.Transfer
 		{
 			// get start offset 
 			int offset = 0;
-			string xoffset = ConfigurationSettings.AppSettings[ "TransferTimeout" ];
-			if( xoffset != null )
+			string offsetSetting = ConfigurationSettings.AppSettings[ "TransferTimeout" ];
+			if( offsetSetting != null )
 			{
 				// The value is in seconds and delays only the first wait.
-				offset = Convert.ToInt32( xoffset );
+				offset = Convert.ToInt32( offsetSetting );
 			}
 
 			Trace.WriteLine( "Worker thread started. Wait " + offset + " seconds ", pluginName );
@@ -354,7 +354,7 @@ namespace BradaTro.Transfer
 
 						// fill data
 						string DBId = LANDETRO_DLE_DB_ID_ARCHIVER;
-						int DBType = 0;
+						int DBType = V_DLE_ACCESS;
 
 						// access
 						string DBFilePath = "";
@@ -368,9 +368,8 @@ namespace BradaTro.Transfer
 
 						try
 						{
-							// Any other database type leaves DBType at 0, the same value as
-							// V_DLE_ACCESS, with empty connection strings, and Transfer is still
-							// called.
+							// Any other database type leaves DBType at V_DLE_ACCESS, with empty
+							// connection strings, and Transfer is still called.
 							switch( dal.Type )
 							{
 								case DatabaseType.Access:
@@ -423,9 +422,7 @@ namespace BradaTro.Transfer
 						Trace.WriteLine( "Calling DLE.Transfer", pluginName );
 						try
 						{
-							// DLECallback is equal to this
-							DLECallBack callback = (DLECallBack) this;
-							dle.Transfer( DBId, DBType, DBFilePath, DBServer, DBDatabase, DBUser, DBPassword, DBAuthenticationType, callback );
+							dle.Transfer( DBId, DBType, DBFilePath, DBServer, DBDatabase, DBUser, DBPassword, DBAuthenticationType, this );
 						}
 						catch( COMException err ) 
 						{
@@ -495,7 +492,7 @@ namespace BradaTro.Transfer
 					if(workingProcess!=null)
 					{
 						// stop processing
-						((IXROREL.Svc.IServicePlugin)this).Stop();
+						Stop();
 					}
 
 					// close events
@@ -564,12 +561,9 @@ namespace BradaTro.Transfer
 
 		public long GetOwnerNameHashValue( string Owner )
 		{
-			long nHashValue = 0;
 			try
 			{
-				AdaToken token = ada.HashString( Owner );
-				nHashValue = (long) token;
-				return nHashValue;
+				return (long) ada.HashString( Owner );
 			}
 			catch( AdaException err ) 
 			{

@@ -30,7 +30,7 @@ namespace BradaTro.Exceptions
 			// This builds a key such as "ERROR.Pool.Unknown", which must match an entry in the
 			// localized resources.
 			strLocalizedID = String.Concat( PoolLocalizedPrefix, '.', PoolError.Unknown.ToString() );
-			iEventID = 6600;
+			iEventID = (int) PoolError.Unknown;
 		}
 
 		// General

@@ -27,7 +27,7 @@ namespace BradaTro.Exceptions
 			// Both fields set here live in the base class; 7301 is the event ID used whenever no
 			// DalError value is given.
 			strLocalizedID = LocalizedPrefix + '.' + DalError.Unknown.ToString();
-			this.iEventID = 7301;
+			this.iEventID = (int)DalError.Unknown;
 		}
 		/// <summary>
 		/// Initializes a new instance of the <see cref="DalException"/> class.
@@ -59,7 +59,7 @@ namespace BradaTro.Exceptions
 			// The string is used as given in the key; a null error would throw at error.ToString()
 			// in the base call first.
 			strLocalizedID = LocalizedPrefix + '.' + error;
-			this.iEventID = 7301;
+			this.iEventID = (int)DalError.Unknown;
 		}
 		/// <summary>
 		/// Initializes a new instance of the <see cref="DalException"/> class.
@@ -69,7 +69,7 @@ namespace BradaTro.Exceptions
 		public DalException(string error, Exception inner) : base(error.ToString(), inner)
 		{
 			strLocalizedID = LocalizedPrefix + '.' + error;
-			this.iEventID = 7301;
+			this.iEventID = (int)DalError.Unknown;
 		}
 
 		/// <summary>
