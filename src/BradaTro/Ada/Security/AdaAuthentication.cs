@@ -253,9 +253,7 @@ namespace BradaTro.Ada.Security
 		{
 			get
 			{
-				AdaToken fullAccessToken = HashStringPrivate(AdaAuthentication.fullAccessString);
-				return fullAccessToken;
-
+				return HashStringPrivate(AdaAuthentication.fullAccessString);
 			}
 		}
 		
@@ -269,10 +267,7 @@ namespace BradaTro.Ada.Security
 		{
 			// gets hashing algorithm
 			byte[] SecurityKey = this.configuration.GetSecurityKey();
-			AdaToken result;
-			AdaHashProvider ahp = new AdaHashProvider(SecurityKey);
-			result = ahp.GenerateToken(original); 
-			return result;
+			return new AdaHashProvider(SecurityKey).GenerateToken(original);
 		}
 
 		#endregion // HashString
@@ -296,15 +291,13 @@ namespace BradaTro.Ada.Security
 		{
 			
 			AdaIdentity system = AdaAuthentication.GetSystemIdentity();
-			AdaPrincipal sp = new AdaPrincipal(system, new string[]{systemRole}, null); 
-			return sp;
+			return new AdaPrincipal(system, new string[]{systemRole}, null);
         }
 
         internal static AdaPrincipal GetGuestPrincipal()
         {
             AdaIdentity guest = AdaAuthentication.GetGuestIdentity();
-            AdaPrincipal sp = new AdaPrincipal(guest, new string[] { guestRole }, null);
-            return sp;
+            return new AdaPrincipal(guest, new string[] { guestRole }, null);
         }
 		
 		private static bool IsInternalRequest(IIdentity incomingIdentity)
