@@ -78,7 +78,8 @@ namespace BradaTro.Tests.Services
 		{
 			// run 1: the active one; run 2: the inactive one, then the active one again
 			Assert.True(services.WaitFor("MaintenanceScheduler: Process inactive database: Old", 60), services.Output);
-			for (int i = 0; i < 600 && Regex.Matches(services.Output, "Process active database: Active").Count < 2; i++)
+			for (int i = 0; i < 600 && (Regex.Matches(services.Output, "Process active database: Active").Count < 2
+				|| Regex.Matches(services.Output, "DalMsSql: Maintenance. Completed").Count < 2); i++)
 				Thread.Sleep(100);
 			string output = services.Output;
 			Assert.True(Regex.Matches(output, "Process active database: Active").Count >= 2, output);
