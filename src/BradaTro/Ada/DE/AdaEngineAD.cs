@@ -79,9 +79,10 @@ namespace BradaTro.Ada.DE
 		private string[] _groupPropsToLoad = {"cn", "name", "primaryGroupToken", "proxyAddresses", "sAMAccountName", "objectGUID", "distinguishedName"};
 
 		/// <summary>
-		/// Shared by all instances. It is read and written only under the lock on _domaincache.
+		/// Shared by all instances. It is read and written only under _domaincachelock.
 		/// </summary>
 		static private DateTime _domaincachestamp;
+		static private readonly object _domaincachelock = new object();
 		/// <summary>
 		/// Maps a domain naming context (for example "DC=corp,DC=example") to its NetBIOS domain
 		/// name.
@@ -141,8 +142,7 @@ namespace BradaTro.Ada.DE
 					// A non-zero page size turns on paged searching, so result sets larger than
 					// the server's size limit come back in full.
 					searcher.PageSize = 100;
-					SearchResultCollection results = searcher.FindAll();
-
+					using (SearchResultCollection results = searcher.FindAll())
 					foreach(SearchResult entry in results)
 					{
 				   		groups.Add(CreateGroupFromSearchResult(entry, domains));
@@ -315,8 +315,7 @@ namespace BradaTro.Ada.DE
 				using (DirectorySearcher searcher = new DirectorySearcher(SearchRoot, sQuery, _personPropsToLoad, _searchScope))
 				{
 					searcher.PageSize = 100;
-					SearchResultCollection results = searcher.FindAll();
-
+					using (SearchResultCollection results = searcher.FindAll())
 					foreach(SearchResult entry in results)
 					{
 						Person p = CreatePersonFromSearchResult(entry, domains);
@@ -557,7 +556,7 @@ namespace BradaTro.Ada.DE
 			Trace.WriteLine("GetDomainsList: >>", _cat);
 			// The lock covers both the check and the refresh, so concurrent callers do not rebuild
 			// the list at the same time.
-			lock (_domaincache)
+			lock (_domaincachelock)
 			{
 				// if available in the cache then retrieve the list from there...
 				if (_domaincache.Count > 0)
@@ -606,9 +605,8 @@ namespace BradaTro.Ada.DE
 					// returned for this call.
 					_domaincachestamp = System.DateTime.Now;
 
-					_domaincache.Clear();
 					// The cache reference now points to the new collection. Callers already
-					// holding the old list see it cleared.
+					// holding the old list keep it unchanged.
 					_domaincache = da;
 					Trace.WriteLine("GetDomainsList: saved to cache", _cat);
 				}
@@ -1024,9 +1022,10 @@ namespace BradaTro.Ada.DE
 				}
 
 				string sObjectClass = res.Properties["objectClass"][res.Properties["objectClass"].Count-1].ToString();
-				// This assumes the match has homeMDB. The indexer throws for objects without a
-				// mailbox store.
-				sHomeMDB = res.Properties["homeMDB"][0].ToString();
+				// Objects without a mailbox store, such as groups and contacts, have no homeMDB and
+				// keep the empty string.
+				if (res.Properties["homeMDB"].Count > 0)
+					sHomeMDB = res.Properties["homeMDB"][0].ToString();
 
 				return sObjectClass;
 			}

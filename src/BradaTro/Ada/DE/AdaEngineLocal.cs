@@ -90,7 +90,13 @@ namespace BradaTro.Ada.DE
 			if(id >= 0)
 			{
 				Trace.WriteLine("ResolveEmail: data found", _cat);
-				res.Add(_persons[id]);
+				// Entries sharing the mail lie next to the one found in the sorted list; all of
+				// them are returned.
+				string mail = ((Person)_persons[id]).Mail;
+				while(id > 0 && ((Person)_persons[id-1]).Mail == mail)
+					id--;
+				for(; id < _persons.Count && ((Person)_persons[id]).Mail == mail; id++)
+					res.Add(_persons[id]);
 			}
 			else
 			{

@@ -68,11 +68,9 @@ namespace BradaTro.Ada.Security
 						// if the previous optimistic key was wrong resend request with key request
 						if(ex.Message == "VERIFY_FAIL")
 						{
-							// retry with key request
-							// request key
-							headers["X-Request-Key"] = "yes"; 
+							// retry with key request and without the stale key
 							sinkStack.Push(this, true);
-							nextSink.AsyncProcessRequest(sinkStack, msg, headers, stream); 
+							nextSink.AsyncProcessRequest(sinkStack, msg, KeyRequestHeaders(headers), stream); 
 						}
 						else
 						{
@@ -143,8 +141,8 @@ namespace BradaTro.Ada.Security
 					{
 						if(ex.Message == "VERIFY_FAIL")
 						{
-							// retry
-							nextSink.ProcessMessage(msg, requestHeaders, requestStream, out responseHeaders, out responseStream);
+							// retry with key request and without the stale key
+							nextSink.ProcessMessage(msg, KeyRequestHeaders(requestHeaders), requestStream, out responseHeaders, out responseStream);
 							// retrieve key from responseHeaders
 							if(responseHeaders["X-Response-Key"] != null)
 							{ 
@@ -173,6 +171,22 @@ namespace BradaTro.Ada.Security
             }
         }
 		
+		/// <summary>
+		/// A copy of the headers that asks for the key and leaves out X-Key; the channel cannot
+		/// send a header whose value is null, and the server checks any X-Key it gets.
+		/// </summary>
+		private static ITransportHeaders KeyRequestHeaders(ITransportHeaders headers)
+		{
+			TransportHeaders result = new TransportHeaders();
+			foreach(DictionaryEntry header in headers)
+			{
+				if(!"X-Key".Equals(header.Key))
+					result[header.Key] = header.Value;
+			}
+			result["X-Request-Key"] = "yes";
+			return result;
+		}
+
 		private string GetSharedKey(IMessage msg)
 		{
 			string result = null;
@@ -368,13 +382,22 @@ namespace BradaTro.Ada.Security
 						throw new RemotingException("VERIFY_FAIL"); 
 					}
 
-					// set system principal for thread execution
+					// set system principal for thread execution; the worker thread's own
+					// principal comes back once the call is done
 					IPrincipal systemPrincipal = AdaAuthentication.GetSystemPrincipal();
+					IPrincipal threadPrincipal = Thread.CurrentPrincipal;
 					Thread.CurrentPrincipal = systemPrincipal; 
 					
 					// pass to next sinks
 					IServerChannelSink myNextSink = nextSink.NextChannelSink; 
-				    result = myNextSink.ProcessMessage(sinkStack, requestMsg, requestHeaders, requestStream, out responseMsg, out responseHeaders, out responseStream);
+					try
+					{
+						result = myNextSink.ProcessMessage(sinkStack, requestMsg, requestHeaders, requestStream, out responseMsg, out responseHeaders, out responseStream);
+					}
+					finally
+					{
+						Thread.CurrentPrincipal = threadPrincipal;
+					}
 			
 				}
 				else
