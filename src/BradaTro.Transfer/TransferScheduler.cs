@@ -427,9 +427,7 @@ namespace BradaTro.Transfer
 						catch( COMException err ) 
 						{
 							Trace.WriteLine( "Error: failed to call DLE.Transfer. Message:" + err.Message, pluginName );
-							// From here on dle stays null for the rest of the run. Stop skips the
-							// kill request and Dispose skips the release.
-							dle = null;
+							// The DLE instance is kept, so the next cycle calls Transfer again.
 							throw new TransferException( TransferError.TransferFailed, err );
 						}
 

@@ -56,7 +56,7 @@ namespace BradaTro.Dle
 				}
 				catch (Exception e)
 				{
-					// Not thrown: the scheduler drops its engine on an error, and the next run may reach the database.
+					// Not thrown: the items stay spooled, and the next run may reach the database.
 					Trace.WriteLine("Transfer failed, items kept in spool: cannot open the archive database: " + e.Message, _cat);
 					return;
 				}
