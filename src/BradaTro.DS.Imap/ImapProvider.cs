@@ -34,12 +34,16 @@ namespace BradaTro.DS
 		/// reports; a value below the chunk size ends the message.
 		/// </summary>
 		private int iNumBytesRetrieved = 0;
+		/// <summary>
+		/// Set when a fetched chunk could not be written, so the message is not committed.
+		/// </summary>
+		private bool _bChunkFailed = false;
 
 		/// <summary>
-		/// Matches an untagged reply such as "* 3 FETCH (BODY[]&lt;0&gt; {51200}" and captures the
-		/// literal length, here 51200.
+		/// Matches an untagged reply such as "* 3 FETCH (BODY[]&lt;0&gt; {51200}", also with other
+		/// items such as FLAGS before BODY[], and captures the literal length, here 51200.
 		/// </summary>
-		private Regex _regex = new Regex(@"^\*\s[0-9]+\sFETCH\s\(BODY\[\]<[0-9]+>\s{([0-9]+)}", RegexOptions.Compiled|RegexOptions.IgnoreCase);
+		private Regex _regex = new Regex(@"^\*\s[0-9]+\sFETCH\s\(.*?BODY\[\]<[0-9]+>\s{([0-9]+)}", RegexOptions.Compiled|RegexOptions.IgnoreCase);
 
 		public ImapProvider(ImapLocation location, int iBatchSize, int iTimeout)
 		{
@@ -160,6 +164,7 @@ namespace BradaTro.DS
 						using(_sw = new StreamWriter(stream, System.Text.Encoding.GetEncoding(28591)))
 						{
 							int iStartPos = 0;
+							_bChunkFailed = false;
 							do 
 							{
 								if (_bStopNow)
@@ -182,10 +187,11 @@ namespace BradaTro.DS
 							} while(true);
 						}
 
-						if (!_bStopNow)
+						if (!_bStopNow && !_bChunkFailed)
 						{
 							// Only a fully downloaded, committed message is flagged for deletion;
-							// a stopped or failed download is rolled back and stays on the server.
+							// a stopped or failed download, or one with a chunk that could not be
+							// read, is rolled back and stays on the server.
 							streamProvider.CommitStream(stream);
 							_sw = null;
 
@@ -291,6 +297,7 @@ namespace BradaTro.DS
 				catch(Exception e2)
 				{
 					Trace.WriteLine("ERROR: exception while extracting data: "+e2.Message, ImapProvider._cat);
+					_bChunkFailed = true;
 				}
 			}
 		}
