@@ -1745,8 +1745,9 @@ namespace BradaTro.Enveloping
 			Trace.WriteLine(string.Format("ResolveOwners: rs[{0}], ls[{1}], rr[{2}], lr[{3}]", cRemoteSenders, cLocalSenders, cRemoteRecipients, cLocalRecipients), _cat);
 			// Counts are per address, not per user. For example, one unresolved sender with two
 			// resolved recipients and no unresolved ones gives ExternalIn, and adding one
-			// unresolved recipient makes it ExternalOut. When senders are both local and remote,
-			// or no sender was found at all, Direction keeps the Internal default.
+			// unresolved recipient makes it ExternalOut. A local sender gives Internal with any
+			// resolved recipient, else ExternalOut with unresolved ones. When senders are both
+			// local and remote, or no sender was found at all, Direction keeps the Internal default.
 			if(cRemoteSenders > 0 && cLocalSenders == 0)
 			{// remote sender 
 				if(cLocalRecipients > 0 && cRemoteRecipients > 0)
@@ -1764,6 +1765,8 @@ namespace BradaTro.Enveloping
 
 				if(cLocalRecipients > 0)
 					env.Header.Direction = EmailDirection.Internal;
+				else if(cRemoteRecipients > 0)
+					env.Header.Direction = EmailDirection.ExternalOut;
 			} // local sender loop
 			else
 			{// both remote and local senders present, likely import deposit
@@ -1821,26 +1824,29 @@ namespace BradaTro.Enveloping
 					}// base 64 encoding
 					else if(enc == "Q")
 					{// Q encoding	
-						// In Q encoding, "=" plus two hex digits gives one character and "_" gives
-						// a space; for example, a_b=3Dc gives "a b=c". Each byte maps straight to
-						// a char.
+						// In Q encoding, "=" plus two hex digits gives one byte and "_" gives
+						// a space; for example, a_b=3Dc gives "a b=c". The bytes are then read
+						// in the word's charset, as for B.
+						byte[] btMsg = new byte[msg.Length];
+						int cBytes = 0;
 						for(int i=0, n=msg.Length; i<n; i++)
 						{
-							char cCur = msg[i];
+							byte cCur = (byte)msg[i];
 							if(msg[i] == '=')
 							{
 								// this is hexadecimal specified consequtive value
 								string hvalue = msg.Substring(i+1, 2);
-								cCur = (char)System.Convert.ToInt32(hvalue, 16);
+								cCur = System.Convert.ToByte(hvalue, 16);
 								i+=2;
 							}
 							else if(msg[i] == '_')
 							{
-								cCur = ' '; // swap char
+								cCur = (byte)' '; // swap char
 							}
 
-							b.Append(cCur);
+							btMsg[cBytes++] = cCur;
 						}// Q encoding	
+						b.Append(Encoding.GetEncoding(charSet).GetString(btMsg, 0, cBytes));
 					}
 					else
 					{
@@ -1855,7 +1861,10 @@ namespace BradaTro.Enveloping
 				else 
 				{// this is nonMIME header element
 					// Plain words are joined with single spaces and the result is trimmed, so runs
-					// of whitespace collapse. Adjacent encoded words are joined with no space.
+					// of whitespace collapse. Adjacent encoded words are joined with no space, but
+					// an encoded word keeps its space before a plain word.
+					if(b.Length > 0 && b[b.Length-1] != ' ')
+						b.Append(' ');
 					b.AppendFormat("{0} ", m.Groups[0].Value);
 				}
 			}

@@ -99,6 +99,17 @@ namespace BradaTro.Tests.Enveloping
 		}
 
 		[Fact]
+		public void MailFromALocalSenderToAnOutsiderIsOutboundWithItsQEncodedSubjectDecoded()
+		{
+			Envelope env = Load("outbound");
+
+			Assert.Equal(EnvelopingFixture.Bob + "*", Owners(env));
+			Assert.Equal(EmailDirection.ExternalOut, env.Header.Direction);
+			// the UTF-8 bytes of the encoded word, and the space before the plain word
+			Assert.Equal("Caf\u00e9 menu", env.Header.Subject);
+		}
+
+		[Fact]
 		public void MailWithAttachmentsListsThemAndKeepsTheHtmlBody()
 		{
 			Envelope env = Load("attachments");

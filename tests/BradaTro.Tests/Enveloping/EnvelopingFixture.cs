@@ -27,7 +27,7 @@ namespace BradaTro.Tests.Enveloping
 	<user id='" + Carol + @"' name='LAB\carol' displayName='Carol Clark' mail='carol@lab.local'><proxy>sales-desk@lab.local</proxy></user>
 </directory>";
 
-		public static readonly string[] Mails = { "plain", "bare", "attachments", "journal", "notmail" };
+		public static readonly string[] Mails = { "plain", "bare", "outbound", "attachments", "journal", "notmail" };
 
 		public readonly string Repo;
 		public readonly string Dir;
