@@ -1017,9 +1017,12 @@ namespace BradaTroUpgrade.Forms {
         private void VerifyDBUpgrade() {
             RunOnFormThread( delegate { this.Cursor = Cursors.WaitCursor; } );
             
-            // The upgrade object is built only once, on the first verification. Going Back and
-            // changing the server, login or databases afterwards still runs against the values
-            // captured here.
+            // The upgrade object is built on each verification, from the values chosen now; the
+            // one of an earlier verification is let go.
+            if( m_DBUpgrade != null ) {
+                m_DBUpgrade.UnloadDomains();
+                m_DBUpgrade = null;
+            }
             if( m_DBUpgrade == null ) {
                 //load the desired upgrade class
                 m_DBUpgrade = new CDBUpgrade(

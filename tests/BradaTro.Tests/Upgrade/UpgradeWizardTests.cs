@@ -84,6 +84,8 @@ namespace BradaTro.Tests.Upgrade
 		{
 			// as BradaTroUpgrade.exe of an installation whose Attendant runs (the upgrade's Enveloper
 			// domain takes the process's application base, and the upgrade asks the Attendant for settings)
+			// a second empty database, verified first and then given up for MailArchive3
+			Directory.CreateDirectory(Path.Combine(dir, "sqldata/Spare"));
 			using (AttendantFixture attendant = new AttendantFixture())
 			using (SqlStandIn sql = Sql())
 			{
@@ -91,15 +93,19 @@ namespace BradaTro.Tests.Upgrade
 				string output = UpgradeRun.Run(typeof(UpgradeWizardTests).GetMethod("Walk"), bin, File.ReadAllText(Path.Combine(bin, "BradaTroUpgrade.exe.config")), "127.0.0.1," + sql.Port);
 				Assert.True(output.Contains("Walked\n"), output);
 				Assert.Equal(new[] {
-					"tabPage7", "old: MailArchive2", "tabPage9", "new: MailArchive2 MailArchive3 master", "tabPage10",
-					"verified: True " + CGlobals.VERIFY_END, "tabPage11", "finished: True" }, output.Split('\n').Where(l => l.StartsWith("> ")).Select(l => l.Substring(2)).ToArray());
+					"tabPage7", "old: MailArchive2", "tabPage9", "new: MailArchive2 MailArchive3 master Spare", "tabPage10",
+					"verified: True " + CGlobals.VERIFY_END, "tabPage9", "tabPage10", "verified: True " + CGlobals.VERIFY_END,
+					"tabPage11", "finished: True" }, output.Split('\n').Where(l => l.StartsWith("> ")).Select(l => l.Substring(2)).ToArray());
+				// the second verification made the tables in the database chosen last
+				Assert.True(File.Exists(Path.Combine(dir, "sqldata/MailArchive3/version.txt")));
 			}
 		}
 
 		/// <summary>
 		/// The walk (a program's Main, args: the server): welcome, the server with the login sa/admin,
-		/// the old archive and the new database from the lists the wizard fills, the verification,
-		/// the upgrade; writes each page reached, the lists and the outcomes as "> " lines.
+		/// the old archive and the new database from the lists the wizard fills, the verification of
+		/// Spare, Back, the verification of MailArchive3, the upgrade; writes each page reached, the
+		/// lists and the outcomes as "> " lines.
 		/// </summary>
 		public static void Walk(string[] args)
 		{
@@ -116,11 +122,19 @@ namespace BradaTro.Tests.Upgrade
 			Console.WriteLine("> " + wizard.Page);
 			wizard.DropDown("m_cmbMA3DB");
 			Console.WriteLine("> new: " + string.Join(" ", wizard.Items("m_cmbMA3DB")));
-			wizard.Set("m_cmbMA3DB", "SelectedItem", "MailArchive3");
-			wizard.Click("m_btnNext");
-			Console.WriteLine("> " + wizard.Page);
-			bool verified = wizard.WaitFor("m_btnNext", "Enabled", true, 60);
-			Console.WriteLine("> verified: " + verified + " " + ((string)wizard.Get("m_rtbDBVerification", "Text")).Trim().Split('\n').Last());
+			foreach (string db in new[] { "Spare", "MailArchive3" })
+			{
+				if (db != "Spare")
+				{
+					wizard.Click("m_btnBack");
+					Console.WriteLine("> " + wizard.Page);
+				}
+				wizard.Set("m_cmbMA3DB", "SelectedItem", db);
+				wizard.Click("m_btnNext");
+				Console.WriteLine("> " + wizard.Page);
+				bool verified = wizard.WaitFor("m_btnNext", "Enabled", true, 60);
+				Console.WriteLine("> verified: " + verified + " " + ((string)wizard.Get("m_rtbDBVerification", "Text")).Trim().Split('\n').Last());
+			}
 			wizard.Click("m_btnNext");
 			Console.WriteLine("> " + wizard.Page);
 			// nothing to move: the upgrade finishes on its first check
