@@ -1289,7 +1289,7 @@ namespace BradaTro.Dal
 					// A custom sort column is kept only if it is made of word characters, dots and
 					// square brackets. Anything else, or none, falls back to the date column,
 					// because the sort text is appended to the SQL as-is.
-					if (sortString == null || sortString.Length == 0 || !System.Text.RegularExpressions.Regex.IsMatch(sortString, @"^[\w\.\[\]]*$"))
+					if (sortString == null || !System.Text.RegularExpressions.Regex.IsMatch(sortString, @"^[\w\.\[\]]+$"))
 					{
 						sortString="arc.[date]";
 					}

@@ -1021,22 +1021,19 @@ namespace BradaTroUpgrade.Forms {
             // one of an earlier verification is let go.
             if( m_DBUpgrade != null ) {
                 m_DBUpgrade.UnloadDomains();
-                m_DBUpgrade = null;
             }
-            if( m_DBUpgrade == null ) {
-                //load the desired upgrade class
-                m_DBUpgrade = new CDBUpgrade(
-                    m_cmbSQLServer.Text,
-                    (m_rbSQLLogin.Checked==true)?m_tbUserID.Text.Trim():null,
-                    (m_rbSQLLogin.Checked==true)?m_tbPassword.Text.Trim():null,
-                    m_cmbMA2DB.Text,
-                    m_cmbMA3DB.Text
-                );
+            //load the desired upgrade class
+            m_DBUpgrade = new CDBUpgrade(
+                m_cmbSQLServer.Text,
+                (m_rbSQLLogin.Checked==true)?m_tbUserID.Text.Trim():null,
+                (m_rbSQLLogin.Checked==true)?m_tbPassword.Text.Trim():null,
+                m_cmbMA2DB.Text,
+                m_cmbMA3DB.Text
+            );
 
-                //pass status messages back to the user
-                m_DBProgressEventHandler = new CDBUpgrade.ProgressEventHandler(this.Event_DBMessageUpdate);
-                m_DBUpgrade.AddOnProgress(m_DBProgressEventHandler);
-            }
+            //pass status messages back to the user
+            m_DBProgressEventHandler = new CDBUpgrade.ProgressEventHandler(this.Event_DBMessageUpdate);
+            m_DBUpgrade.AddOnProgress(m_DBProgressEventHandler);
 
             bool verified = m_DBUpgrade.Verify();
             // Posted after the report lines, so Next comes only once the last line is shown.
